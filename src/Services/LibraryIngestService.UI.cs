@@ -1,0 +1,53 @@
+namespace KavitaDiscordWeb.Services;
+
+public partial class LibraryIngestService
+{
+    private sealed partial record IngestBrowseRowData(
+        int ItemId,
+        int LibraryIngestFolderMappingId,
+        int LibraryId,
+        string SourcePath,
+        string FileName,
+        string RelativePath,
+        string FullPath,
+        string? ParsedTitle,
+        string? NormalizedParsedTitle,
+        string? ParsedVolume,
+        string? ParsedChapter,
+        string? ParsedChapterEnd,
+        string? ParsedDecimal,
+        string? ParsedPart,
+        string? ParsedVersion,
+        string? ParsedKind,
+        string? ParsedChapterTitle,
+        string? ParsedVolumeTitle,
+        string? ParsedYear,
+        string? ParsedGroup,
+        string? ParsedFlags,
+        bool IsOneShot,
+        string Status,
+        int? MatchedKavitaSeriesId,
+        string? MatchedKavitaSeriesName,
+        bool HasMangaBakaMatch,
+        int? MangaBakaSeriesId,
+        string? MangaBakaTitle,
+        string? MangaBakaStatus,
+        string? MatchMethod,
+        string? MatchConfidence,
+        bool RequiresNewSeriesFolder,
+        string? ProposedSeriesName,
+        string? ProposedFileName,
+        string? DestinationRelativePath,
+        string? DestinationFullPath,
+        bool IsContainerArchive,
+        int? EmbeddedFileCount,
+        string? EmbeddedEntryNamesJson,
+        string? EmbeddedParseOverridesJson,
+        DateTime? MatchedAtUtc,
+        DateTime? ImportedAtUtc,
+        DateTime LastSeenAtUtc,
+        DateTime LastScannedAtUtc,
+        string? FailureMessage);
+
+    private sealed partial record MappingMatchResult;
+}

@@ -1,0 +1,7 @@
+using KavitaDiscordWeb.Services.BackgroundJobs;
+
+namespace KavitaDiscordWeb.Services;
+
+public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJob
+{
+}
