@@ -54,7 +54,7 @@ public static class ApplicationDatabaseGuard
                     databasePath,
                     "Read-write — every ingest run, watchlist, and setting"),
                 deep: true,
-                timeout: CheckBudget,
+                budget: CheckBudget,
                 logger: logger,
                 cancellationToken: cancellationToken);
         }
@@ -67,11 +67,11 @@ public static class ApplicationDatabaseGuard
             return true;
         }
 
-        // Only a definite Corrupt result blocks startup. Any other state proceeds, and only a
-        // Healthy one logs its duration.
+        // Only a definite Corrupt result blocks startup. Any other state proceeds, and only an
+        // Ok one logs its duration.
         if (probe.State != SqliteDatabaseDiagnostics.ProbeState.Corrupt)
         {
-            if (probe.State == SqliteDatabaseDiagnostics.ProbeState.Healthy)
+            if (probe.State == SqliteDatabaseDiagnostics.ProbeState.Ok)
             {
                 logger.LogInformation(
                     "Application database passed its startup integrity check in {Duration:N1}s.",
@@ -101,7 +101,7 @@ public static class ApplicationDatabaseGuard
             "application-database",
             DisplayName,
             SystemHealthService.HealthState.Unhealthy,
-            critical: true,
+            isCritical: true,
             summary: summary,
             detail: detail);
 

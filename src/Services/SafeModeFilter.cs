@@ -1,5 +1,3 @@
-using KavitaSearchPlugin.Common;
-
 namespace KavitaDiscordWeb.Services;
 
 /// <summary>

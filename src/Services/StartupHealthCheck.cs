@@ -99,16 +99,16 @@ public static class StartupHealthCheck
             var notifier = services.GetRequiredService<ServerStatusNotifier>();
             var fields = new List<DiscordWebhookService.ServerMessageField>
             {
-                new("Error Code", "DEADBEEF", inline: true),
-                new("Expected DB Path", resolvedPath ?? "(could not resolve)", inline: false),
-                new("Working Directory", cwd, inline: false)
+                new("Error Code", "DEADBEEF", Inline: true),
+                new("Expected DB Path", resolvedPath ?? "(could not resolve)", Inline: false),
+                new("Working Directory", cwd, Inline: false)
             };
             // The same summary text goes to the log, the health report and the chat message, so
             // all three describe the failure the same way.
             var description = $"{summary} The web UI started in **maintenance mode** — sign-in and most features are offline until this is fixed. Point the app at your Kavita database by launching with `--kavita-db <path>` (or setting the `KAVITA_DB` environment variable), then restart. In a container, make sure the database is mounted to that path.";
             await notifier.NotifyAsync(
                 "⚠\uFE0F Maintenance Mode (Guru Meditation #DEADBEEF)", description,
-                isCustom: true, embedFields: fields);
+                isError: true, fields: fields);
         }
     }
 

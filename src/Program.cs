@@ -1,0 +1,196 @@
+using System.Security.Claims;
+using KavitaDiscordWeb.Auth;
+using KavitaDiscordWeb.Data;
+using KavitaDiscordWeb.Middleware;
+using KavitaDiscordWeb.Models;
+using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.Auth;
+using KavitaDiscordWeb.Services.Backups;
+using KavitaDiscordWeb.Services.Changelog;
+using KavitaDiscordWeb.Services.Notifications;
+using Microsoft.AspNetCore.Authentication.OpenIdConnect;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.Extensions.Options;
+using Serilog;
+using Serilog.Events;
+using Serilog.Extensions.Logging;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Configuration.AddCommandLine(args, new Dictionary<string, string>
+{
+    [KavitaConnectionResolver.CommandLineSwitch] = KavitaConnectionResolver.ConfigKey
+});
+
+// The application database: its folder also holds the logs, the backups and the data-protection keys.
+var appConnection = builder.Configuration.GetConnectionString("AppConnection") ?? "Data Source=data/app.db";
+var appDatabasePath = DatabaseBackupPaths.ResolveDatabasePath(appConnection);
+var dataDirectory = Path.GetDirectoryName(Path.GetFullPath(appDatabasePath ?? "app.db"))!;
+Directory.CreateDirectory(dataDirectory);
+
+// Logging settings are read once, straight from the stored rows, before anything else starts.
+var storedLogSettings = ReadStoredSettings(appDatabasePath,
+    ApplicationSetting.LogLevelKey, ApplicationSetting.LogSqlStatementsEnabledKey, ApplicationSetting.LogRetentionDaysKey);
+var logSwitches = LogLevelSwitches.Create(
+    Environment.GetEnvironmentVariable(LogLevelSettings.EnvironmentVariableName),
+    storedLogSettings.GetValueOrDefault(ApplicationSetting.LogLevelKey),
+    storedLogSettings.GetValueOrDefault(ApplicationSetting.LogSqlStatementsEnabledKey),
+    builder.Configuration["Logging:LogLevel:" + LogLevelSettings.SqlSourceContext]);
+var logDirectory = Path.Combine(dataDirectory, LogFileAccess.LogDirectoryName);
+var serilogLogger = new LoggerConfiguration()
+    .MinimumLevel.ControlledBy(logSwitches.App)
+    .MinimumLevel.Override(LogLevelSettings.SqlSourceContext, logSwitches.Sql)
+    .MinimumLevel.Override("Microsoft.AspNetCore", LogEventLevel.Warning)
+    .Enrich.FromLogContext()
+    .WriteTo.Console()
+    .WriteTo.File(
+        Path.Combine(logDirectory, LogFileAccess.LogFilePrefix + LogFileAccess.LogFileExtension),
+        rollingInterval: RollingInterval.Day,
+        retainedFileCountLimit: LogRetentionSettings.ResolveRetainedFileCount(storedLogSettings.GetValueOrDefault(ApplicationSetting.LogRetentionDaysKey)))
+    .CreateLogger();
+builder.Host.UseSerilog(serilogLogger, dispose: true);
+builder.Services.AddSingleton(logSwitches);
+builder.Services.AddSingleton(new LogPathProvider(logDirectory));
+var startupLogger = new SerilogLoggerFactory(serilogLogger).CreateLogger("Startup");
+
+// The health registry exists before the host, so the database guard can report into it.
+var health = new SystemHealthService();
+builder.Services.AddSingleton(health);
+var appDatabaseSafe = await ApplicationDatabaseGuard.VerifyAsync(appConnection, health, startupLogger);
+
+builder.Services.AddDbContext<AppDbContext>(options => options
+    .UseSqlite(appConnection)
+    .AddInterceptors(new SqliteSynchronousNormalInterceptor(), new SqliteCommandFailureInterceptor("application database", startupLogger))
+    .ConfigureWarnings(warnings => warnings.Ignore(RelationalEventId.PendingModelChangesWarning)));
+
+var kavitaResolution = KavitaConnectionResolver.Resolve(builder.Configuration, appConnection);
+builder.Services.AddSingleton(kavitaResolution);
+builder.Services.AddDbContext<KavitaDbContext>(options => options
+    .UseSqlite(kavitaResolution.ConnectionString)
+    .AddInterceptors(new SqliteCommandFailureInterceptor("Kavita database", startupLogger)));
+builder.Services.AddSingleton(provider => new KavitaPathProvider(
+    kavitaResolution,
+    builder.Environment.ContentRootPath,
+    provider.GetRequiredService<ILogger<KavitaPathProvider>>()));
+
+// Readers sign in with their Kavita accounts. Kavita's database is read-only here, so lockout
+// counting stays off.
+builder.Services.AddIdentity<AppUser, AppRole>(options => options.Lockout.AllowedForNewUsers = false)
+    .AddEntityFrameworkStores<KavitaDbContext>();
+builder.Services.ConfigureApplicationCookie(options =>
+{
+    options.LoginPath = "/Login";
+    options.LogoutPath = "/Logout";
+});
+builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDirectory, "keys")));
+builder.Services.AddAuthentication().AddOpenIdConnect("oidc", _ => { });
+builder.Services.AddSingleton<OidcSettingsService>();
+builder.Services.AddSingleton<IConfigureOptions<OpenIdConnectOptions>, OidcOptionsConfigurator>();
+builder.Services.AddSingleton<IOptionsChangeTokenSource<OpenIdConnectOptions>, OidcOptionsChangeTokenSource>();
+builder.Services.AddAuthorization(options => options.AddPolicy(AdminOnlyAttribute.PolicyName, policy => policy
+    .RequireAuthenticatedUser()
+    .RequireAssertion(async context =>
+        context.Resource is HttpContext httpContext
+        && int.TryParse(context.User.FindFirstValue(ClaimTypes.NameIdentifier), out var userId)
+        && await httpContext.RequestServices.GetRequiredService<KavitaAdminService>().IsAdminUserAsync(userId, httpContext.RequestAborted))));
+
+builder.Services.AddMemoryCache();
+builder.Services.AddRazorPages();
+builder.Services.AddSingleton<DebugHttpClientLogger>();
+builder.Services.ConfigureHttpClientDefaults(client => client.RemoveAllLoggers().AddLogger<DebugHttpClientLogger>());
+builder.Services.AddHttpClient();
+
+// Core services.
+builder.Services.AddSingleton<DiscordWebhookService>();
+builder.Services.AddSingleton<ServerStatusNotifier>();
+builder.Services.AddSingleton<AppVersionService>();
+builder.Services.AddSingleton<ChangelogService>();
+builder.Services.AddSingleton<ServerTimeZoneService>();
+builder.Services.AddScoped<KavitaAdminService>();
+builder.Services.AddScoped<SetupWizardService>();
+builder.Services.AddScoped<AppUrlService>();
+builder.Services.AddScoped<KavitaUrlService>();
+builder.Services.AddScoped<UserLoginAccessService>();
+builder.Services.AddScoped<UserOnboardingService>();
+builder.Services.AddScoped<UserChangelogService>();
+builder.Services.AddScoped<SafeModeService>();
+builder.Services.AddScoped<SqliteDatabaseDiagnostics>();
+builder.Services.AddScoped<IKavitaOidcUserLookup, KavitaOidcUserLookup>();
+builder.Services.AddScoped<OidcUserResolver>();
+builder.Services.AddScoped<DiscordUserLinkService>();
+builder.Services.AddScoped<PublicProfileService>();
+builder.Services.AddScoped<NotificationRouter>();
+
+// Background workers write to the application database, so they start only when it passed its check.
+if (appDatabaseSafe)
+{
+}
+
+var app = builder.Build();
+
+if (appDatabaseSafe)
+{
+    using var scope = app.Services.CreateScope();
+    var appContext = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+    DbInitializer.Initialize(appContext, startupLogger);
+    await KavitaConnectionResolver.PersistResolvedPathIfNeededAsync(kavitaResolution, appContext, startupLogger);
+}
+
+await app.Services.GetRequiredService<OidcSettingsService>().ReloadAsync();
+await StartupHealthCheck.RunAsync(app);
+
+app.UseMiddleware<GuruMeditationMiddleware>();
+app.UseSerilogRequestLogging(RequestLogging.Configure);
+app.UseExceptionHandler("/Error");
+app.UseStaticFiles();
+app.UseRouting();
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseMiddleware<SetupGateMiddleware>();
+app.MapRazorPages();
+app.MapGet(GuruMeditationMiddleware.HealthEndpointPath, (SystemHealthService systemHealth) => Results.Json(
+    new { state = systemHealth.OverallState.ToString(), components = systemHealth.Snapshot() },
+    statusCode: systemHealth.IsInMaintenanceMode ? StatusCodes.Status503ServiceUnavailable : StatusCodes.Status200OK));
+
+app.Run();
+
+// Reads the given ApplicationSettings rows without going through EF; a missing file or table gives none.
+static Dictionary<string, string?> ReadStoredSettings(string? databasePath, params string[] keys)
+{
+    var values = new Dictionary<string, string?>(StringComparer.Ordinal);
+    if (databasePath is null || !File.Exists(databasePath))
+    {
+        return values;
+    }
+
+    try
+    {
+        using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = databasePath,
+            Mode = SqliteOpenMode.ReadOnly,
+            Pooling = false
+        }.ToString());
+        connection.Open();
+        foreach (var key in keys)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT Value FROM ApplicationSettings WHERE Key = $key LIMIT 1;";
+            command.Parameters.AddWithValue("$key", key);
+            values[key] = command.ExecuteScalar() as string;
+        }
+    }
+    catch (SqliteException)
+    {
+        // First run: the table is created by the migrations below.
+    }
+
+    return values;
+}
+
+public partial class Program
+{
+}

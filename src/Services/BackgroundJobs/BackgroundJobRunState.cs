@@ -1,0 +1,10 @@
+namespace KavitaDiscordWeb.Services.BackgroundJobs;
+
+public enum BackgroundJobRunState
+{
+    Queued,
+    Running,
+    Succeeded,
+    Skipped,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace KavitaDiscordWeb.Services.BackgroundJobs;
+
+public enum BackgroundJobTrigger
+{
+    Scheduled,
+    Manual,
+    RefreshAll
+}

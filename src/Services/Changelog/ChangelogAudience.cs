@@ -1,0 +1,8 @@
+namespace KavitaDiscordWeb.Services.Changelog;
+
+/// <summary>Who a changelog line is shown to.</summary>
+public enum ChangelogAudience
+{
+    Everyone,
+    AdminsOnly
+}

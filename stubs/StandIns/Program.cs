@@ -1,0 +1,41 @@
+// Command line of the stand-ins for what lies outside the program (see README.md).
+namespace StandIns;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        switch (args.FirstOrDefault())
+        {
+            case "kavita-db" when args.Length >= 2:
+                return KavitaDbCommand(args);
+            default:
+                Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--sql FILE]");
+                return 2;
+        }
+    }
+
+    private static int KavitaDbCommand(string[] args)
+    {
+        var accounts = new List<KavitaAccount>();
+        string? sql = null;
+        for (var i = 2; i + 1 < args.Length; i += 2)
+        {
+            switch (args[i])
+            {
+                case "--admin":
+                case "--user":
+                    var parts = args[i + 1].Split(':', 2);
+                    accounts.Add(new KavitaAccount(parts[0], parts.Length > 1 ? parts[1] : "", args[i] == "--admin"));
+                    break;
+                case "--sql":
+                    sql = File.ReadAllText(args[i + 1]);
+                    break;
+            }
+        }
+
+        KavitaDb.Create(args[1], accounts, sql);
+        Console.WriteLine($"Wrote {Path.GetFullPath(args[1])} with {accounts.Count} user(s).");
+        return 0;
+    }
+}

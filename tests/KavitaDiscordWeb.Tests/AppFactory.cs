@@ -1,0 +1,71 @@
+using KavitaDiscordWeb.Data;
+using KavitaDiscordWeb.Models;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Mvc.Testing;
+using StandIns;
+
+namespace KavitaDiscordWeb.Tests;
+
+/// <summary>
+/// The program as Program.cs joins it, on a temp folder of its own: a fresh app database and a Kavita
+/// stand-in database with an admin ("admin") and a reader ("reader") and the sample rows.
+/// </summary>
+public sealed class AppFactory : WebApplicationFactory<Program>
+{
+    public const string AdminPassword = "Admin123!";
+    public const string ReaderPassword = "Reader123!";
+
+    public string Folder { get; } = Directory.CreateTempSubdirectory("kdw-test-").FullName;
+    public string KavitaDatabasePath => Path.Combine(Folder, "kavita", "kavita.db");
+    public string AppDatabasePath => Path.Combine(Folder, "data", "app.db");
+
+    public AppFactory(bool createKavitaDatabase = true)
+    {
+        if (createKavitaDatabase)
+        {
+            KavitaDb.Create(KavitaDatabasePath,
+                [new KavitaAccount("admin", AdminPassword, IsAdmin: true), new KavitaAccount("reader", ReaderPassword)],
+                File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-kavita.sql")));
+        }
+    }
+
+    /// <summary>Runs <paramref name="work"/> on a scope of the running program.</summary>
+    public async Task<T> WithScopeAsync<T>(Func<IServiceProvider, Task<T>> work)
+    {
+        using var scope = Services.CreateScope();
+        return await work(scope.ServiceProvider);
+    }
+
+    /// <summary>Runs <paramref name="work"/> against the program's app database.</summary>
+    public Task<T> WithAppDbAsync<T>(Func<AppDbContext, Task<T>> work) =>
+        WithScopeAsync(provider => work(provider.GetRequiredService<AppDbContext>()));
+
+    /// <summary>Stores an ApplicationSettings row the way the admin pages do.</summary>
+    public Task SetSettingAsync(string key, string? value) => WithAppDbAsync(async db =>
+    {
+        var row = await db.ApplicationSettings.FirstOrDefaultAsync(s => s.Key == key);
+        if (row is null)
+        {
+            db.ApplicationSettings.Add(new ApplicationSetting { Key = key, Value = value, CreatedAt = DateTime.UtcNow });
+        }
+        else
+        {
+            row.Value = value;
+        }
+        return await db.SaveChangesAsync();
+    });
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("ConnectionStrings:AppConnection", "Data Source=" + AppDatabasePath);
+        builder.UseSetting("KavitaDb", KavitaDatabasePath);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
+    }
+}
