@@ -124,6 +124,22 @@ builder.Services.AddScoped<DiscordUserLinkService>();
 builder.Services.AddScoped<PublicProfileService>();
 builder.Services.AddScoped<NotificationRouter>();
 
+// Background jobs and their schedules.
+
+// MangaBaka metadata.
+
+// Comic metadata sources.
+
+// Users, sign-in and personal settings.
+
+// Discord notifications.
+
+// Reader pages.
+
+// Achievements.
+
+// Library ingest and inventory.
+
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
