@@ -129,6 +129,8 @@ builder.Services.AddScoped<NotificationRouter>();
 // MangaBaka metadata.
 
 // Comic metadata sources.
+builder.Services.AddScoped<LibraryProviderSelectionService>();
+builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 
 // Users, sign-in and personal settings.
 

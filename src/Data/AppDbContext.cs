@@ -32,6 +32,10 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SafeModeHiddenLibrary> SafeModeHiddenLibraries { get; set; } = default!;
         public DbSet<DiscoverSeriesProjection> DiscoverSeriesProjections { get; set; } = default!;
         public DbSet<DiscoverProjectionState> DiscoverProjectionStates { get; set; } = default!;
+        public DbSet<LibraryProviderSelection> LibraryProviderSelections { get; set; } = default!;
+        public DbSet<CvDumpSeriesMatch> CvDumpSeriesMatches { get; set; } = default!;
+        public DbSet<CvDumpSeriesOverride> CvDumpSeriesOverrides { get; set; } = default!;
+        public DbSet<SeriesComicsOrgOverride> SeriesComicsOrgOverrides { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -81,6 +85,12 @@ namespace KavitaDiscordWeb.Data
                 entity.HasIndex(e => e.IsEnabled);
             });
             modelBuilder.Entity<SafeModeHiddenLibrary>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
+
+            // One provider choice per library, one match and one override per series.
+            modelBuilder.Entity<LibraryProviderSelection>().HasIndex(e => e.LibraryId).IsUnique();
+            modelBuilder.Entity<CvDumpSeriesMatch>().HasIndex(e => e.KavitaSeriesId).IsUnique();
+            modelBuilder.Entity<CvDumpSeriesOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
+            modelBuilder.Entity<SeriesComicsOrgOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
         }
     }
 }

@@ -53,10 +53,7 @@ public class SeriesCvDumpResolver
             {
                 // The stored override value is passed through as is. A null value means no match,
                 // and the series is still not auto-matched.
-                resolved[seriesId] = new CvDumpResolution(
-                    seriesId,
-                    overrideVolumeId,
-                    overrideVolumeId.HasValue && overrideVolumeId.Value > 0 ? CvDumpMatchSource.Override : CvDumpMatchSource.None);
+                resolved[seriesId] = new CvDumpResolution(seriesId, overrideVolumeId, CvDumpMatchSource.Override);
                 continue;
             }
 

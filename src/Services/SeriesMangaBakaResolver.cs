@@ -75,14 +75,10 @@ public class SeriesMangaBakaResolver
             {
                 // A stored override with a null or non-positive id means "explicitly unmatched".
                 // The `continue` skips the Kavita and inventory sources, so a cleared override
-                // hides their matches and the series gets no entry.
-                if (overrideId is > 0)
-                {
-                    results[id] = new MangaBakaResolution(
-                        id,
-                        overrideId,
-                        MangaBakaMatchSource.ManualOverride);
-                }
+                // hides their matches and the series gets a NoMatch entry.
+                results[id] = overrideId is > 0
+                    ? new MangaBakaResolution(id, overrideId, MangaBakaMatchSource.ManualOverride)
+                    : new MangaBakaResolution(id, null, MangaBakaMatchSource.NoMatch);
 
                 continue;
             }
@@ -105,12 +101,12 @@ public class SeriesMangaBakaResolver
             }
         }
 
-        // Every entry in results carries a positive catalogue id, so the `!.Value` below holds.
+        // Only matched entries carry a positive catalogue id, so the `!.Value` below holds.
         // The merge lookup is skipped when nothing matched.
-        if (followMerges && results.Count > 0)
+        if (followMerges && results.Values.Any(resolution => resolution.HasMatch))
         {
             var mapping = await _mangaBakaMetadataService.ResolveEffectiveSeriesIdsAsync(
-                results.Values.Select(resolution => resolution.MangaBakaSeriesId!.Value).Distinct(),
+                results.Values.Where(resolution => resolution.HasMatch).Select(resolution => resolution.MangaBakaSeriesId!.Value).Distinct(),
                 cancellationToken);
 
             // Entries are replaced while looping, so the loop iterates a snapshot. Rewriting the
@@ -119,7 +115,7 @@ public class SeriesMangaBakaResolver
             {
                 // Ids absent from the mapping, or mapped to themselves, keep their original value
                 // and source.
-                if (mapping.TryGetValue(resolution.MangaBakaSeriesId!.Value, out var effectiveId)
+                if (resolution.HasMatch && mapping.TryGetValue(resolution.MangaBakaSeriesId!.Value, out var effectiveId)
                     && effectiveId != resolution.MangaBakaSeriesId!.Value)
                 {
                     results[id] = resolution with { MangaBakaSeriesId = effectiveId };
