@@ -32,6 +32,12 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SafeModeHiddenLibrary> SafeModeHiddenLibraries { get; set; } = default!;
         public DbSet<DiscoverSeriesProjection> DiscoverSeriesProjections { get; set; } = default!;
         public DbSet<DiscoverProjectionState> DiscoverProjectionStates { get; set; } = default!;
+        public DbSet<DiscoverPopularitySnapshot> DiscoverPopularitySnapshots { get; set; } = default!;
+        public DbSet<SeriesTagCatalogEntry> SeriesTagCatalogEntries { get; set; } = default!;
+        public DbSet<SeriesTagProjection> SeriesTagProjections { get; set; } = default!;
+        public DbSet<MangaBakaReadersAlsoLikeCache> MangaBakaReadersAlsoLikeCaches { get; set; } = default!;
+        public DbSet<BookmarkNote> BookmarkNotes { get; set; } = default!;
+        public DbSet<UserBookmarkShareSetting> UserBookmarkShareSettings { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -81,6 +87,29 @@ namespace KavitaDiscordWeb.Data
                 entity.HasIndex(e => e.IsEnabled);
             });
             modelBuilder.Entity<SafeModeHiddenLibrary>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
+
+            // Reader pages: one projection row per (Kavita series, MangaBaka series) pair, one
+            // popularity snapshot per (period, type), one catalog entry per tag slug.
+            modelBuilder.Entity<DiscoverSeriesProjection>(entity =>
+            {
+                entity.HasIndex(e => new { e.KavitaSeriesId, e.MangaBakaSeriesId }).IsUnique();
+                entity.HasIndex(e => e.MangaBakaSeriesId);
+                entity.HasIndex(e => e.LibraryId);
+            });
+            modelBuilder.Entity<DiscoverPopularitySnapshot>().HasIndex(e => new { e.PeriodKey, e.TypeKey }).IsUnique();
+            modelBuilder.Entity<SeriesTagCatalogEntry>().HasIndex(e => e.TagSlug).IsUnique();
+            modelBuilder.Entity<SeriesTagProjection>(entity =>
+            {
+                entity.HasIndex(e => new { e.KavitaSeriesId, e.TagSlug }).IsUnique();
+                entity.HasIndex(e => new { e.TagSlug, e.LibraryId });
+            });
+            modelBuilder.Entity<MangaBakaReadersAlsoLikeCache>().HasIndex(e => e.SeedMangaBakaSeriesId).IsUnique();
+            modelBuilder.Entity<BookmarkNote>(entity =>
+            {
+                entity.HasIndex(e => e.BookmarkId).IsUnique();
+                entity.HasIndex(e => e.UserId);
+            });
+            modelBuilder.Entity<UserBookmarkShareSetting>().HasIndex(e => e.UserId).IsUnique();
         }
     }
 }
