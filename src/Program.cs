@@ -7,6 +7,7 @@ using KavitaDiscordWeb.Services;
 using KavitaDiscordWeb.Services.Auth;
 using KavitaDiscordWeb.Services.Backups;
 using KavitaDiscordWeb.Services.Changelog;
+using KavitaDiscordWeb.Services.MetadataProviders;
 using KavitaDiscordWeb.Services.Notifications;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.DataProtection;
@@ -131,6 +132,14 @@ builder.Services.AddScoped<NotificationRouter>();
 // Comic metadata sources.
 builder.Services.AddScoped<LibraryProviderSelectionService>();
 builder.Services.AddSingleton<CvDumpMatchProgressStore>();
+builder.Services.AddScoped<ComicsOrgMetadataService>();
+builder.Services.AddScoped<CvDumpMetadataService>();
+builder.Services.AddScoped<SeriesComicsOrgResolver>();
+builder.Services.AddScoped<SeriesCvDumpResolver>();
+builder.Services.AddScoped<CvDumpMatchService>();
+builder.Services.AddScoped<IMetadataMatchProvider, ComicsOrgMatchProvider>();
+builder.Services.AddScoped<IMetadataMatchProvider, CvDumpMatchProvider>();
+builder.Services.AddScoped<MetadataProviderRegistry>();
 
 // Users, sign-in and personal settings.
 

@@ -67,8 +67,8 @@ public class ComicsOrgMatchProvider : IMetadataMatchProvider
         var result = new Dictionary<int, ProviderSeriesMatch>(resolutions.Count);
         foreach (var (kavitaSeriesId, resolution) in resolutions)
         {
-            // OverrideId is filled only for admin overrides, so an automatic match reports its id
-            // in ExternalId alone.
+            // ManualExternalId is filled only for admin overrides, so an automatic match reports its
+            // id in ExternalId alone.
             var isOverride = resolution.Source == ComicsOrgMatchSource.ManualOverride;
             // Ids of zero or below are treated as no match and never looked up; an id missing from
             // the fetched records also leaves title and status null.
@@ -81,11 +81,11 @@ public class ComicsOrgMatchProvider : IMetadataMatchProvider
                 KavitaSeriesId: kavitaSeriesId,
                 HasMatch: resolution.HasMatch,
                 ExternalId: resolution.ComicsOrgSeriesId,
-                ExternalTitle: gcd?.Title,
-                ExternalStatus: gcd?.Status,
+                Title: gcd?.Title,
+                Status: gcd?.Status,
                 MatchMethod: MapMethod(resolution.Source),
-                IsOverride: isOverride,
-                OverrideId: isOverride ? resolution.ComicsOrgSeriesId : null);
+                HasManualOverride: isOverride,
+                ManualExternalId: isOverride ? resolution.ComicsOrgSeriesId : null);
         }
 
         return result;

@@ -74,11 +74,11 @@ public class CvDumpMatchProvider : IMetadataMatchProvider
                 KavitaSeriesId: kavitaSeriesId,
                 HasMatch: resolution.HasMatch,
                 ExternalId: resolution.VolumeId,
-                ExternalTitle: volume?.Title,
-                ExternalStatus: volume?.Status,
+                Title: volume?.Title,
+                Status: volume?.Status,
                 MatchMethod: MapMethod(resolution.Source),
-                IsOverride: isOverride,
-                OverrideId: isOverride ? resolution.VolumeId : null);
+                HasManualOverride: isOverride,
+                ManualExternalId: isOverride ? resolution.VolumeId : null);
         }
 
         return result;

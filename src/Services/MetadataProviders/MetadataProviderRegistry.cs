@@ -30,6 +30,13 @@ public class MetadataProviderRegistry
         => _byKey.TryGetValue(key, out var provider) ? provider : null;
 
     /// <summary>
+    /// The provider a library type uses by default, whatever an admin selected; null for types
+    /// without one.
+    /// </summary>
+    public IMetadataMatchProvider? ForLibraryType(int libraryType)
+        => Get(KavitaLibraryTypes.GetMetadataProvider(libraryType));
+
+    /// <summary>
     /// Resolves the active provider for a single library, falling back to library-type default
     /// when the admin hasn't picked one explicitly.
     /// </summary>

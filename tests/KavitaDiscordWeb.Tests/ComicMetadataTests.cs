@@ -1,0 +1,108 @@
+using KavitaDiscordWeb.Models;
+using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.MetadataProviders;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using StandIns;
+
+namespace KavitaDiscordWeb.Tests;
+
+/// <summary>The ComicVine dump and comics.org sources, provider selection and series edit.</summary>
+public class ComicMetadataTests
+{
+    /// <summary>Writes both comic stand-in files with their sample rows and points the settings at them.</summary>
+    private static async Task<(string CvDump, string ComicsOrg)> WithComicDumpsAsync(AppFactory factory)
+    {
+        var cvDump = Path.Combine(factory.Folder, "cvdump.db");
+        var comicsOrg = Path.Combine(factory.Folder, "gcd.db");
+        ComicDumps.CreateCvDump(cvDump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-cvdump.sql")));
+        ComicDumps.CreateComicsOrg(comicsOrg, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-comicsorg.sql")));
+        await factory.SetSettingAsync(ApplicationSetting.CvDumpDatabasePathKey, cvDump);
+        await factory.SetSettingAsync(ApplicationSetting.ComicsOrgSeriesDatabasePathKey, comicsOrg);
+        return (cvDump, comicsOrg);
+    }
+
+    [Fact]
+    public async Task MatchPassPlacesComicSeriesByIssueIdThenTitleAndYearAndSkipsStoredOnes()
+    {
+        using var factory = new AppFactory();
+        await WithComicDumpsAsync(factory);
+
+        var summary = await factory.WithScopeAsync(provider => provider.GetRequiredService<CvDumpMatchService>().MatchComicSeriesAsync(false));
+        Assert.Equal((3, 1, 1, 1), (summary.TotalSeries, summary.Tier1IssueId, summary.Tier2Fuzzy, summary.Unmatched));
+
+        var matches = await factory.WithAppDbAsync(db => db.CvDumpSeriesMatches.ToDictionaryAsync(m => m.KavitaSeriesId));
+        Assert.Equal((7001, (int)CvDumpMatchTier.IssueId), (matches[4].VolumeId, matches[4].MatchTier));
+        Assert.Equal((7002, (int)CvDumpMatchTier.Fuzzy), (matches[5].VolumeId, matches[5].MatchTier));
+        Assert.Null(matches[3].VolumeId);
+
+        var second = await factory.WithScopeAsync(provider => provider.GetRequiredService<CvDumpMatchService>().MatchComicSeriesAsync(false));
+        Assert.Equal(0, second.TotalSeries);
+    }
+
+    [Fact]
+    public async Task ForcedNoMatchHoldsAgainstTheTitleFallbackUntilReset()
+    {
+        using var factory = new AppFactory();
+        await WithComicDumpsAsync(factory);
+        var request = new SeriesHydrationRequest { KavitaSeriesId = 5, LibraryId = 2, SeriesName = "Night Ferry (2019)" };
+
+        async Task<int?> HydratedVolumeAsync() => await factory.WithScopeAsync(async provider =>
+        {
+            var hydrated = await provider.GetRequiredService<MetadataProviderRegistry>().Get(MetadataProvider.CvDump)!.HydrateAsync([request]);
+            return hydrated.TryGetValue(5, out var match) ? match.Id : (int?)null;
+        });
+
+        Assert.Equal(7002, await HydratedVolumeAsync());
+        await factory.WithScopeAsync(async provider =>
+        {
+            await provider.GetRequiredService<SeriesCvDumpResolver>().ClearOverrideAsync(5, 1);
+            return 0;
+        });
+        Assert.Null(await HydratedVolumeAsync());
+        await factory.WithScopeAsync(async provider =>
+        {
+            await provider.GetRequiredService<SeriesCvDumpResolver>().ResetOverrideAsync(5);
+            return 0;
+        });
+        Assert.Equal(7002, await HydratedVolumeAsync());
+    }
+
+    [Fact]
+    public async Task ComicsOrgAutoMatchNeedsTitleYearAndLanguage()
+    {
+        using var factory = new AppFactory();
+        await WithComicDumpsAsync(factory);
+
+        var resolved = await factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesComicsOrgResolver>().ResolveAsync([3, 5]));
+        Assert.Equal((9004, ComicsOrgMatchSource.Auto), (resolved[5].ComicsOrgSeriesId, resolved[5].Source));
+        Assert.False(resolved[3].HasMatch);
+
+        var candidates = await factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesComicsOrgResolver>().GetCandidatesAsync(3));
+        Assert.Equal([9001, 9003], candidates.Select(candidate => candidate.SeriesId));
+        await factory.SetSettingAsync(ApplicationSetting.ComicsOrgMatchLanguageKey, "fr");
+        candidates = await factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesComicsOrgResolver>().GetCandidatesAsync(3));
+        Assert.Equal([9002], candidates.Select(candidate => candidate.SeriesId));
+    }
+
+    [Fact]
+    public async Task ValidationRefusesFilesThatAreNotSuchDatabases()
+    {
+        using var factory = new AppFactory();
+        var (cvDump, comicsOrg) = await WithComicDumpsAsync(factory);
+        var text = Path.Combine(factory.Folder, "notes.txt");
+        await File.WriteAllTextAsync(text, "not a database");
+
+        await factory.WithScopeAsync(async provider =>
+        {
+            var cv = provider.GetRequiredService<CvDumpMetadataService>();
+            var gcd = provider.GetRequiredService<ComicsOrgMetadataService>();
+            Assert.Equal(6, (await cv.ValidateDatabasePathAsync(cvDump)).SeriesCount);
+            Assert.Equal(6, (await gcd.ValidateDatabasePathAsync(comicsOrg)).SeriesCount);
+            Assert.Contains("no volumes table", (await cv.ValidateDatabasePathAsync(comicsOrg)).ErrorMessage);
+            Assert.Contains("not a Comics.org series database", (await gcd.ValidateDatabasePathAsync(text)).ErrorMessage);
+            Assert.Contains("No file was found", (await gcd.ValidateDatabasePathAsync(text + ".missing")).ErrorMessage);
+            return 0;
+        });
+    }
+}
