@@ -133,6 +133,9 @@ builder.Services.AddScoped<NotificationRouter>();
 // Users, sign-in and personal settings.
 
 // Discord notifications.
+builder.Services.AddScoped<NotificationBaselineService>();
+builder.Services.AddScoped<NotificationGroupService>();
+builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
 
@@ -143,6 +146,8 @@ builder.Services.AddScoped<NotificationRouter>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Discord notifications.
+    builder.Services.AddHostedService<NotificationBaselineStartupService>();
 }
 
 var app = builder.Build();

@@ -32,6 +32,12 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SafeModeHiddenLibrary> SafeModeHiddenLibraries { get; set; } = default!;
         public DbSet<DiscoverSeriesProjection> DiscoverSeriesProjections { get; set; } = default!;
         public DbSet<DiscoverProjectionState> DiscoverProjectionStates { get; set; } = default!;
+        public DbSet<NotificationGroup> NotificationGroups { get; set; } = default!;
+        public DbSet<LibraryNotificationGroup> LibraryNotificationGroups { get; set; } = default!;
+        public DbSet<UserLibraryNotificationBaseline> UserLibraryNotificationBaselines { get; set; } = default!;
+        public DbSet<LibraryScanSettleMark> LibraryScanSettleMarks { get; set; } = default!;
+        public DbSet<ScanSummary> ScanSummaries { get; set; } = default!;
+        public DbSet<ScanSummarySeriesItem> ScanSummarySeriesItems { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -81,6 +87,29 @@ namespace KavitaDiscordWeb.Data
                 entity.HasIndex(e => e.IsEnabled);
             });
             modelBuilder.Entity<SafeModeHiddenLibrary>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
+
+            modelBuilder.Entity<LibraryNotificationGroup>(entity =>
+            {
+                entity.HasIndex(e => e.LibraryId).IsUnique();
+                entity.HasOne(e => e.NotificationGroup).WithMany(g => g.Libraries)
+                    .HasForeignKey(e => e.NotificationGroupId).OnDelete(DeleteBehavior.Cascade);
+            });
+            modelBuilder.Entity<UserLibraryNotificationBaseline>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
+            modelBuilder.Entity<LibraryScanSettleMark>().HasIndex(e => e.LibraryId).IsUnique();
+            modelBuilder.Entity<ScanSummary>(entity =>
+            {
+                entity.HasIndex(e => e.Token).IsUnique();
+                entity.HasIndex(e => new { e.UserId, e.GeneratedAtUtc });
+                entity.HasIndex(e => e.NotificationGroupId);
+            });
+            modelBuilder.Entity<ScanSummarySeriesItem>(entity =>
+            {
+                entity.Property(e => e.LibraryName).IsRequired(false);
+                entity.HasOne(e => e.ScanSummary).WithMany(s => s.SeriesItems)
+                    .HasForeignKey(e => e.ScanSummaryId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => e.ScanSummaryId);
+                entity.HasIndex(e => new { e.ScanSummaryId, e.SeriesId });
+            });
         }
     }
 }

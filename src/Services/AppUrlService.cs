@@ -49,7 +49,7 @@ public class AppUrlService
             return null;
         }
 
-        return new Uri(appBaseUri, $"scan-summaries/{token}").ToString();
+        return new Uri(appBaseUri, $"ScanSummary/{token}").ToString();
     }
 
     public static string? BuildOidcRedirectUri(Uri? appBaseUri)

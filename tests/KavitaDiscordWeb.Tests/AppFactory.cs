@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using StandIns;
 
 namespace KavitaDiscordWeb.Tests;
@@ -20,6 +21,9 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     public string Folder { get; } = Directory.CreateTempSubdirectory("kdw-test-").FullName;
     public string KavitaDatabasePath => Path.Combine(Folder, "kavita", "kavita.db");
     public string AppDatabasePath => Path.Combine(Folder, "data", "app.db");
+
+    /// <summary>Changes to the program's services for one test, e.g. an HTTP handler that reaches a stand-in.</summary>
+    public Action<IServiceCollection>? TestServices { get; init; }
 
     public AppFactory(bool createKavitaDatabase = true)
     {
@@ -61,6 +65,10 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     {
         builder.UseSetting("ConnectionStrings:AppConnection", "Data Source=" + AppDatabasePath);
         builder.UseSetting("KavitaDb", KavitaDatabasePath);
+        if (TestServices is not null)
+        {
+            builder.ConfigureTestServices(TestServices);
+        }
     }
 
     protected override void Dispose(bool disposing)

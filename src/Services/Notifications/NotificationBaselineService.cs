@@ -132,8 +132,8 @@ public sealed class NotificationBaselineService
         {
             // A watchlist that already has a baseline keeps it, so calling this again never moves
             // an existing starting point forward.
-            if (!watchlist.BaselineMangaFileId.HasValue)
-                watchlist.BaselineMangaFileId = maxima.GetValueOrDefault(watchlist.SeriesId);
+            if (!watchlist.LastSeenMangaFileId.HasValue)
+                watchlist.LastSeenMangaFileId = maxima.GetValueOrDefault(watchlist.SeriesId);
         }
     }
 
