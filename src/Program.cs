@@ -127,6 +127,14 @@ builder.Services.AddScoped<NotificationRouter>();
 // Background jobs and their schedules.
 
 // MangaBaka metadata.
+builder.Services.AddHttpClient("mangabaka", (provider, client) => client.DefaultRequestHeaders.UserAgent.ParseAdd(
+    provider.GetRequiredService<AppVersionService>().BuildUserAgent("Marginalia")));
+builder.Services.AddScoped<LibraryTitleLanguageService>();
+builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBakaMetadataService>(
+    provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
+builder.Services.AddScoped<SeriesMetadataCacheService>();
+builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
+builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 
 // Comic metadata sources.
 

@@ -139,7 +139,7 @@ public partial class MangaBakaMetadataService
                 }
 
                 ReportProgress(progress, 99, "Building ingest suggestion index...");
-                var suggestionIndexReady = await EnsureSeriesTitleSuggestFtsAsync(connection, cancellationToken);
+                var suggestionIndexReady = await EnsurePersistentSuggestFtsAsync(connection, cancellationToken);
                 if (!suggestionIndexReady)
                 {
                     throw new InvalidOperationException("Downloaded MangaBaka database ingest suggestion index could not be prepared.");

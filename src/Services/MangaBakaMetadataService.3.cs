@@ -274,11 +274,11 @@ namespace KavitaDiscordWeb.Services
             // lasts IndexFailureCacheDuration, after which a persistent build is tried again.
             if (_memoryCache.TryGetValue<bool>(cacheKey, out var cachedReady) && !cachedReady)
             {
-                await BuildSeriesTitleLookupAsync(connection, persistent: false, cancellationToken);
+                await EnsureSeriesTitleLookupTableAsync(connection, persistent: false, cancellationToken);
                 return;
             }
 
-            var persistentReady = await PersistentSeriesTitleLookupReadyAsync(connection, cancellationToken);
+            var persistentReady = await SeriesTitleLookupHasRowsAsync(connection, cancellationToken);
             if (persistentReady)
             {
                 _memoryCache.Set(cacheKey, true, TitleLookupCheckCacheDuration);
@@ -287,7 +287,7 @@ namespace KavitaDiscordWeb.Services
 
             try
             {
-                await BuildSeriesTitleLookupAsync(connection, persistent: true, cancellationToken);
+                await EnsureSeriesTitleLookupTableAsync(connection, persistent: true, cancellationToken);
                 _memoryCache.Set(cacheKey, true, TitleLookupCheckCacheDuration);
             }
             catch (SqliteException exception)
@@ -298,7 +298,7 @@ namespace KavitaDiscordWeb.Services
                     normalizedPath);
                 // The persistent build failed, so build a per-connection table instead; the
                 // lookups that follow query this table and would fail if it were missing.
-                await BuildSeriesTitleLookupAsync(connection, persistent: false, cancellationToken);
+                await EnsureSeriesTitleLookupTableAsync(connection, persistent: false, cancellationToken);
             }
         }
 

@@ -52,5 +52,8 @@ public partial class MangaBakaMetadataService
         string? ConfiguredPath,
         string? NormalizedPath,
         string? DatabaseVersion,
-        string? ErrorMessage);
+        string? ErrorMessage)
+    {
+        public bool CanLookup => IsAvailable && !string.IsNullOrWhiteSpace(NormalizedPath);
+    }
 }

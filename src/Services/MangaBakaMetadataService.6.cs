@@ -1,18 +1,10 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using KavitaDiscordWeb.Utilities;
 
 namespace KavitaDiscordWeb.Services;
 
 public partial class MangaBakaMetadataService
 {
-    public sealed partial record ConfiguredDatabaseState(
-        bool IsAvailable,
-        string ConfiguredPath,
-        string NormalizedPath,
-        string DatabaseVersion,
-        string ErrorMessage = "");
-
     /// <summary>
     /// Three indexes keyed by exact, normalized and compact title forms; each key holds a list
     /// since several matches can share a key.

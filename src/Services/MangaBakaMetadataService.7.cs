@@ -2,9 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text.Json;
 using KavitaDiscordWeb.Data;
-using KavitaDiscordWeb.Data.Entities;
-using KavitaDiscordWeb.Extensions;
-using KavitaDiscordWeb.Helpers;
 using KavitaDiscordWeb.Services.MetadataProviders;
 using Microsoft.EntityFrameworkCore;
 

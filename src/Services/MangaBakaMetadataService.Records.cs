@@ -4,21 +4,6 @@ namespace KavitaDiscordWeb.Services;
 
 public partial class MangaBakaMetadataService
 {
-    public sealed partial record SeriesDetailEnrichment
-    {
-        /// <summary>
-        /// Starts each collection as an empty array, so a new instance can be read without null
-        /// checks before any enrichment data is assigned.
-        /// </summary>
-        public SeriesDetailEnrichment()
-        {
-            kuo = Array.Empty<MangaBakaMetadataService.SeriesTheme>();
-            kup = Array.Empty<MangaBakaMetadataService.SeriesExternalLink>();
-            kuq = Array.Empty<MangaBakaMetadataService.RelatedSeries>();
-            kur = Array.Empty<MangaBakaMetadataService.SeriesSourceRating>();
-        }
-    }
-
     public sealed record SeriesTheme(string Name, string Category);
 
     internal sealed record ThemeCandidate(SeriesTheme Theme, int WeightRank, int SeriesCount);

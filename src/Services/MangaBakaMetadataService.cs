@@ -187,16 +187,16 @@ WHERE state = 'active'
                     ? threeMonthVotes - currentVotes
                     : null;
                 facts[reader.GetInt32(0)] = new SeriesRatingFacts(
-                    RatingValue: rating,
+                    Rating: rating,
                     DisplayedRating: ToDisplayedRating(rating),
                     Year: reader.IsDBNull(2) ? null : reader.GetInt32(2),
                     ContentRating: GetStringOrNull(reader, "content_rating"),
-                    RecentPopularityVotes: oneMonthVotes,
+                    PopularityRank: oneMonthVotes,
                     HasAnime: GetNullableInt(reader, "has_anime") == 1,
                     Status: GetStringOrNull(reader, "status"),
                     PublishedStartYear: GetNullableInt(reader, "published_start_year"),
                     PublicationSpanYears: GetNullableInt(reader, "publication_span_years"),
-                    RecentHalfYearPopularityVotes: halfYearDelta);
+                    PopularityMomentum: halfYearDelta);
             }
         }
 

@@ -12,3 +12,13 @@ public sealed record MangaBakaResolution(
     /// </summary>
     public bool HasMatch => MangaBakaSeriesId is > 0;
 }
+
+/// <summary>Where a series' MangaBaka match came from.</summary>
+public enum MangaBakaMatchSource
+{
+    None = 0,
+    ManualOverride = 1,
+    Kavita = 2,
+    InventoryAuto = 3,
+    NoMatch = 4
+}

@@ -150,7 +150,7 @@ public class SeriesMetadataCacheService
     private async Task<List<Series>> LoadCandidateSeriesAsync(CancellationToken cancellationToken)
     {
         // Candidates are only series that some reader has progress on, not the whole library.
-        var seriesIds = await _kavitaContext.VolumeProgress
+        var seriesIds = await _kavitaContext.AppUserProgresses
             .Select(progress => progress.SeriesId)
             .Distinct()
             .ToListAsync(cancellationToken);

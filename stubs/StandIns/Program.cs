@@ -9,11 +9,14 @@ internal static class Program
         {
             case "kavita-db" when args.Length >= 2:
                 return KavitaDbCommand(args);
+            case "mangabaka-db" when args.Length >= 2:
+                return MangaBakaDb.Command(args);
             case "serve":
                 Serve.Run(args[1..]);
                 return 0;
             default:
                 Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--sql FILE]");
+                Console.Error.WriteLine("       mangabaka-db <file> [--sql FILE]");
                 Console.Error.WriteLine("       serve --urls http://127.0.0.1:PORT");
                 return 2;
         }

@@ -1,0 +1,68 @@
+using KavitaDiscordWeb.Models;
+using KavitaDiscordWeb.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using StandIns;
+using LookupItem = KavitaDiscordWeb.Services.MangaBakaMetadataService.SeriesMetadataLookupItem;
+
+namespace KavitaDiscordWeb.Tests;
+
+public class MangaBakaTests
+{
+    /// <summary>Writes the sample MangaBaka dump into the factory's folder and returns its path.</summary>
+    internal static string WriteSampleDump(AppFactory factory, string name = "mangabaka.sqlite")
+    {
+        var path = Path.Combine(factory.Folder, "dumps", name);
+        MangaBakaDb.Create(path, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
+        return path;
+    }
+
+    [Fact]
+    public async Task Matches_series_by_merged_id_source_id_and_title_and_skips_deleted_rows()
+    {
+        using var factory = new AppFactory();
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, WriteSampleDump(factory));
+
+        var matches = await factory.WithScopeAsync(provider => provider.GetRequiredService<MangaBakaMetadataService>().FindMatchesAsync(
+        [
+            new LookupItem { SeriesId = 1, MangaBakaId = 104 },
+            new LookupItem { SeriesId = 2, MalId = 6102 },
+            new LookupItem { SeriesId = 3, SeriesName = "steel-orchard!" },
+            new LookupItem { SeriesId = 4, SeriesName = "Nothing Like It" },
+            new LookupItem { SeriesId = 5, SeriesName = "Minato no Hikari" },
+        ]));
+
+        Assert.Equal(101, matches[1].Id);
+        Assert.Equal("MangaBaka ID", matches[1].MatchMethod);
+        Assert.Equal(102, matches[2].Id);
+        Assert.Equal(103, matches[3].Id);
+        Assert.Equal("Normalized Title", matches[3].MatchMethod);
+        Assert.False(matches.ContainsKey(4));
+        Assert.Equal(101, matches[5].Id);
+        Assert.Equal("Harbor Lights", matches[5].Title);
+    }
+
+    [Fact]
+    public async Task The_cache_refresh_stores_a_row_per_read_series_and_only_redoes_changed_ones()
+    {
+        using var factory = new AppFactory();
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, WriteSampleDump(factory));
+
+        Task<SeriesMetadataCacheService.RefreshSeriesMetadataCacheResult> RefreshAsync() =>
+            factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesMetadataCacheService>().RefreshCacheAsync());
+
+        // The first lookup builds the dump's indexes and lookup tables, which changes a manual
+        // dump's size and so its version once.
+        var first = await RefreshAsync();
+        await RefreshAsync();
+        var second = await RefreshAsync();
+        var cached = await factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesMetadataCacheService>().GetCachedMatchesAsync([1, 2, 3]));
+
+        Assert.Equal((3, 3), (first.CandidateSeriesCount, first.RefreshedSeriesCount));
+        Assert.Equal(0, second.RefreshedSeriesCount);
+        Assert.Equal(101, cached[1].MangaBakaSeriesId);
+        Assert.Equal(102, cached[2].MangaBakaSeriesId);
+        Assert.Equal(103, cached[3].MangaBakaSeriesId);
+        Assert.Equal(3, await factory.WithAppDbAsync(db => db.SeriesMetadataCache.CountAsync(row => row.HasMatch)));
+    }
+}
