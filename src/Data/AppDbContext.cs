@@ -32,6 +32,17 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SafeModeHiddenLibrary> SafeModeHiddenLibraries { get; set; } = default!;
         public DbSet<DiscoverSeriesProjection> DiscoverSeriesProjections { get; set; } = default!;
         public DbSet<DiscoverProjectionState> DiscoverProjectionStates { get; set; } = default!;
+        public DbSet<LibraryInventoryScanRun> LibraryInventoryScanRuns { get; set; } = default!;
+        public DbSet<LibraryInventorySeries> LibraryInventorySeries { get; set; } = default!;
+        public DbSet<LibraryInventorySighting> LibraryInventorySightings { get; set; } = default!;
+        public DbSet<LibraryIngestFolderMapping> LibraryIngestFolderMappings { get; set; } = default!;
+        public DbSet<LibraryIngestScanRun> LibraryIngestScanRuns { get; set; } = default!;
+        public DbSet<LibraryIngestItem> LibraryIngestItems { get; set; } = default!;
+        public DbSet<LibraryIngestTitleAlias> LibraryIngestTitleAliases { get; set; } = default!;
+        public DbSet<LibraryIngestImportRun> LibraryIngestImportRuns { get; set; } = default!;
+        public DbSet<LibraryIngestProcessingRecord> LibraryIngestProcessingRecords { get; set; } = default!;
+        public DbSet<LibraryIngestFolderSeriesMap> LibraryIngestFolderSeriesMaps { get; set; } = default!;
+        public DbSet<LibraryIngestSeriesSkipRule> LibraryIngestSeriesSkipRules { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -81,6 +92,51 @@ namespace KavitaDiscordWeb.Data
                 entity.HasIndex(e => e.IsEnabled);
             });
             modelBuilder.Entity<SafeModeHiddenLibrary>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
+
+            // Library ingest and inventory.
+            modelBuilder.Entity<LibraryInventoryScanRun>().HasIndex(e => new { e.Status, e.StartedAtUtc });
+            modelBuilder.Entity<LibraryInventorySeries>(entity =>
+            {
+                entity.HasOne(e => e.LibraryPathMapping).WithMany().HasForeignKey(e => e.LibraryPathMappingId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => new { e.LibraryPathMappingId, e.RelativePath }).IsUnique();
+                entity.HasIndex(e => new { e.LibraryPathMappingId, e.IsActive });
+                entity.HasIndex(e => e.KavitaSeriesId);
+                entity.HasIndex(e => e.MangaBakaSeriesId);
+                entity.HasIndex(e => e.HasManualMangaBakaOverride);
+                entity.HasIndex(e => e.ManualMangaBakaSeriesId);
+            });
+            modelBuilder.Entity<LibraryInventorySighting>(entity =>
+            {
+                entity.HasOne(e => e.LibraryInventorySeries).WithMany().HasForeignKey(e => e.LibraryInventorySeriesId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => new { e.LibraryInventorySeriesId, e.RelativePath }).IsUnique();
+                entity.HasIndex(e => new { e.LibraryInventorySeriesId, e.IsActive });
+            });
+            modelBuilder.Entity<LibraryIngestFolderMapping>(entity =>
+            {
+                entity.HasIndex(e => e.LibraryId);
+                entity.HasIndex(e => e.IsEnabled);
+                entity.HasIndex(e => e.SourcePath).IsUnique();
+            });
+            modelBuilder.Entity<LibraryIngestScanRun>().HasIndex(e => new { e.Status, e.StartedAtUtc });
+            modelBuilder.Entity<LibraryIngestTitleAlias>(entity =>
+            {
+                entity.HasIndex(e => new { e.LibraryId, e.NormalizedTitle }).IsUnique();
+                entity.HasIndex(e => e.KavitaSeriesId);
+            });
+            modelBuilder.Entity<LibraryIngestItem>(entity =>
+            {
+                entity.HasOne(e => e.LibraryIngestFolderMapping).WithMany().HasForeignKey(e => e.LibraryIngestFolderMappingId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => new { e.LibraryIngestFolderMappingId, e.RelativePath }).IsUnique();
+                entity.HasIndex(e => new { e.LibraryIngestFolderMappingId, e.Status });
+                entity.HasIndex(e => e.MatchedKavitaSeriesId);
+                entity.HasIndex(e => e.MangaBakaSeriesId);
+                entity.HasIndex(e => e.NormalizedParsedTitle);
+                entity.HasIndex(e => e.SourceFingerprint);
+            });
+            modelBuilder.Entity<LibraryIngestImportRun>().HasIndex(e => new { e.Status, e.StartedAtUtc });
+            modelBuilder.Entity<LibraryIngestProcessingRecord>().HasIndex(e => e.ImportRunId);
+            modelBuilder.Entity<LibraryIngestFolderSeriesMap>().HasIndex(e => new { e.LibraryIngestFolderMappingId, e.TopFolderPath }).IsUnique();
+            modelBuilder.Entity<LibraryIngestSeriesSkipRule>().HasIndex(e => new { e.LibraryId, e.NormalizedTitle }).IsUnique();
         }
     }
 }
