@@ -43,6 +43,12 @@ namespace KavitaDiscordWeb.Data
         public DbSet<LibraryIngestProcessingRecord> LibraryIngestProcessingRecords { get; set; } = default!;
         public DbSet<LibraryIngestFolderSeriesMap> LibraryIngestFolderSeriesMaps { get; set; } = default!;
         public DbSet<LibraryIngestSeriesSkipRule> LibraryIngestSeriesSkipRules { get; set; } = default!;
+        public DbSet<DiscoverPopularitySnapshot> DiscoverPopularitySnapshots { get; set; } = default!;
+        public DbSet<SeriesTagCatalogEntry> SeriesTagCatalogEntries { get; set; } = default!;
+        public DbSet<SeriesTagProjection> SeriesTagProjections { get; set; } = default!;
+        public DbSet<MangaBakaReadersAlsoLikeCache> MangaBakaReadersAlsoLikeCaches { get; set; } = default!;
+        public DbSet<BookmarkNote> BookmarkNotes { get; set; } = default!;
+        public DbSet<UserBookmarkShareSetting> UserBookmarkShareSettings { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -137,6 +143,29 @@ namespace KavitaDiscordWeb.Data
             modelBuilder.Entity<LibraryIngestProcessingRecord>().HasIndex(e => e.ImportRunId);
             modelBuilder.Entity<LibraryIngestFolderSeriesMap>().HasIndex(e => new { e.LibraryIngestFolderMappingId, e.TopFolderPath }).IsUnique();
             modelBuilder.Entity<LibraryIngestSeriesSkipRule>().HasIndex(e => new { e.LibraryId, e.NormalizedTitle }).IsUnique();
+
+            // Reader pages: one projection row per (Kavita series, MangaBaka series) pair, one
+            // popularity snapshot per (period, type), one catalog entry per tag slug.
+            modelBuilder.Entity<DiscoverSeriesProjection>(entity =>
+            {
+                entity.HasIndex(e => new { e.KavitaSeriesId, e.MangaBakaSeriesId }).IsUnique();
+                entity.HasIndex(e => e.MangaBakaSeriesId);
+                entity.HasIndex(e => e.LibraryId);
+            });
+            modelBuilder.Entity<DiscoverPopularitySnapshot>().HasIndex(e => new { e.PeriodKey, e.TypeKey }).IsUnique();
+            modelBuilder.Entity<SeriesTagCatalogEntry>().HasIndex(e => e.TagSlug).IsUnique();
+            modelBuilder.Entity<SeriesTagProjection>(entity =>
+            {
+                entity.HasIndex(e => new { e.KavitaSeriesId, e.TagSlug }).IsUnique();
+                entity.HasIndex(e => new { e.TagSlug, e.LibraryId });
+            });
+            modelBuilder.Entity<MangaBakaReadersAlsoLikeCache>().HasIndex(e => e.SeedMangaBakaSeriesId).IsUnique();
+            modelBuilder.Entity<BookmarkNote>(entity =>
+            {
+                entity.HasIndex(e => e.BookmarkId).IsUnique();
+                entity.HasIndex(e => e.UserId);
+            });
+            modelBuilder.Entity<UserBookmarkShareSetting>().HasIndex(e => e.UserId).IsUnique();
         }
     }
 }
