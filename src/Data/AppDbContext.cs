@@ -49,6 +49,10 @@ namespace KavitaDiscordWeb.Data
         public DbSet<MangaBakaReadersAlsoLikeCache> MangaBakaReadersAlsoLikeCaches { get; set; } = default!;
         public DbSet<BookmarkNote> BookmarkNotes { get; set; } = default!;
         public DbSet<UserBookmarkShareSetting> UserBookmarkShareSettings { get; set; } = default!;
+        public DbSet<LibraryProviderSelection> LibraryProviderSelections { get; set; } = default!;
+        public DbSet<CvDumpSeriesMatch> CvDumpSeriesMatches { get; set; } = default!;
+        public DbSet<CvDumpSeriesOverride> CvDumpSeriesOverrides { get; set; } = default!;
+        public DbSet<SeriesComicsOrgOverride> SeriesComicsOrgOverrides { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -166,6 +170,12 @@ namespace KavitaDiscordWeb.Data
                 entity.HasIndex(e => e.UserId);
             });
             modelBuilder.Entity<UserBookmarkShareSetting>().HasIndex(e => e.UserId).IsUnique();
+
+            // One provider choice per library, one match and one override per series.
+            modelBuilder.Entity<LibraryProviderSelection>().HasIndex(e => e.LibraryId).IsUnique();
+            modelBuilder.Entity<CvDumpSeriesMatch>().HasIndex(e => e.KavitaSeriesId).IsUnique();
+            modelBuilder.Entity<CvDumpSeriesOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
+            modelBuilder.Entity<SeriesComicsOrgOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
         }
     }
 }
