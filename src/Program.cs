@@ -133,10 +133,13 @@ builder.Services.AddScoped<LibraryTitleLanguageService>();
 builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBakaMetadataService>(
     provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
 builder.Services.AddScoped<SeriesMetadataCacheService>();
+builder.Services.AddScoped<SeriesMangaBakaResolver>();
 builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
 builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 
 // Comic metadata sources.
+builder.Services.AddScoped<LibraryProviderSelectionService>();
+builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 
 // Users, sign-in and personal settings.
 
@@ -151,6 +154,8 @@ builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Library ingest and inventory.
+    builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
 
 var app = builder.Build();

@@ -65,4 +65,21 @@ public class MangaBakaTests
         Assert.Equal(103, cached[3].MangaBakaSeriesId);
         Assert.Equal(3, await factory.WithAppDbAsync(db => db.SeriesMetadataCache.CountAsync(row => row.HasMatch)));
     }
+
+    [Fact]
+    public async Task An_override_is_checked_against_the_dump_and_merged_matches_resolve_to_the_surviving_series()
+    {
+        using var factory = new AppFactory();
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, WriteSampleDump(factory));
+
+        var resolved = await factory.WithScopeAsync(async provider =>
+        {
+            var resolver = provider.GetRequiredService<SeriesMangaBakaResolver>();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => resolver.SetOverrideAsync(1, 105, userId: 1));
+            await resolver.SetOverrideAsync(1, 104, userId: 1);
+            return await resolver.ResolveAsync([1], followMerges: true);
+        });
+
+        Assert.Equal(new MangaBakaResolution(1, 101, MangaBakaMatchSource.ManualOverride), resolved[1]);
+    }
 }
