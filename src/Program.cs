@@ -127,8 +127,19 @@ builder.Services.AddScoped<NotificationRouter>();
 // Background jobs and their schedules.
 
 // MangaBaka metadata.
+builder.Services.AddHttpClient("mangabaka", (provider, client) => client.DefaultRequestHeaders.UserAgent.ParseAdd(
+    provider.GetRequiredService<AppVersionService>().BuildUserAgent("Marginalia")));
+builder.Services.AddScoped<LibraryTitleLanguageService>();
+builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBakaMetadataService>(
+    provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
+builder.Services.AddScoped<SeriesMetadataCacheService>();
+builder.Services.AddScoped<SeriesMangaBakaResolver>();
+builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
+builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 
 // Comic metadata sources.
+builder.Services.AddScoped<LibraryProviderSelectionService>();
+builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 
 // Users, sign-in and personal settings.
 
@@ -148,6 +159,8 @@ if (appDatabaseSafe)
 {
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();
+    // Library ingest and inventory.
+    builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
 
 var app = builder.Build();
