@@ -9,7 +9,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace StandIns;
 
-public sealed record KavitaAccount(string Name, string Password, bool IsAdmin = false);
+/// <summary>A Kavita user; one with an <paramref name="OidcSubject"/> is managed by the identity provider and has no password.</summary>
+public sealed record KavitaAccount(string Name, string Password, bool IsAdmin = false, string? OidcSubject = null);
 
 public static class KavitaDb
 {
@@ -53,7 +54,7 @@ public static class KavitaDb
                     SecurityStamp, ConcurrencyStamp, PhoneNumberConfirmed, TwoFactorEnabled, LockoutEnabled, AccessFailedCount,
                     Created, LastActive, OidcId, IdentityProvider)
                 VALUES ($id, $name, $normalizedName, $email, $normalizedEmail, 1, $hash, $stamp, $stamp, 0, 0, 0, 0,
-                    $now, $now, NULL, 0);
+                    $now, $now, $oidcId, $identityProvider);
                 INSERT INTO AspNetUserRoles (UserId, RoleId) VALUES ($id, $role);
                 """;
             var email = account.Name.ToLowerInvariant() + "@example.org";
@@ -62,7 +63,9 @@ public static class KavitaDb
             command.Parameters.AddWithValue("$normalizedName", account.Name.ToUpperInvariant());
             command.Parameters.AddWithValue("$email", email);
             command.Parameters.AddWithValue("$normalizedEmail", email.ToUpperInvariant());
-            command.Parameters.AddWithValue("$hash", hasher.HashPassword(user, account.Password));
+            command.Parameters.AddWithValue("$hash", account.OidcSubject is null ? hasher.HashPassword(user, account.Password) : DBNull.Value);
+            command.Parameters.AddWithValue("$oidcId", (object?)account.OidcSubject ?? DBNull.Value);
+            command.Parameters.AddWithValue("$identityProvider", account.OidcSubject is null ? 0 : 1);
             command.Parameters.AddWithValue("$stamp", Guid.NewGuid().ToString("N"));
             command.Parameters.AddWithValue("$now", DateTime.UtcNow);
             command.Parameters.AddWithValue("$role", account.IsAdmin ? AdminRoleId : 2);

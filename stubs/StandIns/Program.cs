@@ -13,8 +13,8 @@ internal static class Program
                 Serve.Run(args[1..]);
                 return 0;
             default:
-                Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--sql FILE]");
-                Console.Error.WriteLine("       serve --urls http://127.0.0.1:PORT");
+                Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--oidc-user NAME:SUBJECT]... [--sql FILE]");
+                Console.Error.WriteLine("       serve --urls http://127.0.0.1:PORT [--oidc-subject SUB] [--oidc-email ADDRESS] [--oidc-email-verified false] [--oidc-username NAME] [--oidc-client-secret SECRET]");
                 return 2;
         }
     }
@@ -31,6 +31,10 @@ internal static class Program
                 case "--user":
                     var parts = args[i + 1].Split(':', 2);
                     accounts.Add(new KavitaAccount(parts[0], parts.Length > 1 ? parts[1] : "", args[i] == "--admin"));
+                    break;
+                case "--oidc-user":
+                    var oidcParts = args[i + 1].Split(':', 2);
+                    accounts.Add(new KavitaAccount(oidcParts[0], "", OidcSubject: oidcParts.Length > 1 ? oidcParts[1] : oidcParts[0]));
                     break;
                 case "--sql":
                     sql = File.ReadAllText(args[i + 1]);
