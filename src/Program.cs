@@ -129,6 +129,8 @@ builder.Services.AddScoped<NotificationRouter>();
 // MangaBaka metadata.
 
 // Comic metadata sources.
+builder.Services.AddScoped<LibraryProviderSelectionService>();
+builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 
 // Users, sign-in and personal settings.
 
@@ -143,6 +145,8 @@ builder.Services.AddScoped<NotificationRouter>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Library ingest and inventory.
+    builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
 
 var app = builder.Build();
