@@ -16,6 +16,7 @@ public static class Serve
         var builder = WebApplication.CreateBuilder(args);
         var app = builder.Build();
         DiscordWebhooks.Map(app);
+        OidcProvider.Map(app);
         return app;
     }
 }
