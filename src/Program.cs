@@ -128,6 +128,15 @@ builder.Services.AddScoped<NotificationRouter>();
 // Background jobs and their schedules.
 
 // MangaBaka metadata.
+builder.Services.AddHttpClient("mangabaka", (provider, client) => client.DefaultRequestHeaders.UserAgent.ParseAdd(
+    provider.GetRequiredService<AppVersionService>().BuildUserAgent("Marginalia")));
+builder.Services.AddScoped<LibraryTitleLanguageService>();
+builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBakaMetadataService>(
+    provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
+builder.Services.AddScoped<SeriesMetadataCacheService>();
+builder.Services.AddScoped<SeriesMangaBakaResolver>();
+builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
+builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 
 // Comic metadata sources.
 builder.Services.AddScoped<LibraryProviderSelectionService>();
@@ -144,6 +153,9 @@ builder.Services.AddScoped<MetadataProviderRegistry>();
 // Users, sign-in and personal settings.
 
 // Discord notifications.
+builder.Services.AddScoped<NotificationBaselineService>();
+builder.Services.AddScoped<NotificationGroupService>();
+builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
 
@@ -154,6 +166,10 @@ builder.Services.AddScoped<MetadataProviderRegistry>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Discord notifications.
+    builder.Services.AddHostedService<NotificationBaselineStartupService>();
+    // Library ingest and inventory.
+    builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
 
 var app = builder.Build();

@@ -32,6 +32,23 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SafeModeHiddenLibrary> SafeModeHiddenLibraries { get; set; } = default!;
         public DbSet<DiscoverSeriesProjection> DiscoverSeriesProjections { get; set; } = default!;
         public DbSet<DiscoverProjectionState> DiscoverProjectionStates { get; set; } = default!;
+        public DbSet<NotificationGroup> NotificationGroups { get; set; } = default!;
+        public DbSet<LibraryNotificationGroup> LibraryNotificationGroups { get; set; } = default!;
+        public DbSet<UserLibraryNotificationBaseline> UserLibraryNotificationBaselines { get; set; } = default!;
+        public DbSet<LibraryScanSettleMark> LibraryScanSettleMarks { get; set; } = default!;
+        public DbSet<ScanSummary> ScanSummaries { get; set; } = default!;
+        public DbSet<ScanSummarySeriesItem> ScanSummarySeriesItems { get; set; } = default!;
+        public DbSet<LibraryInventoryScanRun> LibraryInventoryScanRuns { get; set; } = default!;
+        public DbSet<LibraryInventorySeries> LibraryInventorySeries { get; set; } = default!;
+        public DbSet<LibraryInventorySighting> LibraryInventorySightings { get; set; } = default!;
+        public DbSet<LibraryIngestFolderMapping> LibraryIngestFolderMappings { get; set; } = default!;
+        public DbSet<LibraryIngestScanRun> LibraryIngestScanRuns { get; set; } = default!;
+        public DbSet<LibraryIngestItem> LibraryIngestItems { get; set; } = default!;
+        public DbSet<LibraryIngestTitleAlias> LibraryIngestTitleAliases { get; set; } = default!;
+        public DbSet<LibraryIngestImportRun> LibraryIngestImportRuns { get; set; } = default!;
+        public DbSet<LibraryIngestProcessingRecord> LibraryIngestProcessingRecords { get; set; } = default!;
+        public DbSet<LibraryIngestFolderSeriesMap> LibraryIngestFolderSeriesMaps { get; set; } = default!;
+        public DbSet<LibraryIngestSeriesSkipRule> LibraryIngestSeriesSkipRules { get; set; } = default!;
         public DbSet<DiscoverPopularitySnapshot> DiscoverPopularitySnapshots { get; set; } = default!;
         public DbSet<SeriesTagCatalogEntry> SeriesTagCatalogEntries { get; set; } = default!;
         public DbSet<SeriesTagProjection> SeriesTagProjections { get; set; } = default!;
@@ -42,6 +59,7 @@ namespace KavitaDiscordWeb.Data
         public DbSet<CvDumpSeriesMatch> CvDumpSeriesMatches { get; set; } = default!;
         public DbSet<CvDumpSeriesOverride> CvDumpSeriesOverrides { get; set; } = default!;
         public DbSet<SeriesComicsOrgOverride> SeriesComicsOrgOverrides { get; set; } = default!;
+        public DbSet<SeriesMangaBakaOverride> SeriesMangaBakaOverrides { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -92,6 +110,73 @@ namespace KavitaDiscordWeb.Data
             });
             modelBuilder.Entity<SafeModeHiddenLibrary>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
 
+            modelBuilder.Entity<LibraryNotificationGroup>(entity =>
+            {
+                entity.HasIndex(e => e.LibraryId).IsUnique();
+                entity.HasOne(e => e.NotificationGroup).WithMany(g => g.Libraries)
+                    .HasForeignKey(e => e.NotificationGroupId).OnDelete(DeleteBehavior.Cascade);
+            });
+            modelBuilder.Entity<UserLibraryNotificationBaseline>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
+            modelBuilder.Entity<LibraryScanSettleMark>().HasIndex(e => e.LibraryId).IsUnique();
+            modelBuilder.Entity<ScanSummary>(entity =>
+            {
+                entity.HasIndex(e => e.Token).IsUnique();
+                entity.HasIndex(e => new { e.UserId, e.GeneratedAtUtc });
+                entity.HasIndex(e => e.NotificationGroupId);
+            });
+            modelBuilder.Entity<ScanSummarySeriesItem>(entity =>
+            {
+                entity.Property(e => e.LibraryName).IsRequired(false);
+                entity.HasOne(e => e.ScanSummary).WithMany(s => s.SeriesItems)
+                    .HasForeignKey(e => e.ScanSummaryId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => e.ScanSummaryId);
+                entity.HasIndex(e => new { e.ScanSummaryId, e.SeriesId });
+            });
+            // Library ingest and inventory.
+            modelBuilder.Entity<LibraryInventoryScanRun>().HasIndex(e => new { e.Status, e.StartedAtUtc });
+            modelBuilder.Entity<LibraryInventorySeries>(entity =>
+            {
+                entity.HasOne(e => e.LibraryPathMapping).WithMany().HasForeignKey(e => e.LibraryPathMappingId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => new { e.LibraryPathMappingId, e.RelativePath }).IsUnique();
+                entity.HasIndex(e => new { e.LibraryPathMappingId, e.IsActive });
+                entity.HasIndex(e => e.KavitaSeriesId);
+                entity.HasIndex(e => e.MangaBakaSeriesId);
+                entity.HasIndex(e => e.HasManualMangaBakaOverride);
+                entity.HasIndex(e => e.ManualMangaBakaSeriesId);
+            });
+            modelBuilder.Entity<LibraryInventorySighting>(entity =>
+            {
+                entity.HasOne(e => e.LibraryInventorySeries).WithMany().HasForeignKey(e => e.LibraryInventorySeriesId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => new { e.LibraryInventorySeriesId, e.RelativePath }).IsUnique();
+                entity.HasIndex(e => new { e.LibraryInventorySeriesId, e.IsActive });
+            });
+            modelBuilder.Entity<LibraryIngestFolderMapping>(entity =>
+            {
+                entity.HasIndex(e => e.LibraryId);
+                entity.HasIndex(e => e.IsEnabled);
+                entity.HasIndex(e => e.SourcePath).IsUnique();
+            });
+            modelBuilder.Entity<LibraryIngestScanRun>().HasIndex(e => new { e.Status, e.StartedAtUtc });
+            modelBuilder.Entity<LibraryIngestTitleAlias>(entity =>
+            {
+                entity.HasIndex(e => new { e.LibraryId, e.NormalizedTitle }).IsUnique();
+                entity.HasIndex(e => e.KavitaSeriesId);
+            });
+            modelBuilder.Entity<LibraryIngestItem>(entity =>
+            {
+                entity.HasOne(e => e.LibraryIngestFolderMapping).WithMany().HasForeignKey(e => e.LibraryIngestFolderMappingId).OnDelete(DeleteBehavior.Cascade);
+                entity.HasIndex(e => new { e.LibraryIngestFolderMappingId, e.RelativePath }).IsUnique();
+                entity.HasIndex(e => new { e.LibraryIngestFolderMappingId, e.Status });
+                entity.HasIndex(e => e.MatchedKavitaSeriesId);
+                entity.HasIndex(e => e.MangaBakaSeriesId);
+                entity.HasIndex(e => e.NormalizedParsedTitle);
+                entity.HasIndex(e => e.SourceFingerprint);
+            });
+            modelBuilder.Entity<LibraryIngestImportRun>().HasIndex(e => new { e.Status, e.StartedAtUtc });
+            modelBuilder.Entity<LibraryIngestProcessingRecord>().HasIndex(e => e.ImportRunId);
+            modelBuilder.Entity<LibraryIngestFolderSeriesMap>().HasIndex(e => new { e.LibraryIngestFolderMappingId, e.TopFolderPath }).IsUnique();
+            modelBuilder.Entity<LibraryIngestSeriesSkipRule>().HasIndex(e => new { e.LibraryId, e.NormalizedTitle }).IsUnique();
+
             // Reader pages: one projection row per (Kavita series, MangaBaka series) pair, one
             // popularity snapshot per (period, type), one catalog entry per tag slug.
             modelBuilder.Entity<DiscoverSeriesProjection>(entity =>
@@ -120,6 +205,8 @@ namespace KavitaDiscordWeb.Data
             modelBuilder.Entity<CvDumpSeriesMatch>().HasIndex(e => e.KavitaSeriesId).IsUnique();
             modelBuilder.Entity<CvDumpSeriesOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
             modelBuilder.Entity<SeriesComicsOrgOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
+
+            modelBuilder.Entity<SeriesMangaBakaOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
         }
     }
 }

@@ -9,15 +9,18 @@ internal static class Program
         {
             case "kavita-db" when args.Length >= 2:
                 return KavitaDbCommand(args);
+            case "mangabaka-db" when args.Length >= 2:
+                return MangaBakaDb.Command(args);
             case "cvdump-db" or "comicsorg-db" when args.Length >= 2:
                 return ComicDumps.Command(args);
             case "serve":
                 Serve.Run(args[1..]);
                 return 0;
             default:
-                Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--sql FILE]");
+                Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--oidc-user NAME:SUBJECT]... [--sql FILE]...");
+                Console.Error.WriteLine("       mangabaka-db <file> [--sql FILE]");
                 Console.Error.WriteLine("       cvdump-db|comicsorg-db <file> [--sql FILE]");
-                Console.Error.WriteLine("       serve --urls http://127.0.0.1:PORT");
+                Console.Error.WriteLine("       serve --urls http://127.0.0.1:PORT [--oidc-subject SUB] [--oidc-email ADDRESS] [--oidc-email-verified false] [--oidc-username NAME] [--oidc-client-secret SECRET]");
                 return 2;
         }
     }
@@ -35,8 +38,12 @@ internal static class Program
                     var parts = args[i + 1].Split(':', 2);
                     accounts.Add(new KavitaAccount(parts[0], parts.Length > 1 ? parts[1] : "", args[i] == "--admin"));
                     break;
+                case "--oidc-user":
+                    var oidcParts = args[i + 1].Split(':', 2);
+                    accounts.Add(new KavitaAccount(oidcParts[0], "", OidcSubject: oidcParts.Length > 1 ? oidcParts[1] : oidcParts[0]));
+                    break;
                 case "--sql":
-                    sql = File.ReadAllText(args[i + 1]);
+                    sql += File.ReadAllText(args[i + 1]) + "\n";
                     break;
             }
         }

@@ -1,6 +1,7 @@
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
 using KavitaDiscordWeb.Services.MetadataProviders;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using StandIns;
@@ -10,9 +11,20 @@ namespace KavitaDiscordWeb.Tests;
 /// <summary>The ComicVine dump and comics.org sources, provider selection and series edit.</summary>
 public class ComicMetadataTests
 {
-    /// <summary>Writes both comic stand-in files with their sample rows and points the settings at them.</summary>
+    /// <summary>
+    /// Adds the comic sample series to the Kavita stand-in, writes both comic stand-in files with their
+    /// sample rows and points the settings at them.
+    /// </summary>
     private static async Task<(string CvDump, string ComicsOrg)> WithComicDumpsAsync(AppFactory factory)
     {
+        using (var kavita = new SqliteConnection($"Data Source={factory.KavitaDatabasePath};Pooling=False"))
+        {
+            kavita.Open();
+            using var command = kavita.CreateCommand();
+            command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-kavita-comics.sql"));
+            command.ExecuteNonQuery();
+        }
+
         var cvDump = Path.Combine(factory.Folder, "cvdump.db");
         var comicsOrg = Path.Combine(factory.Folder, "gcd.db");
         ComicDumps.CreateCvDump(cvDump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-cvdump.sql")));
