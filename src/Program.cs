@@ -135,6 +135,10 @@ builder.Services.AddScoped<NotificationRouter>();
 // Discord notifications.
 
 // Reader pages.
+builder.Services.AddSingleton<BookmarkImageService>();
+builder.Services.AddSingleton<BookmarkNoteMarkdownService>();
+builder.Services.AddScoped<SeriesReadProgressService>();
+builder.Services.AddScoped<SeriesReaderPresenceService>();
 
 // Achievements.
 

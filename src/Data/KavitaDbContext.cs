@@ -58,6 +58,7 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SeriesMetadata> SeriesMetadata { get; set; } = default!;
         public DbSet<Genre> Genres { get; set; } = default!;
         public DbSet<GenreSeriesMetadata> GenreSeriesMetadata { get; set; } = default!;
+        public DbSet<AppUserSeriesPreference> AppUserSeriesPreferences { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder builder)
         {
@@ -205,6 +206,12 @@ namespace KavitaDiscordWeb.Data
                 // A bookmark is required to reference a user, a series, a chapter and a volume all
                 // at once.
                 entity.HasOne(e => e.Volume).WithMany().HasForeignKey(e => e.VolumeId).IsRequired();
+            });
+
+            builder.Entity<AppUserSeriesPreference>(entity =>
+            {
+                entity.ToTable("AppUserSeriesPreference");
+                entity.HasKey(e => e.Id);
             });
 
             builder.Entity<AppUserRating>(entity =>

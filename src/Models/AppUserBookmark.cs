@@ -11,6 +11,7 @@ public class AppUserBookmark
     public int ChapterId { get; set; }
     public int Page { get; set; }
     public string FileName { get; set; } = string.Empty;
+    public string? ChapterTitle { get; set; }
     public int ImageOffset { get; set; }
     public DateTime CreatedUtc { get; set; }
     public DateTime LastModifiedUtc { get; set; }

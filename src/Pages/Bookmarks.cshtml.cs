@@ -557,7 +557,7 @@ namespace KavitaDiscordWeb.Pages
 			var userOverride = await _appContext.UserBookmarkShareSettings
 				.AsNoTracking()
 				.Where(setting => setting.UserId == userId)
-				.Select(setting => setting.ShareCapOverride)
+				.Select(setting => (int?)setting.ShareCapOverride)
 				.FirstOrDefaultAsync();
 
 			// A missing override, or one that is zero or negative, falls back to the global

@@ -80,7 +80,7 @@ public class SharedBookmarkModel : PageModel
             : null;
         // The file must exist on disk, so a resolved path to a deleted image still shows as no
         // image.
-        HasBookmarkImage = imagePath is not null && File.Exists(imagePath);
+        HasBookmarkImage = imagePath is not null && System.IO.File.Exists(imagePath);
         if (await GetBookmarkNotesEnabledAsync())
         {
             var noteMarkdown = await _appContext.BookmarkNotes
@@ -124,7 +124,7 @@ public class SharedBookmarkModel : PageModel
         if (bookmark is null || string.IsNullOrWhiteSpace(bookmark.FileName)) return NotFound();
 
         var filePath = _bookmarkImageService.TryResolveBookmarkImagePath(bookmark.FileName);
-        if (filePath is null || !File.Exists(filePath)) return NotFound();
+        if (filePath is null || !System.IO.File.Exists(filePath)) return NotFound();
 
         // Cache lifetime is given in seconds: 24 * 60 * 60 = 86400, one day.
         return ImageResponseCache.CachedPhysicalFile(

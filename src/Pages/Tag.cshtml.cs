@@ -134,7 +134,8 @@ public class TagModel : PageModel
     /// </summary>
     public Dictionary<string, string?> RouteWith(IEnumerable<string> slugs)
     {
-        var route = new Dictionary<string, string?>();
+        // The slug in the path is dropped, so a removed tag can't come back through it.
+        var route = new Dictionary<string, string?> { ["slug"] = null };
         var selection = JoinSlugs(slugs);
         if (!string.IsNullOrEmpty(selection)) route[SelectionRouteKey] = selection;
         if (!string.IsNullOrWhiteSpace(Query)) route["q"] = Query;
@@ -148,6 +149,7 @@ public class TagModel : PageModel
     /// </summary>
     public Dictionary<string, string?> RouteForSelectionOnly() => new()
     {
+        ["slug"] = null,
         [SelectionRouteKey] = JoinSlugs(SelectedTags.Select(tag => tag.Slug)),
     };
 

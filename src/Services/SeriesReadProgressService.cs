@@ -49,14 +49,14 @@ public class SeriesReadProgressService
             .Select(series => new
             {
                 series.Id,
-                series.TotalCount
+                series.Pages
             })
             .ToDictionaryAsync(series => series.Id, cancellationToken);
 
         var chapterCountBySeries = await _kavitaContext.Chapters
             .AsNoTracking()
-            .Where(chapter => distinctSeriesIds.Contains(chapter.SeriesId))
-            .GroupBy(chapter => chapter.SeriesId)
+            .Where(chapter => distinctSeriesIds.Contains(chapter.Volume!.SeriesId))
+            .GroupBy(chapter => chapter.Volume!.SeriesId)
             .Select(group => new
             {
                 SeriesId = group.Key,
@@ -77,8 +77,8 @@ public class SeriesReadProgressService
 
         var specialCountBySeries = await _kavitaContext.Chapters
             .AsNoTracking()
-            .Where(chapter => distinctSeriesIds.Contains(chapter.SeriesId) && chapter.IsSpecial)
-            .GroupBy(chapter => chapter.SeriesId)
+            .Where(chapter => distinctSeriesIds.Contains(chapter.Volume!.SeriesId) && chapter.IsSpecial)
+            .GroupBy(chapter => chapter.Volume!.SeriesId)
             .Select(group => new
             {
                 SeriesId = group.Key,
@@ -90,10 +90,10 @@ public class SeriesReadProgressService
         // read chapters add nothing.
         var readChapterCountBySeries = await _kavitaContext.Chapters
             .AsNoTracking()
-            .Where(chapter => distinctSeriesIds.Contains(chapter.SeriesId))
-            .Where(chapter => chapter.AppUserProgresses
-                .Any(progress => progress.AppUserId == userId && progress.PagesRead >= chapter.Pages))
-            .GroupBy(chapter => chapter.SeriesId)
+            .Where(chapter => distinctSeriesIds.Contains(chapter.Volume!.SeriesId))
+            .Where(chapter => _kavitaContext.AppUserProgresses
+                .Any(progress => progress.ChapterId == chapter.Id && progress.AppUserId == userId && progress.PagesRead >= chapter.Pages))
+            .GroupBy(chapter => chapter.Volume!.SeriesId)
             .Select(group => new
             {
                 SeriesId = group.Key,
@@ -126,7 +126,7 @@ public class SeriesReadProgressService
             var totalChapterCount = chapterCountBySeries.GetValueOrDefault(seriesId);
             var hasChapters = totalChapterCount > 0;
             // A series without any chapter rows falls back to page-based progress against
-            // Series.TotalCount.
+            // Series.Pages.
             var isPageBased = !hasChapters;
 
             var readCount = isPageBased
@@ -136,14 +136,14 @@ public class SeriesReadProgressService
             // The percentage is capped at 100 and is 0 when the total is 0. For example, 45 pages
             // read of 30 gives 100, not 150.
             var readPercentage = isPageBased
-                ? (info.TotalCount > 0 ? Math.Min(100d, readCount * 100d / info.TotalCount) : 0d)
+                ? (info.Pages > 0 ? Math.Min(100d, readCount * 100d / info.Pages) : 0d)
                 : (totalChapterCount > 0 ? Math.Min(100d, readCount * 100d / totalChapterCount) : 0d);
 
             result[seriesId] = new SeriesReadProgressSnapshot
             {
                 SeriesId = seriesId,
                 ReadCount = readCount,
-                TotalCount = isPageBased ? Math.Max(info.TotalCount, readCount) : totalChapterCount,
+                TotalCount = isPageBased ? Math.Max(info.Pages, readCount) : totalChapterCount,
                 IsPageBased = isPageBased,
                 ReadPercentage = readPercentage,
                 VolumeCount = volumeCountBySeries.GetValueOrDefault(seriesId),
@@ -176,7 +176,7 @@ public class SeriesReadProgressService
             .Select(row => new
             {
                 row.Id,
-                row.TotalCount
+                row.Pages
             })
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -187,7 +187,7 @@ public class SeriesReadProgressService
 
         var chapterCount = await _kavitaContext.Chapters
             .AsNoTracking()
-            .CountAsync(chapter => chapter.SeriesId == seriesId, cancellationToken);
+            .CountAsync(chapter => chapter.Volume!.SeriesId == seriesId, cancellationToken);
 
         var volumeCount = await _kavitaContext.Volumes
             .AsNoTracking()
@@ -195,7 +195,7 @@ public class SeriesReadProgressService
 
         var specialCount = await _kavitaContext.Chapters
             .AsNoTracking()
-            .CountAsync(chapter => chapter.SeriesId == seriesId && chapter.IsSpecial, cancellationToken);
+            .CountAsync(chapter => chapter.Volume!.SeriesId == seriesId && chapter.IsSpecial, cancellationToken);
 
         // The page or chapter choice belongs to the series, so it is the same for every user in
         // the result.
@@ -206,9 +206,9 @@ public class SeriesReadProgressService
         // must stay in step so both views count progress the same way.
         var readChapterCountByUser = await _kavitaContext.Chapters
             .AsNoTracking()
-            .Where(chapter => chapter.SeriesId == seriesId)
-            .SelectMany(chapter => chapter.AppUserProgresses
-                .Where(progress => distinctUserIds.Contains(progress.AppUserId) && progress.PagesRead >= chapter.Pages)
+            .Where(chapter => chapter.Volume!.SeriesId == seriesId)
+            .SelectMany(chapter => _kavitaContext.AppUserProgresses
+                .Where(progress => progress.ChapterId == chapter.Id && distinctUserIds.Contains(progress.AppUserId) && progress.PagesRead >= chapter.Pages)
                 .Select(progress => progress.AppUserId))
             .GroupBy(userId => userId)
             .Select(group => new
@@ -238,14 +238,14 @@ public class SeriesReadProgressService
 
             // This uses the same capping and zero-total rules as GetProgressBySeriesAsync.
             var readPercentage = isPageBased
-                ? (series.TotalCount > 0 ? Math.Min(100d, readCount * 100d / series.TotalCount) : 0d)
+                ? (series.Pages > 0 ? Math.Min(100d, readCount * 100d / series.Pages) : 0d)
                 : (chapterCount > 0 ? Math.Min(100d, readCount * 100d / chapterCount) : 0d);
 
             result[userId] = new SeriesReadProgressSnapshot
             {
                 SeriesId = seriesId,
                 ReadCount = readCount,
-                TotalCount = isPageBased ? Math.Max(series.TotalCount, readCount) : chapterCount,
+                TotalCount = isPageBased ? Math.Max(series.Pages, readCount) : chapterCount,
                 IsPageBased = isPageBased,
                 ReadPercentage = readPercentage,
                 VolumeCount = volumeCount,

@@ -97,14 +97,14 @@ public class SeriesReaderPresenceService
             cancellationToken);
 
         var now = NodaTime.Instant.FromDateTimeUtc(DateTime.UtcNow);
-        // A viewer with no profile or no zone gets whatever TimeZoneResolver.Resolve returns for
+        // A viewer with no profile or no zone gets whatever UserTimeZone.Resolve returns for
         // null, so labels fall on that zone's day boundaries.
         var viewerTimeZoneId = await _appContext.UserProfiles
             .AsNoTracking()
             .Where(profile => profile.UserId == viewerUserId)
             .Select(profile => profile.TimeZoneId)
             .FirstOrDefaultAsync(cancellationToken);
-        var viewerZone = TimeZoneResolver.Resolve(viewerTimeZoneId);
+        var viewerZone = UserTimeZone.Resolve(viewerTimeZoneId);
 
         var readers = visibleIds
             .Select(userId =>

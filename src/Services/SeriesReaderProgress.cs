@@ -1,6 +1,4 @@
 using KavitaDiscordWeb.Data;
-using KavitaDiscordWeb.Kavita;
-using KavitaDiscordWeb.Kavita.Schema;
 using Microsoft.EntityFrameworkCore;
 
 namespace KavitaDiscordWeb.Services;

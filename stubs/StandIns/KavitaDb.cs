@@ -76,6 +76,29 @@ public static class KavitaDb
 
         Directory.CreateDirectory(Path.Combine(directory, "covers"));
         Directory.CreateDirectory(Path.Combine(directory, "bookmarks"));
+        // Kavita keeps a cover image per series and an image per bookmark beside its database: each
+        // file the rows name gets a small PNG.
+        WriteImages(connection, "SELECT CoverImage FROM Series WHERE CoverImage IS NOT NULL", Path.Combine(directory, "covers"));
+        WriteImages(connection, "SELECT FileName FROM AppUserBookmark WHERE FileName <> ''", Path.Combine(directory, "bookmarks"));
+    }
+
+    private static readonly byte[] Png = Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+
+    private static void WriteImages(SqliteConnection connection, string sql, string folder)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            var file = Path.Combine(folder, reader.GetString(0).Replace('\\', '/'));
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            if (!File.Exists(file))
+            {
+                File.WriteAllBytes(file, Png);
+            }
+        }
     }
 
     private static void Execute(SqliteConnection connection, string sql)
