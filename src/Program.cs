@@ -129,6 +129,8 @@ builder.Services.AddScoped<NotificationRouter>();
 // MangaBaka metadata.
 
 // Comic metadata sources.
+builder.Services.AddScoped<LibraryProviderSelectionService>();
+builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 
 // Users, sign-in and personal settings.
 
@@ -147,6 +149,8 @@ builder.Services.AddScoped<SeriesReaderPresenceService>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Library ingest and inventory.
+    builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
 
 var app = builder.Build();
