@@ -53,6 +53,7 @@ namespace KavitaDiscordWeb.Data
         public DbSet<CvDumpSeriesMatch> CvDumpSeriesMatches { get; set; } = default!;
         public DbSet<CvDumpSeriesOverride> CvDumpSeriesOverrides { get; set; } = default!;
         public DbSet<SeriesComicsOrgOverride> SeriesComicsOrgOverrides { get; set; } = default!;
+        public DbSet<SeriesMangaBakaOverride> SeriesMangaBakaOverrides { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -176,6 +177,8 @@ namespace KavitaDiscordWeb.Data
             modelBuilder.Entity<CvDumpSeriesMatch>().HasIndex(e => e.KavitaSeriesId).IsUnique();
             modelBuilder.Entity<CvDumpSeriesOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
             modelBuilder.Entity<SeriesComicsOrgOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
+
+            modelBuilder.Entity<SeriesMangaBakaOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
         }
     }
 }
