@@ -46,7 +46,7 @@ INSERT INTO AppUserBookmark (AppUserId, SeriesId, VolumeId, ChapterId, Page, Fil
   (2, 1, 1, 2, 7, 'harbor-lights-2-7.png', 0, '2026-11-03 20:10:00', '2026-11-03 20:10:00');
 
 -- Reader pages: a third library only the admin is granted, series with covers and MangaBaka ids, more
--- progress and bookmarks, and a reader who shares their progress on a series.
+-- bookmarks, and the admin sharing their progress on a series.
 INSERT INTO Library (Id, Name, Type, PrimaryColor) VALUES (3, 'Archive', 0, '#8a5cf6');
 INSERT INTO FolderPath (Id, LibraryId, Path, LastScanned) VALUES (3, 3, '/library/archive', '2026-12-01 08:00:00');
 INSERT INTO AppUserLibrary (AppUsersId, LibrariesId) VALUES (1, 3);
@@ -54,11 +54,11 @@ INSERT INTO Series (Id, Name, NormalizedName, LocalizedName, OriginalName, SortN
   LastFolderScannedUtc, LastModifiedUtc, LastModified, CoverImage, LowestFolderPath, LibraryId, Format, AvgHoursToRead,
   MinHoursToRead, MaxHoursToRead, Pages, WordCount, AniListId, HardcoverId, MalId, MangaBakaId, MetronId) VALUES
   (4, 'Quiet Lantern', 'quietlantern', 'Quiet Lantern', 'Quiet Lantern', 'Quiet Lantern', '2026-10-12 10:00:00', '2026-10-12 10:00:00', '2026-11-10 10:00:00',
-   '2026-11-10 10:00:00', '2026-11-10 10:00:00', '2026-11-10 10:00:00', 'series-4.png', '/library/archive/Quiet Lantern', 3, 1, 1, 1, 1, 30, 0, 0, 0, 0, 104, 0),
+   '2026-11-10 10:00:00', '2026-11-10 10:00:00', '2026-11-10 10:00:00', 'series-4.png', '/library/archive/Quiet Lantern', 3, 1, 1, 1, 1, 30, 0, 0, 0, 0, 110, 0),
   (5, 'Ember Road', 'emberroad', 'Ember Road', 'Ember Road', 'Ember Road', '2026-10-15 10:00:00', '2026-10-15 10:00:00', '2026-12-01 10:00:00',
-   '2026-12-01 10:00:00', '2026-12-01 10:00:00', '2026-12-01 10:00:00', 'series-5.png', '/library/manga/Ember Road', 1, 1, 1, 1, 1, 50, 0, 0, 0, 0, 105, 0),
+   '2026-12-01 10:00:00', '2026-12-01 10:00:00', '2026-12-01 10:00:00', 'series-5.png', '/library/manga/Ember Road', 1, 1, 1, 1, 1, 50, 0, 0, 0, 0, 111, 0),
   (6, 'Glass Tide', 'glasstide', 'Glass Tide', 'Glass Tide', 'Glass Tide', '2026-10-20 10:00:00', '2026-10-20 10:00:00', '2026-11-15 10:00:00',
-   '2026-11-15 10:00:00', '2026-11-15 10:00:00', '2026-11-15 10:00:00', 'series-6.png', '/library/manga/Glass Tide', 1, 1, 1, 1, 1, 40, 0, 0, 0, 0, 106, 0);
+   '2026-11-15 10:00:00', '2026-11-15 10:00:00', '2026-11-15 10:00:00', 'series-6.png', '/library/manga/Glass Tide', 1, 1, 1, 1, 1, 40, 0, 0, 0, 0, 112, 0);
 INSERT INTO SeriesMetadata (Id, SeriesId) VALUES (4, 4), (5, 5), (6, 6);
 INSERT INTO Genre (Id, Title, NormalizedTitle) VALUES (3, 'Slice of Life', 'sliceoflife');
 INSERT INTO GenreSeriesMetadata (GenresId, SeriesMetadatasId) VALUES (3, 4), (1, 5), (3, 5), (3, 6);
@@ -76,10 +76,6 @@ INSERT INTO MangaFile (Id, ChapterId, FilePath, Bytes) VALUES
   (7, 7, '/library/manga/Ember Road/Ember Road ch001.cbz', 21000000),
   (8, 8, '/library/manga/Ember Road/Ember Road ch002.cbz', 22000000),
   (9, 9, '/library/manga/Glass Tide/Glass Tide ch001.cbz', 30000000);
-INSERT INTO AppUserProgresses (AppUserId, SeriesId, VolumeId, ChapterId, PagesRead, Created, LastModified, CreatedUtc, LastModifiedUtc) VALUES
-  (2, 6, 6, 9, 40, '2026-11-30 20:00:00', '2026-11-30 20:40:00', '2026-11-30 20:00:00', '2026-11-30 20:40:00'),
-  (1, 1, 1, 1, 40, '2026-11-28 18:00:00', '2026-11-28 18:30:00', '2026-11-28 18:00:00', '2026-11-28 18:30:00'),
-  (1, 4, 4, 6, 30, '2026-11-27 18:00:00', '2026-11-27 18:30:00', '2026-11-27 18:00:00', '2026-11-27 18:30:00');
 INSERT INTO AppUserSeriesPreference (AppUserId, SeriesId, ShareReviews) VALUES (1, 1, 1);
 INSERT INTO AppUserBookmark (AppUserId, SeriesId, VolumeId, ChapterId, Page, FileName, ChapterTitle, ImageOffset, CreatedUtc, LastModifiedUtc) VALUES
   (2, 6, 6, 9, 12, 'reader/glass-tide-9-12.png', 'Low Water', 0, '2026-11-30 20:20:00', '2026-11-30 20:20:00'),
