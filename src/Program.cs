@@ -144,6 +144,9 @@ builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 // Users, sign-in and personal settings.
 
 // Discord notifications.
+builder.Services.AddScoped<NotificationBaselineService>();
+builder.Services.AddScoped<NotificationGroupService>();
+builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
 builder.Services.AddSingleton<BookmarkImageService>();
@@ -158,6 +161,8 @@ builder.Services.AddScoped<SeriesReaderPresenceService>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Discord notifications.
+    builder.Services.AddHostedService<NotificationBaselineStartupService>();
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
