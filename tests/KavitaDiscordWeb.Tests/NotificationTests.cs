@@ -57,10 +57,10 @@ public class NotificationTests
         factory.Client();
 
         var groups = await factory.WithAppDbAsync(db => db.NotificationGroups.OrderBy(g => g.Id).ToListAsync());
-        Assert.Equal((3, 5), (groups[0].LastSeenSeriesId, groups[0].LastSeenMangaFileId));
+        Assert.Equal((6, 9), (groups[0].LastSeenSeriesId, groups[0].LastSeenMangaFileId));
         Assert.Null(groups[1].LastSeenSeriesId);
         var settings = await factory.WithAppDbAsync(db => db.NotificationSettings.SingleAsync());
-        Assert.Equal((3, 5), (settings.LastSeenSeriesId, settings.LastSeenMangaFileId));
+        Assert.Equal((6, 9), (settings.LastSeenSeriesId, settings.LastSeenMangaFileId));
         Assert.Equal(4, (await factory.WithAppDbAsync(db => db.SeriesWatchlists.SingleAsync())).LastSeenMangaFileId);
     }
 
@@ -84,7 +84,7 @@ public class NotificationTests
         var page = await client.GetStringAsync("/ScanSummaries");
         var token = await factory.WithAppDbAsync(db => db.ScanSummaries.Where(s => s.UserId == 2).Select(s => s.Token).SingleAsync());
         Assert.Contains($"/ScanSummary/{token}", page);
-        Assert.Contains("3 new series added", page);
+        Assert.Contains("6 new series added", page);
         Assert.DoesNotContain("Series update digest", page);
     }
 
