@@ -154,6 +154,9 @@ builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // MangaBaka metadata.
+    builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
+
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
 }

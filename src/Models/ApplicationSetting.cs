@@ -33,6 +33,7 @@ public class ApplicationSetting
     // MangaBaka refresh so a fleet of self-hosters doesn't pile onto
     // MangaBaka's servers at the same minute.
     public const string MangaBakaSeriesDatabaseRefreshJitterMinutesKey = "mangabaka_series_database_refresh_jitter_minutes";
+    public const int DefaultMangaBakaRefreshJitterMinutes = 60;
     public const string MangaBakaSeriesDatabaseChecksumKey = "mangabaka_series_database_checksum";
     /// <summary>
     /// This is a separate row from MangaBakaEnabledKey below, so one flag can be on while the other

@@ -135,12 +135,12 @@ public static class KavitaConnectionResolver
             using var connection = new SqliteConnection(BuildConnectionStringFromPath(trimmed));
             connection.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name IN ('Series', 'AppUser');";
+            command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name IN ('Series', 'AspNetUsers');";
             var found = Convert.ToInt64(command.ExecuteScalar());
             // Both table names must be present; either one alone counts as not a Kavita database.
             if (found < 2)
             {
-                error = "That file is a SQLite database, but it doesn't look like a Kavita database (its Series/AppUser tables are missing).";
+                error = "That file is a SQLite database, but it doesn't look like a Kavita database (its Series/AspNetUsers tables are missing).";
                 return false;
             }
         }

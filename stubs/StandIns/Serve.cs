@@ -15,6 +15,7 @@ public static class Serve
     {
         var builder = WebApplication.CreateBuilder(args);
         var app = builder.Build();
+        MangaBakaHost.Map(app);
         return app;
     }
 }

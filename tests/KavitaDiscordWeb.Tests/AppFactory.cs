@@ -21,6 +21,14 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     public string KavitaDatabasePath => Path.Combine(Folder, "kavita", "kavita.db");
     public string AppDatabasePath => Path.Combine(Folder, "data", "app.db");
 
+    /// <summary>Configuration the program starts with, on top of its appsettings.json.</summary>
+    public Dictionary<string, string?> Settings { get; } = new()
+    {
+        // No test reaches MangaBaka's download addresses unless it points them at a stand-in.
+        [KavitaDiscordWeb.Services.MangaBakaMetadataService.DownloadUrlConfigKey] = "",
+        [KavitaDiscordWeb.Services.MangaBakaMetadataService.ChecksumUrlConfigKey] = "",
+    };
+
     public AppFactory(bool createKavitaDatabase = true)
     {
         if (createKavitaDatabase)
@@ -61,6 +69,10 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     {
         builder.UseSetting("ConnectionStrings:AppConnection", "Data Source=" + AppDatabasePath);
         builder.UseSetting("KavitaDb", KavitaDatabasePath);
+        foreach (var (key, value) in Settings)
+        {
+            builder.UseSetting(key, value);
+        }
     }
 
     protected override void Dispose(bool disposing)

@@ -1,5 +1,7 @@
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using StandIns;
@@ -15,6 +17,37 @@ public class MangaBakaTests
         var path = Path.Combine(factory.Folder, "dumps", name);
         MangaBakaDb.Create(path, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
         return path;
+    }
+
+    /// <summary>
+    /// Starts the MangaBaka download stand-in on a free port serving <paramref name="dumpPath"/> and points
+    /// the factory's download settings at it.
+    /// </summary>
+    internal static async Task<WebApplication> StartDownloadSiteAsync(AppFactory factory, string dumpPath, Action<WebApplication>? extra = null)
+    {
+        var site = Serve.Build(["--urls", "http://127.0.0.1:0", "--mangabaka-db", dumpPath]);
+        extra?.Invoke(site);
+        await site.StartAsync();
+        var baseUrl = site.Urls.First();
+        factory.Settings[MangaBakaMetadataService.DownloadUrlConfigKey] = baseUrl + MangaBakaHost.ArchivePath;
+        factory.Settings[MangaBakaMetadataService.ChecksumUrlConfigKey] = baseUrl + MangaBakaHost.ChecksumPath;
+        return site;
+    }
+
+    internal static async Task<string?> WaitForSettingAsync(AppFactory factory, string key)
+    {
+        for (var attempt = 0; attempt < 150; attempt++)
+        {
+            var value = await factory.WithAppDbAsync(db => db.ApplicationSettings.Where(s => s.Key == key).Select(s => s.Value).FirstOrDefaultAsync());
+            if (value is not null)
+            {
+                return value;
+            }
+
+            await Task.Delay(200);
+        }
+
+        return null;
     }
 
     [Fact]
@@ -81,5 +114,39 @@ public class MangaBakaTests
         });
 
         Assert.Equal(new MangaBakaResolution(1, 101, MangaBakaMatchSource.ManualOverride), resolved[1]);
+    }
+
+    [Fact]
+    public async Task With_no_dump_yet_the_worker_downloads_and_verifies_it_without_a_click()
+    {
+        using var factory = new AppFactory();
+        await using var site = await StartDownloadSiteAsync(factory, WriteSampleDump(factory));
+        factory.CreateClient();
+
+        var path = await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaSeriesDatabaseChecksumKey) is not null
+            ? await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaSeriesDatabasePathKey)
+            : null;
+
+        Assert.Equal(Path.Combine(factory.Folder, "data", "mangabaka", MangaBakaMetadataService.ManagedDatabaseFileName), path);
+        var published = await new HttpClient().GetStringAsync(factory.Settings[MangaBakaMetadataService.ChecksumUrlConfigKey]);
+        Assert.StartsWith(await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaSeriesDatabaseChecksumKey) + " ", published);
+        Assert.Equal("1", await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaAutomaticDownloadCountKey));
+        var matches = await factory.WithScopeAsync(provider => provider.GetRequiredService<MangaBakaMetadataService>().GetSeriesByIdsAsync([101, 105]));
+        Assert.Equal([101], matches.Keys);
+    }
+
+    [Fact]
+    public async Task A_download_whose_archive_does_not_match_the_published_checksum_is_refused()
+    {
+        using var factory = new AppFactory();
+        await using var site = await StartDownloadSiteAsync(factory, WriteSampleDump(factory),
+            app => app.MapGet("/bad.sha1", () => new string('a', 40) + "  series.sqlite.zst\n"));
+        factory.Settings[MangaBakaMetadataService.ChecksumUrlConfigKey] = site.Urls.First() + "/bad.sha1";
+
+        var error = await factory.WithScopeAsync(provider => Assert.ThrowsAsync<InvalidOperationException>(() =>
+            provider.GetRequiredService<MangaBakaMetadataService>().DownloadManagedDatabaseAsync(null!, null)));
+
+        Assert.Contains("checksum verification", error.Message);
+        Assert.Empty(Directory.GetFiles(Path.Combine(factory.Folder, "data", "mangabaka")));
     }
 }
