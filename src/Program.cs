@@ -144,6 +144,9 @@ builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 // Users, sign-in and personal settings.
 
 // Discord notifications.
+builder.Services.AddScoped<NotificationBaselineService>();
+builder.Services.AddScoped<NotificationGroupService>();
+builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
 
@@ -154,9 +157,10 @@ builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Discord notifications.
+    builder.Services.AddHostedService<NotificationBaselineStartupService>();
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
-
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
 }

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using StandIns;
 
 namespace KavitaDiscordWeb.Tests;
@@ -28,6 +29,9 @@ public sealed class AppFactory : WebApplicationFactory<Program>
         [KavitaDiscordWeb.Services.MangaBakaMetadataService.DownloadUrlConfigKey] = "",
         [KavitaDiscordWeb.Services.MangaBakaMetadataService.ChecksumUrlConfigKey] = "",
     };
+
+    /// <summary>Changes to the program's services for one test, e.g. an HTTP handler that reaches a stand-in.</summary>
+    public Action<IServiceCollection>? TestServices { get; init; }
 
     public AppFactory(bool createKavitaDatabase = true)
     {
@@ -72,6 +76,11 @@ public sealed class AppFactory : WebApplicationFactory<Program>
         foreach (var (key, value) in Settings)
         {
             builder.UseSetting(key, value);
+        }
+
+        if (TestServices is not null)
+        {
+            builder.ConfigureTestServices(TestServices);
         }
     }
 
