@@ -163,6 +163,8 @@ if (appDatabaseSafe)
 {
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();
+    // MangaBaka metadata.
+    builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
 }

@@ -17,6 +17,7 @@ public static class Serve
         var app = builder.Build();
         DiscordWebhooks.Map(app);
         OidcProvider.Map(app);
+        MangaBakaHost.Map(app);
         return app;
     }
 }
