@@ -44,8 +44,8 @@ public class ComicMetadataTests
         Assert.Equal((3, 1, 1, 1), (summary.TotalSeries, summary.Tier1IssueId, summary.Tier2Fuzzy, summary.Unmatched));
 
         var matches = await factory.WithAppDbAsync(db => db.CvDumpSeriesMatches.ToDictionaryAsync(m => m.KavitaSeriesId));
-        Assert.Equal((7001, (int)CvDumpMatchTier.IssueId), (matches[4].VolumeId, matches[4].MatchTier));
-        Assert.Equal((7002, (int)CvDumpMatchTier.Fuzzy), (matches[5].VolumeId, matches[5].MatchTier));
+        Assert.Equal((7001, (int)CvDumpMatchTier.IssueId), (matches[101].VolumeId, matches[101].MatchTier));
+        Assert.Equal((7002, (int)CvDumpMatchTier.Fuzzy), (matches[102].VolumeId, matches[102].MatchTier));
         Assert.Null(matches[3].VolumeId);
 
         var second = await factory.WithScopeAsync(provider => provider.GetRequiredService<CvDumpMatchService>().MatchComicSeriesAsync(false));
@@ -57,24 +57,24 @@ public class ComicMetadataTests
     {
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
-        var request = new SeriesHydrationRequest { KavitaSeriesId = 5, LibraryId = 2, SeriesName = "Night Ferry (2019)" };
+        var request = new SeriesHydrationRequest { KavitaSeriesId = 102, LibraryId = 2, SeriesName = "Night Ferry (2019)" };
 
         async Task<int?> HydratedVolumeAsync() => await factory.WithScopeAsync(async provider =>
         {
             var hydrated = await provider.GetRequiredService<MetadataProviderRegistry>().Get(MetadataProvider.CvDump)!.HydrateAsync([request]);
-            return hydrated.TryGetValue(5, out var match) ? match.Id : (int?)null;
+            return hydrated.TryGetValue(102, out var match) ? match.Id : (int?)null;
         });
 
         Assert.Equal(7002, await HydratedVolumeAsync());
         await factory.WithScopeAsync(async provider =>
         {
-            await provider.GetRequiredService<SeriesCvDumpResolver>().ClearOverrideAsync(5, 1);
+            await provider.GetRequiredService<SeriesCvDumpResolver>().ClearOverrideAsync(102, 1);
             return 0;
         });
         Assert.Null(await HydratedVolumeAsync());
         await factory.WithScopeAsync(async provider =>
         {
-            await provider.GetRequiredService<SeriesCvDumpResolver>().ResetOverrideAsync(5);
+            await provider.GetRequiredService<SeriesCvDumpResolver>().ResetOverrideAsync(102);
             return 0;
         });
         Assert.Equal(7002, await HydratedVolumeAsync());
@@ -86,8 +86,8 @@ public class ComicMetadataTests
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
 
-        var resolved = await factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesComicsOrgResolver>().ResolveAsync([3, 5]));
-        Assert.Equal((9004, ComicsOrgMatchSource.Auto), (resolved[5].ComicsOrgSeriesId, resolved[5].Source));
+        var resolved = await factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesComicsOrgResolver>().ResolveAsync([3, 102]));
+        Assert.Equal((9004, ComicsOrgMatchSource.Auto), (resolved[102].ComicsOrgSeriesId, resolved[102].Source));
         Assert.False(resolved[3].HasMatch);
 
         var candidates = await factory.WithScopeAsync(provider => provider.GetRequiredService<SeriesComicsOrgResolver>().GetCandidatesAsync(3));
