@@ -26,6 +26,7 @@ public class Series
     public DateTime LastModifiedUtc { get; set; }
     public DateTime LastModified { get; set; }
     public string? CoverImage { get; set; }
+    public string? FolderPath { get; set; }
     public string? LowestFolderPath { get; set; }
     public int LibraryId { get; set; }
     public int Format { get; set; }

@@ -1,4 +1,3 @@
-using ComicsOrgMetadataService;
 using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services.MetadataProviders;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Security.Cryptography;
 using KavitaDiscordWeb.Data;
-using KavitaDiscordWeb.DTOs;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services.MetadataProviders;
 using Microsoft.EntityFrameworkCore;

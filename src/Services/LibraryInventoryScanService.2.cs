@@ -178,7 +178,7 @@ public partial class LibraryInventoryScanService
         CancellationToken cancellationToken)
     {
         var mappings = await _appContext.LibraryPathMappings
-            .Where(mapping => mapping.IsActive)
+            .Where(mapping => mapping.IsEnabled)
             .ToListAsync(cancellationToken);
 
         // Keeps the active mappings, limited to one library when an id is given.
@@ -201,6 +201,15 @@ public partial class LibraryInventoryScanService
                 .Where(library => mappedLibraryIds.Contains(library.Id))
                 .ToDictionaryAsync(library => library.Id, cancellationToken);
 
+        var selectedFolderPathIds = matchingMappings
+            .Where(mapping => mapping.SelectedFolderPathId.HasValue)
+            .Select(mapping => mapping.SelectedFolderPathId!.Value)
+            .ToList();
+        var folderPaths = await _kavitaContext.FolderPaths
+            .AsNoTracking()
+            .Where(folderPath => selectedFolderPathIds.Contains(folderPath.Id))
+            .ToDictionaryAsync(folderPath => folderPath.Id, cancellationToken);
+
         var resolvedTargets = new List<ResolvedLibraryScanTarget>();
         foreach (var mapping in matchingMappings)
         {
@@ -210,7 +219,23 @@ public partial class LibraryInventoryScanService
                 continue;
             }
 
-            resolvedTargets.Add(new ResolvedLibraryScanTarget(mapping, library, mapping.RootPath));
+            // So is one whose selected Kavita folder is gone or was never chosen.
+            if (!mapping.SelectedFolderPathId.HasValue
+                || !folderPaths.TryGetValue(mapping.SelectedFolderPathId.Value, out var folderPath)
+                || NormalizeRootPath(folderPath.Path) is not { } kavitaRootPath)
+            {
+                continue;
+            }
+
+            resolvedTargets.Add(new ResolvedLibraryScanTarget(
+                mapping,
+                library.Id,
+                library.Name ?? $"Library {library.Id}",
+                KavitaLibraryTypes.GetMetadataProvider(library.Type),
+                folderPath.Id,
+                folderPath.Path,
+                kavitaRootPath,
+                NormalizeRootPath(mapping.LocalPath) ?? kavitaRootPath));
         }
 
         return resolvedTargets;
@@ -543,7 +568,21 @@ public partial class LibraryInventoryScanService
         var kavitaSeries = inventoryRow.KavitaSeriesId.HasValue
             ? await _kavitaContext.Series
                 .AsNoTracking()
-                .FirstOrDefaultAsync(series => series.Id == inventoryRow.KavitaSeriesId.Value, cancellationToken)
+                .Where(series => series.Id == inventoryRow.KavitaSeriesId.Value)
+                .Select(series => new KavitaScanSeries
+                {
+                    Id = series.Id,
+                    LibraryId = series.LibraryId,
+                    Name = series.Name,
+                    LocalizedName = series.LocalizedName,
+                    OriginalName = series.OriginalName,
+                    SortName = series.SortName,
+                    FolderPath = series.FolderPath,
+                    AniListId = series.AniListId,
+                    MalId = series.MalId,
+                    MangaBakaId = series.MangaBakaId
+                })
+                .FirstOrDefaultAsync(cancellationToken)
             : null;
 
         var discovery = new DiscoveryCandidate(

@@ -166,6 +166,29 @@ public partial class LibraryInventoryScanService
         int? KavitaSeriesId,
         string DisplayName);
 
+    /// <summary>
+    /// Per Kavita series of the library: how many files it has and in how many folders they sit.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<int, (int FileCount, int DirectoryCount)>> LoadKavitaFileStatsAsync(
+        int libraryId,
+        CancellationToken cancellationToken)
+    {
+        var files = await (
+                from file in _kavitaContext.MangaFiles.AsNoTracking()
+                join chapter in _kavitaContext.Chapters on file.ChapterId equals chapter.Id
+                join volume in _kavitaContext.Volumes on chapter.VolumeId equals volume.Id
+                join series in _kavitaContext.Series on volume.SeriesId equals series.Id
+                where series.LibraryId == libraryId
+                select new { volume.SeriesId, file.FilePath })
+            .ToListAsync(cancellationToken);
+
+        return files
+            .GroupBy(file => file.SeriesId)
+            .ToDictionary(
+                group => group.Key,
+                group => (group.Count(), group.Select(file => DirectoryOf(file.FilePath)).Distinct(StringComparer.Ordinal).Count()));
+    }
+
     private static string DirectoryOf(string filePath)
     {
         if (string.IsNullOrEmpty(filePath))

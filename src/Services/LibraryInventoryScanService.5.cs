@@ -12,13 +12,6 @@ public partial class LibraryInventoryScanService
 {
     public sealed partial record InventoryBrowseQuery
     {
-        public bool OnlyManualOverrides { get; init; }
-        /// <summary>
-        /// The defaults apply only when an initializer omits the property. Zero or negative values
-        /// pass through as given, since nothing here clamps them.
-        /// </summary>
-        public int PageNumber { get; init; } = 1;
-        public int PageSize { get; init; } = 50;
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using Cronos;
 using Microsoft.EntityFrameworkCore;
 using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Models;
-using KavitaDiscordWeb.Models.Wrapped;
 using NodaTime;
 
 namespace KavitaDiscordWeb.Services;

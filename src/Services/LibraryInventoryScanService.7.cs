@@ -8,7 +8,7 @@ public partial class LibraryInventoryScanService
     /// One resolved scan target per library path mapping. It keeps the raw Kavita path, the Kavita
     /// root and the effective root side by side, so the same folder can be described in each form.
     /// </summary>
-    private sealed record ResolvedLibraryScanTarget(
+    private sealed partial record ResolvedLibraryScanTarget(
         LibraryPathMapping Mapping,
         int LibraryId,
         string LibraryName,
@@ -17,16 +17,6 @@ public partial class LibraryInventoryScanService
         string RawKavitaPath,
         string KavitaRootPath,
         string EffectiveRootPath);
-
-    /// <summary>
-    /// Per-root tallies of discovered, matched, unmatched and stale entries.
-    /// </summary>
-    private sealed record RootScanResult(
-        int DiscoveryCount,
-        int MatchedCount,
-        int UnmatchedCount,
-        int StaleCount
-    );
 
     /// <summary>
     /// Flat row for browsing the inventory, carrying the Kavita, MangaBaka and ComicsOrg match

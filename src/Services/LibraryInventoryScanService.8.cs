@@ -25,13 +25,31 @@ public partial class LibraryInventoryScanService
         int DirectoryCount);
 
     private sealed record KavitaMatchResult(
-        Series Series,
+        KavitaScanSeries Series,
         string MatchMethod);
 
     /// <summary>
     /// Pairs a series with its NormalizedPath, the form used when matching paths.
     /// </summary>
     private sealed record KavitaSeriesCandidate(
-        Series Series,
-        string NormalizedPath);
+        KavitaScanSeries Series,
+        string NormalizedPath,
+        string FolderName);
+
+    /// <summary>
+    /// The columns of a Kavita series the scan reads.
+    /// </summary>
+    private sealed class KavitaScanSeries
+    {
+        public int Id { get; init; }
+        public int LibraryId { get; init; }
+        public string? Name { get; init; }
+        public string? LocalizedName { get; init; }
+        public string? OriginalName { get; init; }
+        public string? SortName { get; init; }
+        public string? FolderPath { get; init; }
+        public int AniListId { get; init; }
+        public int MalId { get; init; }
+        public int MangaBakaId { get; init; }
+    }
 }

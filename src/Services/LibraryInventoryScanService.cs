@@ -35,8 +35,34 @@ public partial class LibraryInventoryScanService
     private readonly MetadataProviderRegistry _providerRegistry;
     private readonly ILogger<LibraryInventoryScanService> _logger;
 
-    private static readonly Expression<Func<LibraryInventorySeries, InventoryBrowseRowData>> ProjectRowData;
-    private static readonly Regex TrailingYearRegex;
+    private static readonly Expression<Func<LibraryInventorySeries, InventoryBrowseRowData>> ProjectRowData = series => new InventoryBrowseRowData(
+        series.Id,
+        series.LibraryPathMapping.LibraryId,
+        series.LibraryPathMappingId,
+        series.DisplayName,
+        series.RelativePath,
+        series.FullPath,
+        series.IsActive,
+        series.FileCount,
+        series.DirectoryCount,
+        series.HasKavitaMatch,
+        series.KavitaSeriesId,
+        series.HasMangaBakaMatch,
+        series.MangaBakaSeriesId,
+        series.MangaBakaStatus,
+        series.MangaBakaMatchMethod,
+        series.HasManualMangaBakaOverride,
+        series.ManualMangaBakaSeriesId,
+        series.HasComicsOrgMatch,
+        series.ComicsOrgSeriesId,
+        series.ComicsOrgStatus,
+        series.ComicsOrgMatchMethod,
+        series.HasManualComicsOrgOverride,
+        series.ManualComicsOrgSeriesId,
+        series.LastSeenAtUtc,
+        series.LastScannedAtUtc,
+        series.MatchedAtUtc);
+    private static readonly Regex TrailingYearRegex = new(@"\s*\((?<year>\d{4})\)\s*$", RegexOptions.Compiled);
 
     public LibraryInventoryScanService(
         AppDbContext appContext,
@@ -259,7 +285,7 @@ public partial class LibraryInventoryScanService
             .Select(library => new { library.Id, library.Type })
             .ToListAsync(cancellationToken);
         var metadataEnabledById = supportedLibraries
-            .ToDictionary(library => library.Id, library => KavitaLibraryTypes.IsSupportedByAnyLibrary(library.Type));
+            .ToDictionary(library => library.Id, library => KavitaLibraryTypes.GetSupportedDatabaseName(library.Type) != null);
 
         var mappings = await _appContext.LibraryPathMappings
             .Where(mapping => libraryIds.Contains(mapping.LibraryId))
@@ -274,20 +300,21 @@ public partial class LibraryInventoryScanService
                 mapping = new LibraryPathMapping
                 {
                     LibraryId = input.LibraryId,
-                    CreatedAtUtc = now,
-                    CreatedByUserId = userId
+                    IsEnabled = true,
+                    CreatedAtUtc = now
                 };
                 _appContext.LibraryPathMappings.Add(mapping);
                 createdLibraryIds.Add(input.LibraryId);
             }
 
-            // A mapping is enabled only if the library exists in Kavita, its type is supported by
-            // a metadata catalogue, and the input asks for it. An unknown library id still gets a
+            // A mapping stays enabled only if the library exists in Kavita, its type is supported by
+            // a metadata catalogue, and it was enabled. An unknown library id still gets a
             // mapping, saved as disabled.
-            mapping.IsEnabled = metadataEnabledById.TryGetValue(input.LibraryId, out var metadataEnabled) && metadataEnabled && input.IsEnabled;
+            mapping.IsEnabled = metadataEnabledById.TryGetValue(input.LibraryId, out var metadataEnabled) && metadataEnabled && mapping.IsEnabled;
             mapping.BlockOutsideSharing = input.BlockOutsideSharing;
             mapping.HideInSafeMode = input.HideInSafeMode;
-            mapping.PreferredTitleLanguages = MetadataPreferenceHelper.Normalize(input.PreferredTitleLanguages);
+            var preferredTitleLanguages = MangaBakaTitleSelector.ParsePreferredTitleLanguages(input.PreferredTitleLanguages);
+            mapping.PreferredTitleLanguages = preferredTitleLanguages.Count == 0 ? null : string.Join(", ", preferredTitleLanguages);
             mapping.UpdatedAtUtc = now;
             mapping.UpdatedByUserId = userId;
         }
@@ -310,8 +337,8 @@ public partial class LibraryInventoryScanService
             .Select(library => new { library.Id, library.Name })
             .ToDictionaryAsync(library => library.Id, cancellationToken);
         var folderPathIds = inputList
-            .Where(input => input.FolderPathId.HasValue)
-            .Select(input => input.FolderPathId!.Value)
+            .Where(input => input.SelectedFolderPathId.HasValue)
+            .Select(input => input.SelectedFolderPathId!.Value)
             .Distinct()
             .ToList();
         var folderPaths = await _kavitaContext.FolderPaths
@@ -330,9 +357,9 @@ public partial class LibraryInventoryScanService
                 throw new InvalidOperationException($"Kavita library {input.LibraryId} was not found.");
             }
 
-            if (input.FolderPathId.HasValue && !folderPaths.ContainsKey(input.FolderPathId.Value))
+            if (input.SelectedFolderPathId.HasValue && !folderPaths.ContainsKey(input.SelectedFolderPathId.Value))
             {
-                throw new InvalidOperationException($"Folder path {input.FolderPathId.Value} was not found.");
+                throw new InvalidOperationException($"Folder path {input.SelectedFolderPathId.Value} was not found.");
             }
 
             if (!mappings.TryGetValue(input.LibraryId, out var mapping))
@@ -340,16 +367,15 @@ public partial class LibraryInventoryScanService
                 mapping = new LibraryPathMapping
                 {
                     LibraryId = input.LibraryId,
-                    CreatedAtUtc = DateTime.UtcNow,
-                    CreatedByUserId = userId
+                    CreatedAtUtc = DateTime.UtcNow
                 };
                 _appContext.LibraryPathMappings.Add(mapping);
             }
 
-            mapping.SelectedFolderPathId = input.FolderPathId;
-            // The local path is copied from the Kavita folder path. Passing no folder path id
-            // clears both fields.
-            mapping.LocalPath = input.FolderPathId.HasValue ? folderPaths[input.FolderPathId.Value].Path : null;
+            mapping.SelectedFolderPathId = input.SelectedFolderPathId;
+            // A blank local path leaves the Kavita folder path itself as the scanned root.
+            mapping.LocalPath = NormalizeRootPath(input.LocalPath);
+            mapping.IsEnabled = input.IsEnabled;
             mapping.UpdatedAtUtc = DateTime.UtcNow;
             mapping.UpdatedByUserId = userId;
         }
@@ -366,109 +392,12 @@ public partial class LibraryInventoryScanService
             .FirstOrDefaultAsync(cancellationToken);
     }
 
-    public async Task<InventoryBrowsePage> GetInventoryBrowsePageAsync(InventoryBrowseQuery query, CancellationToken cancellationToken = default)
-    {
-        // With neither state included, IncludesMatchState rejects every row, so provider
-        // resolution is skipped and the page comes back empty.
-        var hydrateMatches = query.IncludeMatched || query.IncludeUnmatched;
-        var libraryNameById = await _kavitaContext.Libraries
-            .AsNoTracking()
-            .ToDictionaryAsync(
-                library => library.Id,
-                library => library.Name ?? $"Library {library.Id}",
-                cancellationToken);
-        var providerByLibraryId = await BuildProviderByLibraryIdAsync(cancellationToken);
-
-        var scopedRows = _appContext.LibraryInventorySeries
-            .AsNoTracking();
-
-        if (query.LibraryId.HasValue)
-        {
-            scopedRows = scopedRows.Where(series => series.LibraryId == query.LibraryId.Value);
-        }
-
-        if (!query.IncludeInactive)
-        {
-            scopedRows = scopedRows.Where(series => series.IsActive);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Query))
-        {
-            var trimmedQuery = query.Query.Trim();
-            scopedRows = scopedRows.Where(series =>
-                series.DisplayName.Contains(trimmedQuery) ||
-                series.NormalizedName.Contains(trimmedQuery) ||
-                series.RelativePath.Contains(trimmedQuery) ||
-                series.FullPath.Contains(trimmedQuery));
-        }
-
-        IReadOnlyList<InventoryBrowseRowData> rows = await scopedRows.Select(ProjectRowData).ToListAsync(cancellationToken);
-
-        Dictionary<int, ProviderSeriesMatch>? matchesByRowId;
-        if (hydrateMatches)
-        {
-            matchesByRowId = await ResolveMatchStateAsync(
-                rows.Select(row => new CandidateRow(row.Id, row.LibraryId, row.KavitaSeriesId)).ToList(),
-                providerByLibraryId,
-                hydrate: true,
-                cancellationToken);
-        }
-        else
-        {
-            matchesByRowId = null;
-        }
-
-        List<InventoryBrowseItem> items = [];
-        foreach (var row in rows)
-        {
-            providerByLibraryId.TryGetValue(row.LibraryId, out var provider);
-            ProviderSeriesMatch? match = null;
-            matchesByRowId?.TryGetValue(row.Id, out match);
-
-            var hasMatch = match?.HasMatch ?? false;
-            if (!IncludesMatchState(query, hasMatch))
-            {
-                continue;
-            }
-
-            items.Add(BuildBrowseItem(row, libraryNameById, provider, match));
-        }
-
-        // Paging runs in memory after the match filter, because match state comes from the
-        // providers rather than the database. For example, 45 items at page size 20 give 3 pages,
-        // and a request for page 5 is clamped to page 3, which holds items 41 to 45. An empty
-        // result still reports one page, and a page size below 1 is treated as 1.
-        var totalCount = items.Count;
-        var pageSize = Math.Max(query.PageSize, 1);
-        var totalPages = Math.Max((int)Math.Ceiling(totalCount / (double)pageSize), 1);
-        // The page number is clamped into the range 1 to totalPages.
-        var page = Math.Clamp(query.Page, 1, totalPages);
-        var pagedItems = items
-            .OrderBy(item => item.LibraryName)
-            .ThenBy(item => item.DisplayName)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .ToList();
-
-        return new InventoryBrowsePage(pagedItems, totalCount, page, pageSize, totalPages);
-    }
-
-    private async Task<Dictionary<int, IMetadataMatchProvider>> BuildProviderByLibraryIdAsync(CancellationToken cancellationToken)
+    private async Task<IReadOnlyDictionary<int, IMetadataMatchProvider>> BuildProviderByLibraryIdAsync(CancellationToken cancellationToken)
     {
         var libraryTypes = await _kavitaContext.Libraries
             .AsNoTracking()
-            .Select(library => new { library.Id, library.Type })
-            .ToListAsync(cancellationToken);
-        var providerByLibraryId = new Dictionary<int, IMetadataMatchProvider>();
-        foreach (var library in libraryTypes)
-        {
-            if (_providerRegistry.ForLibraryType(library.Type) is { } provider)
-            {
-                providerByLibraryId[library.Id] = provider;
-            }
-        }
-
-        return providerByLibraryId;
+            .ToDictionaryAsync(library => library.Id, library => library.Type, cancellationToken);
+        return await _providerRegistry.GetActiveForLibrariesAsync(libraryTypes, cancellationToken);
     }
 
     private static bool IncludesMatchState(InventoryBrowseQuery query, bool hasMatch)
@@ -489,7 +418,7 @@ public partial class LibraryInventoryScanService
     private async Task<Dictionary<int, ProviderSeriesMatch>> ResolveMatchStateAsync(
         IReadOnlyList<CandidateRow> candidates,
         IReadOnlyDictionary<int, IMetadataMatchProvider> providerByLibraryId,
-        bool hydrate,
+        bool includeResults,
         CancellationToken cancellationToken)
     {
         // Candidates are grouped by provider and library so each provider gets one batched call
@@ -525,7 +454,7 @@ public partial class LibraryInventoryScanService
             // Several inventory rows can point at the same Kavita series. The ids are deduplicated
             // for the call, and each such row receives the same match.
             var kavitaIds = rows.Select(row => row.KavitaSeriesId!.Value).Distinct().ToArray();
-            var matches = await provider.ResolveAsync(kavitaIds, hydrate, libraryId, cancellationToken);
+            var matches = await provider.ResolveAsync(kavitaIds, includeResults, libraryId, cancellationToken);
             foreach (var row in rows)
             {
                 if (matches.TryGetValue(row.KavitaSeriesId!.Value, out var match))
@@ -592,28 +521,7 @@ public partial class LibraryInventoryScanService
     /// </summary>
     public async Task<IReadOnlyList<InventoryExportRow>> GetInventoryExportRowsAsync(InventoryBrowseQuery query, bool? matchedState, CancellationToken cancellationToken = default)
     {
-        var scopedRows = _appContext.LibraryInventorySeries
-            .AsNoTracking();
-
-        if (query.LibraryId.HasValue)
-        {
-            scopedRows = scopedRows.Where(series => series.LibraryId == query.LibraryId.Value);
-        }
-
-        if (!query.IncludeInactive)
-        {
-            scopedRows = scopedRows.Where(series => series.IsActive);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Query))
-        {
-            var trimmedQuery = query.Query.Trim();
-            scopedRows = scopedRows.Where(series =>
-                series.DisplayName.Contains(trimmedQuery) ||
-                series.NormalizedName.Contains(trimmedQuery) ||
-                series.RelativePath.Contains(trimmedQuery) ||
-                series.FullPath.Contains(trimmedQuery));
-        }
+        var scopedRows = BuildInventoryBrowseQuery(query);
 
         var libraryNameById = await _kavitaContext.Libraries
             .AsNoTracking()
@@ -623,14 +531,15 @@ public partial class LibraryInventoryScanService
                 cancellationToken);
 
         var allRows = await scopedRows
-            .OrderBy(series => series.LibraryId)
+            .OrderBy(series => series.LibraryPathMapping.LibraryId)
             .ThenBy(series => series.DisplayName)
+            .Select(ProjectRowData)
             .ToListAsync(cancellationToken);
         var providerByLibraryId = await BuildProviderByLibraryIdAsync(cancellationToken);
         var matchesByRowId = await ResolveMatchStateAsync(
-            allRows.Select(row => new CandidateRow(row.Id, row.LibraryId, row.KavitaSeriesId)).ToList(),
+            allRows.Select(row => new CandidateRow(row.Id, row.LibraryId, row.KavitaSeriesId, row.DisplayName)).ToList(),
             providerByLibraryId,
-            hydrate: true,
+            includeResults: true,
             cancellationToken);
 
         List<InventoryExportRow> exportRows = [];
@@ -646,11 +555,17 @@ public partial class LibraryInventoryScanService
             }
 
             exportRows.Add(new InventoryExportRow(
+                row.Id,
                 row.LibraryId,
                 libraryNameById.TryGetValue(row.LibraryId, out var libraryName) ? libraryName : $"Library {row.LibraryId}",
                 row.DisplayName,
                 row.RelativePath,
                 row.FullPath,
+                row.IsActive,
+                row.FileCount,
+                row.DirectoryCount,
+                row.HasKavitaMatch,
+                row.KavitaSeriesId,
                 provider?.DisplayName,
                 hasMatch,
                 match?.ExternalId,
@@ -659,8 +574,6 @@ public partial class LibraryInventoryScanService
                 match?.MatchMethod,
                 match?.HasManualOverride ?? false,
                 match?.ManualExternalId,
-                match?.ManualSeriesTitle,
-                match?.ManualSeriesUrl,
                 row.LastSeenAtUtc,
                 row.LastScannedAtUtc,
                 row.MatchedAtUtc));
@@ -675,8 +588,8 @@ public partial class LibraryInventoryScanService
         int userId,
         CancellationToken cancellationToken = default)
     {
-        var (provider, libraryId) = await ResolveRowProviderAsync(inventorySeriesId, cancellationToken);
-        await provider.ApplyOverrideAsync(libraryId, manualSeriesId, userId, cancellationToken);
+        var (provider, kavitaSeriesId) = await ResolveMatchProviderForInventorySeriesAsync(inventorySeriesId, cancellationToken);
+        await provider.ApplyOverrideAsync(kavitaSeriesId, manualSeriesId, userId, cancellationToken);
     }
 
     public async Task ClearManualMatchAsync(
@@ -684,8 +597,8 @@ public partial class LibraryInventoryScanService
         int userId,
         CancellationToken cancellationToken = default)
     {
-        var (provider, libraryId) = await ResolveRowProviderAsync(inventorySeriesId, cancellationToken);
-        await provider.ForceNoMatchAsync(libraryId, userId, cancellationToken);
+        var (provider, kavitaSeriesId) = await ResolveMatchProviderForInventorySeriesAsync(inventorySeriesId, cancellationToken);
+        await provider.ForceNoMatchAsync(kavitaSeriesId, userId, cancellationToken);
     }
 
     public async Task ResetManualOverrideAsync(
@@ -693,232 +606,7 @@ public partial class LibraryInventoryScanService
         int userId,
         CancellationToken cancellationToken = default)
     {
-        var (provider, libraryId) = await ResolveRowProviderAsync(inventorySeriesId, cancellationToken);
-        await provider.ResetToAutoAsync(libraryId, userId, cancellationToken);
-    }
-
-    /// <summary>
-    /// Throws when the row is not tracked or its library type has no registered provider.
-    /// </summary>
-    private async Task<(IMetadataMatchProvider Provider, int LibraryId)> ResolveRowProviderAsync(
-        int inventorySeriesId,
-        CancellationToken cancellationToken)
-    {
-        var series = await _appContext.LibraryInventorySeries
-            .Where(candidate => candidate.Id == inventorySeriesId)
-            .Select(candidate => new
-            {
-                candidate.LibraryId,
-                candidate.Library.LibraryType
-            })
-            .FirstOrDefaultAsync(cancellationToken)
-            ?? throw new InvalidOperationException($"Inventory series {inventorySeriesId} is not tracked.");
-
-        var provider = _providerRegistry.ForLibraryType(series.LibraryType)
-            ?? throw new InvalidOperationException("This library does not have a metadata provider.");
-
-        return (provider, series.LibraryId);
-    }
-
-    public async Task ApplyManualMangaBakaOverrideAsync(
-        int inventorySeriesId,
-        int manualMangaBakaSeriesId,
-        int userId,
-        CancellationToken cancellationToken = default)
-    {
-        var series = await GetScanManagedSeriesAsync(inventorySeriesId, cancellationToken);
-
-        // Rows without a positive Kavita series id cannot take a MangaBaka match.
-        if (!series.KavitaSeriesId.HasValue || series.KavitaSeriesId <= 0)
-        {
-            throw new InvalidOperationException("Only Kavita series can be matched to MangaBaka.");
-        }
-
-        var kavitaSeries = await _kavitaContext.Series
-            .AsNoTracking()
-            .Where(item => item.Id == series.KavitaSeriesId.Value)
-            .Select(item => new
-            {
-                item.Id,
-                item.LibraryId,
-                item.Name,
-                item.LocalizedName,
-                item.NormalizedName,
-                item.Format,
-                item.FolderPath,
-                item.OriginalName
-            })
-            .FirstOrDefaultAsync(cancellationToken);
-
-        if (kavitaSeries == null)
-        {
-            throw new InvalidOperationException("The selected Kavita series could not be found.");
-        }
-
-        var mangaBakaSeries = await _mangaBakaMetadataService.GetSeriesByIdAsync(manualMangaBakaSeriesId, cancellationToken);
-        if (mangaBakaSeries == null)
-        {
-            throw new InvalidOperationException("The selected MangaBaka series could not be found.");
-        }
-
-        var assessment = MangaBakaMatchAssessor.AssessManualMatch(kavitaSeries, mangaBakaSeries);
-        var now = DateTime.UtcNow;
-
-        string? warningMessage = null;
-        // Low confidence skips ApplyMangaBakaMatchAsync but still falls through to record the
-        // choice on the metadata map below.
-        if (assessment.Level == MangaBakaMatchConfidence.Low)
-        {
-            warningMessage = $"This MangaBaka manual choice looks dissimilar: {mangaBakaSeries.Title}.";
-        }
-        else
-        {
-            await ApplyMangaBakaMatchAsync(series, mangaBakaSeries, AdminOverrideMatchMethod, cancellationToken);
-        }
-
-        var metadataMap = await _appContext.LibraryInventoryMetadataIdMaps
-            .FirstOrDefaultAsync(item => item.LibraryInventorySeriesId == series.Id, cancellationToken);
-
-        if (metadataMap == null)
-        {
-            metadataMap = new LibraryInventoryMetadataIdMap
-            {
-                LibraryInventorySeriesId = series.Id,
-                CreatedAtUtc = now
-            };
-            _appContext.LibraryInventoryMetadataIdMaps.Add(metadataMap);
-        }
-        else
-        {
-            metadataMap.IsActive = true;
-            metadataMap.ManualMangaBakaSeriesId = null;
-            metadataMap.ManualMangaBakaTitle = null;
-            metadataMap.ManualMangaBakaStatus = null;
-            metadataMap.ManualMatchApprovalStatus = null;
-        }
-
-        metadataMap.LibraryId = kavitaSeries.LibraryId;
-        metadataMap.KavitaSeriesId = kavitaSeries.Id;
-        // Each title field falls back through the other Kavita names, so a missing Name still
-        // yields a stored title.
-        metadataMap.KavitaSeriesTitle = MangaBakaMatchScorer.Normalize(kavitaSeries.Name ?? kavitaSeries.OriginalName ?? kavitaSeries.NormalizedName);
-        metadataMap.KavitaSeriesLocalizedTitle = MangaBakaMatchScorer.Normalize(kavitaSeries.LocalizedName);
-        metadataMap.KavitaSeriesNormalizedTitle = MangaBakaMatchScorer.Normalize(kavitaSeries.NormalizedName ?? kavitaSeries.Name ?? kavitaSeries.OriginalName);
-        metadataMap.KavitaSeriesOriginalTitle = MangaBakaMatchScorer.Normalize(kavitaSeries.OriginalName);
-        metadataMap.KavitaSeriesFormat = kavitaSeries.Format;
-        metadataMap.KavitaSeriesFolderPath = kavitaSeries.FolderPath;
-        metadataMap.MatchConfidence = assessment.Level;
-        // Manual choices always start pending approval, whatever the assessed confidence.
-        metadataMap.MatchApprovalStatus = MangaBakaMatchApprovalStatuses.Pending;
-        metadataMap.MatchOutcome = MangaBakaMatchOutcomes.ManualOverride;
-        metadataMap.AutomatedReviewStatus = "manual_override";
-        metadataMap.AdminNote = assessment.Level == MangaBakaMatchConfidence.Low
-            ? $"Admin selected MangaBaka {mangaBakaSeries.Title} despite a dissimilar comparison."
-            : $"Admin selected MangaBaka {mangaBakaSeries.Title}.";
-        metadataMap.Notes = assessment.ToStorageText();
-        metadataMap.ReviewNotes = assessment.ToReviewText();
-        metadataMap.LastReviewedAtUtc = now;
-        metadataMap.RelationType = MangaBakaInventoryRelationType.UserLinked;
-        metadataMap.UpdatedAtUtc = now;
-        metadataMap.UpdatedByUserId = userId;
-
-        await _appContext.SaveChangesAsync(cancellationToken);
-
-        // The warning is thrown only after the save, so a low-confidence choice still leaves a
-        // stored map with pending approval. The caller gets an exception even though the map was
-        // written.
-        if (!string.IsNullOrWhiteSpace(warningMessage))
-        {
-            throw new InvalidOperationException(warningMessage);
-        }
-    }
-
-    public async Task ClearManualMangaBakaOverrideAsync(
-        int inventorySeriesId,
-        int userId,
-        CancellationToken cancellationToken = default)
-    {
-        var series = await GetScanManagedSeriesAsync(inventorySeriesId, cancellationToken);
-        var metadataMap = await _appContext.LibraryInventoryMetadataIdMaps
-            .FirstOrDefaultAsync(item => item.LibraryInventorySeriesId == series.Id, cancellationToken);
-
-        // Clearing works even when no map exists yet, creating one so the forced no-match is
-        // recorded.
-        if (metadataMap == null)
-        {
-            metadataMap = new LibraryInventoryMetadataIdMap
-            {
-                LibraryInventorySeriesId = series.Id,
-                LibraryId = series.LibraryId,
-                KavitaSeriesId = series.KavitaSeriesId,
-                CreatedAtUtc = DateTime.UtcNow
-            };
-
-            _appContext.LibraryInventoryMetadataIdMaps.Add(metadataMap);
-        }
-
-        var now = DateTime.UtcNow;
-        metadataMap.IsActive = true;
-
-        metadataMap.ManualMangaBakaSeriesId = null;
-        metadataMap.ManualMangaBakaTitle = null;
-        metadataMap.ManualMangaBakaStatus = null;
-        metadataMap.ManualMatchApprovalStatus = null;
-        metadataMap.MatchConfidence = null;
-        // ForceNoMatch, together with the NoMatch relation type, is what
-        // ResetManualMangaBakaOverrideAsync checks for to decide on deactivation.
-        metadataMap.MatchApprovalStatus = MangaBakaMatchApprovalStatuses.ForceNoMatch;
-        metadataMap.MatchOutcome = MangaBakaMatchOutcomes.ManualForcedNoMatch;
-        metadataMap.AutomatedReviewStatus = "manual_forced_no_match";
-        metadataMap.AdminNote = "Admin explicitly cleared any MangaBaka match for this series.";
-        metadataMap.Notes = $"MangaBaka approval: {MangaBakaMatchApprovalStatuses.ForceNoMatch}. {metadataMap.AdminNote}";
-        metadataMap.ReviewNotes = metadataMap.Notes;
-        metadataMap.LastReviewedAtUtc = now;
-        metadataMap.RelationType = MangaBakaInventoryRelationType.NoMatch;
-        metadataMap.ManualTitleMap = null;
-        metadataMap.UpdatedAtUtc = now;
-        metadataMap.UpdatedByUserId = userId;
-
-        await _appContext.SaveChangesAsync(cancellationToken);
-    }
-
-    public async Task ResetManualMangaBakaOverrideAsync(
-        int inventorySeriesId,
-        CancellationToken cancellationToken = default)
-    {
-        var metadataMap = await _appContext.LibraryInventoryMetadataIdMaps
-            .FirstOrDefaultAsync(item => item.LibraryInventorySeriesId == inventorySeriesId, cancellationToken);
-
-        // With no map there is nothing to reset, and the call does nothing.
-        if (metadataMap == null)
-        {
-            return;
-        }
-
-        // This is read before the relation type is nulled below, because that write would erase
-        // the evidence.
-        var wasClearedManualMatch = metadataMap.RelationType == MangaBakaInventoryRelationType.NoMatch;
-
-        metadataMap.ManualMangaBakaSeriesId = null;
-        metadataMap.ManualMangaBakaTitle = null;
-        metadataMap.ManualMangaBakaStatus = null;
-        metadataMap.MatchConfidence = MangaBakaMatchConfidence.None;
-        metadataMap.ManualMatchApprovalStatus = null;
-        metadataMap.MatchApprovalStatus = MangaBakaMatchApprovalStatuses.Pending;
-        metadataMap.MatchOutcome = null;
-        metadataMap.AutomatedReviewStatus = null;
-        metadataMap.AdminNote = null;
-        metadataMap.Notes = null;
-        metadataMap.ReviewNotes = null;
-        metadataMap.LastReviewedAtUtc = null;
-        metadataMap.RelationType = null;
-        // A map that only recorded a cleared match is deactivated. Other maps stay active with
-        // approval back at pending for automatic matching.
-        if (wasClearedManualMatch)
-        {
-            metadataMap.IsActive = false;
-        }
-
-        await _appContext.SaveChangesAsync(cancellationToken);
+        var (provider, kavitaSeriesId) = await ResolveMatchProviderForInventorySeriesAsync(inventorySeriesId, cancellationToken);
+        await provider.ResetToAutoAsync(kavitaSeriesId, userId, cancellationToken);
     }
 }

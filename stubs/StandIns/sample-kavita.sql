@@ -44,3 +44,6 @@ INSERT INTO AppUserRating (AppUserId, SeriesId, HasBeenRated, Rating, CreatedUtc
   (2, 1, 1, 4.5, '2026-11-03 21:00:00', '2026-11-03 21:00:00');
 INSERT INTO AppUserBookmark (AppUserId, SeriesId, VolumeId, ChapterId, Page, FileName, ImageOffset, CreatedUtc, LastModifiedUtc) VALUES
   (2, 1, 1, 2, 7, 'harbor-lights-2-7.png', 0, '2026-11-03 20:10:00', '2026-11-03 20:10:00');
+
+-- Kavita keeps each series' folder in FolderPath as well as LowestFolderPath.
+UPDATE Series SET FolderPath = LowestFolderPath;
