@@ -3,43 +3,6 @@ using SkiaSharp;
 namespace KavitaDiscordWeb.Services;
 
 /// <summary>
-/// Outcome of converting a single extracted page to WebP.
-/// </summary>
-/// <param name="Converted">True when the page was (or already is) WebP.</param>
-/// <param name="OriginalBytes">Source byte size (0 when unknown).</param>
-/// <param name="ConvertedBytes">Output byte size (0 when nothing was produced).</param>
-/// <param name="IsAlreadyWebP">True when the source was already a .webp file.</param>
-/// <param name="FailureReason">Reason text when <paramref name="Converted"/> is false.</param>
-/// <param name="InfrastructureUnavailableFailure">
-/// True when the failure was caused by missing/incompatible native codec or drawing support
-/// (<see cref="DllNotFoundException"/> / <see cref="TypeInitializationException"/> in the
-/// exception chain).
-/// </param>
-/// <param name="UnsupportedSource">
-/// True when the source decoded successfully but cannot be written as WebP (its longest edge
-/// exceeds <see cref="LibraryIngestImageConversionService.MaxWebPDimension"/>). The original is kept.
-/// </param>
-public readonly record struct ImageConversionResult(
-    bool Converted,
-    long OriginalBytes,
-    long ConvertedBytes,
-    bool IsAlreadyWebP,
-    string? FailureReason,
-    bool InfrastructureUnavailableFailure,
-    bool UnsupportedSource);
-
-/// <summary>
-/// Pairs one extracted image file with its conversion outcome for a batch run.
-/// </summary>
-/// <param name="SourcePath">Original image path on disk.</param>
-/// <param name="OutputPath">Destination path for the WebP file (may equal SourcePath).</param>
-/// <param name="Result">Conversion outcome.</param>
-public readonly record struct ImageBatchConversionResult(
-    string SourcePath,
-    string OutputPath,
-    ImageConversionResult Result);
-
-/// <summary>
 /// Converts individual image files to WebP with SkiaSharp.
 /// </summary>
 public sealed class LibraryIngestImageConversionService
@@ -91,18 +54,18 @@ public sealed class LibraryIngestImageConversionService
         if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
         {
             return Task.FromResult(new ImageConversionResult(
-                Converted: false,
+                IsSuccess: false,
                 OriginalBytes: 0L,
                 ConvertedBytes: 0L,
-                IsAlreadyWebP: false,
-                FailureReason: "Source image does not exist.",
-                InfrastructureUnavailableFailure: false,
-                UnsupportedSource: false));
+                WasAlreadyWebP: false,
+                Error: "Source image does not exist.",
+                IsInfrastructureFailure: false,
+                ExceedsWebPLimit: false));
         }
 
         // Any exception below is turned into a failure result and never propagates, including the
         // throw when SKCodec.Create returns null. That path reports
-        // InfrastructureUnavailableFailure only if the exception chain says so.
+        // IsInfrastructureFailure only if the exception chain says so.
         try
         {
             var sourceInfo = new FileInfo(sourcePath);
@@ -124,13 +87,13 @@ public sealed class LibraryIngestImageConversionService
                 File.Copy(sourcePath, outputPath, overwrite: true);
                 var copiedBytes = new FileInfo(outputPath).Length;
                 return Task.FromResult(new ImageConversionResult(
-                    Converted: true,
+                    IsSuccess: true,
                     OriginalBytes: originalBytes,
                     ConvertedBytes: copiedBytes,
-                    IsAlreadyWebP: true,
-                    FailureReason: null,
-                    InfrastructureUnavailableFailure: false,
-                    UnsupportedSource: false));
+                    WasAlreadyWebP: true,
+                    Error: null,
+                    IsInfrastructureFailure: false,
+                    ExceedsWebPLimit: false));
             }
 
             // SKData must outlive the codec built on it. The using declarations dispose in reverse
@@ -148,40 +111,40 @@ public sealed class LibraryIngestImageConversionService
             if (ExceedsWebPDimensionLimit(codec.Info.Width, codec.Info.Height))
             {
                 return Task.FromResult(new ImageConversionResult(
-                    Converted: false,
+                    IsSuccess: false,
                     OriginalBytes: originalBytes,
                     ConvertedBytes: 0L,
-                    IsAlreadyWebP: false,
-                    FailureReason: $"Image is {codec.Info.Width}x{codec.Info.Height}; WebP cannot encode either " +
+                    WasAlreadyWebP: false,
+                    Error: $"Image is {codec.Info.Width}x{codec.Info.Height}; WebP cannot encode either " +
                         $"dimension beyond {MaxWebPDimension}px. Keeping the original image.",
-                    InfrastructureUnavailableFailure: false,
-                    UnsupportedSource: true));
+                    IsInfrastructureFailure: false,
+                    ExceedsWebPLimit: true));
             }
 
             using var bitmap = SKBitmap.Decode(codec);
             if (bitmap is null)
             {
                 return Task.FromResult(new ImageConversionResult(
-                    Converted: false,
+                    IsSuccess: false,
                     OriginalBytes: originalBytes,
                     ConvertedBytes: 0L,
-                    IsAlreadyWebP: false,
-                    FailureReason: "SkiaSharp could not decode the source image's pixel data.",
-                    InfrastructureUnavailableFailure: false,
-                    UnsupportedSource: false));
+                    WasAlreadyWebP: false,
+                    Error: "SkiaSharp could not decode the source image's pixel data.",
+                    IsInfrastructureFailure: false,
+                    ExceedsWebPLimit: false));
             }
 
             using var image = SKImage.FromBitmap(bitmap);
             if (image is null)
             {
                 return Task.FromResult(new ImageConversionResult(
-                    Converted: false,
+                    IsSuccess: false,
                     OriginalBytes: originalBytes,
                     ConvertedBytes: 0L,
-                    IsAlreadyWebP: false,
-                    FailureReason: "SkiaSharp could not build an image from the decoded bitmap.",
-                    InfrastructureUnavailableFailure: false,
-                    UnsupportedSource: false));
+                    WasAlreadyWebP: false,
+                    Error: "SkiaSharp could not build an image from the decoded bitmap.",
+                    IsInfrastructureFailure: false,
+                    ExceedsWebPLimit: false));
             }
 
             // Quality is clamped, so 150 becomes 100 and -5 becomes 0.
@@ -189,13 +152,13 @@ public sealed class LibraryIngestImageConversionService
             if (encoded is null)
             {
                 return Task.FromResult(new ImageConversionResult(
-                    Converted: false,
+                    IsSuccess: false,
                     OriginalBytes: originalBytes,
                     ConvertedBytes: 0L,
-                    IsAlreadyWebP: false,
-                    FailureReason: $"The WebP encoder rejected this {image.Width}x{image.Height} image.",
-                    InfrastructureUnavailableFailure: false,
-                    UnsupportedSource: false));
+                    WasAlreadyWebP: false,
+                    Error: $"The WebP encoder rejected this {image.Width}x{image.Height} image.",
+                    IsInfrastructureFailure: false,
+                    ExceedsWebPLimit: false));
             }
 
             // FileMode.Create truncates any existing output. The stream is closed before the size
@@ -207,26 +170,26 @@ public sealed class LibraryIngestImageConversionService
 
             var convertedBytes = new FileInfo(outputPath).Length;
             return Task.FromResult(new ImageConversionResult(
-                Converted: true,
+                IsSuccess: true,
                 OriginalBytes: originalBytes,
                 ConvertedBytes: convertedBytes,
-                IsAlreadyWebP: false,
-                FailureReason: null,
-                InfrastructureUnavailableFailure: false,
-                UnsupportedSource: false));
+                WasAlreadyWebP: false,
+                Error: null,
+                IsInfrastructureFailure: false,
+                ExceedsWebPLimit: false));
         }
         catch (Exception ex)
         {
             // OriginalBytes is reported as 0 here even if the source size was already read, so
             // byte totals from failed pages count nothing.
             return Task.FromResult(new ImageConversionResult(
-                Converted: false,
+                IsSuccess: false,
                 OriginalBytes: 0L,
                 ConvertedBytes: 0L,
-                IsAlreadyWebP: false,
-                FailureReason: ex.Message,
-                InfrastructureUnavailableFailure: IsInfrastructureUnavailable(ex),
-                UnsupportedSource: false));
+                WasAlreadyWebP: false,
+                Error: ex.Message,
+                IsInfrastructureFailure: IsInfrastructureUnavailable(ex),
+                ExceedsWebPLimit: false));
         }
     }
 

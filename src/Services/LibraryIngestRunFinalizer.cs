@@ -84,7 +84,7 @@ internal static class LibraryIngestRunFinalizer
         AppDbContext db,
         LibraryIngestImportRun run,
         string status,
-        string? errorMessage,
+        string? errorMessage = null,
         ServerStatusNotifier? notifier = null,
         SqliteDatabaseDiagnostics? diagnostics = null)
     {
@@ -116,7 +116,7 @@ internal static class LibraryIngestRunFinalizer
         AppDbContext db,
         LibraryIngestScanRun run,
         string status,
-        string? errorMessage,
+        string? errorMessage = null,
         ServerStatusNotifier? notifier = null,
         SqliteDatabaseDiagnostics? diagnostics = null)
     {
@@ -155,8 +155,8 @@ internal static class LibraryIngestRunFinalizer
         {
             // The 20-second timeout bounds how long finalizing a failed run can take.
             var probes = await diagnostics.ProbeAllAsync(
-                includePragmaCheck: true,
-                timeout: TimeSpan.FromSeconds(20));
+                deep: true,
+                budgetPerDatabase: TimeSpan.FromSeconds(20));
 
             return SqliteDatabaseDiagnostics.SummarizeForAdmin(probes);
         }
@@ -201,8 +201,8 @@ internal static class LibraryIngestRunFinalizer
 
         var fields = new List<DiscordWebhookService.ServerMessageField>
         {
-            new("Run", $"#{runId}", InlineField: true),
-            new("Trigger", string.IsNullOrWhiteSpace(trigger) ? "manual" : trigger, InlineField: true)
+            new("Run", $"#{runId}", Inline: true),
+            new("Trigger", string.IsNullOrWhiteSpace(trigger) ? "manual" : trigger, Inline: true)
         };
 
         // The verdict gets its own field rather than being folded into the detail, so it
@@ -210,15 +210,14 @@ internal static class LibraryIngestRunFinalizer
         if (!string.IsNullOrWhiteSpace(databaseVerdict))
         {
             // Capped at 900 characters so it fits the limit for a single embed field.
-            fields.Add(new("Database check", Truncate(databaseVerdict.Trim(), 900), InlineField: true));
+            fields.Add(new("Database check", Truncate(databaseVerdict.Trim(), 900), Inline: true));
         }
 
         await notifier.NotifyAsync(
             "Library ingest " + operation + " failed",
             detail,
             true,
-            fields,
-            forceInstantPush: true);
+            fields);
     }
 
     private static string Truncate(string value, int max)

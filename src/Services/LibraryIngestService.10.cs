@@ -11,13 +11,8 @@ namespace KavitaDiscordWeb.Services;
 
 public partial class LibraryIngestService
 {
-    private sealed partial record StagingDiagnostics(
-        IngestParserDiagnostics Diagnostics,
-        IReadOnlyList<string> EmbeddedArchiveNames);
-
     /// <summary>
-    /// Counts for one scan pass, one per outcome. ErrorMessage is a non-nullable string, so a
-    /// result always carries a message value.
+    /// Counts for one scan pass, one per outcome. ErrorMessage stays null when nothing failed.
     /// </summary>
     public sealed record LibraryIngestScanResult(
         int DiscoveryCount,
@@ -26,7 +21,7 @@ public partial class LibraryIngestService
         int ImportedCount,
         int BlockedCount,
         int FailedCount,
-        string ErrorMessage);
+        string? ErrorMessage = null);
 
     /// <summary>
     /// Pairs the numeric LibraryType with a display label, the same pair IngestFolderSettingsItem
@@ -59,17 +54,4 @@ public partial class LibraryIngestService
         string LastScanStatus,
         string LastScanMessage,
         string EffectivePath);
-
-    public sealed partial record IngestFolderMappingInput(
-        int? Id,
-        int LibraryId,
-        string SourcePath,
-        string LocalPath,
-        string CompletedFolderPath,
-        string SkippedFolderPath,
-        string ConflictFolderPath,
-        string OnlineMarkerFileName,
-        bool IsEnabled,
-        bool AllowCreateNewSeriesFolders,
-        string NamingMode);
 }

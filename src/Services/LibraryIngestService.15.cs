@@ -1,5 +1,4 @@
 using KavitaDiscordWeb.Data;
-using KavitaDiscordWeb.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 using SkiaSharp;
 
@@ -32,33 +31,6 @@ public partial class LibraryIngestService
         int? MatchedKavitaSeriesId
     );
 
-    /// <summary>
-    /// This is one folder row in the worklist, with its counts per status.
-    /// </summary>
-    public sealed record IngestFolderGroup(
-        int MappingId,
-        int LibraryId,
-        string LibraryName,
-        string SourcePath,
-        string GroupKey,
-        string DisplayName,
-        string GroupKind,
-        string TopFolder,
-        int TotalCount,
-        int MatchedCount,
-        int PendingCount,
-        int BlockedCount,
-        int FailedCount,
-        int ImportedCount,
-        int DistinctParsedTitleCount,
-        bool IsMixed,
-        string? ResolvedSeriesName,
-        string? DestinationRelativePath,
-        bool RequiresNewSeriesFolder,
-        bool HasSavedFolderMap,
-        string? SavedFolderSeriesName,
-        int? KavitaSeriesId);
-
     public sealed record IngestFolderWorklistPage(
         IReadOnlyList<IngestFolderGroup> Groups,
         IReadOnlyList<IngestLibraryOption> Libraries,
@@ -79,7 +51,7 @@ public partial class LibraryIngestService
         public int TotalPages => Math.Max(1, (int)Math.Ceiling(TotalFolderCount / (double)PageSize));
     }
 
-    private sealed record MappingMatchResult(
+    private sealed partial record MappingMatchResult(
         int MatchedCount,
         int PendingCount,
         int BlockedCount,

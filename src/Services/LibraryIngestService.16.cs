@@ -21,57 +21,6 @@ public partial class LibraryIngestService
         int MalId);
 
     /// <summary>
-    /// One flat row per ingest item. Parsed fields and the embedded-entry JSON are kept as strings,
-    /// and record equality compares every member, timestamps included.
-    /// </summary>
-    private sealed record IngestBrowseRowData(
-        int ItemId,
-        int LibraryIngestFolderMappingId,
-        int LibraryId,
-        string SourcePath,
-        string FileName,
-        string RelativePath,
-        string FullPath,
-        string ParsedTitle,
-        string NormalizedParsedTitle,
-        string ParsedVolume,
-        string ParsedChapter,
-        string ParsedChapterEnd,
-        string ParsedDecimal,
-        string ParsedPart,
-        string ParsedVersion,
-        string ParsedKind,
-        string ParsedChapterTitle,
-        string ParsedVolumeTitle,
-        string ParsedYear,
-        string ParsedGroup,
-        string ParsedFlags,
-        bool IsOneShot,
-        string Status,
-        int? MatchedKavitaSeriesId,
-        string MatchedKavitaSeriesName,
-        bool HasMangaBakaMatch,
-        int? MangaBakaSeriesId,
-        string MangaBakaTitle,
-        string MangaBakaStatus,
-        string MatchMethod,
-        string MatchConfidence,
-        bool RequiresNewSeriesFolder,
-        string ProposedSeriesName,
-        string ProposedFileName,
-        string DestinationRelativePath,
-        string DestinationFullPath,
-        bool IsContainerArchive,
-        int? EmbeddedFileCount,
-        string EmbeddedEntryNamesJson,
-        string EmbeddedParseOverridesJson,
-        DateTime? MatchedAtUtc,
-        DateTime? ImportedAtUtc,
-        DateTime LastSeenAtUtc,
-        DateTime LastScannedAtUtc,
-        string FailureMessage);
-
-    /// <summary>
     /// Outcome of matching one item. It carries status, series ids, destination paths and a message
     /// together so they can be applied as a unit.
     /// </summary>

@@ -4,60 +4,6 @@ namespace KavitaDiscordWeb.Services;
 
 public partial class LibraryIngestService
 {
-    private sealed partial record ResolvedLibraryMatchContext
-    {
-        public IReadOnlyList<KavitaSeriesCandidate> SeriesCandidates
-        {
-            get => ion;
-            init => ion = value;
-        }
-
-        /// <summary>
-        /// Each key maps to a list because several candidates can share one lookup key.
-        /// </summary>
-        public IReadOnlyDictionary<string, IReadOnlyList<KavitaSeriesCandidate>> SeriesCandidatesByName
-        {
-            get => ioo;
-            init => ioo = value;
-        }
-
-        public IReadOnlyDictionary<int, IReadOnlyList<KavitaSeriesCandidate>> SeriesCandidatesByMangaBakaId
-        {
-            get => iop;
-            init => iop = value;
-        }
-
-        public IReadOnlyList<InventoryDestinationCandidate> InventoryCandidates
-        {
-            get => ioq;
-            init => ioq = value;
-        }
-
-        public IReadOnlyDictionary<string, IReadOnlyList<InventoryDestinationCandidate>> InventoryCandidatesByName
-        {
-            get => ior;
-            init => ior = value;
-        }
-
-        public IReadOnlyDictionary<int, IReadOnlyList<InventoryDestinationCandidate>> InventoryCandidatesByMangaBakaId
-        {
-            get => ios;
-            init => ios = value;
-        }
-
-        public IReadOnlyDictionary<string, LibraryIngestTitleAlias> AliasesByNormalizedTitle
-        {
-            get => iot;
-            init => iot = value;
-        }
-
-        public IReadOnlyDictionary<(int, string), LibraryIngestFolderSeriesMap> FolderSeriesMapByKey
-        {
-            get => iou;
-            init => iou = value;
-        }
-    }
-
     private sealed record InventoryDestinationCandidate(
         int Id,
         int LibraryId,

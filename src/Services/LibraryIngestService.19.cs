@@ -16,7 +16,7 @@ public partial class LibraryIngestService
         public const string Destination = "destination";
     }
 
-    public async Task<(LibraryIngestItem Item, IReadOnlyList<InventoryDestinationCandidate> DestinationCandidates)> GetIngestItemDetailsAsync(
+    private async Task<(LibraryIngestItem Item, IReadOnlyList<InventoryDestinationCandidate> DestinationCandidates)> GetIngestItemDetailsAsync(
         int ingestItemId,
         CancellationToken cancellationToken = default)
     {

@@ -33,7 +33,7 @@ namespace KavitaDiscordWeb.Services
             // MaxAsync is skipped when nothing is active, so an empty library reports a null scan
             // time.
             var lastScannedAtUtc = activeCount == 0
-                ? null
+                ? (DateTime?)null
                 : await baseQuery.MaxAsync(row => row.LastScannedAtUtc, cancellationToken);
             var normalizedTerm = term?.Trim();
             var query = baseQuery;

@@ -86,23 +86,6 @@ return new IngestFolderGroup(
   commonMatchedSeriesId);
 }
 
-private async Task<Dictionary<int, IngestLibraryOption>> GetLibrariesByIdAsync(
-  IEnumerable<int> libraryIds,
-  CancellationToken cancellationToken)
-{
-var distinctIds = libraryIds.Distinct().ToArray();
-// Avoids calling the metadata service when there is nothing to look up.
-if (distinctIds.Length == 0)
-{
-  return [];
-}
-
-var options = await _mangaBakaMetadataService.GetAvailableLibrariesAsync(cancellationToken);
-return options
-  .Where(option => distinctIds.Contains(option.LibraryId))
-  .ToDictionary(option => option.LibraryId, option => option);
-}
-
 private static IQueryable<LibraryIngestItem> ApplyBrowseFilters(
   IQueryable<LibraryIngestItem> query,
   int? libraryId,
@@ -181,78 +164,6 @@ return
   (includeBlocked && status == "blocked") ||
   (includeFailed && status == "failed") ||
   (includeImported && status == "imported");
-}
-
-/// <summary>
-/// Returns (null, empty) rather than throwing when the row is missing, so callers must check Item
-/// for null before using it.
-/// </summary>
-private async Task<(LibraryIngestItem Item, IReadOnlyList<InventoryDestinationCandidate> Candidates)> LoadSuggestionContextAsync(int ingestItemId, CancellationToken cancellationToken)
-{
-LibraryIngestItem? item = await _appContext.LibraryIngestItems
-  .Include(current => current.LibraryIngestFolderMapping)
-  .FirstOrDefaultAsync(current => current.Id == ingestItemId, cancellationToken);
-
-if (item is null)
-{
-  return (null!, []);
-}
-
-LibraryIngestFolderMapping mapping = item.LibraryIngestFolderMapping;
-Dictionary<int, IngestLibraryOption> libraries = await GetLibrariesByIdAsync([mapping.LibraryId], cancellationToken);
-MangaBakaMetadataService.SeriesMetadataLookupItem metadataLookupItem = BuildMangaBakaLookupItem(
-item.Id,
-item,
-mapping,
-null,
-null);
-// Both catalogue calls are skipped when there is no normalized title, leaving both dictionaries
-// empty and the candidate list empty.
-Dictionary<int, MangaBakaMetadataService.SeriesMetadataMatch> metadataMatches = item.NormalizedParsedTitle is null
-? []
-: await _mangaBakaMetadataService.FindMatchesAsync([metadataLookupItem], cancellationToken);
-Dictionary<int, MangaBakaMetadataService.SeriesMetadataOption> metadataOptionsByIngestItemId = item.NormalizedParsedTitle is null
-? []
-: await _mangaBakaMetadataService.FindMetadataOptionsAsync(
-  [metadataLookupItem],
-  new MangaBakaMetadataService.SeriesMetadataOptionsQuery(mapping.LibraryId, CurrentPage: 1, PageSize: 1),
-  cancellationToken);
-
-string currentTitle = !string.IsNullOrWhiteSpace(item.ParsedTitle)
-? item.ParsedTitle!
-: Path.GetFileNameWithoutExtension(item.FileName);
-metadataMatches.TryGetValue(item.Id, out MangaBakaMetadataService.SeriesMetadataMatch? metadataMatch);
-metadataOptionsByIngestItemId.TryGetValue(item.Id, out MangaBakaMetadataService.SeriesMetadataOption? metadataOption);
-List<KavitaSeriesCandidate> candidates = [];
-// A candidate is added only when the option has a series id and its library is among those loaded
-// for this mapping's library.
-if (metadataOption?.SeriesId is int kavitaSeriesId &&
-libraries.TryGetValue(metadataOption.LibraryId, out IngestLibraryOption? option))
-{
-candidates.Add(new KavitaSeriesCandidate(
-  kavitaSeriesId,
-  metadataOption.KavitaSeriesName,
-  Math.Round(Math.Max(
-    CalculateNameConfidence(metadataOption.KavitaSeriesName, currentTitle),
-    CalculateNameListConfidence(metadataOption.AlternativeNames, currentTitle)), 4),
-  option));
-}
-
-IReadOnlyList<InventoryDestinationCandidate> inventoryCandidates = metadataOption?.SeriesId is null
-? []
-: await LoadInventoryDestinationCandidatesAsync([metadataOption.SeriesId.Value], cancellationToken);
-IReadOnlyList<InventoryDestinationCandidate> candidateViews = [
-.. candidates.Select(candidate => new InventoryDestinationCandidate(
-  candidate.Series.Id,
-  candidate.Series.Name,
-  candidate.Option.LibraryName,
-  candidate.Confidence,
-  candidate.Series.Name,
-  candidate.Series.Id)),
-.. BuildFallbackDestinationCandidates(inventoryCandidates, candidates)
-];
-
-return (item, candidateViews);
 }
 
 /// <summary>
@@ -380,7 +291,7 @@ private MatchResolution? TryCreateExistingSeriesResolution(LibraryIngestFolderMa
   {
     return CreateInventoryResolution(
     inventoryCandidateMatches[0],
-    matchedMangaBakaRecordId: null,
+    mangaBakaMatch: null,
     AdminOverrideMatchMethod,
     AdminAliasSource);
   }
@@ -388,7 +299,7 @@ private MatchResolution? TryCreateExistingSeriesResolution(LibraryIngestFolderMa
   KavitaSeriesCandidate? savedSeries = context.SeriesCandidates.FirstOrDefault(candidate => candidate.Series.Id == kavitaSeriesId);
   return savedSeries is null
   ? null
-  : CreateSeriesResolution(mapping, savedSeries, matchedMangaBakaRecordId: null, matchMethod: AdminOverrideMatchMethod, alias: AdminAliasSource);
+  : CreateSeriesResolution(mapping, savedSeries, mangaBakaMatch: null, matchMethod: AdminOverrideMatchMethod, matchConfidence: AdminAliasSource);
 }
 
 /// <summary>
@@ -422,7 +333,7 @@ if (folderMap.KavitaSeriesId is int kavitaSeriesId)
 // the folder's name.
 item.ParsedTitle = folderMap.SeriesName;
 item.NormalizedParsedTitle = NormalizeLookupName(folderMap.SeriesName);
-return CreateNewSeriesResolution(mapping, context, matchedMangaBakaRecordId: null, proposedSeriesName: folderMap.SeriesName, alias: AdminAliasSource);
+return CreateNewSeriesResolution(mapping, context, mangaBakaMatch: null, proposedSeriesName: folderMap.SeriesName, matchConfidence: AdminAliasSource);
 }
 
 /// <summary>

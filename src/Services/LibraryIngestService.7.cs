@@ -114,13 +114,13 @@ namespace KavitaDiscordWeb.Services
                     // dominates. The method label records which of the two reasons applied, so the
                     // review UI can tell them apart.
                     var confidentlyResolved =
-                        IngestCollisionRanker.TryPickConfidentWinner(matchingMangaBakaMatches, IsExistingInLibrary);
+                        IngestCollisionRanker.TryPickConfidentWinner(matchingMangaBakaMatches, id => IsExistingInLibrary(context, id));
 
                     if (confidentlyResolved != null)
                     {
                         var rankedMatch = confidentlyResolved with
                         {
-                            MatchMethod = $"{methodPrefix} (auto-picked, {(IsExistingInLibrary(confidentlyResolved.Id) ? "already in your library" : "dominant match")})"
+                            MatchMethod = $"{methodPrefix} (auto-picked, {(IsExistingInLibrary(context, confidentlyResolved.Id) ? "already in your library" : "dominant match")})"
                         };
                         ApplyDictionaryParse(item, rankedMatch.Title);
                         return ResolveMangaBakaMatch(item, mapping, context, rankedMatch);
@@ -544,7 +544,7 @@ namespace KavitaDiscordWeb.Services
             return changedCount;
         }
 
-        private static void ApplyResolution(LibraryIngestItem item, MatchResolution resolution, DateTime? matchedAtUtc)
+        private static void ApplyResolution(LibraryIngestItem item, MatchResolution resolution, DateTime? matchedAtUtc = null)
         {
             item.Status = resolution.Status;
             item.MatchedKavitaSeriesId = resolution.KavitaSeriesId;

@@ -68,7 +68,7 @@ public partial class LibraryIngestService
                 name,
                 seriesName,
                 "clean",
-                overrideValue: null);
+                parseOverride: null);
             return !string.IsNullOrWhiteSpace(naming.Volume)
                    || !string.IsNullOrWhiteSpace(naming.Chapter);
         });
@@ -439,13 +439,15 @@ public partial class LibraryIngestService
 
             // The with-copy keeps the first voting name's diagnostics intact before its fields are
             // overwritten for the container row.
-            var fallback = votingEmbedded with { };
-            fallback.CandidateSource = "container";
-            fallback.Strategy = "container-archive";
-            fallback.Decision =
-                $"Container archive: the {embeddedArchiveNames.Count} embedded file name(s) did not agree "
-                + "on a series and the container's own name yielded no title, so this needs review.";
-            fallback.ParsedKind = "unknown";
+            var fallback = votingEmbedded with
+            {
+                CandidateSource = "container",
+                Strategy = "container-archive",
+                Decision =
+                    $"Container archive: the {embeddedArchiveNames.Count} embedded file name(s) did not agree "
+                    + "on a series and the container's own name yielded no title, so this needs review.",
+                ParsedKind = "unknown"
+            };
             return fallback;
         }
 
