@@ -149,6 +149,10 @@ builder.Services.AddScoped<NotificationGroupService>();
 builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
+builder.Services.AddSingleton<BookmarkImageService>();
+builder.Services.AddSingleton<BookmarkNoteMarkdownService>();
+builder.Services.AddScoped<SeriesReadProgressService>();
+builder.Services.AddScoped<SeriesReaderPresenceService>();
 
 // Achievements.
 
@@ -159,6 +163,8 @@ if (appDatabaseSafe)
 {
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();
+    // MangaBaka metadata.
+    builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
