@@ -5,6 +5,7 @@ using KavitaDiscordWeb.Middleware;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
 using KavitaDiscordWeb.Services.Auth;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Backups;
 using KavitaDiscordWeb.Services.Changelog;
 using KavitaDiscordWeb.Services.Notifications;
@@ -125,6 +126,10 @@ builder.Services.AddScoped<PublicProfileService>();
 builder.Services.AddScoped<NotificationRouter>();
 
 // Background jobs and their schedules.
+builder.Services.AddSingleton<CronScheduleService>();
+builder.Services.AddSingleton<BackgroundJobExecutionStore>();
+builder.Services.AddSingleton<BackgroundJobSingleFlight>();
+builder.Services.AddSingleton<BackgroundJobQueue>();
 
 // MangaBaka metadata.
 
@@ -143,6 +148,10 @@ builder.Services.AddScoped<NotificationRouter>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Background jobs and their schedules. Each job is registered as a monitored hosted service
+    // and as an IBackgroundJob, so /Server/Cron lists it and the queue runner can run it.
+    builder.Services.AddMonitoredHostedService<BackgroundJobQueueRunner>("Background Job Queue");
+    builder.Services.AddHostedService<BackgroundJobCoordinator>();
 }
 
 var app = builder.Build();

@@ -9,4 +9,4 @@ namespace KavitaDiscordWeb.Services.BackgroundJobs;
 /// <param name="Trigger">
 /// What kind of run this is.
 /// </param>
-public sealed record BackgroundJobRunContext(int? TriggeredByUserId, BackgroundJobTrigger Trigger);
+public sealed record BackgroundJobRunContext(int? TriggeredByUserId = null, BackgroundJobTrigger Trigger = BackgroundJobTrigger.Scheduled);
