@@ -134,6 +134,8 @@ builder.Services.AddSingleton<BackgroundJobQueue>();
 // MangaBaka metadata.
 
 // Comic metadata sources.
+builder.Services.AddScoped<LibraryProviderSelectionService>();
+builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 
 // Users, sign-in and personal settings.
 
@@ -152,6 +154,9 @@ if (appDatabaseSafe)
     // and as an IBackgroundJob, so /Server/Cron lists it and the queue runner can run it.
     builder.Services.AddMonitoredHostedService<BackgroundJobQueueRunner>("Background Job Queue");
     builder.Services.AddHostedService<BackgroundJobCoordinator>();
+
+    // Library ingest and inventory.
+    builder.Services.AddHostedService<StartupRunReconcilerService>();
 }
 
 var app = builder.Build();
