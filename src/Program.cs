@@ -132,6 +132,15 @@ builder.Services.AddSingleton<BackgroundJobSingleFlight>();
 builder.Services.AddSingleton<BackgroundJobQueue>();
 
 // MangaBaka metadata.
+builder.Services.AddHttpClient("mangabaka", (provider, client) => client.DefaultRequestHeaders.UserAgent.ParseAdd(
+    provider.GetRequiredService<AppVersionService>().BuildUserAgent("Marginalia")));
+builder.Services.AddScoped<LibraryTitleLanguageService>();
+builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBakaMetadataService>(
+    provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
+builder.Services.AddScoped<SeriesMetadataCacheService>();
+builder.Services.AddScoped<SeriesMangaBakaResolver>();
+builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
+builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 
 // Comic metadata sources.
 builder.Services.AddScoped<LibraryProviderSelectionService>();
