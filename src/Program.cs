@@ -149,6 +149,9 @@ builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 // Users, sign-in and personal settings.
 
 // Discord notifications.
+builder.Services.AddScoped<NotificationBaselineService>();
+builder.Services.AddScoped<NotificationGroupService>();
+builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
 
@@ -163,6 +166,9 @@ if (appDatabaseSafe)
     // and as an IBackgroundJob, so /Server/Cron lists it and the queue runner can run it.
     builder.Services.AddMonitoredHostedService<BackgroundJobQueueRunner>("Background Job Queue");
     builder.Services.AddHostedService<BackgroundJobCoordinator>();
+
+    // Discord notifications.
+    builder.Services.AddHostedService<NotificationBaselineStartupService>();
 
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
