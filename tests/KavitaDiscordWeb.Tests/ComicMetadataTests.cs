@@ -1,3 +1,4 @@
+using System.Net;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
 using KavitaDiscordWeb.Services.MetadataProviders;
@@ -116,5 +117,45 @@ public class ComicMetadataTests
             Assert.Contains("No file was found", (await gcd.ValidateDatabasePathAsync(text + ".missing")).ErrorMessage);
             return 0;
         });
+    }
+
+    [Fact]
+    public async Task SeriesEditPinsForcesNoMatchAndResetsForEachProviderForAdminsOnly()
+    {
+        using var factory = new AppFactory();
+        await WithComicDumpsAsync(factory);
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
+        var admin = await factory.AdminAsync();
+
+        async Task<string> PostAsync(int id, string handler, params (string, string)[] fields)
+        {
+            var response = await admin.PostFormAsync($"/SeriesEdit?handler={handler}", $"/SeriesEdit?id={id}", [("Id", id.ToString()), .. fields]);
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            return await admin.GetStringAsync($"/SeriesEdit?id={id}");
+        }
+
+        async Task CheckAsync(int id, string kind, string field, string pinId, string pinned, string automatic, string none)
+        {
+            Assert.Contains(automatic, await admin.GetStringAsync($"/SeriesEdit?id={id}"));
+            Assert.Contains(pinned, await PostAsync(id, $"Set{kind}Override", (field, pinId)));
+            Assert.Contains(pinned, await admin.GetStringAsync($"/SeriesEdit?id={id}"));
+            Assert.Contains(none, await PostAsync(id, $"Clear{kind}Override"));
+            Assert.Contains(automatic, await PostAsync(id, $"Reset{kind}Override"));
+        }
+
+        await CheckAsync(102, "Comic", "OverrideComicsOrgSeriesId", "9005", "#9005 Night Ferry", "#9004 Night Ferry", "No Comics.org match.");
+        await CheckAsync(1, "", "OverrideMangaBakaSeriesId", "102", "#102 Paper Moons", "No MangaBaka match.", "NoMatch");
+        await factory.WithScopeAsync(async provider =>
+        {
+            await provider.GetRequiredService<LibraryProviderSelectionService>().SetSelectionAsync(2, 1, MetadataProvider.CvDump, 1);
+            return 0;
+        });
+        Assert.Contains("<td>7004</td>", await admin.GetStringAsync("/SeriesEdit?id=101"));
+        await CheckAsync(101, "Cv", "OverrideCvDumpVolumeId", "7004", "#7004 Copper Sky", "No ComicVine match.", "forced to no match");
+
+        await factory.SetSettingAsync(ApplicationSetting.AppBaseUrlKey, "http://127.0.0.1:5000/");
+        await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
+        var reader = await factory.ReaderAsync();
+        Assert.Contains("AccessDenied", (await reader.GetAsync("/SeriesEdit?id=1")).Headers.Location?.OriginalString);
     }
 }
