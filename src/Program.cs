@@ -162,6 +162,13 @@ builder.Services.AddScoped<SeriesReaderPresenceService>();
 // Achievements.
 
 // Library ingest and inventory.
+builder.Services.AddSingleton<LibraryIngestLockService>();
+builder.Services.AddSingleton<LibraryIngestJobCoordinator>();
+builder.Services.AddSingleton<LibraryIngestArchiveService>();
+builder.Services.AddSingleton<LibraryIngestImageConversionService>();
+builder.Services.AddSingleton<LibraryIngestVolumeMonitor>();
+builder.Services.AddScoped<LibraryIngestService>();
+builder.Services.AddScoped<LibraryIngestImportService>();
 
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
@@ -179,6 +186,11 @@ if (appDatabaseSafe)
 
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
+    builder.Services.AddMonitoredHostedService<LibraryIngestJobRunnerService>("Library ingest job runner");
+    builder.Services.AddMonitoredHostedService<LibraryIngestScanBackgroundService>("Library ingest scan");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestScanBackgroundService>());
+    builder.Services.AddMonitoredHostedService<LibraryIngestImportBackgroundService>("Library ingest import");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestImportBackgroundService>());
 }
 
 var app = builder.Build();

@@ -88,7 +88,7 @@ public sealed record IngestJob(
     IngestOperationKind Kind,
     int? StartedByUserId,
     string Trigger,
-    int? MappingId,
+    int? MappingId = null,
     TaskCompletionSource<IngestJobCompletion>? Completion = null);
 
 public sealed record IngestJobCompletion(bool Succeeded, string Message);
