@@ -178,6 +178,7 @@ builder.Services.AddSingleton<LibraryIngestImageConversionService>();
 builder.Services.AddSingleton<LibraryIngestVolumeMonitor>();
 builder.Services.AddScoped<LibraryIngestService>();
 builder.Services.AddScoped<LibraryIngestImportService>();
+builder.Services.AddScoped<LibraryInventoryScanService>();
 
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)

@@ -119,7 +119,7 @@ public partial class LibraryInventoryScanService
 
         foreach (var candidate in orderedCandidates)
         {
-            var localPath = candidate.NormalizedPath;
+            var localPath = TranslateSeriesPathToLocal(candidate.NormalizedPath, scanTarget.KavitaRootPath, mountRootPath) ?? candidate.NormalizedPath;
             var relPath = Path.GetRelativePath(mountRootPath, localPath);
             // GetRelativePath gives "." when the series folder is the mount root itself.
             if (string.IsNullOrWhiteSpace(relPath) || relPath == ".")
