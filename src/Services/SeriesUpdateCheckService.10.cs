@@ -318,4 +318,25 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
             "Series update check cycle completed: {SeriesChecked} series checked, {UpdatesFound} with new content, {UpdateDigestsSent} update digests sent, {ThresholdNotificationsSent} threshold alerts sent, {StatusNotificationsSent} status alerts sent",
             seriesChecked, updatesFound, notificationsSent, thresholdAlertsSent, statusAlertsSent);
     }
+
+    private static Task<Dictionary<int, int>> ResolveSeriesLibraryMapAsync(
+        KavitaDbContext kavitaContext,
+        IReadOnlyCollection<int> seriesIds,
+        CancellationToken cancellationToken)
+        => kavitaContext.Series.AsNoTracking()
+            .Where(series => seriesIds.Contains(series.Id))
+            .ToDictionaryAsync(series => series.Id, series => series.LibraryId, cancellationToken);
+
+    /// <summary>
+    /// Display names by series id, falling back through the original and localized names.
+    /// </summary>
+    private static async Task<Dictionary<int, string>> LoadSeriesNamesAsync(
+        KavitaDbContext kavitaContext,
+        IReadOnlyCollection<int> seriesIds,
+        CancellationToken cancellationToken)
+        => (await kavitaContext.Series.AsNoTracking()
+                .Where(series => seriesIds.Contains(series.Id))
+                .Select(series => new { series.Id, series.Name, series.OriginalName, series.LocalizedName })
+                .ToListAsync(cancellationToken))
+            .ToDictionary(series => series.Id, series => series.Name ?? series.OriginalName ?? series.LocalizedName ?? $"Series {series.Id}");
 }

@@ -64,7 +64,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJob
             // On a full rescan the stored marks are ignored as a baseline; otherwise the stored
             // maximum is a lower bound, because the floored queries only see IDs above the floor
             // and omit libraries with nothing newer.
-            var baseline = scan.IsFullRescan ? null : stored.GetValueOrDefault(libraryId);
+            var baseline = scan.FullRescan ? null : stored.GetValueOrDefault(libraryId);
             // Example: stored LastMaxSeriesId 120 and no series above the floor gives max(0, 120)
             // = 120, which matches the mark and counts as unchanged.
             var maxSeriesId = Math.Max(seriesMaxima.GetValueOrDefault(libraryId), baseline?.LastMaxSeriesId ?? 0);

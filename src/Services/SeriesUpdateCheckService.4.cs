@@ -30,9 +30,24 @@ public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJob
         /// </summary>
         public int[] Settled(IEnumerable<int> libraryIds) =>
             libraryIds.Where(SettledLibraryIds.Contains).ToArray();
+
+        public bool IsSettled(int libraryId) => SettledLibraryIds.Contains(libraryId);
     }
 
-    private sealed record MaximaScan(int SeriesFloor, int FileFloor, bool IsFullRescan);
+    private sealed record MaximaScan(int SeriesFloor, int FileFloor, bool FullRescan);
 
     private sealed partial record FloorSlice;
+
+    /// <summary>
+    /// A watched series is checked only in a library its reader may open; a reader with no entry
+    /// has no access at all.
+    /// </summary>
+    private static class SeriesLibraryAccessGuard
+    {
+        public static bool IsAuthorizedLibrary(int libraryId, HashSet<int>? accessibleLibraryIds) =>
+            accessibleLibraryIds?.Contains(libraryId) == true;
+
+        public static bool IsDeniedLibrary(int libraryId, HashSet<int>? accessibleLibraryIds) =>
+            !IsAuthorizedLibrary(libraryId, accessibleLibraryIds);
+    }
 }

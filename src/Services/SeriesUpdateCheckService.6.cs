@@ -8,14 +8,14 @@ namespace KavitaDiscordWeb.Services;
 
 public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJob
 {
-    private async Task CheckForNewChapters(
+    private async Task BroadcastNewChaptersAsync(
         KavitaDbContext kavitaContext,
         AppDbContext appContext,
-        ScanSummaryService scanSummaryService,
         DiscordWebhookService webhookService,
-        LibrarySettleState settleState,
-        SeriesLinkBuilder seriesLinks,
+        ScanSummaryService scanSummaryService,
         IReadOnlyList<NotificationRouter.GroupDestination> destinations,
+        SeriesLinkBuilder seriesLinks,
+        LibrarySettleState settleState,
         CancellationToken cancellationToken)
     {
         // With no destinations there is nothing to baseline or announce, so the database isn't
@@ -53,7 +53,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
 
                 // Only settled libraries are counted. Unsettled ones get no detection floor this
                 // tick, and their IDs are left out of the marker advance below.
-                var libraries = destination.Libraries.Where(library => settleState.IsSettled(library)).ToList();
+                var libraries = destination.Libraries.Where(library => settleState.IsSettled(library.LibraryId)).ToList();
                 if (libraries.Count == 0) continue; // fail closed: nothing audible to announce
 
                 var libraryIds = libraries.Select(library => library.LibraryId).ToArray();
@@ -89,7 +89,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                                 series => series.Id,
                                 (seriesId, series) => series.Id)
                             .GroupBy(seriesId => seriesId)
-                            .Select(seriesGroup => new SeriesFileCount { SeriesId = seriesGroup.Key, Count = seriesGroup.Count() })
+                            .Select(seriesGroup => new SeriesFileCount(seriesGroup.Key, seriesGroup.Count()))
                             .ToListAsync(cancellationToken),
                         cancellationToken);
 
@@ -112,23 +112,18 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                     continue;
                 }
 
-                // Enrich every changed series (title + cover poster path) —
+                // Enrich every changed series (title, library and cover) —
                 // these rows feed both the summary row and the Discord embed.
                 var seriesIds = summaries.Select(item => item.SeriesId).ToList();
                 var seriesNamesById = await ExecuteWithRetryAsync(
-                    () => seriesLinks.GetSeriesLinksAsync(seriesIds, cancellationToken),
+                    () => LoadSeriesNamesAsync(kavitaContext, seriesIds, cancellationToken),
                     cancellationToken);
 
+                // A series missing from the name lookup keeps its place in the summary under a
+                // "Series 42" style name rather than being dropped.
                 var summaryInputs = summaries
-                    .Select(item =>
-                    {
-                        // If the series has no link, TryGetValue leaves link at its default, and
-                        // the summary carries that default title and cover path rather than being
-                        // dropped.
-                        seriesNamesById.TryGetValue(item.SeriesId, out var link);
-                        return new ScanSummaryService.SeriesUpdateSummaryInput(
-                            item.SeriesId, link.Title, item.NewFileCount, link.CoverPosterPath);
-                    })
+                    .Select(item => new ScanSummaryService.SeriesUpdateSummaryInput(
+                        item.SeriesId, seriesNamesById.GetValueOrDefault(item.SeriesId, $"Series {item.SeriesId}"), item.NewFileCount))
                     .ToList();
 
                 _logger.LogInformation(
@@ -144,9 +139,18 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                 // intact, so the same chapters are picked up again next tick instead of being skipped forever.
                 await AdvanceGroupMangaFileBoundariesAsync(appContext, group.Id, libraryIds, settleState, cancellationToken);
 
+                var details = await LoadSeriesEmbedDetailsAsync(
+                    seriesIds,
+                    summaryInputs.Count <= DiscordWebhookService.MaxEmbedsPerMessage,
+                    kavitaContext,
+                    _serviceProvider.GetRequiredService<KavitaPathProvider>(),
+                    cancellationToken);
                 var digestItems = summaryInputs
                     .Select(input => new DiscordWebhookService.SeriesUpdateDigestItem(
-                        input.Name, input.NewFileCount, input.SeriesId, input.CoverPosterPath))
+                        input.SeriesName,
+                        input.NewFileCount,
+                        details.GetValueOrDefault(input.SeriesId)?.Cover,
+                        seriesLinks.Build(details.GetValueOrDefault(input.SeriesId)?.LibraryId, input.SeriesId)))
                     .ToList();
 
                 // The digest goes out after the markers have advanced, so a failed send is only

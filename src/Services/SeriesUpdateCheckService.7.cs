@@ -8,13 +8,13 @@ namespace KavitaDiscordWeb.Services;
 
 public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJobs.IBackgroundJob
 {
-    private async Task AnnounceNewSeriesGroupsAsync(
+    private async Task BroadcastNewSeriesAsync(
         KavitaDbContext kavitaContext,
         AppDbContext appContext,
+        DiscordWebhookService webhookService,
+        ScanSummaryService scanSummaryService,
         IReadOnlyList<NotificationRouter.GroupDestination> destinations,
         LibrarySettleState settleState,
-        ScanSummaryService scanSummaryService,
-        DiscordWebhookService webhookService,
         CancellationToken cancellationToken)
     {
         if (destinations.Count == 0)

@@ -11,15 +11,15 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
     /// <summary>
     /// Checks for new chapter UPDATES for users with NewChapters notification scope
     /// </summary>
-    private async Task CheckNewChaptersPerUserAsync(
+    private async Task CheckForNewChaptersAsync(
         KavitaDbContext kavitaContext,
-        SeriesLinkBuilder seriesLinks,
         AppDbContext appContext,
+        DiscordWebhookService webhookService,
+        ScanSummaryService scanSummaryService,
         KavitaAdminService adminService,
         IReadOnlySet<int> broadcastLibraryIds,
+        SeriesLinkBuilder seriesLinks,
         LibrarySettleState settleState,
-        ScanSummaryService scanSummaryService,
-        DiscordWebhookService webhookService,
         CancellationToken cancellationToken)
     {
         // Get users with "Everything" scope
@@ -116,18 +116,18 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                         appContext, userId, libraryIds, settings, settleState, cancellationToken);
 
                     var seriesFileCounts = new List<SeriesFileCount>();
-                    // Libraries are queried in groups that share a floor, so each query applies a
-                    // single set of added-at and floor-advance options to all of its libraries.
-                    foreach (var floorSlice in GroupByFloor(libraryIds, floor => floor))
+                    // Libraries are queried in groups that share a baseline, so each query reads
+                    // all of its libraries from one floor.
+                    foreach (var floorSlice in GroupByFloor(libraryIds, libraryId => baselines[libraryId].LastSeenMangaFileId))
                     {
+                        var floor = floorSlice.Floor;
+                        var sliceLibraryIds = floorSlice.LibraryIds;
                         var floorResults = await ExecuteWithRetryAsync(
-                            async () => await GetSeriesWithNewFilesPerSeriesAsync(
-                                kavitaContext,
-                                floorSlice.LibraryIds,
-                                floorSlice.IncludeAddedAt,
-                                floorSlice.IncludeFloorAdvance,
-                                baselines,
-                                cancellationToken),
+                            () => kavitaContext.MangaFiles
+                                .Where(file => file.Id > floor && sliceLibraryIds.Contains(file.Chapter.Volume.Series.LibraryId))
+                                .GroupBy(file => file.Chapter.Volume.SeriesId)
+                                .Select(seriesGroup => new SeriesFileCount(seriesGroup.Key, seriesGroup.Count()))
+                                .ToListAsync(cancellationToken),
                             cancellationToken);
                         seriesFileCounts.AddRange(floorResults);
                     }
@@ -148,27 +148,17 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
 
                     var seriesIds = seriesFileCounts.Select(item => item.SeriesId).ToList();
                     var seriesNamesById = await ExecuteWithRetryAsync(
-                        async () => await GetSeriesNamesByIdAsync(kavitaContext, seriesIds),
+                        () => LoadSeriesNamesAsync(kavitaContext, seriesIds, cancellationToken),
                         cancellationToken);
 
-                    // A series missing from the name lookup still produces a summary entry, with a
-                    // null title, format, library name and release year, no edit penalty and
-                    // content type 0.
+                    // A series missing from the name lookup still produces a summary entry under a
+                    // "Series 42" style name.
                     var seriesUpdates = seriesFileCounts
+                        .OrderBy(item => item.SeriesId)
                         .Select(item => new ScanSummaryService.SeriesUpdateSummaryInput(
                             item.SeriesId,
-                            item.LibraryId,
-                            seriesNamesById.TryGetValue(item.SeriesId, out var row) ? row.Title : null,
-                            seriesNamesById.TryGetValue(item.SeriesId, out var format) ? format.Format : null,
-                            seriesNamesById.TryGetValue(item.SeriesId, out var metadata) && metadata.IsEditPenalized,
-                            seriesNamesById.TryGetValue(item.SeriesId, out var existing) ? existing.LibraryName : null,
-                            item.NewFileCount,
-                            seriesLinks.FirstOrDefault(link => link.Id == item.SeriesId)?.Name,
-                            item.HasBackfill,
-                            ContentType: (MediaContentType)(
-                                seriesNamesById.TryGetValue(item.SeriesId, out var kind) ? kind.PlusMediaFormat : 0),
-                            ReleaseYear: seriesNamesById.TryGetValue(item.SeriesId, out var year)
-                                ? year.ReleaseYear : null))
+                            seriesNamesById.GetValueOrDefault(item.SeriesId, $"Series {item.SeriesId}"),
+                            item.Count))
                         .ToList();
 
                     // This is the total number of new files across all series. For example, 3
@@ -205,14 +195,19 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                         continue;
                     }
 
+                    var details = await LoadSeriesEmbedDetailsAsync(
+                        seriesIds,
+                        seriesUpdates.Count <= DiscordWebhookService.MaxEmbedsPerMessage,
+                        kavitaContext,
+                        _serviceProvider.GetRequiredService<KavitaPathProvider>(),
+                        cancellationToken);
                     var digestSent = await webhookService.SendSeriesUpdateDigestAsync(
                         settings.GlobalWebhookUrl,
                         seriesUpdates.Select(input => new DiscordWebhookService.SeriesUpdateDigestItem(
-                            input.Title,
+                            input.SeriesName,
                             input.NewFileCount,
-                            seriesLinks.FirstOrDefault(link => link.Id == input.SeriesId)?.Name,
-                            null,
-                            ContentType: input.ContentType)).ToList(),
+                            details.GetValueOrDefault(input.SeriesId)?.Cover,
+                            seriesLinks.Build(details.GetValueOrDefault(input.SeriesId)?.LibraryId, input.SeriesId))).ToList(),
                         createdSummary.AbsoluteUrl,
                         "all libraries");
 

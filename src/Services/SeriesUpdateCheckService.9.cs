@@ -13,7 +13,7 @@ namespace KavitaDiscordWeb.Services;
 
 public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJob
 {
-    private async Task CheckForNewSeriesAddedAsync(KavitaDbContext kavitaContext, AppDbContext appContext, KavitaAdminService adminService, IReadOnlySet<int> broadcastLibraryIds, LibrarySettleState settleState, ScanSummaryService scanSummaryService, DiscordWebhookService webhookService, CancellationToken cancellationToken)
+    private async Task CheckForNewSeriesAsync(KavitaDbContext kavitaContext, AppDbContext appContext, DiscordWebhookService webhookService, ScanSummaryService scanSummaryService, KavitaAdminService adminService, IReadOnlySet<int> broadcastLibraryIds, LibrarySettleState settleState, CancellationToken cancellationToken)
     {
         var subscribedUserIds = await appContext.EventSubscriptions
             .Where(s => s.EventType == "NewSeries" && s.IsEnabled)
@@ -114,16 +114,20 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                     cancellationToken);
 
                 var newSeries = new List<Series>();
-                // Libraries whose baselines share a NextThreshold are fetched in one query from
+                // Libraries whose baselines share a LastSeenSeriesId are fetched in one query from
                 // that floor, so each library is read from its own baseline; e.g. libraries 1 and
                 // 3 at floor 40 and library 2 at floor 55 give two queries.
-                foreach (var slice in GroupByFloor(settledLibraryIds, baseline => baselines[baseline].NextThreshold))
+                foreach (var slice in GroupByFloor(settledLibraryIds, libraryId => baselines[libraryId].LastSeenSeriesId))
                 {
                     var floor = slice.Floor;
                     var sliceLibraryIds = slice.LibraryIds;
                     // Each fetch is retried up to 3 times with a 500 argument; if every try fails,
                     // the catch below skips this user and no baseline moves.
-                    newSeries.AddRange(await ExecuteWithRetryAsync(() => fetchLatestFn(kavitaContext, floor, sliceLibraryIds), cancellationToken, 3, 500));
+                    newSeries.AddRange(await ExecuteWithRetryAsync(
+                        () => kavitaContext.Series.AsNoTracking()
+                            .Where(series => series.Id > floor && sliceLibraryIds.Contains(series.LibraryId))
+                            .ToListAsync(cancellationToken),
+                        cancellationToken, 3, 500));
                 }
 
                 // Slices return their series separately, so they are sorted by Id here to give the

@@ -6,7 +6,6 @@ using KavitaDiscordWeb.Models;
 using Microsoft.Data.Sqlite;
 using KavitaDiscordWeb.Services.Notifications;
 using KavitaDiscordWeb.Services.BackgroundJobs;
-using KavitaDiscordWeb.Services.Scanning;
 
 namespace KavitaDiscordWeb.Services
 {
@@ -96,7 +95,7 @@ namespace KavitaDiscordWeb.Services
                 context,
                 async () =>
                 {
-                    await CheckForSeriesUpdatesAsync(cancellationToken);
+                    await CheckSeriesUpdatesAsync(cancellationToken);
                     return BackgroundJobRunResult.Succeeded("Series update checks completed.");
                 },
                 cancellationToken);

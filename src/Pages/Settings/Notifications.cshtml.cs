@@ -1,5 +1,3 @@
-using KavitaDiscordWeb.Attributes;
-using KavitaDiscordWeb.Constants;
 using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
