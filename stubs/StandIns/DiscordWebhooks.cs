@@ -5,6 +5,7 @@
 // next N messages answer 429 with Retry-After; GET /discord/messages lists the messages received.
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -22,6 +23,7 @@ public sealed record DiscordMessage(string Id, string WebhookId, string ChannelI
 
 public sealed class DiscordWebhooks
 {
+    private static readonly JsonSerializerOptions PrintOptions = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly ConcurrentQueue<DiscordMessage> _messages = new();
     private long _nextMessageId = 1;
     private int _rateLimitedLeft;
@@ -48,9 +50,7 @@ public sealed class DiscordWebhooks
         app.MapPost("/api/webhooks/{id}/{token}", (string id, HttpRequest request) => discord.ReceiveAsync(id, request));
         app.MapPost("/discord/rate-limit", (int times, double retryAfter, bool? global) =>
         {
-            discord._retryAfterSeconds = retryAfter;
-            discord._globalRateLimit = global == true;
-            Interlocked.Exchange(ref discord._rateLimitedLeft, times);
+            discord.RateLimitNext(times, retryAfter, global == true);
             return Results.NoContent();
         });
         app.MapGet("/discord/messages", () => Results.Json(discord.Messages.Select(m => new
@@ -58,6 +58,14 @@ public sealed class DiscordWebhooks
             m.Id, m.WebhookId, m.ChannelId, payload = m.Payload, files = m.Files
         })));
         return discord;
+    }
+
+    /// <summary>The next <paramref name="times"/> messages answer 429 with the given Retry-After.</summary>
+    public void RateLimitNext(int times, double retryAfterSeconds, bool global = false)
+    {
+        _retryAfterSeconds = retryAfterSeconds;
+        _globalRateLimit = global;
+        Interlocked.Exchange(ref _rateLimitedLeft, times);
     }
 
     private async Task<IResult> ReceiveAsync(string webhookId, HttpRequest request)
@@ -101,7 +109,7 @@ public sealed class DiscordWebhooks
             Interlocked.Increment(ref _nextMessageId).ToString(CultureInfo.InvariantCulture),
             webhookId, ChannelIdFor(webhookId), payload, files);
         _messages.Enqueue(message);
-        Console.WriteLine($"[discord] webhook {webhookId} message {message.Id}: {payload.ToJsonString(new JsonSerializerOptions { WriteIndented = true })}");
+        Console.WriteLine($"[discord] webhook {webhookId} message {message.Id}: {payload.ToJsonString(PrintOptions)}");
         foreach (var file in files)
         {
             Console.WriteLine($"[discord]   {file.FieldName}: {file.FileName} ({file.ContentType}, {file.Length} bytes)");

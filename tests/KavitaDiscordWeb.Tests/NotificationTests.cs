@@ -88,6 +88,26 @@ public class NotificationTests
         Assert.DoesNotContain("Series update digest", page);
     }
 
+    [Fact]
+    public async Task Onboarding_saves_a_discord_webhook_and_its_test_gets_through_a_rate_limit()
+    {
+        await using var stand = await DiscordStandIn.StartAsync();
+        using var factory = stand.App();
+        await factory.SetSettingAsync(ApplicationSetting.AppBaseUrlKey, "http://127.0.0.1:5000/");
+        await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
+        var client = await factory.ReaderAsync();
+
+        var refused = await client.PostFormAsync("/Onboarding?handler=SaveWebhook", "/", ("globalWebhookUrl", "https://example.org/api/webhooks/1/x"));
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, refused.StatusCode);
+        await client.PostFormAsync("/Onboarding?handler=SaveWebhook", "/", ("globalWebhookUrl", DiscordStandIn.Url(31)));
+        Assert.Equal(DiscordStandIn.Url(31), await factory.WithAppDbAsync(db => db.NotificationSettings.Select(s => s.GlobalWebhookUrl).SingleAsync()));
+
+        stand.Discord.RateLimitNext(1, retryAfterSeconds: 0.2);
+        var test = await client.PostFormAsync("/Onboarding?handler=TestWebhook", "/", ("webhookUrl", DiscordStandIn.Url(31)));
+        Assert.Contains("\"ok\":true", await test.Content.ReadAsStringAsync());
+        Assert.Equal("✅ Marginalia test message", Assert.Single(await stand.MessagesAsync(31)).Titles.First());
+    }
+
     private sealed class QuitsAtOnce : BackgroundService
     {
         protected override Task ExecuteAsync(CancellationToken stoppingToken) => Task.CompletedTask;
