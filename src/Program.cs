@@ -173,6 +173,8 @@ if (appDatabaseSafe)
 
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();
+    builder.Services.AddMonitoredHostedService<SeriesUpdateCheckService>("Series update check");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<SeriesUpdateCheckService>());
 
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");

@@ -78,9 +78,12 @@ public static class NotificationSupport
     }
 
     /// <summary>Runs SQL on the Kavita stand-in database, as Kavita would when it scans.</summary>
-    public static void KavitaSql(this AppFactory factory, string sql)
+    public static void KavitaSql(this AppFactory factory, string sql) => Sql(factory.KavitaDatabasePath, sql);
+
+    /// <summary>Runs SQL on a stand-in SQLite file (Kavita's database, a MangaBaka dump).</summary>
+    public static void Sql(string databasePath, string sql)
     {
-        using var connection = new SqliteConnection("Data Source=" + factory.KavitaDatabasePath + ";Pooling=false");
+        using var connection = new SqliteConnection("Data Source=" + databasePath + ";Pooling=false");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;

@@ -1,5 +1,6 @@
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -107,6 +108,79 @@ public class NotificationTests
         Assert.Contains("\"ok\":true", await test.Content.ReadAsStringAsync());
         Assert.Equal("✅ Marginalia test message", Assert.Single(await stand.MessagesAsync(31)).Titles.First());
     }
+
+    [Fact]
+    public async Task The_update_check_announces_what_a_settled_scan_added_to_groups_readers_and_watchlists()
+    {
+        await using var stand = await DiscordStandIn.StartAsync();
+        using var factory = stand.App();
+        var dump = MangaBakaTests.WriteSampleDump(factory);
+        await factory.SeedAppDbAsync(db =>
+        {
+            db.ApplicationSettings.AddRange(
+                new ApplicationSetting { Key = ApplicationSetting.SeriesUpdateCheckCronKey + "_enabled", Value = "False" },
+                new ApplicationSetting { Key = ApplicationSetting.AppBaseUrlKey, Value = "http://127.0.0.1:5000/" },
+                new ApplicationSetting { Key = ApplicationSetting.MangaBakaSeriesDatabasePathKey, Value = dump });
+            db.NotificationGroups.Add(new NotificationGroup { Name = "Comics", WebhookUrl = DiscordStandIn.Url(41), Libraries = { new LibraryNotificationGroup { LibraryId = 2 } } });
+            db.EventSubscriptions.Add(new EventSubscription { UserId = 2, EventType = "NewSeries", IsEnabled = true });
+            db.NotificationSettings.Add(new NotificationSettings { UserId = 2, GlobalWebhookUrl = DiscordStandIn.Url(42), NewChapterScope = NewChapterScope.Everything });
+            db.SeriesWatchlists.Add(new SeriesWatchlist { UserId = 2, SeriesId = 1, SeriesName = "Harbor Lights", IsEnabled = true, AlertThresholdPercentage = 50, PublishingStatusAlertsEnabled = true });
+        });
+        factory.Client();
+        // The first refresh adds the dump's lookup tables, which changes the dump's identity: the
+        // second one records the matches under the identity they keep from then on.
+        await RefreshMetadataCacheAsync(factory);
+        await RefreshMetadataCacheAsync(factory);
+
+        await RunSettledUpdateCheckAsync(factory); // first sight of the libraries, then the baselines
+        Assert.Empty(stand.Discord.Messages);
+
+        factory.KavitaSql("""
+            INSERT INTO Series (Id, Name, NormalizedName, LocalizedName, OriginalName, SortName, CreatedUtc, Created, LastChapterAddedUtc,
+              LastFolderScannedUtc, LastModifiedUtc, LastModified, LibraryId, Format, AvgHoursToRead, MinHoursToRead, MaxHoursToRead,
+              Pages, WordCount, AniListId, HardcoverId, MalId, MangaBakaId, MetronId) VALUES
+              (101, 'North Wind', 'northwind', 'North Wind', 'North Wind', 'North Wind', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', 1, 1, 1, 1, 1, 20, 0, 0, 0, 0, 0, 0),
+              (102, 'Iron Bloom', 'ironbloom', 'Iron Bloom', 'Iron Bloom', 'Iron Bloom', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', 2, 1, 1, 1, 1, 20, 0, 0, 0, 0, 0, 0),
+              (103, 'Vault Keys', 'vaultkeys', 'Vault Keys', 'Vault Keys', 'Vault Keys', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', '2026-12-10', 3, 1, 1, 1, 1, 20, 0, 0, 0, 0, 0, 0);
+            INSERT INTO Volume (Id, SeriesId, Name, Number, MinNumber, Created, LastModified) VALUES
+              (101, 101, '1', 1, 1, '2026-12-10', '2026-12-10'), (102, 102, '1', 1, 1, '2026-12-10', '2026-12-10'), (103, 103, '1', 1, 1, '2026-12-10', '2026-12-10');
+            INSERT INTO Chapter (Id, VolumeId, Number, Title, Pages, IsSpecial, Created, LastModified) VALUES
+              (101, 101, '1', 'a', 20, 0, '2026-12-10', '2026-12-10'), (102, 102, '1', 'b', 20, 0, '2026-12-10', '2026-12-10'),
+              (103, 103, '1', 'c', 20, 0, '2026-12-10', '2026-12-10'), (104, 1, '4', 'd', 40, 0, '2026-12-10', '2026-12-10'),
+              (105, 1, '5', 'e', 40, 0, '2026-12-10', '2026-12-10'), (106, 3, '2', 'f', 24, 0, '2026-12-10', '2026-12-10');
+            INSERT INTO MangaFile (Id, ChapterId, FilePath, Bytes) VALUES
+              (101, 101, 'a.cbz', 1), (102, 102, 'b.cbz', 1), (103, 103, 'c.cbz', 1), (104, 104, 'd.cbz', 1), (105, 105, 'e.cbz', 1), (106, 106, 'f.cbz', 1);
+            """);
+        NotificationSupport.Sql(dump, "UPDATE series SET status = 'completed' WHERE id = 101");
+        await RunSettledUpdateCheckAsync(factory); // the scan moved the marks, then it settles
+
+        var group = await stand.MessagesAsync(41, atLeast: 2);
+        Assert.Equal(["🆕 New series added", "📚 New chapters"], group.Select(m => m.Titles.First()));
+        Assert.Contains("Iron Bloom", group[0].Payload.ToJsonString());
+        Assert.Contains("Steel Orchard", group[1].Payload.ToJsonString());
+        var reader = await stand.MessagesAsync(42, atLeast: 4);
+        Assert.Equal(["🆕 New series added", "📚 New chapters", "⏰ Time to Catch Up", "📣 Publishing status changed"], reader.Select(m => m.Titles.First()));
+        Assert.Contains("North Wind", reader[0].Payload.ToJsonString());
+        Assert.DoesNotContain("Vault Keys", reader[0].Payload.ToJsonString());
+        Assert.DoesNotContain("Iron Bloom", reader[0].Payload.ToJsonString());
+        Assert.Contains("http://127.0.0.1:5000/ScanSummary/", reader[1].Payload.ToJsonString());
+    }
+
+    /// <summary>Runs the update check from /Server/Cron twice: the first run sees the libraries' marks, the second finds them settled.</summary>
+    private static async Task RunSettledUpdateCheckAsync(AppFactory factory)
+    {
+        await RunUpdateCheckAsync(factory);
+        await factory.WithAppDbAsync(db => db.LibraryScanSettleMarks.ExecuteUpdateAsync(m => m.SetProperty(x => x.MarksChangedAtUtc, DateTime.UtcNow.AddHours(-1))));
+        await RunUpdateCheckAsync(factory);
+    }
+
+    /// <summary>What the metadata cache job does: match the series readers have progress on in the MangaBaka dump.</summary>
+    private static Task RefreshMetadataCacheAsync(AppFactory factory) =>
+        factory.WithScopeAsync(services => services.GetRequiredService<SeriesMetadataCacheService>().RefreshCacheAsync());
+
+    private static Task RunUpdateCheckAsync(AppFactory factory) => factory.WithScopeAsync(services => services.GetServices<IBackgroundJob>()
+        .Single(job => job.Key == ApplicationSetting.SeriesUpdateCheckCronKey)
+        .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), default));
 
     private sealed class QuitsAtOnce : BackgroundService
     {
