@@ -4,6 +4,7 @@ using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Middleware;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.Achievements;
 using KavitaDiscordWeb.Services.Auth;
 using KavitaDiscordWeb.Services.Backups;
 using KavitaDiscordWeb.Services.Changelog;
@@ -137,12 +138,23 @@ builder.Services.AddScoped<NotificationRouter>();
 // Reader pages.
 
 // Achievements.
+builder.Services.Configure<AchievementProcessingOptions>(builder.Configuration.GetSection(AchievementProcessingOptions.SectionName));
+builder.Services.AddScoped<ReadingAchievementService>();
+builder.Services.AddScoped<ServerAchievementService>();
+builder.Services.AddScoped<ServerAchievementWebhookProvider>();
+builder.Services.AddScoped<PublicAchievementBroadcaster>();
+builder.Services.AddScoped<SeriesFactsProvider>();
+builder.Services.AddScoped<SeriesFeatShapeProvider>();
+builder.Services.AddScoped<MangaBakaFactsProvider>();
+builder.Services.AddScoped<AchievementEpochStore>();
 
 // Library ingest and inventory.
 
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Achievements.
+    builder.Services.AddHostedService<AchievementRedatingService>();
 }
 
 var app = builder.Build();

@@ -32,6 +32,7 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SafeModeHiddenLibrary> SafeModeHiddenLibraries { get; set; } = default!;
         public DbSet<DiscoverSeriesProjection> DiscoverSeriesProjections { get; set; } = default!;
         public DbSet<DiscoverProjectionState> DiscoverProjectionStates { get; set; } = default!;
+        public DbSet<UserAchievementEvaluationState> UserAchievementEvaluationStates { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -81,6 +82,9 @@ namespace KavitaDiscordWeb.Data
                 entity.HasIndex(e => e.IsEnabled);
             });
             modelBuilder.Entity<SafeModeHiddenLibrary>().HasIndex(e => new { e.UserId, e.LibraryId }).IsUnique();
+
+            // Achievements: one evaluation state per user.
+            modelBuilder.Entity<UserAchievementEvaluationState>().HasIndex(e => e.UserId).IsUnique();
         }
     }
 }

@@ -240,10 +240,10 @@ public sealed class AchievementEngine
                 historyTail = monthlyTiers
                     .Select(record => new AchievementTierHistoryItem(
                         Tier: tiers[0].Tier,
-                        TierRoman: ToRoman(tiers[0].Tier),
+                        RomanTier: ToRoman(tiers[0].Tier),
                         TargetValue: tiers[0].TargetValue,
                         EarnedAt: DateTime.SpecifyKind(record.EarnedAt, DateTimeKind.Utc),
-                        GoalText: formatter.FormatMilestone(tiers[0].TargetValue),
+                        FormattedTarget: formatter.FormatMilestone(tiers[0].TargetValue),
                         Precision: record.Precision))
                     .ToList();
                 // A monthly family has one tier, so its current tier is 1 in any month the value
@@ -269,10 +269,10 @@ public sealed class AchievementEngine
                     .OrderBy(x => x.tier.Tier)
                     .Select(x => new AchievementTierHistoryItem(
                         Tier: x.tier.Tier,
-                        TierRoman: ToRoman(x.tier.Tier),
+                        RomanTier: ToRoman(x.tier.Tier),
                         TargetValue: x.tier.TargetValue,
                         EarnedAt: DateTime.SpecifyKind(x.record.EarnedAt, DateTimeKind.Utc),
-                        GoalText: formatter.FormatMilestone(x.tier.TargetValue),
+                        FormattedTarget: formatter.FormatMilestone(x.tier.TargetValue),
                         Precision: x.record.Precision))
                     .ToList();
 
@@ -336,26 +336,26 @@ public sealed class AchievementEngine
                 Section: family.Section,
                 GroupName: family.GroupName,
                 DisplayName: maskedHidden ? "Hidden Achievement" : family.DisplayName,
-                TierName: maskedName,
-                GoalText: maskedGoal,
+                Title: maskedName,
+                Description: maskedGoal,
                 MetricType: family.MetricType,
                 Emoji: maskedEmoji,
                 CurrentTier: nextNumber,
-                TierCount: tierCount,
+                MaxTier: tierCount,
                 CurrentValue: displayCurrent,
-                NextThreshold: displayThresholdValue,
-                HasProgress: nextNumber > 0 || completedTierCount > 0,
+                NextTierTarget: displayThresholdValue,
+                IsEarned: nextNumber > 0 || completedTierCount > 0,
                 LastEarnedAt: lastEarnedAt,
                 LastEarnedPrecision: lastEarnedPrecision,
-                History: historyTail,
-                CurrentDisplay: formatter.FormatValue(displayCurrent),
-                NextThresholdDisplay: displayThresholdValue.HasValue ? formatter.FormatMilestone(displayThresholdValue.Value) : null,
-                PercentDisplay: displayThresholdValue.HasValue ? formatter.FormatProgress(displayCurrent, displayThresholdValue.Value) : null,
+                EarnedTierHistory: historyTail,
+                FormattedCurrent: formatter.FormatValue(displayCurrent),
+                FormattedNextMilestone: displayThresholdValue.HasValue ? formatter.FormatMilestone(displayThresholdValue.Value) : null,
+                FormattedProgress: displayThresholdValue.HasValue ? formatter.FormatProgress(displayCurrent, displayThresholdValue.Value) : null,
                 IsHidden: family.IsHidden,
                 IsRepeatableMonthly: family.IsRepeatableMonthly,
-                CompletedTierCount: completedTierCount,
+                EarnedCount: completedTierCount,
                 IsFeatOfStrength: family.IsFeatOfStrength,
-                IsMaskedHidden: maskedHidden));
+                IsConcealed: maskedHidden));
         }
 
         return items;

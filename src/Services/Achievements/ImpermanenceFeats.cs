@@ -188,7 +188,7 @@ public static class ImpermanenceFeats
                 // is sent into the query as a list to match against.
                 return await ctx.Kavita.Series.AsNoTracking()
                     .CountAsync(series => !opened.Contains(series.Id)
-                                          && series.Library.AppUserLibraries.Any(grant => grant.AppUserId == userId), ct);
+                                          && ctx.Kavita.AppUserLibraries.Any(grant => grant.LibraryId == series.LibraryId && grant.UserId == userId), ct);
             }
         }
     ];

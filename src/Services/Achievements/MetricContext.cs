@@ -13,7 +13,7 @@ namespace KavitaDiscordWeb.Services.Achievements;
 public sealed record MetricContext(
   KavitaDbContext Kavita,
   AppDbContext App,
-  int? UserId)
+  int? UserId = null)
 {
   /// <summary>
   /// Per-instance caches. A `with` copy of this record carries any already-loaded values, and they
@@ -45,21 +45,21 @@ public sealed record MetricContext(
   public DateTimeZone TimeZone { get; init; } = DateTimeZone.Utc;
 
   // Per-series catalog figures, keyed by series id.
-  public IReadOnlyDictionary<int, SeriesCatalogStat> SeriesCatalogStats { get; init; } =
+  public IReadOnlyDictionary<int, SeriesCatalogStat> SeriesCatalogStats { get; set; } =
     new Dictionary<int, SeriesCatalogStat>();
 
   /// <summary>
   /// Defaults to an empty index, so metrics can look up any series id without a null check.
   /// </summary>
-  public IReadOnlyDictionary<int, SeriesFacts> SeriesFacts { get; init; } = SeriesFactsIndex.Empty;
+  public IReadOnlyDictionary<int, SeriesFacts> SeriesFacts { get; set; } = SeriesFactsIndex.Empty;
 
   // Series-level shape indexes, keyed by series id; empty unless supplied.
-  public IReadOnlyDictionary<int, SeriesFeatShape> SeriesFeatShapes { get; init; } = SeriesFeatIndex.Empty;
+  public IReadOnlyDictionary<int, SeriesFeatShape> SeriesFeatShapes { get; set; } = SeriesFeatIndex.Empty;
 
-  public IReadOnlyDictionary<int, MangaBakaFacts> MangaBakaFacts { get; init; } = MangaBakaFactsIndex.Empty;
+  public IReadOnlyDictionary<int, MangaBakaFacts> MangaBakaFacts { get; set; } = MangaBakaFactsIndex.Empty;
 
   // Epochs of forward-only metrics, keyed by metric type (AchievementEpochStore).
-  public IReadOnlyDictionary<string, DateTime> MetricEpochs { get; init; } =
+  public IReadOnlyDictionary<string, DateTime> MetricEpochs { get; set; } =
     new Dictionary<string, DateTime>(StringComparer.Ordinal);
 
   // The epoch for a forward-only metric. Epochs are loaded/stamped by the

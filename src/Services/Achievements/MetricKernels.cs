@@ -249,6 +249,22 @@ public static class MetricKernels
         return null;
     }
 
+    /// <summary>Whether any fresh session starts in the hour window.</summary>
+    public static bool HasFreshSessionStartInWindow(IReadOnlyList<DateTime> timestampsAscending, Func<int, bool> startHourPredicate)
+        => FirstFreshSessionStartInWindow(Paired(timestampsAscending), startHourPredicate) is not null;
+
+    /// <summary>Whether some year has every month active.</summary>
+    public static bool IsYearRounder(IEnumerable<DateOnly> activeDays)
+        => FirstYearRounderCompletedOn(activeDays) is not null;
+
+    /// <summary>Whether some month has every day active.</summary>
+    public static bool HasPerfectMonth(IEnumerable<DateOnly> activeDays)
+        => FirstPerfectMonthCompletedOn(activeDays) is not null;
+
+    /// <summary>Whether the reader came back after a break of more than <paramref name="breakDays"/> days.</summary>
+    public static bool HasComeback(IEnumerable<DateOnly> activeDays, int breakDays)
+        => FirstComebackOn(activeDays, breakDays) is not null;
+
     /// <summary>Distinct season-turn windows covered.</summary>
     public static int SeasonTurnCount(IEnumerable<DateOnly> activeDays)
         => FirstDayPerSeasonTurn(activeDays).Count;

@@ -17,7 +17,7 @@ public sealed record PendingAward(
     /// label replaces the numeral. Both current and target values go through the tier's formatter.
     /// </summary>
     public AchievementAward ToAward() => new(
-        Category: Tier.CategoryKey,
+        CategoryKey: Tier.CategoryKey,
         Title: PeriodLabel is null
             ? $"{Tier.Family.DisplayName} {AchievementEngine.ToRoman(Tier.Tier)}"
             : $"{Tier.Family.DisplayName} ({PeriodLabel})",
@@ -26,11 +26,11 @@ public sealed record PendingAward(
         Tier: Tier.Tier,
         TargetValue: Tier.TargetValue,
         CurrentValue: CurrentValue,
-        EmojiIcon: Tier.Family.Emoji,
+        Emoji: Tier.Family.Emoji,
         EarnedAt: EarnedAt,
-        MetricName: Tier.Formatter.DisplayName,
-        CurrentValueFormatted: Tier.Formatter.FormatValue(CurrentValue),
-        TargetValueFormatted: Tier.Formatter.FormatValue(Tier.TargetValue),
+        MetricDisplayName: Tier.Formatter.DisplayName,
+        FormattedCurrent: Tier.Formatter.FormatValue(CurrentValue),
+        FormattedTarget: Tier.Formatter.FormatValue(Tier.TargetValue),
         PeriodLabel: PeriodLabel,
         IsFeatOfStrength: Tier.Family.IsFeatOfStrength,
         Precision: Precision);

@@ -45,10 +45,10 @@ namespace KavitaDiscordWeb.Services.Achievements {
             foreach (var series in seriesRows) {
                 (int count, int preferredVolumeId) = shapesBySeriesId.GetValueOrDefault(series.Id);
                 index[series.Id] = new SeriesFacts(
-                    FacetBits: masksBySeriesId.GetValueOrDefault(series.Id),
-                    TitleKeywordBits: TitleKeywordFeats.MaskFor(series.Name),
+                    ThemeMask: masksBySeriesId.GetValueOrDefault(series.Id),
+                    TitleKeywordMask: TitleKeywordFeats.MaskFor(series.Name),
                     VolumeCount: count,
-                    PreferredVolumeId: preferredVolumeId);
+                    FirstVolumeId: preferredVolumeId);
             }
             // TaggedCount counts series with any genre or tag bit, since tags were merged into the
             // same map.

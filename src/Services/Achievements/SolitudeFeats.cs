@@ -196,7 +196,7 @@ public static class SolitudeFeats
                 foreach (var entry in completed)
                 {
                     if (snapshot.SeriesTotals.TryGetValue(entry.SeriesId, out var totals)
-                        && totals.PagesTotal > 0 && entry.Pages >= totals.PagesTotal)
+                        && totals.Pages > 0 && entry.Pages >= totals.Pages)
                     {
                         mine.Remove(entry.SeriesId);
                     }

@@ -19,7 +19,7 @@ public sealed class UserProgressSnapshot
         IReadOnlyList<DateOnly> localDaysDescending,
         long totalPagesRead,
         IReadOnlyList<AchievementMetrics.SeriesReadAggregate> seriesAggregates,
-        Dictionary<int, (int Pages, int Chapters)> seriesTotals,
+        Dictionary<int, (int Pages, int Words)> seriesTotals,
         DateTime? firstCreatedUtc,
         IReadOnlyDictionary<int, DateTime> volumeLastTouchedUtc)
     {
@@ -71,7 +71,7 @@ public sealed class UserProgressSnapshot
     /// Filled from LoadSeriesTotalsAsync for the series in SeriesAggregates; a series absent from
     /// the result has no entry here.
     /// </summary>
-    public Dictionary<int, (int Pages, int Chapters)> SeriesTotals { get; }
+    public Dictionary<int, (int Pages, int Words)> SeriesTotals { get; }
 
     /// <summary>Earliest CreatedUtc across this user's rows — seeds joined_at backfill.</summary>
     public DateTime? FirstCreatedUtc { get; }

@@ -13,3 +13,46 @@ document.querySelectorAll("form[data-json-dismiss]").forEach(form => {
         }
     });
 });
+
+// Achievement browser: the section buttons switch panes; the search filters cards across every pane.
+document.querySelectorAll("[data-ach-browser]").forEach(browser => {
+    const panes = [...browser.querySelectorAll("[data-ach-pane]")];
+    const navItems = [...browser.querySelectorAll("[data-ach-nav] [data-ach-section]")];
+    const input = browser.querySelector("[data-ach-search-input]");
+    const status = browser.querySelector("[data-ach-search-status]");
+    const empty = browser.querySelector("[data-ach-empty]");
+    let current = "summary";
+    const show = key => {
+        current = key;
+        panes.forEach(pane => pane.hidden = pane.dataset.achPane !== key);
+        navItems.forEach(item => item.classList.toggle("is-active", item.dataset.achSection === key));
+    };
+    const search = query => {
+        const term = query.trim().toLowerCase();
+        let matches = 0;
+        browser.querySelectorAll("[data-ach-group]").forEach(group => {
+            let found = 0;
+            group.querySelectorAll("[data-ach-card]").forEach(card => {
+                card.hidden = term !== "" && !card.textContent.toLowerCase().includes(term);
+                if (!card.hidden) found++;
+            });
+            group.hidden = found === 0;
+            matches += found;
+        });
+        status.hidden = empty.hidden = term === "";
+        if (term === "") {
+            show(current);
+            return;
+        }
+        panes.forEach(pane => pane.hidden = pane.dataset.achPane === "summary"
+            || !pane.querySelector("[data-ach-card]:not([hidden])"));
+        status.textContent = `${matches} ${matches === 1 ? "achievement matches" : "achievements match"} "${query.trim()}".`;
+        empty.hidden = matches > 0;
+    };
+    browser.querySelectorAll("[data-ach-section]").forEach(button => button.addEventListener("click", () => {
+        input.value = "";
+        current = button.dataset.achSection;
+        search("");
+    }));
+    input.addEventListener("input", () => search(input.value));
+});
