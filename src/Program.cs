@@ -145,6 +145,9 @@ builder.Services.AddSingleton<CvDumpMatchProgressStore>();
 // Users, sign-in and personal settings.
 
 // Discord notifications.
+builder.Services.AddScoped<NotificationBaselineService>();
+builder.Services.AddScoped<NotificationGroupService>();
+builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
 
@@ -164,6 +167,10 @@ builder.Services.AddScoped<AchievementEpochStore>();
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Discord notifications.
+    builder.Services.AddHostedService<NotificationBaselineStartupService>();
+    // MangaBaka metadata.
+    builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
     // Achievements.
     builder.Services.AddHostedService<AchievementRedatingService>();
 

@@ -15,7 +15,9 @@ public static class Serve
     {
         var builder = WebApplication.CreateBuilder(args);
         var app = builder.Build();
+        DiscordWebhooks.Map(app);
         OidcProvider.Map(app);
+        MangaBakaHost.Map(app);
         return app;
     }
 }
