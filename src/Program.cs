@@ -150,6 +150,10 @@ builder.Services.AddScoped<NotificationGroupService>();
 builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
+builder.Services.AddSingleton<BookmarkImageService>();
+builder.Services.AddSingleton<BookmarkNoteMarkdownService>();
+builder.Services.AddScoped<SeriesReadProgressService>();
+builder.Services.AddScoped<SeriesReaderPresenceService>();
 
 // Achievements.
 builder.Services.Configure<AchievementProcessingOptions>(builder.Configuration.GetSection(AchievementProcessingOptions.SectionName));
