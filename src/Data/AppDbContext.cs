@@ -60,6 +60,7 @@ namespace KavitaDiscordWeb.Data
         public DbSet<CvDumpSeriesOverride> CvDumpSeriesOverrides { get; set; } = default!;
         public DbSet<SeriesComicsOrgOverride> SeriesComicsOrgOverrides { get; set; } = default!;
         public DbSet<SeriesMangaBakaOverride> SeriesMangaBakaOverrides { get; set; } = default!;
+        public DbSet<BackgroundJobExecutionState> BackgroundJobExecutionStates { get; set; } = default!;
         public DbSet<UserAchievementEvaluationState> UserAchievementEvaluationStates { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
@@ -208,6 +209,7 @@ namespace KavitaDiscordWeb.Data
             modelBuilder.Entity<SeriesComicsOrgOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
 
             modelBuilder.Entity<SeriesMangaBakaOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
+            modelBuilder.Entity<BackgroundJobExecutionState>().HasKey(e => e.JobKey);
 
             // Achievements: one evaluation state per user.
             modelBuilder.Entity<UserAchievementEvaluationState>().HasIndex(e => e.UserId).IsUnique();
