@@ -186,7 +186,12 @@ if (appDatabaseSafe)
 
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
+
     // Achievements.
+    builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<ServerAchievementUpdateService>());
+    builder.Services.AddMonitoredHostedService<UserAchievementUpdateService>("User Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<UserAchievementUpdateService>());
     builder.Services.AddHostedService<AchievementRedatingService>();
 
     // Library ingest and inventory.
