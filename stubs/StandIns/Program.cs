@@ -11,12 +11,15 @@ internal static class Program
                 return KavitaDbCommand(args);
             case "mangabaka-db" when args.Length >= 2:
                 return MangaBakaDb.Command(args);
+            case "cvdump-db" or "comicsorg-db" when args.Length >= 2:
+                return ComicDumps.Command(args);
             case "serve":
                 Serve.Run(args[1..]);
                 return 0;
             default:
-                Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--oidc-user NAME:SUBJECT]... [--sql FILE]");
+                Console.Error.WriteLine("usage: kavita-db <file> --admin NAME:PASSWORD [--user NAME:PASSWORD]... [--oidc-user NAME:SUBJECT]... [--sql FILE]...");
                 Console.Error.WriteLine("       mangabaka-db <file> [--sql FILE]");
+                Console.Error.WriteLine("       cvdump-db|comicsorg-db <file> [--sql FILE]");
                 Console.Error.WriteLine("       serve --urls http://127.0.0.1:PORT [--oidc-subject SUB] [--oidc-email ADDRESS] [--oidc-email-verified false] [--oidc-username NAME] [--oidc-client-secret SECRET]");
                 return 2;
         }
@@ -40,7 +43,7 @@ internal static class Program
                     accounts.Add(new KavitaAccount(oidcParts[0], "", OidcSubject: oidcParts.Length > 1 ? oidcParts[1] : oidcParts[0]));
                     break;
                 case "--sql":
-                    sql = File.ReadAllText(args[i + 1]);
+                    sql += File.ReadAllText(args[i + 1]) + "\n";
                     break;
             }
         }
