@@ -61,6 +61,7 @@ namespace KavitaDiscordWeb.Data
         public DbSet<SeriesComicsOrgOverride> SeriesComicsOrgOverrides { get; set; } = default!;
         public DbSet<SeriesMangaBakaOverride> SeriesMangaBakaOverrides { get; set; } = default!;
         public DbSet<BackgroundJobExecutionState> BackgroundJobExecutionStates { get; set; } = default!;
+        public DbSet<UserAchievementEvaluationState> UserAchievementEvaluationStates { get; set; } = default!;
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -209,6 +210,9 @@ namespace KavitaDiscordWeb.Data
 
             modelBuilder.Entity<SeriesMangaBakaOverride>().HasIndex(e => e.KavitaSeriesId).IsUnique();
             modelBuilder.Entity<BackgroundJobExecutionState>().HasKey(e => e.JobKey);
+
+            // Achievements: one evaluation state per user.
+            modelBuilder.Entity<UserAchievementEvaluationState>().HasIndex(e => e.UserId).IsUnique();
         }
     }
 }
