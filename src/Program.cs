@@ -153,6 +153,19 @@ builder.Services.AddSingleton<BookmarkImageService>();
 builder.Services.AddSingleton<BookmarkNoteMarkdownService>();
 builder.Services.AddScoped<SeriesReadProgressService>();
 builder.Services.AddScoped<SeriesReaderPresenceService>();
+builder.Services.AddScoped<LibraryAccessService>();
+builder.Services.AddScoped<LibraryBrowseService>();
+builder.Services.AddScoped<DiscoverProjectionService>();
+builder.Services.AddScoped<RecommendationService>();
+builder.Services.AddScoped<RecommendationCacheService>();
+builder.Services.AddHttpClient<MangaBakaApiClient>((provider, client) =>
+{
+    if (Uri.TryCreate(provider.GetRequiredService<IConfiguration>()[MangaBakaApiClient.BaseUrlConfigKey], UriKind.Absolute, out var baseUrl))
+    {
+        client.BaseAddress = baseUrl;
+    }
+});
+builder.Services.AddHttpClient(nameof(KavitaDiscordWeb.Pages.CreatorWorksModel));
 
 // Achievements.
 

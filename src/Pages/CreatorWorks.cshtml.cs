@@ -78,8 +78,8 @@ public class CreatorWorksModel : PageModel
         }
 
         var database = await _metadataService.GetConfiguredDatabaseStateAsync();
-        CatalogAvailable = database.Status == ConfiguredDatabaseAvailability.Available;
-        CatalogReady = await _metadataService.IsCatalogReadyAsync(database);
+        CatalogAvailable = database.IsAvailable;
+        CatalogReady = await _metadataService.IsCatalogReadyAsync(database, HttpContext.RequestAborted);
 
         var name = Name?.Trim();
         // A blank or over-long name renders the page with no works. The catalog flags above are
@@ -103,16 +103,16 @@ public class CreatorWorksModel : PageModel
 
         // Rating filtering happens before the reverse lookup, so hidden works are never resolved
         // against the local libraries.
-        var safeModePreference = await _safeModeService.GetPreferenceAsync(user);
+        var safeModePreference = await _safeModeService.GetPreferenceAsync(user.Id, HttpContext.RequestAborted);
         var visibleWorks = allWorks
             .Where(work => SafeModeService.IsContentRatingVisible(work.ContentRating, safeModePreference))
             .ToArray();
 
-        var reverseMatches = await _resolver.GetReverseMatchesAsync(
+        var reverseMatches = await _resolver.ResolveReverseAsync(
             visibleWorks.Select(work => work.Id).ToArray(),
             HttpContext.RequestAborted);
 
-        var scope = await _libraryAccessService.GetScopeAsync(User, HttpContext.RequestAborted);
+        var scope = await _libraryAccessService.ResolveScopeAsync(user.Id, HttpContext.RequestAborted);
 
         // One Kavita series can be matched to several works, so ids are de-duplicated before the
         // query.
@@ -126,15 +126,11 @@ public class CreatorWorksModel : PageModel
         // Restricting to the caller's accessible libraries means series in other libraries are
         // never linked, named or counted.
         var localSeries = await _kavitaContext.Series
-            .Include(series => series.Library)
             .Where(series => candidateKavitaIds.Contains(series.Id) && accessibleLibraryIds.Contains(series.LibraryId))
             .ToListAsync(HttpContext.RequestAborted);
         var localSeriesById = localSeries.ToDictionary(series => series.Id);
 
-        var kavitaBaseUri = await _kavitaUrlService.GetPreferredKavitaBaseUriAsync(
-            await _userManager.GetUserAsync(User),
-            scope.LibrariesById,
-            HttpContext.RequestAborted);
+        var kavitaBaseUri = await _kavitaUrlService.GetKavitaBaseUriAsync(HttpContext.RequestAborted);
 
         Works = visibleWorks
             .Select(work =>
@@ -168,19 +164,19 @@ public class CreatorWorksModel : PageModel
     // non-image or oversize cover and any fetch failure all return a bare 404.
     public async Task<IActionResult> OnGetCoverAsync(int id)
     {
-        var metadataById = await _metadataService.GetSeriesMetadataMatchesByIdAsync(
+        var metadataById = await _metadataService.GetSeriesByIdsAsync(
             [id],
-            HttpContext.RequestAborted);
+            cancellationToken: HttpContext.RequestAborted);
         // An unknown id or a blank cover gives the same 404 as a fetch failure.
         if (!metadataById.TryGetValue(id, out var metadata)
-            || string.IsNullOrWhiteSpace(metadata.Cover))
+            || string.IsNullOrWhiteSpace(metadata.CoverImageUrl))
         {
             return NotFound();
         }
 
         // Only absolute https URLs on the cover host are fetched, so stored metadata cannot turn
         // this handler into a fetch of arbitrary addresses.
-        if (!Uri.TryCreate(metadata.Cover, UriKind.Absolute, out var coverUri)
+        if (!Uri.TryCreate(metadata.CoverImageUrl, UriKind.Absolute, out var coverUri)
             || coverUri.Scheme != Uri.UriSchemeHttps
             || !string.Equals(coverUri.Host, MangaBakaCoverHost, StringComparison.OrdinalIgnoreCase))
         {

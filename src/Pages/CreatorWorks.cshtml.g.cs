@@ -295,7 +295,7 @@ WriteAttributeValue(" ", 1745, Model.Works.Count, 1746, 18, false);
                         var type = SeriesDetailModel.Humanize(metadata.Type);
                         var status = SeriesDetailModel.Humanize(metadata.Status);
                         var targetUrl = work.IsInKavita
-                            ? Url.Page("/SeriesDetail", new { seriesId = work.KavitaSeriesId })
+                            ? Url.Page("/SeriesDetail", new { id = work.KavitaSeriesId })
                             : $"https://mangabaka.org/{metadata.Id}?utm_source=marginalia";
 
 #line default
@@ -370,7 +370,7 @@ WriteAttributeValue("", 6774, title, 6774, 6, false);
             BeginWriteAttribute("src", " src=\"", 6945, "\"", 7032, 1);
 #nullable restore
 #line 135 "/Pages/Pages/CreatorWorks.cshtml"
-WriteAttributeValue("", 6951, Url.Page("/ReadingHistory", "Cover", new { path = work.KavitaCoverImage }), 6951, 81, false);
+WriteAttributeValue("", 6951, Url.Page("/ReadingHistory", "Cover", new { coverImage = work.KavitaCoverImage }), 6951, 81, false);
 
 #line default
 #line hidden

@@ -24,6 +24,7 @@ public class TagModel : PageModel
     private readonly UserManager<AppUser> _userManager;
     private readonly LibraryAccessService _libraryAccessService;
     private readonly LibraryBrowseService _browseService;
+    private readonly DiscoverProjectionService _projectionService;
     private readonly ILogger<TagModel> _logger;
 
     /// <summary>
@@ -119,8 +120,10 @@ public class TagModel : PageModel
         UserManager<AppUser> userManager,
         LibraryAccessService libraryAccessService,
         LibraryBrowseService browseService,
+        DiscoverProjectionService projectionService,
         ILogger<TagModel> logger)
     {
+        _projectionService = projectionService;
         _appContext = appContext;
         _userManager = userManager;
         _libraryAccessService = libraryAccessService;
@@ -169,6 +172,8 @@ public class TagModel : PageModel
         // A signed-in principal with no matching user record also gets not found.
         if (user is null) return NotFound();
 
+        // The catalog and tag rows are the projection's, so it is brought up to date first.
+        await _projectionService.BuildIfStaleAsync(false, HttpContext.RequestAborted);
         // Slugs missing from the catalog are dropped; the page is not found only when none resolve.
         var catalog = await _appContext.SeriesTagCatalogEntries
             .AsNoTracking()

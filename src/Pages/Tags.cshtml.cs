@@ -25,6 +25,7 @@ public class TagsModel : PageModel
     private readonly AppDbContext _appContext;
     private readonly UserManager<AppUser> _userManager;
     private readonly LibraryAccessService _libraryAccessService;
+    private readonly DiscoverProjectionService _projectionService;
     private readonly ILogger<TagsModel> _logger;
 
     public int TagCount { get; private set; }
@@ -32,8 +33,9 @@ public class TagsModel : PageModel
     public List<TagGroup> Groups { get; private set; } = new();
 
     public TagsModel(AppDbContext appContext, UserManager<AppUser> userManager,
-        LibraryAccessService libraryAccessService, ILogger<TagsModel> logger)
+        LibraryAccessService libraryAccessService, DiscoverProjectionService projectionService, ILogger<TagsModel> logger)
     {
+        _projectionService = projectionService;
         _appContext = appContext;
         _userManager = userManager;
         _libraryAccessService = libraryAccessService;
@@ -50,6 +52,8 @@ public class TagsModel : PageModel
         var stopwatch = Stopwatch.StartNew();
         try
         {
+            // The tag rows are the projection's, so it is brought up to date first.
+            await _projectionService.BuildIfStaleAsync(false, HttpContext.RequestAborted);
             var scope = await _libraryAccessService.ResolveScopeAsync(user.Id, HttpContext.RequestAborted);
             AccessibleSeriesCount = scope.AccessibleSeriesCount;
             // With no visible libraries the page renders with TagCount 0 and no groups, while

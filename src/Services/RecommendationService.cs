@@ -12,7 +12,7 @@ public class RecommendationService
     // Smallest number of seeds resolved per pass of the seed walk.
     private const int MinBackfillBatch = 4;
     // Upper bound on how long a live request waits for on-demand seed warming
-    // (see RecommendationCacheService.WarmSeedsAsync(deadlineUtc:)).
+    // (see RecommendationCacheService.WarmSeedsAsync(sharedDeadlineUtc:)).
     private static readonly TimeSpan OnDemandWarmAllowance = TimeSpan.FromSeconds(8);
 
     private readonly KavitaDbContext _kavitaContext;
@@ -124,7 +124,7 @@ public class RecommendationService
             {
                 // Every batch shares one absolute deadline. Warming across all passes stays within
                 // the allowance instead of resetting per batch.
-                await _cacheService.WarmSeedsAsync(batchMangaBakaIds, cancellationToken, deadlineUtc: warmDeadlineUtc);
+                await _cacheService.WarmSeedsAsync(batchMangaBakaIds, cancellationToken, sharedDeadlineUtc: warmDeadlineUtc);
                 var batchRecommendations = await _cacheService.GetCachedRecommendationsAsync(batchMangaBakaIds, cancellationToken);
 
                 var lookupIds = new List<int>();
@@ -291,6 +291,68 @@ public class RecommendationService
             rows.Count);
 
         return rows.Count > 0 ? RecommendationResult.Ok(rows) : RecommendationResult.NoRecommendations;
+    }
+
+    /// <summary>
+    /// One page of the reader's highest-rated series in the given band, with the count of every
+    /// band, after library scope and Safe Mode.
+    /// </summary>
+    public async Task<HighestRatedPage> GetHighestRatedAsync(
+        int userId,
+        RatingBand band,
+        HighestRatedSort sort,
+        int page,
+        int pageSize,
+        IReadOnlyList<RatingBand> allBands,
+        CancellationToken cancellationToken = default)
+    {
+        var scope = await _libraryAccessService.ResolveScopeAsync(userId, cancellationToken);
+        if (scope.LibraryIds.Count == 0)
+        {
+            return HighestRatedPage.Empty;
+        }
+
+        var rated = scope.SafeMode.FilterSeries(
+            await _projectionService.GetRatedSeriesAsync(scope.LibraryIds, cancellationToken),
+            candidate => candidate.KavitaSeriesId,
+            candidate => candidate.LibraryId);
+        var countsByBand = allBands.ToDictionary(
+            candidateBand => candidateBand.Key,
+            candidateBand => rated.Count(candidate => candidateBand.Contains(candidate.DisplayedRating)));
+        var matches = OrderHighestRated(rated.Where(candidate => band.Contains(candidate.DisplayedRating)).ToList(), sort, userId);
+        var (resolvedPage, pageCount, skip) = ResolveHighestRatedPaging(matches.Count, page, pageSize);
+        var pageItems = matches.Skip(skip).Take(Math.Max(1, pageSize)).ToList();
+
+        var pageIds = pageItems.Select(candidate => candidate.KavitaSeriesId).ToList();
+        var seriesById = await _kavitaContext.Series.AsNoTracking()
+            .Where(series => pageIds.Contains(series.Id))
+            .ToDictionaryAsync(series => series.Id, cancellationToken);
+        var cards = pageItems
+            .Where(candidate => seriesById.ContainsKey(candidate.KavitaSeriesId))
+            .Select(candidate =>
+            {
+                var series = seriesById[candidate.KavitaSeriesId];
+                var library = scope.LibrariesById.GetValueOrDefault(series.LibraryId);
+                return new DiscoveryCard(
+                    series.Id,
+                    series.Name ?? series.LocalizedName ?? $"Series {series.Id}",
+                    series.CoverImage,
+                    library?.Name ?? $"Library {series.LibraryId}",
+                    SanitizeCssColor(library?.PrimaryColor),
+                    candidate.Rating,
+                    candidate.Year);
+            })
+            .ToList();
+
+        return new HighestRatedPage(
+            cards,
+            countsByBand,
+            rated.Count,
+            matches.Count,
+            resolvedPage,
+            pageCount,
+            matches.Count == 0 ? 0 : skip + 1,
+            skip + pageItems.Count);
     }
 
     private sealed record HighestRatedCandidate(int KavitaSeriesId, double Rating, int? Year, int LiveRank);

@@ -31,13 +31,15 @@ public class SafeModeService
 {
     private readonly AppDbContext _appContext;
     private readonly IMemoryCache _memoryCache;
+    private readonly DiscoverProjectionService _projectionService;
 
     private static readonly TimeSpan RatingCacheLifetime = TimeSpan.FromHours(12);
 
-    public SafeModeService(AppDbContext appContext, IMemoryCache memoryCache)
+    public SafeModeService(AppDbContext appContext, IMemoryCache memoryCache, DiscoverProjectionService projectionService)
     {
         _appContext = appContext;
         _memoryCache = memoryCache;
+        _projectionService = projectionService;
     }
 
     // ===================== per-request filter =====================
@@ -206,6 +208,8 @@ public class SafeModeService
     /// </summary>
     private async Task<SafeModeRatingSnapshot> GetRatingSnapshotAsync(CancellationToken cancellationToken)
     {
+        // The ratings are the Discover projection's, so it is brought up to date first.
+        await _projectionService.BuildIfStaleAsync(false, cancellationToken);
         var state = await _appContext.DiscoverProjectionStates.AsNoTracking()
             .Select(row => new { row.BuiltAtUtc, row.SeriesCount, row.ProjectionFormatVersion })
             .FirstOrDefaultAsync(cancellationToken);

@@ -16,6 +16,7 @@ public static class MangaBakaHost
         {
             databasePath = Path.Combine(Path.GetTempPath(), $"standins-mangabaka-{Environment.ProcessId}.sqlite");
             MangaBakaDb.Create(databasePath, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
+            app.Configuration["mangabaka-db"] = databasePath;
         }
 
         app.MapGet(ArchivePath, () => Results.Bytes(MangaBakaDb.Pack(databasePath), "application/zstd", "series.sqlite.zst"));

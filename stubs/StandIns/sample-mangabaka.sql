@@ -29,3 +29,32 @@ INSERT INTO series (id, state, merged_with, type, titles, status, year, rating, 
    '[{"title":"Paper Moons","language":"en","is_primary":true,"traits":[]}]',
    'cancelled', 2014, NULL, 0, 'safe', NULL, NULL, NULL, NULL, NULL, '[]', '[]', '[]', '[]', '[]', '[]', NULL, NULL,
    NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
+
+-- Reader pages: 110-112 are the MangaBaka ids of the Kavita sample series 4-6; 113 and 114 are not in Kavita.
+-- Aoi Minato also wrote 111 and 113; 114 is rated for adults.
+INSERT INTO series (id, state, merged_with, type, titles, status, year, rating, has_anime, content_rating,
+  final_volume, final_chapter, total_chapters, published_start_date, published_end_date, genres, genres_v2, tags_v2,
+  publishers, authors, artists, description, cover, source_anilist_id, source_my_anime_list_id,
+  popularity_global_current, popularity_global_history_1w, popularity_global_history_1mo, popularity_global_history_3mo,
+  popularity_type_history_1w, popularity_type_history_1mo, popularity_type_history_3mo) VALUES
+  (110, 'active', NULL, 'manga', '[{"title":"Quiet Lantern","language":"en","is_primary":true,"traits":["official"]}]',
+   'completed', 2012, 79.5, 0, 'safe', '4', '30', '30', '2012-03-01', '2014-08-01', '[]', '["Slice of Life","Drama"]', '[]',
+   '["Lamplight"]', '["Mei Okada"]', '["Mei Okada"]', 'A night-shift candle maker.', 'https://cdn.mangabaka.dev/covers/110.jpg',
+   NULL, NULL, 14, 10, 12, 9, 10, 12, 9),
+  (111, 'active', NULL, 'manga', '[{"title":"Ember Road","language":"en","is_primary":true,"traits":["official"]}]',
+   'releasing', 2022, 88.2, 0, 'safe', NULL, NULL, '12', '2022-02-01', NULL, '["Adventure"]', '["Adventure","Slice of Life"]',
+   '[{"name":"Road Trip","weight":"core","is_spoiler":false,"is_genre":false,"name_path":"Setting > Travel","series_count":4}]',
+   '["Tidewater Press"]', '["Aoi Minato"]', '["Ren Kato"]', 'Two couriers and a very long road.', 'https://cdn.mangabaka.dev/covers/111.jpg',
+   NULL, NULL, 55, 48, 50, 30, 48, 50, 30),
+  (112, 'active', NULL, 'manga', '[{"title":"Glass Tide","language":"en","is_primary":true,"traits":["official"]}]',
+   'releasing', 2020, 76.4, 0, 'suggestive', NULL, NULL, '9', '2020-05-01', NULL, '[]', '["Slice of Life","Drama"]', '[]',
+   '["Folded Crane"]', '["Mei Okada"]', '["Kei Mori"]', 'A glassblower by the sea.', 'https://cdn.mangabaka.dev/covers/112.jpg',
+   NULL, NULL, 25, 20, 22, 18, 20, 22, 18),
+  (113, 'active', NULL, 'manga', '[{"title":"Salt Letters","language":"en","is_primary":true,"traits":["official"]}]',
+   'releasing', 2024, 91.0, 0, 'safe', NULL, NULL, '5', '2024-01-10', NULL, '[]', '["Drama","Slice of Life"]', '[]',
+   '["Tidewater Press"]', '["Aoi Minato"]', '["Aoi Minato"]', 'Letters found in a lighthouse.', 'https://cdn.mangabaka.dev/covers/113.jpg',
+   NULL, NULL, 70, 65, 60, 40, 65, 60, 40),
+  (114, 'active', NULL, 'manhwa', '[{"title":"Night Ferry","language":"en","is_primary":true,"traits":["official"]}]',
+   'releasing', 2023, 72.0, 0, 'erotica', NULL, NULL, '20', '2023-07-01', NULL, '[]', '["Drama"]', '[]',
+   '[]', '["Jae Lim"]', '["Jae Lim"]', NULL, 'https://cdn.mangabaka.dev/covers/114.jpg',
+   NULL, NULL, 50, 44, 45, 28, 44, 45, 28);

@@ -28,6 +28,7 @@ public sealed class AppFactory : WebApplicationFactory<Program>
         // No test reaches MangaBaka's download addresses unless it points them at a stand-in.
         [KavitaDiscordWeb.Services.MangaBakaMetadataService.DownloadUrlConfigKey] = "",
         [KavitaDiscordWeb.Services.MangaBakaMetadataService.ChecksumUrlConfigKey] = "",
+        [KavitaDiscordWeb.Services.MangaBakaApiClient.BaseUrlConfigKey] = "",
     };
 
     /// <summary>Changes to the program's services for one test, e.g. an HTTP handler that reaches a stand-in.</summary>

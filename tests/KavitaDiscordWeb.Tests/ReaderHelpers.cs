@@ -9,9 +9,10 @@ namespace KavitaDiscordWeb.Tests;
 public static class ReaderHelpers
 {
     /// <summary>The program with its links set, so readers pass the setup gate.</summary>
-    public static async Task<AppFactory> ReadyAsync()
+    public static async Task<AppFactory> ReadyAsync(Action<AppFactory>? configure = null)
     {
         var factory = new AppFactory();
+        configure?.Invoke(factory);
         await factory.SetSettingAsync(ApplicationSetting.AppBaseUrlKey, "http://127.0.0.1:5000/");
         await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://kavita.example.org/");
         return factory;

@@ -1,6 +1,8 @@
 using System.Net;
 using KavitaDiscordWeb.Models;
+using KavitaDiscordWeb.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace KavitaDiscordWeb.Tests;
 
@@ -130,5 +132,144 @@ public class ReaderTests
         var cleared = await client.PostJsonAsync(Bookmarks + "?handler=SaveNote", Bookmarks, new { bookmarkId = 2, note = " " });
         Assert.False(cleared.GetProperty("hasNote").GetBoolean());
         Assert.Equal(0, await factory.WithAppDbAsync(db => db.BookmarkNotes.CountAsync()));
+    }
+
+    private static string Flat(string html) => System.Text.RegularExpressions.Regex.Replace(html, @"\s+", " ");
+
+    private const string ReaderProgressSql = """
+        INSERT INTO AppUserProgresses (AppUserId, SeriesId, VolumeId, ChapterId, PagesRead, Created, LastModified, CreatedUtc, LastModifiedUtc)
+        VALUES (2, 6, 6, 9, 40, $now, $now, $now, $now), (1, 1, 1, 1, 40, $now, $now, $now, $now);
+        """;
+
+    /// <summary>The program on the sample MangaBaka dump, the reader having read Glass Tide and the admin Harbor Lights.</summary>
+    private static async Task<AppFactory> WithDumpAsync(Action<AppFactory>? configure = null)
+    {
+        var factory = await ReaderHelpers.ReadyAsync(configure);
+        factory.KavitaSql(ReaderProgressSql, ("$now", DateTime.UtcNow));
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
+        return factory;
+    }
+
+    [Fact]
+    public async Task Library_shows_shelves_and_a_paged_browser_of_the_readers_libraries_only_and_safe_mode_hides_rated_series()
+    {
+        using var factory = await WithDumpAsync();
+        // Sixty more series in the comics library, so the browser has a second page.
+        factory.KavitaSql("""
+            WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 60)
+            INSERT INTO Series (Id, Name, NormalizedName, SortName, CreatedUtc, Created, LastChapterAddedUtc, LastFolderScannedUtc,
+              LastModifiedUtc, LastModified, LibraryId, Format, AvgHoursToRead, MinHoursToRead, MaxHoursToRead, Pages, WordCount,
+              AniListId, HardcoverId, MalId, MangaBakaId, MetronId)
+            SELECT 100 + i, printf('Zine %02d', i), printf('zine%02d', i), printf('Zine %02d', i), '2026-01-01', '2026-01-01', '2026-01-01',
+              '2026-01-01', '2026-01-01', '2026-01-01', 2, 1, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 FROM n;
+            """);
+        var client = await factory.ReaderAsync();
+
+        var shelves = await client.GetStringAsync("/Library");
+        Assert.Contains("Continue reading", shelves);
+        Assert.Contains("Ember Road", shelves);
+        Assert.DoesNotContain("Quiet Lantern", shelves);
+        Assert.Contains("/Library?view=all&amp;library=1", shelves);
+
+        var firstPage = await client.GetStringAsync("/Library?view=all");
+        Assert.Contains("Showing 1–60 of 65", firstPage);
+        Assert.Contains("browsePage=2", firstPage);
+        Assert.Contains("Showing 61–65 of 65", await client.GetStringAsync("/Library?view=all&browsePage=2"));
+        Assert.Contains("Showing 1–1 of 1", await client.GetStringAsync("/Library?view=all&q=glass"));
+        // A library outside the reader's scope falls back to all of theirs.
+        Assert.Contains("of 65", await client.GetStringAsync("/Library?view=all&library=3"));
+        var started = await client.GetStringAsync("/Library?view=all&status=started&sort=rating");
+        Assert.Contains("Showing 1–3 of 3", started);
+        Assert.DoesNotContain("Ember Road", started);
+
+        await factory.WithScopeAsync(async provider =>
+        {
+            await provider.GetRequiredService<SafeModeService>().SetPreferenceAsync(2, new SafeModePreference(true, false, "safe"));
+            return 0;
+        });
+        var safe = await client.GetStringAsync("/Library?view=all&library=1");
+        Assert.Contains("Ember Road", safe);
+        Assert.DoesNotContain("Glass Tide", safe);
+    }
+
+    [Fact]
+    public async Task Tags_list_genres_and_themes_with_counts_and_a_tag_page_intersects_refines_and_drops_tags()
+    {
+        using var factory = await WithDumpAsync();
+        var client = await factory.ReaderAsync();
+
+        var index = await client.GetStringAsync("/Tags");
+        Assert.Contains("<a class=\"tag-link\" href=\"/Tag?with=adventure\">Adventure <span class=\"badge\">3</span>", index);
+        Assert.Contains("<h2>Setting</h2>", index);
+        Assert.Contains("Road Trip", index);
+
+        var single = Flat(await client.GetStringAsync("/Tag/slice-of-life"));
+        Assert.Contains("Showing 1–2 of 2", single);
+        Assert.Contains("href=\"/Tag?with=slice-of-life,adventure\"", single);
+
+        var both = Flat(await client.GetStringAsync("/Tag/slice-of-life?with=adventure"));
+        Assert.Contains("Showing 1–1 of 1", both);
+        Assert.Contains("Ember Road", both);
+        // The × of the tag that came in the path leaves it out of the link.
+        Assert.Contains("href=\"/Tag?with=adventure\" title=\"Remove Slice of Life\"", both);
+        Assert.Contains("href=\"/Tag?with=slice-of-life\" title=\"Remove Adventure\"", both);
+
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Tag/no-such-tag")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Discover_groups_readers_also_like_answers_bands_the_highest_rated_and_shows_popularity_unless_turned_off()
+    {
+        var dump = Path.Combine(Directory.CreateTempSubdirectory("kdw-mangabaka-").FullName, "mangabaka.sqlite");
+        StandIns.MangaBakaDb.Create(dump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
+        await using var site = StandIns.Serve.Build(["--urls", "http://127.0.0.1:0", "--mangabaka-db", dump]);
+        await site.StartAsync();
+        using var factory = await WithDumpAsync(app => app.Settings[MangaBakaApiClient.BaseUrlConfigKey] = site.Urls.First() + "/mangabaka/api/");
+        var client = await factory.ReaderAsync();
+
+        var page = await client.GetStringAsync("/Discover");
+        Assert.Contains("Because you read <a href=\"/SeriesDetail?id=6\">Glass Tide</a>", page);
+        Assert.Contains("href=\"/SeriesDetail?id=5\"", page);
+        Assert.Contains("85&#x2013;89 <span class=\"badge\">1</span>", page);
+        Assert.Contains("Salt Letters", page);
+        Assert.Equal(5, await factory.WithAppDbAsync(db => db.MangaBakaReadersAlsoLikeCaches.Select(row => row.RecommendationCount).SingleAsync()));
+
+        var band = await client.GetStringAsync("/Discover?rating=85&sort=newest");
+        Assert.Contains("Rated 88", band);
+        Assert.Contains("Showing 1–1 of 1", band);
+        Assert.Contains("Most popular manhwa over the past week", await client.GetStringAsync("/Discover?popularity=1w&type=manhwa"));
+
+        await factory.SetSettingAsync("discover_enabled", "false");
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Discover")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Creator_works_lists_the_dumps_works_linked_to_series_in_the_readers_scope()
+    {
+        using var factory = await WithDumpAsync();
+        var client = await factory.ReaderAsync();
+
+        await client.GetStringAsync("/CreatorWorks?name=aoi%20minato");
+        var page = await client.GetStringAsync("/CreatorWorks?name=aoi%20minato");
+        Assert.Contains("<h1 b-i9tf27xpir>Aoi Minato</h1>", page);
+        Assert.Contains("1 of 3 works available in Kavita", page);
+        Assert.Contains("<a b-i9tf27xpir href=\"/SeriesDetail?id=5\">Ember Road</a>", page);
+        Assert.Contains("/ReadingHistory?coverImage=series-5.png&amp;handler=Cover", page);
+        Assert.Contains("Salt Letters", page);
+    }
+
+    [Fact]
+    public async Task Series_detail_shows_progress_and_readers_who_share_but_not_series_outside_the_readers_libraries()
+    {
+        using var factory = await WithDumpAsync();
+        var client = await factory.ReaderAsync();
+
+        var page = await client.GetStringAsync("/SeriesDetail?id=1");
+        Assert.Contains("<h1>Harbor Lights</h1>", page);
+        Assert.Contains("Your progress: 2 of 3 chapters", page);
+        Assert.Contains("admin", page);
+        Assert.Contains("http://kavita.example.org/library/1/series/1", page);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/SeriesDetail?id=4")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await (await factory.AdminAsync()).GetAsync("/SeriesDetail?id=4")).StatusCode);
     }
 }
