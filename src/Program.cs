@@ -5,8 +5,10 @@ using KavitaDiscordWeb.Middleware;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
 using KavitaDiscordWeb.Services.Auth;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Backups;
 using KavitaDiscordWeb.Services.Changelog;
+using KavitaDiscordWeb.Services.MetadataProviders;
 using KavitaDiscordWeb.Services.Notifications;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.DataProtection;
@@ -125,6 +127,10 @@ builder.Services.AddScoped<PublicProfileService>();
 builder.Services.AddScoped<NotificationRouter>();
 
 // Background jobs and their schedules.
+builder.Services.AddSingleton<CronScheduleService>();
+builder.Services.AddSingleton<BackgroundJobExecutionStore>();
+builder.Services.AddSingleton<BackgroundJobSingleFlight>();
+builder.Services.AddSingleton<BackgroundJobQueue>();
 
 // MangaBaka metadata.
 builder.Services.AddHttpClient("mangabaka", (provider, client) => client.DefaultRequestHeaders.UserAgent.ParseAdd(
@@ -140,6 +146,14 @@ builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 // Comic metadata sources.
 builder.Services.AddScoped<LibraryProviderSelectionService>();
 builder.Services.AddSingleton<CvDumpMatchProgressStore>();
+builder.Services.AddScoped<ComicsOrgMetadataService>();
+builder.Services.AddScoped<CvDumpMetadataService>();
+builder.Services.AddScoped<SeriesComicsOrgResolver>();
+builder.Services.AddScoped<SeriesCvDumpResolver>();
+builder.Services.AddScoped<CvDumpMatchService>();
+builder.Services.AddScoped<IMetadataMatchProvider, ComicsOrgMatchProvider>();
+builder.Services.AddScoped<IMetadataMatchProvider, CvDumpMatchProvider>();
+builder.Services.AddScoped<MetadataProviderRegistry>();
 
 // Users, sign-in and personal settings.
 
@@ -170,16 +184,36 @@ builder.Services.AddHttpClient(nameof(KavitaDiscordWeb.Pages.CreatorWorksModel))
 // Achievements.
 
 // Library ingest and inventory.
+builder.Services.AddSingleton<LibraryIngestLockService>();
+builder.Services.AddSingleton<LibraryIngestJobCoordinator>();
+builder.Services.AddSingleton<LibraryIngestArchiveService>();
+builder.Services.AddSingleton<LibraryIngestImageConversionService>();
+builder.Services.AddSingleton<LibraryIngestVolumeMonitor>();
+builder.Services.AddScoped<LibraryIngestService>();
+builder.Services.AddScoped<LibraryIngestImportService>();
+builder.Services.AddScoped<LibraryInventoryScanService>();
 
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Background jobs and their schedules. Each job is registered as a monitored hosted service
+    // and as an IBackgroundJob, so /Server/Cron lists it and the queue runner can run it.
+    builder.Services.AddMonitoredHostedService<BackgroundJobQueueRunner>("Background Job Queue");
+    builder.Services.AddHostedService<BackgroundJobCoordinator>();
+
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();
+
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
+
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
+    builder.Services.AddMonitoredHostedService<LibraryIngestJobRunnerService>("Library ingest job runner");
+    builder.Services.AddMonitoredHostedService<LibraryIngestScanBackgroundService>("Library ingest scan");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestScanBackgroundService>());
+    builder.Services.AddMonitoredHostedService<LibraryIngestImportBackgroundService>("Library ingest import");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestImportBackgroundService>());
 }
 
 var app = builder.Build();

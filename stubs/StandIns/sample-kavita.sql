@@ -81,3 +81,6 @@ INSERT INTO AppUserBookmark (AppUserId, SeriesId, VolumeId, ChapterId, Page, Fil
   (2, 6, 6, 9, 12, 'reader/glass-tide-9-12.png', 'Low Water', 0, '2026-11-30 20:20:00', '2026-11-30 20:20:00'),
   (2, 3, 3, 5, 3, 'steel-orchard-5-3.png', NULL, 0, '2026-11-29 21:00:00', '2026-11-29 21:00:00'),
   (1, 4, 4, 6, 5, 'quiet-lantern-6-5.png', NULL, 0, '2026-11-27 18:10:00', '2026-11-27 18:10:00');
+
+-- Kavita keeps each series' folder in FolderPath as well as LowestFolderPath.
+UPDATE Series SET FolderPath = LowestFolderPath;
