@@ -4,6 +4,7 @@ using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Middleware;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.Achievements;
 using KavitaDiscordWeb.Services.Auth;
 using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Backups;
@@ -182,6 +183,15 @@ builder.Services.AddHttpClient<MangaBakaApiClient>((provider, client) =>
 builder.Services.AddHttpClient(nameof(KavitaDiscordWeb.Pages.CreatorWorksModel));
 
 // Achievements.
+builder.Services.Configure<AchievementProcessingOptions>(builder.Configuration.GetSection(AchievementProcessingOptions.SectionName));
+builder.Services.AddScoped<ReadingAchievementService>();
+builder.Services.AddScoped<ServerAchievementService>();
+builder.Services.AddScoped<ServerAchievementWebhookProvider>();
+builder.Services.AddScoped<PublicAchievementBroadcaster>();
+builder.Services.AddScoped<SeriesFactsProvider>();
+builder.Services.AddScoped<SeriesFeatShapeProvider>();
+builder.Services.AddScoped<MangaBakaFactsProvider>();
+builder.Services.AddScoped<AchievementEpochStore>();
 
 // Library ingest and inventory.
 builder.Services.AddSingleton<LibraryIngestLockService>();
@@ -206,6 +216,13 @@ if (appDatabaseSafe)
 
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
+
+    // Achievements.
+    builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<ServerAchievementUpdateService>());
+    builder.Services.AddMonitoredHostedService<UserAchievementUpdateService>("User Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<UserAchievementUpdateService>());
+    builder.Services.AddHostedService<AchievementRedatingService>();
 
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
