@@ -1,4 +1,6 @@
+using System.Net.Http.Json;
 using KavitaDiscordWeb.Data;
+using KavitaDiscordWeb.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
@@ -77,8 +79,21 @@ public static class NotificationSupport
         await db.SaveChangesAsync();
     }
 
-    /// <summary>Runs SQL on the Kavita stand-in database, as Kavita would when it scans.</summary>
-    public static void KavitaSql(this AppFactory factory, string sql) => Sql(factory.KavitaDatabasePath, sql);
+    /// <summary>Posts a JSON body to a page handler the way the page's script does, with the token read from <paramref name="tokenPage"/>.</summary>
+    public static async Task<HttpResponseMessage> SendJsonAsync(this HttpClient client, string url, string tokenPage, object body)
+    {
+        var token = await client.TokenAsync(tokenPage);
+        using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) };
+        request.Headers.Add("RequestVerificationToken", token);
+        return await client.SendAsync(request);
+    }
+
+    /// <summary>Sets the Kavita and app links, without which readers wait on the setup page.</summary>
+    public static async Task SetLinksAsync(this AppFactory factory)
+    {
+        await factory.SetSettingAsync(ApplicationSetting.AppBaseUrlKey, "http://127.0.0.1:5000/");
+        await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
+    }
 
     /// <summary>Runs SQL on a stand-in SQLite file (Kavita's database, a MangaBaka dump).</summary>
     public static void Sql(string databasePath, string sql)

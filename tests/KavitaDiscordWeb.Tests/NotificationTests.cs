@@ -69,8 +69,7 @@ public class NotificationTests
     public async Task Scan_summaries_lists_only_the_signed_in_readers_own()
     {
         using var factory = new AppFactory();
-        await factory.SetSettingAsync(ApplicationSetting.AppBaseUrlKey, "http://127.0.0.1:5000/");
-        await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
+        await factory.SetLinksAsync();
         var client = await factory.ReaderAsync();
         await factory.WithScopeAsync(async services =>
         {
@@ -94,8 +93,7 @@ public class NotificationTests
     {
         await using var stand = await DiscordStandIn.StartAsync();
         using var factory = stand.App();
-        await factory.SetSettingAsync(ApplicationSetting.AppBaseUrlKey, "http://127.0.0.1:5000/");
-        await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
+        await factory.SetLinksAsync();
         var client = await factory.ReaderAsync();
 
         var refused = await client.PostFormAsync("/Onboarding?handler=SaveWebhook", "/", ("globalWebhookUrl", "https://example.org/api/webhooks/1/x"));
@@ -181,6 +179,65 @@ public class NotificationTests
     private static Task RunUpdateCheckAsync(AppFactory factory) => factory.WithScopeAsync(services => services.GetServices<IBackgroundJob>()
         .Single(job => job.Key == ApplicationSetting.SeriesUpdateCheckCronKey)
         .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), default));
+
+    [Fact]
+    public async Task A_reader_sets_channels_new_series_scope_and_pauses_and_tests_a_route()
+    {
+        await using var stand = await DiscordStandIn.StartAsync();
+        using var factory = stand.App();
+        await factory.SetLinksAsync();
+        var client = await factory.ReaderAsync();
+        const string page = "/Settings/Notifications";
+
+        var refused = await client.PostFormAsync(page, page, ("GlobalWebhookUrl", "https://example.org/api/webhooks/1/x"));
+        Assert.Contains("isn&#x27;t a Discord webhook", await refused.Content.ReadAsStringAsync());
+        var saved = await client.PostFormAsync(page, page, ("GlobalWebhookUrl", DiscordStandIn.Url(51)), ("AchievementWebhookUrl", DiscordStandIn.Url(52)));
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, saved.StatusCode);
+        Assert.True((await client.SendJsonAsync(page + "?handler=ToggleEvent", page, new { eventType = "NewSeries", isEnabled = true })).IsSuccessStatusCode);
+        Assert.True((await client.SendJsonAsync(page + "?handler=SetChapterScope", page, new { scope = 2 })).IsSuccessStatusCode);
+        var pause = await client.SendJsonAsync(page + "?handler=SetPause", page, new { kind = "catchup", days = 7 });
+        Assert.Contains("\"paused\":true", await pause.Content.ReadAsStringAsync());
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await client.SendJsonAsync(page + "?handler=SetChapterScope", page, new { scope = 7 })).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await client.SendJsonAsync(page + "?handler=SetPause", page, new { kind = "reading", days = 1 })).StatusCode);
+
+        var test = await client.SendJsonAsync(page + "?handler=TestRoute", page, new { route = "achievements" });
+        Assert.Contains("\"success\":true", await test.Content.ReadAsStringAsync());
+        Assert.Contains("achievements", Assert.Single(await stand.MessagesAsync(52)).Payload.ToJsonString());
+        var settings = await factory.WithAppDbAsync(db => db.NotificationSettings.SingleAsync());
+        var catalog = await factory.WithScopeAsync(services => services.GetRequiredService<KavitaDiscordWeb.Services.Notifications.NotificationBaselineService>().CaptureCatalogAsync());
+        Assert.Equal((DiscordStandIn.Url(51), NewChapterScope.Everything), (settings.GlobalWebhookUrl, settings.NewChapterScope));
+        Assert.Equal((catalog.SeriesId, catalog.MangaFileId), (settings.LastSeenSeriesId, settings.LastSeenMangaFileId));
+        Assert.InRange(settings.CatchUpAlertsPausedUntilUtc!.Value, DateTime.UtcNow.AddDays(6.9), DateTime.UtcNow.AddDays(7));
+        Assert.Contains("Catch-up reminders (0 series): <strong>paused until", await client.GetStringAsync(page));
+    }
+
+    [Fact]
+    public async Task A_scan_summary_shows_its_series_to_its_owner_and_a_group_summary_to_readers_of_all_its_libraries()
+    {
+        using var factory = new AppFactory();
+        await factory.SetLinksAsync();
+        var reader = await factory.ReaderAsync();
+        var (own, others, readable, hidden) = await factory.WithScopeAsync(async services =>
+        {
+            var summaries = services.GetRequiredService<ScanSummaryService>();
+            var series = await services.GetRequiredService<KavitaDiscordWeb.Data.KavitaDbContext>().Series.ToListAsync();
+            async Task<string> Create(ScanSummaryService.ScanSummaryOwner owner, params int[] ids) =>
+                (await summaries.CreateNewSeriesSummaryAsync(owner, series.Where(s => ids.Contains(s.Id)).ToList(), default))!.Summary.Token;
+            return (await Create(ScanSummaryService.ScanSummaryOwner.ForUser(2), 5, 6), await Create(ScanSummaryService.ScanSummaryOwner.ForUser(1), 1),
+                await Create(ScanSummaryService.ScanSummaryOwner.ForGroup(1), 1, 3), await Create(ScanSummaryService.ScanSummaryOwner.ForGroup(1), 1, 4));
+        });
+
+        var html = await reader.GetStringAsync($"/ScanSummary/{own}");
+        Assert.Contains("Ember Road", html);
+        Assert.Contains("Glass Tide", html);
+        var cover = System.Text.RegularExpressions.Regex.Match(html, "<img class=\"cover\" src=\"([^\"]+)\"").Groups[1].Value.Replace("&amp;", "&");
+        Assert.StartsWith("image/", (await reader.GetAsync(cover)).Content.Headers.ContentType?.MediaType);
+        Assert.Contains("Steel Orchard", await reader.GetStringAsync($"/ScanSummary/{readable}"));
+        // Refused: the sign-in cookie sends the reader to the access-denied path.
+        Assert.Contains("AccessDenied", (await reader.GetAsync($"/ScanSummary/{others}")).Headers.Location?.OriginalString);
+        Assert.Contains("AccessDenied", (await reader.GetAsync($"/ScanSummary/{hidden}")).Headers.Location?.OriginalString);
+        Assert.Contains("Harbor Lights", await (await factory.AdminAsync()).GetStringAsync($"/ScanSummary/{hidden}"));
+    }
 
     private sealed class QuitsAtOnce : BackgroundService
     {
