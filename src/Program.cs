@@ -219,6 +219,10 @@ if (appDatabaseSafe)
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
 
+    // Reader pages.
+    builder.Services.AddMonitoredHostedService<RecommendationCacheRefreshService>("Discover Recommendation Cache Refresh Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<RecommendationCacheRefreshService>());
+
     // Achievements.
     builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");
     builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<ServerAchievementUpdateService>());

@@ -1,6 +1,7 @@
 using System.Net;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -271,5 +272,29 @@ public class ReaderTests
         Assert.Contains("http://kavita.example.org/library/1/series/1", page);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/SeriesDetail?id=4")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await (await factory.AdminAsync()).GetAsync("/SeriesDetail?id=4")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_recommendation_cache_refresh_job_fills_the_readers_also_like_cache_and_leaves_fresh_seeds_alone()
+    {
+        var dump = Path.Combine(Directory.CreateTempSubdirectory("kdw-mangabaka-").FullName, "mangabaka.sqlite");
+        StandIns.MangaBakaDb.Create(dump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
+        await using var site = StandIns.Serve.Build(["--urls", "http://127.0.0.1:0", "--mangabaka-db", dump]);
+        await site.StartAsync();
+        using var factory = await WithDumpAsync(app => app.Settings[MangaBakaApiClient.BaseUrlConfigKey] = site.Urls.First() + "/mangabaka/api/");
+        factory.KavitaSql(ReaderProgressSql.Replace("(2, 6, 6, 9", "(1, 4, 4, 6"), ("$now", DateTime.UtcNow));
+
+        Task<BackgroundJobRunResult> RunAsync() => factory.WithScopeAsync(provider => provider.GetServices<IBackgroundJob>()
+            .Single(job => job.Key == ApplicationSetting.DiscoverCacheRefreshCronKey)
+            .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), CancellationToken.None));
+
+        var first = await RunAsync();
+        Assert.Equal(BackgroundJobRunState.Succeeded, first.State);
+        Assert.Contains("Fetched 2 recommendation set(s)", first.Message);
+        var rows = await factory.WithAppDbAsync(db => db.MangaBakaReadersAlsoLikeCaches.OrderBy(row => row.SeedMangaBakaSeriesId).ToListAsync());
+        Assert.Equal([110, 112], rows.Select(row => row.SeedMangaBakaSeriesId));
+        Assert.Contains("\"mangaBakaSeriesId\":111", rows[1].ResultsJson);
+
+        Assert.Contains("Fetched 0 recommendation set(s)", (await RunAsync()).Message);
     }
 }
