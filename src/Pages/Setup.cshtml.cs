@@ -60,10 +60,10 @@ public class SetupModel : AdminServerSettingsPageModel
 
         // Settings are loaded without forcing so the response reflects stored values for each
         // section.
-        await LoadLinkSettingsAsync(force: false);
-        await LoadWebhookSettingsAsync(user.Id, force: false);
-        await LoadMangaBakaSettingsAsync(force: false);
-        await LoadLibraryInventorySettingsAsync(force: false);
+        await LoadLinkSettingsAsync(keepPostedValues: false);
+        await LoadWebhookSettingsAsync(user.Id, keepPostedValues: false);
+        await LoadMangaBakaSettingsAsync(keepPostedValues: false);
+        await LoadLibraryInventorySettingsAsync(keepPostedValues: false);
 
         // isAdmin is always true here because non-admins have already been turned away above.
         return new JsonResult(new
@@ -150,8 +150,9 @@ public class SetupModel : AdminServerSettingsPageModel
             return Invalid("Invalid server achievement webhook URL. It should look like https://discord.com/api/webhooks/...");
         }
 
-        // Webhook settings are reloaded with force before the mute window is parsed.
-        await LoadWebhookSettingsAsync(user.Id, force: true);
+        // Blank posted webhook fields are filled from the stored settings before the mute window is
+        // parsed.
+        await LoadWebhookSettingsAsync(user.Id, keepPostedValues: true);
         int? muteStart = null, muteEnd = null;
         // When the mute window does not parse, both ends fall back to null instead of failing the
         // request, so no mute window is saved.

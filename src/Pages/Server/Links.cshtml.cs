@@ -67,7 +67,7 @@ public class LinksModel : AdminServerSettingsPageModel
             IsError = true;
             // Keeping the submitted values lets the admin correct the bad entry without retyping
             // the rest.
-            await LoadLinkSettingsAsync(keepProvidedFormValues: true);
+            await LoadLinkSettingsAsync(keepPostedValues: true);
             return Page();
         }
 
@@ -75,7 +75,7 @@ public class LinksModel : AdminServerSettingsPageModel
         {
             StatusMessage = appUrlError;
             IsError = true;
-            await LoadLinkSettingsAsync(keepProvidedFormValues: true);
+            await LoadLinkSettingsAsync(keepPostedValues: true);
             return Page();
         }
 
@@ -94,7 +94,7 @@ public class LinksModel : AdminServerSettingsPageModel
         {
             StatusMessage = databaseError;
             IsError = true;
-            await LoadLinkSettingsAsync(keepProvidedFormValues: true);
+            await LoadLinkSettingsAsync(keepPostedValues: true);
             return Page();
         }
 

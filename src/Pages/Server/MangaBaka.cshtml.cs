@@ -128,7 +128,7 @@ public class MangaBakaModel : AdminServerSettingsPageModel
         await AppContext.SaveChangesAsync(HttpContext.RequestAborted);
         // Unlike the AJAX handler, this form post does not check for a running download before
         // starting the progress store.
-        MangaBakaDownloadProgressStore.Start("Preparing MangaBaka download...", userId: user.Id);
+        MangaBakaDownloadProgressStore.Start("Preparing MangaBaka download...", false, user.Id);
 
         try
         {
@@ -188,7 +188,7 @@ public class MangaBakaModel : AdminServerSettingsPageModel
 
         // The store is started before the download is awaited, so polling shows this download as
         // active from the first update.
-        MangaBakaDownloadProgressStore.Start("Preparing MangaBaka download...", userId: user.Id);
+        MangaBakaDownloadProgressStore.Start("Preparing MangaBaka download...", false, user.Id);
 
         try
         {
@@ -258,7 +258,7 @@ public class MangaBakaModel : AdminServerSettingsPageModel
         CancellationToken cancellationToken)
     {
         var result = await ExecuteManagedMangaBakaDownloadAsync(userId, progress, cancellationToken);
-        if (result.Success)
+        if (result.Enqueued)
         {
             // Discover is rebuilt only after a successful download; a failed download returns its
             // result without touching the Discover data.
