@@ -40,12 +40,11 @@ public class MangaBakaMatchProvider : IMetadataMatchProvider
             return new Dictionary<int, ProviderSeriesMatch>();
         }
 
-        // Network fallback is off, so this bulk path only gets what the resolver can answer
-        // without it. HydrateAsync makes the same call.
+        // This bulk path only gets what the resolver answers from stored matches. HydrateAsync
+        // makes the same call.
         var resolutions = await _resolver.ResolveAsync(
             kavitaSeriesIds.ToArray(),
-            cancellationToken,
-            allowNetworkFallback: false);
+            cancellationToken);
 
         // Pull title + status from the on-disk metadata in one batched pass so admin / library
         // views have something to show next to the chip without separately hitting the series
@@ -109,8 +108,7 @@ public class MangaBakaMatchProvider : IMetadataMatchProvider
 
         var resolutions = await _resolver.ResolveAsync(
             requests.Select(request => request.KavitaSeriesId).ToArray(),
-            cancellationToken,
-            allowNetworkFallback: false);
+            cancellationToken);
 
         // Authoritative pass: for every Kavita series whose resolver already landed on a
         // MangaBaka ID, skip the title-fuzzy fallback and hydrate straight from that ID. The
@@ -216,7 +214,7 @@ public class MangaBakaMatchProvider : IMetadataMatchProvider
             externalId,
             userId,
             cancellationToken,
-            deleteManifestRow: true);
+            saveChanges: true);
     }
 
     public Task ForceNoMatchAsync(
@@ -228,7 +226,7 @@ public class MangaBakaMatchProvider : IMetadataMatchProvider
             kavitaSeriesId,
             userId,
             cancellationToken,
-            deleteManifestRow: true);
+            saveChanges: true);
     }
 
     public Task ResetToAutoAsync(
@@ -236,7 +234,7 @@ public class MangaBakaMatchProvider : IMetadataMatchProvider
         int? userId,
         CancellationToken cancellationToken = default)
     {
-        return _resolver.ResetOverrideAsync(kavitaSeriesId, cancellationToken, deleteManifestRow: true);
+        return _resolver.ResetOverrideAsync(kavitaSeriesId, cancellationToken, saveChanges: true);
     }
 
     public string BuildSeriesUrl(int externalId)
