@@ -149,6 +149,10 @@ builder.Services.AddScoped<NotificationGroupService>();
 builder.Services.AddScoped<ScanSummaryService>();
 
 // Reader pages.
+builder.Services.AddSingleton<BookmarkImageService>();
+builder.Services.AddSingleton<BookmarkNoteMarkdownService>();
+builder.Services.AddScoped<SeriesReadProgressService>();
+builder.Services.AddScoped<SeriesReaderPresenceService>();
 
 // Achievements.
 
