@@ -38,6 +38,7 @@ public class IndexModel : PageModel
     public string? UserName { get; private set; }
     public bool IsAdmin { get; private set; }
     public bool IsAppReady { get; private set; }
+    public bool ShowSetupWizard { get; private set; }
     public IReadOnlyList<string> PendingWalkthroughKeys { get; private set; } = [];
     public IReadOnlyList<ChangelogReleaseView> PendingReleases { get; private set; } = [];
 
@@ -53,6 +54,7 @@ public class IndexModel : PageModel
         UserName = user.UserName;
         IsAdmin = await _kavitaAdminService.IsAdminUserAsync(user.Id, cancellationToken);
         IsAppReady = await _setupWizardService.IsAppReadyAsync(cancellationToken);
+        ShowSetupWizard = IsAdmin && await _setupWizardService.ShouldAutoShowAsync(cancellationToken);
         PendingWalkthroughKeys = await _onboardingService.GetPendingKeysAsync(user.Id, cancellationToken);
 
         var audience = IsAdmin ? ChangelogAudience.AdminsOnly : ChangelogAudience.Everyone;

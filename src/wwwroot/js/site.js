@@ -37,3 +37,41 @@ document.querySelectorAll("form[data-mangabaka-download]").forEach(form => {
         status.textContent = answer.message;
     });
 });
+
+// Forms whose handler answers JSON with a message: post in the background and show the answer.
+document.querySelectorAll("form[data-json-form]").forEach(form => {
+    form.addEventListener("submit", async event => {
+        event.preventDefault();
+        const response = await fetch(form.action, { method: "POST", body: new FormData(form) });
+        const answer = await response.json();
+        const output = form.querySelector("[data-json-message]");
+        output.textContent = answer.message;
+        output.className = response.ok ? "" : "text-danger";
+    });
+});
+
+// The setup wizard shows what is already saved and one row per library.
+document.querySelectorAll("[data-setup-current]").forEach(async wizard => {
+    const current = await (await fetch(wizard.dataset.setupCurrent)).json();
+    wizard.querySelectorAll("input[name]").forEach(input => {
+        const value = current[input.name[0].toLowerCase() + input.name.slice(1)];
+        if (value === undefined || value === null || input.type === "hidden") return;
+        if (input.type === "radio") input.checked = input.value === value;
+        else if (input.type === "checkbox") input.checked = value;
+        else input.value = value;
+    });
+    const rows = wizard.querySelector("[data-setup-libraries]");
+    current.libraries.forEach((library, i) => {
+        const name = field => `LibraryPathMappings[${i}].${field}`;
+        const row = document.createElement("fieldset");
+        row.innerHTML = `<legend></legend><input type="hidden" name="${name("LibraryId")}" value="${library.libraryId}" />
+            <select name="${name("SelectedFolderPathId")}"></select>
+            <input name="${name("LocalPath")}" placeholder="Folder on this server" />
+            <label class="checkbox"><input type="checkbox" name="${name("IsEnabled")}" value="true" /> Scan this library</label>`;
+        row.querySelector("legend").textContent = `${library.libraryName} (${library.libraryType})`;
+        library.folderPaths.forEach(folder => row.querySelector("select").add(new Option(folder.kavitaPath, folder.folderPathId, false, folder.folderPathId === library.selectedFolderPathId)));
+        row.querySelector(`[name="${name("LocalPath")}"]`).value = library.localPath ?? "";
+        row.querySelector(`[name="${name("IsEnabled")}"]`).checked = library.isEnabled;
+        rows.append(row);
+    });
+});
