@@ -54,12 +54,18 @@ public class SeriesMetadataCacheService
                 && cache.DatabaseVersion == configuredState.DatabaseVersion)
             .ToListAsync(cancellationToken);
 
+        // The row's own Status only says the lookup resolved; callers read Status as the matched
+        // series' publishing status, which comes from the dump as it is now.
+        var matchedSeries = await _mangaBakaMetadataService.GetSeriesByIdsAsync(
+            cachedRows.Where(cache => cache.MangaBakaSeriesId is > 0).Select(cache => cache.MangaBakaSeriesId!.Value),
+            cancellationToken: cancellationToken);
+
         return cachedRows.ToDictionary(
             cache => cache.SeriesId,
             cache => new CachedSeriesMetadataMatch(
                 cache.SeriesId,
                 cache.MangaBakaSeriesId,
-                cache.Status,
+                matchedSeries.GetValueOrDefault(cache.MangaBakaSeriesId ?? 0)?.Status ?? string.Empty,
                 cache.MatchMethod,
                 cache.RefreshedAtUtc));
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text.Json;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
 using Microsoft.AspNetCore.Builder;
@@ -93,7 +95,7 @@ public class MangaBakaTests
 
         Assert.Equal((3, 3), (first.CandidateSeriesCount, first.RefreshedSeriesCount));
         Assert.Equal(0, second.RefreshedSeriesCount);
-        Assert.Equal(101, cached[1].MangaBakaSeriesId);
+        Assert.Equal((101, "releasing"), (cached[1].MangaBakaSeriesId, cached[1].Status));
         Assert.Equal(102, cached[2].MangaBakaSeriesId);
         Assert.Equal(103, cached[3].MangaBakaSeriesId);
         Assert.Equal(3, await factory.WithAppDbAsync(db => db.SeriesMetadataCache.CountAsync(row => row.HasMatch)));
@@ -148,5 +150,61 @@ public class MangaBakaTests
 
         Assert.Contains("checksum verification", error.Message);
         Assert.Empty(Directory.GetFiles(Path.Combine(factory.Folder, "data", "mangabaka")));
+    }
+
+    [Fact]
+    public async Task Manual_mode_uses_an_existing_dump_and_refuses_a_missing_file()
+    {
+        using var factory = new AppFactory();
+        var dump = WriteSampleDump(factory);
+        var admin = await factory.AdminAsync();
+
+        var missing = await admin.PostFormAsync("/Server/MangaBaka", "/Server/MangaBaka",
+            ("MangaBakaManagementMode", "manual"), ("MangaBakaSeriesDatabasePath", dump + ".missing"));
+        Assert.Contains("No MangaBaka database file exists", await missing.Content.ReadAsStringAsync());
+
+        var saved = await admin.PostFormAsync("/Server/MangaBaka", "/Server/MangaBaka",
+            ("MangaBakaManagementMode", "manual"), ("MangaBakaSeriesDatabasePath", dump), ("MangaBakaPreferredTitleLanguages", "ja-Latn,  en"));
+        Assert.Contains("Server settings saved successfully!", await saved.Content.ReadAsStringAsync());
+        var page = await admin.GetStringAsync("/Server/MangaBaka");
+        Assert.Contains($"<code id=\"mangabaka-database-path\">{dump}</code>", page);
+        Assert.Contains("manual file", page);
+        Assert.Contains("value=\"ja-Latn, en\"", page);
+        var match = await factory.WithScopeAsync(provider => provider.GetRequiredService<MangaBakaMetadataService>().GetSeriesByIdAsync(101));
+        Assert.Equal("Minato no Hikari", match?.Title);
+    }
+
+    [Fact]
+    public async Task Managed_mode_downloads_new_dumps_by_form_and_by_json_and_answers_409_while_one_runs()
+    {
+        using var factory = new AppFactory();
+        var dump = WriteSampleDump(factory);
+        await using var site = await StartDownloadSiteAsync(factory, dump);
+        var admin = await factory.AdminAsync();
+        var first = await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaSeriesDatabaseChecksumKey);
+
+        // MangaBaka publishes a new dump: the form post fetches it and the page shows its checksum.
+        MangaBakaDb.Create(dump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql"))
+            + "INSERT INTO series (id, state, titles) VALUES (106, 'active', '[{\"title\":\"New Arrival\"}]');");
+        Assert.Contains("A newer MangaBaka database is available", await admin.GetStringAsync("/Server/MangaBaka"));
+        var downloaded = await (await admin.PostFormAsync("/Server/MangaBaka?handler=DownloadMangaBaka", "/Server/MangaBaka")).Content.ReadAsStringAsync();
+        var second = (await new HttpClient().GetStringAsync(factory.Settings[MangaBakaMetadataService.ChecksumUrlConfigKey])).Split(' ')[0];
+        Assert.NotEqual(first, second);
+        Assert.Contains($"<code id=\"mangabaka-downloaded-checksum\">{second}</code>", downloaded);
+        Assert.Contains("already current", downloaded);
+
+        // And again through the JSON start and the status poll.
+        MangaBakaDb.Create(dump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
+        var started = await admin.PostFormAsync("/Server/MangaBaka?handler=StartMangaBakaDownload", "/Server/MangaBaka");
+        Assert.Equal(HttpStatusCode.OK, started.StatusCode);
+        using var status = JsonDocument.Parse(await admin.GetStringAsync("/Server/MangaBaka?handler=MangaBakaDownloadStatus"));
+        Assert.True(status.RootElement.GetProperty("isCompleted").GetBoolean());
+        Assert.True(status.RootElement.GetProperty("isTriggeredByCurrentUser").GetBoolean());
+        Assert.Equal(first, await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaSeriesDatabaseChecksumKey));
+
+        factory.Services.GetRequiredService<MangaBakaDownloadProgressStore>().Start("Running elsewhere", true, null);
+        var busy = await admin.PostFormAsync("/Server/MangaBaka?handler=StartMangaBakaDownload", "/Server/MangaBaka");
+        Assert.Equal(HttpStatusCode.Conflict, busy.StatusCode);
+        Assert.Contains("An automatic MangaBaka download is already running", await busy.Content.ReadAsStringAsync());
     }
 }
