@@ -4,9 +4,12 @@ using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Middleware;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.Achievements;
 using KavitaDiscordWeb.Services.Auth;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Backups;
 using KavitaDiscordWeb.Services.Changelog;
+using KavitaDiscordWeb.Services.MetadataProviders;
 using KavitaDiscordWeb.Services.Notifications;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.DataProtection;
@@ -125,6 +128,10 @@ builder.Services.AddScoped<PublicProfileService>();
 builder.Services.AddScoped<NotificationRouter>();
 
 // Background jobs and their schedules.
+builder.Services.AddSingleton<CronScheduleService>();
+builder.Services.AddSingleton<BackgroundJobExecutionStore>();
+builder.Services.AddSingleton<BackgroundJobSingleFlight>();
+builder.Services.AddSingleton<BackgroundJobQueue>();
 
 // MangaBaka metadata.
 builder.Services.AddHttpClient("mangabaka", (provider, client) => client.DefaultRequestHeaders.UserAgent.ParseAdd(
@@ -140,6 +147,14 @@ builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 // Comic metadata sources.
 builder.Services.AddScoped<LibraryProviderSelectionService>();
 builder.Services.AddSingleton<CvDumpMatchProgressStore>();
+builder.Services.AddScoped<ComicsOrgMetadataService>();
+builder.Services.AddScoped<CvDumpMetadataService>();
+builder.Services.AddScoped<SeriesComicsOrgResolver>();
+builder.Services.AddScoped<SeriesCvDumpResolver>();
+builder.Services.AddScoped<CvDumpMatchService>();
+builder.Services.AddScoped<IMetadataMatchProvider, ComicsOrgMatchProvider>();
+builder.Services.AddScoped<IMetadataMatchProvider, CvDumpMatchProvider>();
+builder.Services.AddScoped<MetadataProviderRegistry>();
 
 // Users, sign-in and personal settings.
 
@@ -155,18 +170,54 @@ builder.Services.AddScoped<SeriesReadProgressService>();
 builder.Services.AddScoped<SeriesReaderPresenceService>();
 
 // Achievements.
+builder.Services.Configure<AchievementProcessingOptions>(builder.Configuration.GetSection(AchievementProcessingOptions.SectionName));
+builder.Services.AddScoped<ReadingAchievementService>();
+builder.Services.AddScoped<ServerAchievementService>();
+builder.Services.AddScoped<ServerAchievementWebhookProvider>();
+builder.Services.AddScoped<PublicAchievementBroadcaster>();
+builder.Services.AddScoped<SeriesFactsProvider>();
+builder.Services.AddScoped<SeriesFeatShapeProvider>();
+builder.Services.AddScoped<MangaBakaFactsProvider>();
+builder.Services.AddScoped<AchievementEpochStore>();
 
 // Library ingest and inventory.
+builder.Services.AddSingleton<LibraryIngestLockService>();
+builder.Services.AddSingleton<LibraryIngestJobCoordinator>();
+builder.Services.AddSingleton<LibraryIngestArchiveService>();
+builder.Services.AddSingleton<LibraryIngestImageConversionService>();
+builder.Services.AddSingleton<LibraryIngestVolumeMonitor>();
+builder.Services.AddScoped<LibraryIngestService>();
+builder.Services.AddScoped<LibraryIngestImportService>();
+builder.Services.AddScoped<LibraryInventoryScanService>();
 
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
 {
+    // Background jobs and their schedules. Each job is registered as a monitored hosted service
+    // and as an IBackgroundJob, so /Server/Cron lists it and the queue runner can run it.
+    builder.Services.AddMonitoredHostedService<BackgroundJobQueueRunner>("Background Job Queue");
+    builder.Services.AddHostedService<BackgroundJobCoordinator>();
+
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();
+
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
+
+    // Achievements.
+    builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<ServerAchievementUpdateService>());
+    builder.Services.AddMonitoredHostedService<UserAchievementUpdateService>("User Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<UserAchievementUpdateService>());
+    builder.Services.AddHostedService<AchievementRedatingService>();
+
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
+    builder.Services.AddMonitoredHostedService<LibraryIngestJobRunnerService>("Library ingest job runner");
+    builder.Services.AddMonitoredHostedService<LibraryIngestScanBackgroundService>("Library ingest scan");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestScanBackgroundService>());
+    builder.Services.AddMonitoredHostedService<LibraryIngestImportBackgroundService>("Library ingest import");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestImportBackgroundService>());
 }
 
 var app = builder.Build();
