@@ -141,6 +141,7 @@ builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBa
     provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
 builder.Services.AddScoped<SeriesMetadataCacheService>();
 builder.Services.AddScoped<SeriesMangaBakaResolver>();
+builder.Services.AddScoped<IMetadataMatchProvider, MangaBakaMatchProvider>();
 builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
 builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 

@@ -510,7 +510,7 @@ public abstract class AdminServerSettingsPageModel : PageModel
         var publishedChecksumResult = await MangaBakaMetadataService.GetManagedDatabasePublishedChecksumAsync();
         MangaBakaPublishedChecksum = publishedChecksumResult.Checksum;
         HasConfiguredMangaBakaDatabaseFile = !string.IsNullOrWhiteSpace(MangaBakaSeriesDatabasePath)
-            && File.Exists(MangaBakaSeriesDatabasePath);
+            && System.IO.File.Exists(MangaBakaSeriesDatabasePath);
         // The checksums count as matching only when the published checksum could be fetched, both
         // values are non-blank, and they are equal ignoring case. For example, "ABC1" and "abc1"
         // match.

@@ -65,7 +65,8 @@ public class SetupTests
             ("KavitaBaseUrl", "https://kavita.example.org"), ("AppBaseUrl", "https://app.example.org"), ("KavitaDatabasePath", copy));
         var page = await saved.Content.ReadAsStringAsync();
         Assert.Contains("Restart Marginalia for the new Kavita database path", page);
-        Assert.Contains("value=\"https://kavita.example.org/\"", page);
-        Assert.Contains(copy, await admin.GetStringAsync("/Server/Links"));
+        var reloaded = await admin.GetStringAsync("/Server/Links");
+        Assert.Contains("value=\"https://kavita.example.org/\"", reloaded);
+        Assert.Contains($"value=\"{copy}\"", reloaded);
     }
 }
