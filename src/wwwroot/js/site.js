@@ -38,18 +38,6 @@ document.querySelectorAll("form[data-mangabaka-download]").forEach(form => {
     });
 });
 
-// Forms whose handler answers JSON with a message: post in the background and show the answer.
-document.querySelectorAll("form[data-json-form]").forEach(form => {
-    form.addEventListener("submit", async event => {
-        event.preventDefault();
-        const response = await fetch(form.action, { method: "POST", body: new FormData(form) });
-        const answer = await response.json();
-        const output = form.querySelector("[data-json-message]");
-        output.textContent = answer.message;
-        output.className = response.ok ? "" : "text-danger";
-    });
-});
-
 // The setup wizard shows what is already saved and one row per library.
 document.querySelectorAll("[data-setup-current]").forEach(async wizard => {
     const current = await (await fetch(wizard.dataset.setupCurrent)).json();
@@ -73,6 +61,32 @@ document.querySelectorAll("[data-setup-current]").forEach(async wizard => {
         row.querySelector(`[name="${name("LocalPath")}"]`).value = library.localPath ?? "";
         row.querySelector(`[name="${name("IsEnabled")}"]`).checked = library.isEnabled;
         rows.append(row);
+    });
+});
+
+// Forms whose handler answers JSON with a message: post in the background and show the message.
+// data-json="body" sends the fields as a JSON body (numbers and true/false as such) instead.
+document.querySelectorAll("form[data-json]").forEach(form => {
+    form.addEventListener("submit", async event => {
+        event.preventDefault();
+        const fields = new FormData(form, event.submitter);
+        const headers = { RequestVerificationToken: fields.get("__RequestVerificationToken") ?? "" };
+        let body = fields;
+        if (form.dataset.json === "body") {
+            const values = {};
+            fields.forEach((value, key) => {
+                if (key === "__RequestVerificationToken") return;
+                values[key] = /^-?\d+$/.test(value) ? Number(value) : value === "true" ? true : value === "false" ? false : value;
+            });
+            body = JSON.stringify(values);
+            headers["Content-Type"] = "application/json";
+        }
+        const response = await fetch(form.action, { method: "POST", headers, body });
+        const answer = (response.headers.get("Content-Type") ?? "").includes("json") ? await response.json() : {};
+        const status = form.querySelector("[data-json-status]");
+        if (status) {
+            status.textContent = answer.message || (answer.summary ? "Paused " + answer.summary + "." : "") || (response.ok && answer.success !== false ? "Saved." : `Failed (${response.status}).`);
+        }
     });
 });
 
