@@ -141,6 +141,7 @@ builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBa
     provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
 builder.Services.AddScoped<SeriesMetadataCacheService>();
 builder.Services.AddScoped<SeriesMangaBakaResolver>();
+builder.Services.AddScoped<IMetadataMatchProvider, MangaBakaMatchProvider>();
 builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
 builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 
@@ -218,6 +219,10 @@ if (appDatabaseSafe)
 
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
+
+    // Reader pages.
+    builder.Services.AddMonitoredHostedService<RecommendationCacheRefreshService>("Discover Recommendation Cache Refresh Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<RecommendationCacheRefreshService>());
 
     // Achievements.
     builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");

@@ -4,6 +4,7 @@ using KavitaDiscordWeb.Services.BackgroundJobs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using StandIns;
 
 namespace KavitaDiscordWeb.Tests;
 
@@ -179,6 +180,52 @@ public class NotificationTests
     private static Task RunUpdateCheckAsync(AppFactory factory) => factory.WithScopeAsync(services => services.GetServices<IBackgroundJob>()
         .Single(job => job.Key == ApplicationSetting.SeriesUpdateCheckCronKey)
         .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), default));
+
+    [Fact]
+    public async Task An_admin_saves_server_webhooks_and_manages_groups_and_library_announcements()
+    {
+        await using var stand = await DiscordStandIn.StartAsync();
+        using var factory = stand.App();
+        await factory.SetLinksAsync();
+        var admin = await factory.AdminAsync();
+        const string page = "/Server/Webhooks";
+        async Task<string> Post(string handler, params (string, string)[] fields) =>
+            await (await admin.PostFormAsync(page + (handler == "" ? "" : "?handler=" + handler), page, fields)).Content.ReadAsStringAsync();
+
+        Assert.Contains("must use 24-hour HH:mm format", await Post("", ("ServerAchievementMuteStartUtc", "25:00"), ("ServerAchievementMuteEndUtc", "07:00")));
+        Assert.Contains("Invalid server message webhook URL", await Post("", ("ServerMessageWebhookUrl", "https://example.org/hook")));
+        Assert.Contains("Server settings saved successfully!", await Post("",
+            ("ServerMessageWebhookUrl", DiscordStandIn.Url(61)), ("ServerAchievementWebhookUrl", DiscordStandIn.Url(62)),
+            ("ServerAchievementWebhookRoleIds", "123456789012345678"), ("ServerAchievementMuteStartUtc", "22:00"),
+            ("ServerAchievementMuteEndUtc", "07:00"), ("RoutineNoticesEnabled", "false")));
+        var settings = await factory.WithAppDbAsync(db => db.NotificationSettings.SingleAsync(s => s.UserId == 1));
+        Assert.Equal((DiscordStandIn.Url(61), "123456789012345678", 1320, 420), (settings.ServerMessageWebhookUrl,
+            settings.ServerAchievementWebhookRoleIds, settings.ServerAchievementWebhookMuteStartMinutesUtc, settings.ServerAchievementWebhookMuteEndMinutesUtc));
+        Assert.False(await factory.WithAppDbAsync(db => db.EventSubscriptions.Where(e => e.UserId == 1 && e.EventType == "SystemNotifications").Select(e => e.IsEnabled).SingleAsync()));
+
+        Assert.Contains("created", await Post("CreateGroup", ("NewGroupName", "Manga"), ("NewGroupWebhookUrl", DiscordStandIn.Url(63))));
+        var group = await factory.WithAppDbAsync(db => db.NotificationGroups.SingleAsync());
+        Assert.Equal(DiscordWebhooks.ChannelIdFor("63"), group.ChannelId);
+        Assert.Contains("Notification group updated.", await Post("UpdateGroup", ("groupId", group.Id.ToString()), ("name", "Manga shelf"), ("webhookUrl", DiscordStandIn.Url(63))));
+        await factory.WithAppDbAsync(db =>
+        {
+            db.LibraryPathMappings.Add(new LibraryPathMapping { LibraryId = 2, HideInSafeMode = true });
+            return db.SaveChangesAsync();
+        });
+        (string, string)[] assignments = [("LibraryAssignments[0].LibraryId", "1"), ("LibraryAssignments[0].NotificationGroupId", group.Id.ToString()),
+            ("LibraryAssignments[1].LibraryId", "2"), ("LibraryAssignments[1].NotificationGroupId", group.Id.ToString())];
+        Assert.Contains("name=\"AcknowledgeSensitivity\"", await Post("SaveAssignments", assignments));
+        Assert.Empty(await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.ToListAsync()));
+        Assert.Contains("Library announcements saved.", await Post("SaveAssignments", [.. assignments, ("AcknowledgeSensitivity", "true")]));
+        var catalog = await factory.WithScopeAsync(services => services.GetRequiredService<KavitaDiscordWeb.Services.Notifications.NotificationBaselineService>().CaptureCatalogAsync());
+        var assigned = await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.OrderBy(a => a.LibraryId).ToListAsync());
+        Assert.Equal([(1, catalog.SeriesId), (2, catalog.SeriesId)], assigned.Select(a => (a.LibraryId, a.StartingSeriesId ?? 0)));
+
+        Assert.Contains("\"success\":true", await Post("TestWebhook", ("webhookUrl", DiscordStandIn.Url(63))));
+        Assert.Equal("✅ Marginalia test message", Assert.Single(await stand.MessagesAsync(63)).Titles.First());
+        Assert.Contains("Notification group deleted.", await Post("DeleteGroup", ("groupId", group.Id.ToString())));
+        Assert.Empty(await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.ToListAsync()));
+    }
 
     [Fact]
     public async Task A_reader_sets_channels_new_series_scope_and_pauses_and_tests_a_route()
