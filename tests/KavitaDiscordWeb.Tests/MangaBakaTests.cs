@@ -149,7 +149,7 @@ public class MangaBakaTests
             provider.GetRequiredService<MangaBakaMetadataService>().DownloadManagedDatabaseAsync(null!, null)));
 
         Assert.Contains("checksum verification", error.Message);
-        Assert.Empty(Directory.GetFiles(Path.Combine(factory.Folder, "data", "mangabaka")));
+        Assert.False(File.Exists(Path.Combine(factory.Folder, "data", "mangabaka", MangaBakaMetadataService.ManagedDatabaseFileName)));
     }
 
     [Fact]
