@@ -50,4 +50,29 @@ public class SettingsTests
         var slugs = await factory.WithAppDbAsync(db => db.UserProfiles.OrderBy(p => p.UserId).Select(p => p.PublicProfileSlug).ToListAsync());
         Assert.Equal(["ann-reader", "ann-reader-2"], slugs);
     }
+
+    [Fact]
+    public async Task Content_settings_are_stored_and_change_what_the_library_shows()
+    {
+        using var factory = await ReaderHelpers.ReadyAsync();
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
+        var reader = await factory.ReaderAsync();
+        // Of the reader's five series, Ember Road (safe) and Glass Tide (suggestive) carry a rating; Steel Orchard is in library 2.
+        async Task<string> ShownAsync(params (string, string)[] form)
+        {
+            await reader.PostFormAsync("/Settings/Content", "/Settings/Content", form);
+            var html = await reader.GetStringAsync("/Library?view=all");
+            var start = html.IndexOf("All series <span class=\"badge\">", StringComparison.Ordinal) + 31;
+            return html[start..html.IndexOf('<', start)];
+        }
+
+        Assert.Equal("3", await ShownAsync(("SafeMode", "true"), ("SafeModeMaxContentRating", "safe"), ("HiddenLibraryIds", "2"), ("HiddenLibraryIds", "3")));
+        var profile = await factory.WithAppDbAsync(db => db.UserProfiles.SingleAsync(p => p.UserId == 2));
+        Assert.Equal((true, false, "safe"), (profile.SafeMode, profile.SafeModeHideUnrated, profile.SafeModeMaxContentRating));
+        Assert.Equal([2], await factory.WithAppDbAsync(db => db.SafeModeHiddenLibraries.Where(h => h.UserId == 2).Select(h => h.LibraryId).ToListAsync()));
+        Assert.Contains("Content settings saved.", await reader.GetStringAsync("/Settings/Content"));
+
+        Assert.Equal("2", await ShownAsync(("SafeMode", "true"), ("SafeModeMaxContentRating", "suggestive"), ("SafeModeHideUnrated", "true")));
+        Assert.Equal("5", await ShownAsync(("SafeMode", "false"), ("SafeModeMaxContentRating", "safe"), ("SafeModeHideUnrated", "true"), ("HiddenLibraryIds", "2")));
+    }
 }
