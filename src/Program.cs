@@ -219,6 +219,12 @@ if (appDatabaseSafe)
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
 
+    // Comic metadata sources.
+    builder.Services.AddMonitoredHostedService<CvDumpMatchBackgroundService>("ComicVine Match Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<CvDumpMatchBackgroundService>());
+    builder.Services.AddMonitoredHostedService<SeriesMetadataCacheRefreshService>("Series Metadata Cache Refresh Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<SeriesMetadataCacheRefreshService>());
+
     // Achievements.
     builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");
     builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<ServerAchievementUpdateService>());

@@ -18,3 +18,5 @@ INSERT INTO Chapter (Id, VolumeId, Number, Title, Pages, IsSpecial, Created, Las
 INSERT INTO MangaFile (Id, ChapterId, FilePath, Bytes) VALUES
   (101, 101, '/library/comics/Ember Press/Copper Sky/Copper Sky 001.cbz', 28000000),
   (102, 102, '/library/comics/Night Ferry (2019)/Night Ferry 001.cbz', 26000000);
+INSERT INTO AppUserProgresses (AppUserId, SeriesId, VolumeId, ChapterId, PagesRead, Created, LastModified, CreatedUtc, LastModifiedUtc) VALUES
+  (2, 102, 102, 102, 20, '2026-11-30 21:00:00', '2026-11-30 21:15:00', '2026-11-30 21:00:00', '2026-11-30 21:15:00');

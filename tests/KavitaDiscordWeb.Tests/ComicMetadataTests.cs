@@ -1,6 +1,7 @@
 using System.Net;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.MetadataProviders;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -35,22 +36,56 @@ public class ComicMetadataTests
         return (cvDump, comicsOrg);
     }
 
+    /// <summary>Queues a job the way "Run now" does and waits for the queue runner to finish it.</summary>
+    private static async Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
+    {
+        var queue = factory.Services.GetRequiredService<BackgroundJobQueue>();
+        Assert.True(queue.TryEnqueue(jobKey, 1, BackgroundJobTrigger.Manual));
+        for (var i = 0; i < 300; i++)
+        {
+            if (queue.GetSnapshot().Jobs.TryGetValue(jobKey, out var status) && status.CompletedAtUtc is not null)
+            {
+                return status;
+            }
+
+            await Task.Delay(100);
+        }
+
+        throw new TimeoutException(jobKey);
+    }
+
     [Fact]
-    public async Task MatchPassPlacesComicSeriesByIssueIdThenTitleAndYearAndSkipsStoredOnes()
+    public async Task MetadataCacheJobCachesReadSeriesAndSkipsFreshRows()
+    {
+        using var factory = new AppFactory();
+        await WithComicDumpsAsync(factory);
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
+
+        var first = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
+        Assert.Equal((BackgroundJobRunState.Succeeded, "Refreshed 4 of 4 candidate series."), (first.State, first.Message));
+        var cached = await factory.WithAppDbAsync(db => db.SeriesMetadataCache.ToDictionaryAsync(row => row.SeriesId));
+        Assert.Equal((true, 101), (cached[1].HasMatch, cached[1].MangaBakaSeriesId));
+        Assert.False(cached[102].HasMatch);
+
+        var second = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
+        Assert.Equal("Refreshed 0 of 4 candidate series.", second.Message);
+    }
+
+    [Fact]
+    public async Task MatchJobPlacesComicSeriesByIssueIdThenTitleAndYearAndSkipsStoredOnes()
     {
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
 
-        var summary = await factory.WithScopeAsync(provider => provider.GetRequiredService<CvDumpMatchService>().MatchComicSeriesAsync(false));
-        Assert.Equal((3, 1, 1, 1), (summary.TotalSeries, summary.Tier1IssueId, summary.Tier2Fuzzy, summary.Unmatched));
+        var summary = await RunJobAsync(factory, ApplicationSetting.CvDumpMatchCronKey);
+        Assert.Equal("Matched 3 comic series — 1 by issue id, 1 by title, 1 unmatched (0 multi-volume)", summary.Message?[..summary.Message.IndexOf(" in ")]);
 
         var matches = await factory.WithAppDbAsync(db => db.CvDumpSeriesMatches.ToDictionaryAsync(m => m.KavitaSeriesId));
         Assert.Equal((7001, (int)CvDumpMatchTier.IssueId), (matches[101].VolumeId, matches[101].MatchTier));
         Assert.Equal((7002, (int)CvDumpMatchTier.Fuzzy), (matches[102].VolumeId, matches[102].MatchTier));
         Assert.Null(matches[3].VolumeId);
 
-        var second = await factory.WithScopeAsync(provider => provider.GetRequiredService<CvDumpMatchService>().MatchComicSeriesAsync(false));
-        Assert.Equal(0, second.TotalSeries);
+        Assert.Equal("No new comic series to match.", (await RunJobAsync(factory, ApplicationSetting.CvDumpMatchCronKey)).Message);
     }
 
     [Fact]
