@@ -227,6 +227,9 @@ public class CvDumpMatchService
             "cvdump match pass: {Total} series, {Tier1} issue-id, {Tier2} fuzzy, {None} unmatched ({Multi} multi-volume) in {Ms} ms",
             resolutions.Count, tier1Count, tier2Count, noneCount, multiVolumeCount, resolveMs);
 
+        // Progress<T> reports arrive on the thread pool, so the last one can come after Complete;
+        // the final count is written here so the finished run shows its totals.
+        _progressStore.Report(resolutions.Count, inputs.Count, $"Matched {resolutions.Count:N0} of {inputs.Count:N0} comic series…");
         _progressStore.Complete($"Matched {resolutions.Count:N0} comic series — {tier1Count:N0} by issue id, {tier2Count:N0} by title, {noneCount:N0} unmatched.");
 
         return new CvDumpMatchSummary(

@@ -15,9 +15,9 @@ public class ComicMetadataTests
 {
     /// <summary>
     /// Adds the comic sample series to the Kavita stand-in, writes both comic stand-in files with their
-    /// sample rows and points the settings at them.
+    /// sample rows and (unless a page test saves them itself) points the settings at them.
     /// </summary>
-    private static async Task<(string CvDump, string ComicsOrg)> WithComicDumpsAsync(AppFactory factory)
+    private static async Task<(string CvDump, string ComicsOrg)> WithComicDumpsAsync(AppFactory factory, bool configure = true)
     {
         using (var kavita = new SqliteConnection($"Data Source={factory.KavitaDatabasePath};Pooling=False"))
         {
@@ -31,16 +31,25 @@ public class ComicMetadataTests
         var comicsOrg = Path.Combine(factory.Folder, "gcd.db");
         ComicDumps.CreateCvDump(cvDump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-cvdump.sql")));
         ComicDumps.CreateComicsOrg(comicsOrg, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-comicsorg.sql")));
-        await factory.SetSettingAsync(ApplicationSetting.CvDumpDatabasePathKey, cvDump);
-        await factory.SetSettingAsync(ApplicationSetting.ComicsOrgSeriesDatabasePathKey, comicsOrg);
+        if (configure)
+        {
+            await factory.SetSettingAsync(ApplicationSetting.CvDumpDatabasePathKey, cvDump);
+            await factory.SetSettingAsync(ApplicationSetting.ComicsOrgSeriesDatabasePathKey, comicsOrg);
+        }
+
         return (cvDump, comicsOrg);
     }
 
     /// <summary>Queues a job the way "Run now" does and waits for the queue runner to finish it.</summary>
-    private static async Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
+    private static Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
+    {
+        Assert.True(factory.Services.GetRequiredService<BackgroundJobQueue>().TryEnqueue(jobKey, 1, BackgroundJobTrigger.Manual));
+        return WaitForJobAsync(factory, jobKey);
+    }
+
+    private static async Task<BackgroundJobStatus> WaitForJobAsync(AppFactory factory, string jobKey)
     {
         var queue = factory.Services.GetRequiredService<BackgroundJobQueue>();
-        Assert.True(queue.TryEnqueue(jobKey, 1, BackgroundJobTrigger.Manual));
         for (var i = 0; i < 300; i++)
         {
             if (queue.GetSnapshot().Jobs.TryGetValue(jobKey, out var status) && status.CompletedAtUtc is not null)
@@ -72,20 +81,57 @@ public class ComicMetadataTests
     }
 
     [Fact]
-    public async Task MatchJobPlacesComicSeriesByIssueIdThenTitleAndYearAndSkipsStoredOnes()
+    public async Task ComicVinePageSavesTheDumpMatchesComicSeriesAndChoosesTheProvider()
     {
         using var factory = new AppFactory();
-        await WithComicDumpsAsync(factory);
+        var (cvDump, comicsOrg) = await WithComicDumpsAsync(factory, configure: false);
+        var admin = await factory.AdminAsync();
 
-        var summary = await RunJobAsync(factory, ApplicationSetting.CvDumpMatchCronKey);
-        Assert.Equal("Matched 3 comic series — 1 by issue id, 1 by title, 1 unmatched (0 multi-volume)", summary.Message?[..summary.Message.IndexOf(" in ")]);
+        async Task<string> PostAsync(string handler, params (string, string)[] fields) => await (await admin.PostFormAsync(
+            "/Server/ComicVine" + (handler.Length > 0 ? "?handler=" + handler : ""), "/Server/ComicVine", fields)).Content.ReadAsStringAsync();
 
+        Assert.Contains("is not a ComicVine dump: it has no volumes table.", await PostAsync("", ("CvDumpDatabasePath", comicsOrg)));
+        Assert.Contains("6 volumes available.", await PostAsync("", ("CvDumpDatabasePath", cvDump)));
+
+        async Task<string> MatchAsync(bool rematchAll)
+        {
+            Assert.Contains("Progress is shown below.", await PostAsync("Match", ("rematchAll", rematchAll.ToString())));
+            await WaitForJobAsync(factory, ApplicationSetting.CvDumpMatchCronKey);
+            return await admin.GetStringAsync("/Server/ComicVine?handler=MatchProgress");
+        }
+
+        Assert.Contains("\"completed\":3,\"total\":3", await MatchAsync(false));
         var matches = await factory.WithAppDbAsync(db => db.CvDumpSeriesMatches.ToDictionaryAsync(m => m.KavitaSeriesId));
         Assert.Equal((7001, (int)CvDumpMatchTier.IssueId), (matches[101].VolumeId, matches[101].MatchTier));
         Assert.Equal((7002, (int)CvDumpMatchTier.Fuzzy), (matches[102].VolumeId, matches[102].MatchTier));
         Assert.Null(matches[3].VolumeId);
+        Assert.Contains("Every comic series already has a stored match.", await MatchAsync(false));
+        Assert.Contains("Matched 3 comic series", await MatchAsync(true));
 
-        Assert.Equal("No new comic series to match.", (await RunJobAsync(factory, ApplicationSetting.CvDumpMatchCronKey)).Message);
+        Assert.Contains("Metadata provider updated to ComicVine.", await PostAsync("SetProvider", ("libraryId", "2"), ("provider", "3")));
+        Assert.Contains("<option value=\"3\" selected=\"selected\">", await admin.GetStringAsync("/Server/ComicVine"));
+        Assert.Contains("An error occurred while changing the metadata provider.", await PostAsync("SetProvider", ("libraryId", "1"), ("provider", "3")));
+    }
+
+    [Fact]
+    public async Task ComicsPageSavesTheDatabaseAndLanguageAndRefusesOtherFiles()
+    {
+        using var factory = new AppFactory();
+        var (cvDump, comicsOrg) = await WithComicDumpsAsync(factory, configure: false);
+        var text = Path.Combine(factory.Folder, "notes.txt");
+        await File.WriteAllTextAsync(text, "not a database");
+        var admin = await factory.AdminAsync();
+
+        async Task<string> SaveAsync(string path) => await (await admin.PostFormAsync("/Server/Comics", "/Server/Comics",
+            ("ComicsOrgSeriesDatabasePath", path), ("ComicsOrgMatchLanguage", " FR "))).Content.ReadAsStringAsync();
+
+        Assert.Contains("is not a Comics.org series database: SQLite Error 26", await SaveAsync(text));
+        Assert.Contains("is not a Comics.org series database: it has no gcd_series table.", await SaveAsync(cvDump));
+        Assert.Contains("No file was found at", await SaveAsync(text + ".missing"));
+        Assert.Contains("Comics.org database saved", await SaveAsync(comicsOrg));
+        var page = await admin.GetStringAsync("/Server/Comics");
+        Assert.Contains("6 series available.", page);
+        Assert.Contains("value=\"fr\"", page);
     }
 
     [Fact]
@@ -134,27 +180,6 @@ public class ComicMetadataTests
     }
 
     [Fact]
-    public async Task ValidationRefusesFilesThatAreNotSuchDatabases()
-    {
-        using var factory = new AppFactory();
-        var (cvDump, comicsOrg) = await WithComicDumpsAsync(factory);
-        var text = Path.Combine(factory.Folder, "notes.txt");
-        await File.WriteAllTextAsync(text, "not a database");
-
-        await factory.WithScopeAsync(async provider =>
-        {
-            var cv = provider.GetRequiredService<CvDumpMetadataService>();
-            var gcd = provider.GetRequiredService<ComicsOrgMetadataService>();
-            Assert.Equal(6, (await cv.ValidateDatabasePathAsync(cvDump)).SeriesCount);
-            Assert.Equal(6, (await gcd.ValidateDatabasePathAsync(comicsOrg)).SeriesCount);
-            Assert.Contains("no volumes table", (await cv.ValidateDatabasePathAsync(comicsOrg)).ErrorMessage);
-            Assert.Contains("not a Comics.org series database", (await gcd.ValidateDatabasePathAsync(text)).ErrorMessage);
-            Assert.Contains("No file was found", (await gcd.ValidateDatabasePathAsync(text + ".missing")).ErrorMessage);
-            return 0;
-        });
-    }
-
-    [Fact]
     public async Task SeriesEditPinsForcesNoMatchAndResetsForEachProviderForAdminsOnly()
     {
         using var factory = new AppFactory();
@@ -180,11 +205,7 @@ public class ComicMetadataTests
 
         await CheckAsync(102, "Comic", "OverrideComicsOrgSeriesId", "9005", "#9005 Night Ferry", "#9004 Night Ferry", "No Comics.org match.");
         await CheckAsync(1, "", "OverrideMangaBakaSeriesId", "102", "#102 Paper Moons", "No MangaBaka match.", "NoMatch");
-        await factory.WithScopeAsync(async provider =>
-        {
-            await provider.GetRequiredService<LibraryProviderSelectionService>().SetSelectionAsync(2, 1, MetadataProvider.CvDump, 1);
-            return 0;
-        });
+        await admin.PostFormAsync("/Server/ComicVine?handler=SetProvider", "/Server/ComicVine", ("libraryId", "2"), ("provider", "3"));
         Assert.Contains("<td>7004</td>", await admin.GetStringAsync("/SeriesEdit?id=101"));
         await CheckAsync(101, "Cv", "OverrideCvDumpVolumeId", "7004", "#7004 Copper Sky", "No ComicVine match.", "forced to no match");
 

@@ -132,3 +132,19 @@ document.querySelectorAll("[data-ach-browser]").forEach(browser => {
     }));
     input.addEventListener("input", () => search(input.value));
 });
+
+// A background run's progress box: poll its JSON handler while the run is active (and for a few
+// polls first, so a run queued just now is picked up once it starts).
+document.querySelectorAll("[data-progress-url]").forEach(box => {
+    let polls = 0;
+    const poll = async () => {
+        const state = await (await fetch(box.dataset.progressUrl)).json();
+        box.querySelector("progress").value = state.percentComplete;
+        box.querySelector("[data-progress-count]").textContent = `${state.completed} / ${state.total}`;
+        const message = box.querySelector("[data-progress-message]");
+        message.textContent = state.message;
+        message.className = state.isError ? "text-danger" : "text-muted";
+        if (state.isActive || ++polls < 5) setTimeout(poll, 2000);
+    };
+    poll();
+});
