@@ -31,7 +31,9 @@ public sealed class DiscordStandIn : IAsyncDisposable
 
     public static async Task<DiscordStandIn> StartAsync()
     {
-        var builder = WebApplication.CreateBuilder();
+        // An empty builder watches no configuration files, so the stand-in costs no file watchers.
+        var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
+        builder.Services.AddRouting();
         builder.WebHost.UseTestServer();
         var app = builder.Build();
         var discord = DiscordWebhooks.Map(app);
