@@ -1,6 +1,7 @@
 using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.MetadataProviders;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -20,6 +21,7 @@ public class SeriesDetailModel : PageModel
     private readonly SeriesReadProgressService _readProgressService;
     private readonly SeriesReaderPresenceService _presenceService;
     private readonly KavitaUrlService _kavitaUrlService;
+    private readonly MetadataProviderRegistry _providerRegistry;
     private readonly ILogger<SeriesDetailModel> _logger;
 
     public SeriesDetailModel(
@@ -29,6 +31,7 @@ public class SeriesDetailModel : PageModel
         SeriesReadProgressService readProgressService,
         SeriesReaderPresenceService presenceService,
         KavitaUrlService kavitaUrlService,
+        MetadataProviderRegistry providerRegistry,
         ILogger<SeriesDetailModel> logger)
     {
         _kavitaContext = kavitaContext;
@@ -37,6 +40,7 @@ public class SeriesDetailModel : PageModel
         _readProgressService = readProgressService;
         _presenceService = presenceService;
         _kavitaUrlService = kavitaUrlService;
+        _providerRegistry = providerRegistry;
         _logger = logger;
     }
 
@@ -48,6 +52,9 @@ public class SeriesDetailModel : PageModel
     public string? KavitaUrl { get; private set; }
     public SeriesReadProgressSnapshot? Progress { get; private set; }
     public SeriesReaderPresence Presence { get; private set; } = new();
+    public IMetadataMatchProvider? Provider { get; private set; }
+    public MangaBakaMetadataService.SeriesMetadataMatch? Metadata { get; private set; }
+    public string? ProviderUrl { get; private set; }
 
     public async Task<IActionResult> OnGetAsync()
     {
@@ -83,6 +90,36 @@ public class SeriesDetailModel : PageModel
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Could not load the readers of series {SeriesId}", series.Id);
+        }
+
+        try
+        {
+            // The match of the library's metadata provider, the same one the admin pages show.
+            Provider = await _providerRegistry.GetActiveForLibraryAsync(library.Id, library.Type, HttpContext.RequestAborted);
+            if (Provider != null)
+            {
+                var matches = await Provider.HydrateAsync(
+                    [new SeriesHydrationRequest
+                    {
+                        KavitaSeriesId = series.Id,
+                        LibraryId = series.LibraryId,
+                        SeriesName = series.Name ?? string.Empty,
+                        LocalizedName = series.LocalizedName ?? string.Empty,
+                        OriginalName = series.OriginalName ?? string.Empty,
+                        SortName = series.SortName ?? string.Empty,
+                        AniListId = series.AniListId,
+                        MalId = series.MalId,
+                        MangaBakaId = series.MangaBakaId
+                    }],
+                    libraryId: series.LibraryId,
+                    cancellationToken: HttpContext.RequestAborted);
+                Metadata = matches.GetValueOrDefault(series.Id);
+                ProviderUrl = Metadata != null ? Provider.BuildSeriesUrl(Metadata.Id) : Provider.BuildSearchUrl(series.Name ?? string.Empty);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Could not load the metadata match of series {SeriesId}", series.Id);
         }
 
         return Page();

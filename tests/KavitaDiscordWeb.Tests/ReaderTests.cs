@@ -260,7 +260,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public async Task Series_detail_shows_progress_and_readers_who_share_but_not_series_outside_the_readers_libraries()
+    public async Task Series_detail_shows_progress_readers_who_share_and_the_metadata_match_but_not_series_outside_the_readers_libraries()
     {
         using var factory = await WithDumpAsync();
         var client = await factory.ReaderAsync();
@@ -270,6 +270,9 @@ public class ReaderTests
         Assert.Contains("Your progress: 2 of 3 chapters", page);
         Assert.Contains("admin", page);
         Assert.Contains("http://kavita.example.org/library/1/series/1", page);
+        var matched = await client.GetStringAsync("/SeriesDetail?id=5");
+        Assert.Contains("Rated 88", matched);
+        Assert.Contains("href=\"/CreatorWorks?name=Aoi%20Minato\"", matched);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/SeriesDetail?id=4")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await (await factory.AdminAsync()).GetAsync("/SeriesDetail?id=4")).StatusCode);
     }
