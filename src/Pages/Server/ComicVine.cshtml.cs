@@ -258,7 +258,7 @@ public class ComicVineModel : AdminServerSettingsPageModel
                 library.Id,
                 library.Name ?? $"Library {library.Id}",
                 library.Type,
-                activeByLibrary.TryGetValue(library.Id, out var active) ? active : MetadataProvider.ComicVine))
+                activeByLibrary.TryGetValue(library.Id, out var active) ? active : Models.MetadataProvider.CvDump))
             .OrderBy(row => row.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
