@@ -2,6 +2,7 @@ using System.Net;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services.Auth;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using StandIns;
 
@@ -25,19 +26,19 @@ public class OidcTests
     /// <summary>The stand-in provider on a free loopback port, signing in the given account.</summary>
     private static async Task<(WebApplication Provider, string Authority)> StartProviderAsync(params string[] account)
     {
-        var provider = Serve.Build(["--urls", "http://127.0.0.1:0", .. account]);
+        var provider = Serve.Build(["--urls", "http://127.0.0.1:0", "--oidc-client-secret", "s3cret", .. account]);
         await provider.StartAsync();
         return (provider, provider.Urls.Single() + OidcProvider.PathPrefix);
     }
 
-    private static async Task EnableOidcAsync(AppFactory factory, string authority, bool allowEmailMatch = false)
+    /// <summary>Saves the provider on Server → Authentication, as the admin does.</summary>
+    private static async Task EnableOidcAsync(AppFactory factory, string authority)
     {
-        await factory.SetSettingAsync("oidc_enabled", "True");
-        await factory.SetSettingAsync("oidc_authority", authority);
-        await factory.SetSettingAsync("oidc_client_id", "marginalia");
-        await factory.SetSettingAsync("oidc_provider_name", "Stand-in IdP");
-        await factory.SetSettingAsync("oidc_allow_email_match", allowEmailMatch.ToString());
-        await factory.Services.GetRequiredService<OidcSettingsService>().ReloadAsync();
+        var admin = await factory.AdminAsync();
+        var saved = await admin.PostFormAsync("/Server/Authentication", "/Server/Authentication", ("OidcEnabled", "true"),
+            ("OidcProviderName", "Stand-in IdP"), ("OidcAuthority", authority + "/"), ("OidcClientId", "marginalia"),
+            ("OidcClientSecret", "s3cret"), ("OidcRequireVerifiedEmail", "true"));
+        Assert.Contains("Sign in with Stand-in IdP", await saved.Content.ReadAsStringAsync());
     }
 
     /// <summary>Presses the provider button and follows the round trip through the provider back to the callback's answer.</summary>
@@ -88,6 +89,27 @@ public class OidcTests
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
         Assert.Contains("no Kavita account is linked to that identity", await page.Content.ReadAsStringAsync());
         Assert.StartsWith("/Login", (await client.GetAsync("/")).Headers.Location?.PathAndQuery);
+    }
+
+    [Fact]
+    public async Task Saving_keeps_the_client_secret_protected_and_test_discovery_reports_the_issuer_or_a_bad_authority()
+    {
+        var (provider, authority) = await StartProviderAsync("--oidc-subject", "sub-sso");
+        await using var _ = provider;
+        using var factory = FactoryWithProviderAccount();
+        await EnableOidcAsync(factory, authority);
+        var stored = await factory.WithAppDbAsync(db => db.ApplicationSettings.Where(s => s.Key == "oidc_client_secret").Select(s => s.Value).SingleAsync());
+        Assert.DoesNotContain("s3cret", stored);
+        Assert.Equal("s3cret", factory.Services.GetRequiredService<OidcSettingsService>().Current.ClientSecret);
+
+        var admin = await factory.AdminAsync();
+        var found = await admin.PostFormAsync("/Server/Authentication?handler=TestDiscovery", "/Server/Authentication", ("OidcAuthority", authority));
+        Assert.Contains("Reached the provider. Issuer: " + authority, await found.Content.ReadAsStringAsync());
+        var missing = await admin.PostFormAsync("/Server/Authentication?handler=TestDiscovery", "/Server/Authentication", ("OidcAuthority", authority + "/nothing"));
+        Assert.Contains("openid-configuration responded with HTTP 404.", await missing.Content.ReadAsStringAsync());
+        var invalid = await admin.PostFormAsync("/Server/Authentication", "/Server/Authentication", ("OidcEnabled", "true"), ("OidcAuthority", "auth.example.org"), ("OidcClientId", "x"));
+        Assert.Contains("The authority must be an absolute http:// or https:// URL.", await invalid.Content.ReadAsStringAsync());
+        Assert.Equal(authority, factory.Services.GetRequiredService<OidcSettingsService>().Current.Authority);
     }
 
     [Fact]
