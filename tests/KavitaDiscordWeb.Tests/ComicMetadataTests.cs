@@ -134,32 +134,27 @@ public class ComicMetadataTests
         Assert.Contains("value=\"fr\"", page);
     }
 
-    [Fact]
-    public async Task ForcedNoMatchHoldsAgainstTheTitleFallbackUntilReset()
+    [Theory]
+    [InlineData(MetadataProvider.CvDump, 102, 2, "Night Ferry (2019)", 7002)]
+    [InlineData(MetadataProvider.MangaBaka, 1, 1, "Harbor Lights", 101)]
+    public async Task ForcedNoMatchHoldsAgainstTheTitleFallbackUntilReset(MetadataProvider key, int seriesId, int libraryId, string name, int expected)
     {
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
-        var request = new SeriesHydrationRequest { KavitaSeriesId = 102, LibraryId = 2, SeriesName = "Night Ferry (2019)" };
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
+        var request = new SeriesHydrationRequest { KavitaSeriesId = seriesId, LibraryId = libraryId, SeriesName = name };
 
-        async Task<int?> HydratedVolumeAsync() => await factory.WithScopeAsync(async provider =>
+        Task<int?> HydrateAfterAsync(Func<IMetadataMatchProvider, Task> change) => factory.WithScopeAsync(async services =>
         {
-            var hydrated = await provider.GetRequiredService<MetadataProviderRegistry>().Get(MetadataProvider.CvDump)!.HydrateAsync([request]);
-            return hydrated.TryGetValue(102, out var match) ? match.Id : (int?)null;
+            var provider = services.GetRequiredService<MetadataProviderRegistry>().Get(key)!;
+            await change(provider);
+            var hydrated = await provider.HydrateAsync([request]);
+            return hydrated.TryGetValue(seriesId, out var match) ? match.Id : (int?)null;
         });
 
-        Assert.Equal(7002, await HydratedVolumeAsync());
-        await factory.WithScopeAsync(async provider =>
-        {
-            await provider.GetRequiredService<SeriesCvDumpResolver>().ClearOverrideAsync(102, 1);
-            return 0;
-        });
-        Assert.Null(await HydratedVolumeAsync());
-        await factory.WithScopeAsync(async provider =>
-        {
-            await provider.GetRequiredService<SeriesCvDumpResolver>().ResetOverrideAsync(102);
-            return 0;
-        });
-        Assert.Equal(7002, await HydratedVolumeAsync());
+        Assert.Equal(expected, await HydrateAfterAsync(_ => Task.CompletedTask));
+        Assert.Null(await HydrateAfterAsync(provider => provider.ForceNoMatchAsync(seriesId, 1)));
+        Assert.Equal(expected, await HydrateAfterAsync(provider => provider.ResetToAutoAsync(seriesId, 1)));
     }
 
     [Fact]
