@@ -41,10 +41,11 @@ public class ComicMetadataTests
     }
 
     /// <summary>Queues a job the way "Run now" does and waits for the queue runner to finish it.</summary>
-    private static Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
+    private static async Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
     {
+        await factory.WaitForStartupJobsAsync();
         Assert.True(factory.Services.GetRequiredService<BackgroundJobQueue>().TryEnqueue(jobKey, 1, BackgroundJobTrigger.Manual));
-        return WaitForJobAsync(factory, jobKey);
+        return await WaitForJobAsync(factory, jobKey);
     }
 
     private static async Task<BackgroundJobStatus> WaitForJobAsync(AppFactory factory, string jobKey)
@@ -68,6 +69,7 @@ public class ComicMetadataTests
     {
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
+        await factory.WaitForStartupJobsAsync();
         await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
 
         var first = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
@@ -208,5 +210,21 @@ public class ComicMetadataTests
         await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
         var reader = await factory.ReaderAsync();
         Assert.Contains("AccessDenied", (await reader.GetAsync("/SeriesEdit?id=1")).Headers.Location?.OriginalString);
+    }
+}
+
+internal static class StartupJobs
+{
+    /// <summary>
+    /// Waits until the derived-data jobs queued at start (the series metadata cache refresh) are done,
+    /// so that a test's own run of them does not overlap.
+    /// </summary>
+    internal static async Task WaitForStartupJobsAsync(this AppFactory factory)
+    {
+        var queue = factory.Services.GetRequiredService<BackgroundJobQueue>();
+        for (var i = 0; i < 300 && queue.GetSnapshot().LatestBatch is { IsActive: true }; i++)
+        {
+            await Task.Delay(100);
+        }
     }
 }

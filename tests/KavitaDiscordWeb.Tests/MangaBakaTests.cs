@@ -81,6 +81,7 @@ public class MangaBakaTests
     public async Task The_cache_refresh_stores_a_row_per_read_series_and_only_redoes_changed_ones()
     {
         using var factory = new AppFactory();
+        await factory.WaitForStartupJobsAsync();
         await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, WriteSampleDump(factory));
 
         Task<SeriesMetadataCacheService.RefreshSeriesMetadataCacheResult> RefreshAsync() =>

@@ -175,8 +175,11 @@ public class NotificationTests
     }
 
     /// <summary>What the metadata cache job does: match the series readers have progress on in the MangaBaka dump.</summary>
-    private static Task RefreshMetadataCacheAsync(AppFactory factory) =>
-        factory.WithScopeAsync(services => services.GetRequiredService<SeriesMetadataCacheService>().RefreshCacheAsync());
+    private static async Task RefreshMetadataCacheAsync(AppFactory factory)
+    {
+        await factory.WaitForStartupJobsAsync();
+        await factory.WithScopeAsync(services => services.GetRequiredService<SeriesMetadataCacheService>().RefreshCacheAsync());
+    }
 
     private static Task RunUpdateCheckAsync(AppFactory factory) => factory.WithScopeAsync(services => services.GetServices<IBackgroundJob>()
         .Single(job => job.Key == ApplicationSetting.SeriesUpdateCheckCronKey)
