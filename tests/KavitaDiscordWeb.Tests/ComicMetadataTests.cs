@@ -41,10 +41,11 @@ public class ComicMetadataTests
     }
 
     /// <summary>Queues a job the way "Run now" does and waits for the queue runner to finish it.</summary>
-    private static Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
+    private static async Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
     {
+        await factory.WaitForStartupJobsAsync();
         Assert.True(factory.Services.GetRequiredService<BackgroundJobQueue>().TryEnqueue(jobKey, 1, BackgroundJobTrigger.Manual));
-        return WaitForJobAsync(factory, jobKey);
+        return await WaitForJobAsync(factory, jobKey);
     }
 
     private static async Task<BackgroundJobStatus> WaitForJobAsync(AppFactory factory, string jobKey)
@@ -68,6 +69,7 @@ public class ComicMetadataTests
     {
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
+        await factory.WaitForStartupJobsAsync();
         await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
 
         var first = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
@@ -134,32 +136,27 @@ public class ComicMetadataTests
         Assert.Contains("value=\"fr\"", page);
     }
 
-    [Fact]
-    public async Task ForcedNoMatchHoldsAgainstTheTitleFallbackUntilReset()
+    [Theory]
+    [InlineData(MetadataProvider.CvDump, 102, 2, "Night Ferry (2019)", 7002)]
+    [InlineData(MetadataProvider.MangaBaka, 1, 1, "Harbor Lights", 101)]
+    public async Task ForcedNoMatchHoldsAgainstTheTitleFallbackUntilReset(MetadataProvider key, int seriesId, int libraryId, string name, int expected)
     {
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
-        var request = new SeriesHydrationRequest { KavitaSeriesId = 102, LibraryId = 2, SeriesName = "Night Ferry (2019)" };
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
+        var request = new SeriesHydrationRequest { KavitaSeriesId = seriesId, LibraryId = libraryId, SeriesName = name };
 
-        async Task<int?> HydratedVolumeAsync() => await factory.WithScopeAsync(async provider =>
+        Task<int?> HydrateAfterAsync(Func<IMetadataMatchProvider, Task> change) => factory.WithScopeAsync(async services =>
         {
-            var hydrated = await provider.GetRequiredService<MetadataProviderRegistry>().Get(MetadataProvider.CvDump)!.HydrateAsync([request]);
-            return hydrated.TryGetValue(102, out var match) ? match.Id : (int?)null;
+            var provider = services.GetRequiredService<MetadataProviderRegistry>().Get(key)!;
+            await change(provider);
+            var hydrated = await provider.HydrateAsync([request]);
+            return hydrated.TryGetValue(seriesId, out var match) ? match.Id : (int?)null;
         });
 
-        Assert.Equal(7002, await HydratedVolumeAsync());
-        await factory.WithScopeAsync(async provider =>
-        {
-            await provider.GetRequiredService<SeriesCvDumpResolver>().ClearOverrideAsync(102, 1);
-            return 0;
-        });
-        Assert.Null(await HydratedVolumeAsync());
-        await factory.WithScopeAsync(async provider =>
-        {
-            await provider.GetRequiredService<SeriesCvDumpResolver>().ResetOverrideAsync(102);
-            return 0;
-        });
-        Assert.Equal(7002, await HydratedVolumeAsync());
+        Assert.Equal(expected, await HydrateAfterAsync(_ => Task.CompletedTask));
+        Assert.Null(await HydrateAfterAsync(provider => provider.ForceNoMatchAsync(seriesId, 1)));
+        Assert.Equal(expected, await HydrateAfterAsync(provider => provider.ResetToAutoAsync(seriesId, 1)));
     }
 
     [Fact]
@@ -213,5 +210,21 @@ public class ComicMetadataTests
         await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
         var reader = await factory.ReaderAsync();
         Assert.Contains("AccessDenied", (await reader.GetAsync("/SeriesEdit?id=1")).Headers.Location?.OriginalString);
+    }
+}
+
+internal static class StartupJobs
+{
+    /// <summary>
+    /// Waits until the derived-data jobs queued at start (the series metadata cache refresh) are done,
+    /// so that a test's own run of them does not overlap.
+    /// </summary>
+    internal static async Task WaitForStartupJobsAsync(this AppFactory factory)
+    {
+        var queue = factory.Services.GetRequiredService<BackgroundJobQueue>();
+        for (var i = 0; i < 300 && queue.GetSnapshot().LatestBatch is { IsActive: true }; i++)
+        {
+            await Task.Delay(100);
+        }
     }
 }
