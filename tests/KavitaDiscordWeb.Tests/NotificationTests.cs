@@ -124,6 +124,9 @@ public class NotificationTests
             db.EventSubscriptions.Add(new EventSubscription { UserId = 2, EventType = "NewSeries", IsEnabled = true });
             db.NotificationSettings.Add(new NotificationSettings { UserId = 2, GlobalWebhookUrl = DiscordStandIn.Url(42), NewChapterScope = NewChapterScope.Everything });
             db.SeriesWatchlists.Add(new SeriesWatchlist { UserId = 2, SeriesId = 1, SeriesName = "Harbor Lights", IsEnabled = true, AlertThresholdPercentage = 50, PublishingStatusAlertsEnabled = true });
+            // The admin watches the same series with publishing alerts paused.
+            db.NotificationSettings.Add(new NotificationSettings { UserId = 1, GlobalWebhookUrl = DiscordStandIn.Url(44), PublishingAlertsPausedUntilUtc = DateTime.UtcNow.AddDays(1) });
+            db.SeriesWatchlists.Add(new SeriesWatchlist { UserId = 1, SeriesId = 1, SeriesName = "Harbor Lights", PublishingStatusAlertsEnabled = true });
         });
         factory.Client();
         // The first refresh adds the dump's lookup tables, which changes the dump's identity: the
@@ -163,6 +166,8 @@ public class NotificationTests
         Assert.DoesNotContain("Vault Keys", reader[0].Payload.ToJsonString());
         Assert.DoesNotContain("Iron Bloom", reader[0].Payload.ToJsonString());
         Assert.Contains("http://127.0.0.1:5000/ScanSummary/", reader[1].Payload.ToJsonString());
+        Assert.Empty(await stand.MessagesAsync(44, atLeast: 0));
+        Assert.Equal("completed", await factory.WithAppDbAsync(db => db.SeriesWatchlists.Where(w => w.UserId == 1).Select(w => w.LastObservedMangaBakaStatus).SingleAsync()));
     }
 
     /// <summary>Runs the update check from /Server/Cron twice: the first run sees the libraries' marks, the second finds them settled.</summary>
