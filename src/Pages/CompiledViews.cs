@@ -2,3 +2,4 @@ using Microsoft.AspNetCore.Razor.Hosting;
 
 // Views that exist only as Razor-generated C# (*.cshtml.g.cs) are registered here, one line each.
 [assembly: RazorCompiledItem(typeof(KavitaDiscordWeb.Pages.Server.Pages_Server__ViewStart), "mvc.1.0.view", "/Pages/Server/_ViewStart.cshtml")]
+[assembly: RazorCompiledItem(typeof(KavitaDiscordWeb.Pages.Server.Pages_Server__IngestTokenMap), "mvc.1.0.view", "/Pages/Server/_IngestTokenMap.cshtml")]

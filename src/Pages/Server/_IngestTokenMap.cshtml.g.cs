@@ -75,7 +75,7 @@ namespace KavitaDiscordWeb.Pages.Server
                 WriteLiteral("</span>\n");
             }
             WriteLiteral("    <span class=\"ing-tk ing-tk--dim\" title=\"extension\">");
-            Write(Path.GetExtension(item.FileName));
+            Write(System.IO.Path.GetExtension(item.FileName));
             WriteLiteral("</span>\n</div>\n\n");
             if (!string.IsNullOrWhiteSpace(item.ProposedFileName) && !string.IsNullOrWhiteSpace(item.DestinationRelativePath))
             {
