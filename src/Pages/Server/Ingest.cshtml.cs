@@ -761,7 +761,7 @@ public class IngestModel : AdminServerSettingsPageModel
         }
 
         // At most five suggestions are returned.
-        var suggestions = await _libraryIngestService.GetSeriesSuggestionsAsync(itemId, topN: 5, HttpContext.RequestAborted);
+        var suggestions = await _libraryIngestService.GetSeriesSuggestionsAsync(itemId, take: 5, HttpContext.RequestAborted);
         return new JsonResult(new
         {
             suggestions = suggestions.Select(suggestion => new

@@ -53,8 +53,8 @@ public class InventoryModel : AdminServerSettingsPageModel
     {
         return provider switch
         {
-            MetadataProvider.MangaBaka => CanRunMangaBakaScan,
-            MetadataProvider.ComicsOrg => CanRunComicsOrgScan,
+            Models.MetadataProvider.MangaBaka => CanRunMangaBakaScan,
+            Models.MetadataProvider.ComicsOrg => CanRunComicsOrgScan,
             _ => false
         };
     }
@@ -67,8 +67,8 @@ public class InventoryModel : AdminServerSettingsPageModel
     {
         return provider switch
         {
-            MetadataProvider.MangaBaka => MangaBakaScanBlockedReason,
-            MetadataProvider.ComicsOrg => ComicsOrgScanBlockedReason,
+            Models.MetadataProvider.MangaBaka => MangaBakaScanBlockedReason,
+            Models.MetadataProvider.ComicsOrg => ComicsOrgScanBlockedReason,
             _ => "This library type does not have a supported metadata database."
         };
     }
@@ -103,7 +103,7 @@ public class InventoryModel : AdminServerSettingsPageModel
 
         // preserveStatus keeps the message set above from being overwritten by the reload, which
         // runs on both success and failure.
-        await LoadLibraryInventorySettingsAsync(preserveStatus: true);
+        await LoadLibraryInventorySettingsAsync(keepPostedValues: true);
         await LoadLibraryInventoryScanAvailabilityAsync();
         return Page();
     }
@@ -131,7 +131,7 @@ public class InventoryModel : AdminServerSettingsPageModel
             IsError = true;
         }
 
-        await LoadLibraryInventorySettingsAsync(preserveStatus: true);
+        await LoadLibraryInventorySettingsAsync(keepPostedValues: true);
         await LoadLibraryInventoryScanAvailabilityAsync();
         return Page();
     }
@@ -144,7 +144,7 @@ public class InventoryModel : AdminServerSettingsPageModel
         // Settings and scan availability are reloaded before the lookup so the library list and
         // the CanRun flags reflect the database, not the posted form, and so the page can be
         // rendered on every early return below.
-        await LoadLibraryInventorySettingsAsync(preserveStatus: true);
+        await LoadLibraryInventorySettingsAsync(keepPostedValues: true);
         await LoadLibraryInventoryScanAvailabilityAsync();
 
         var library = SupportedLibraryPathSettings.FirstOrDefault(item => item.LibraryId == libraryId);
@@ -155,7 +155,7 @@ public class InventoryModel : AdminServerSettingsPageModel
             return Page();
         }
 
-        var provider = library.LibraryType.GetMetadataProvider();
+        var provider = KavitaLibraryTypes.GetMetadataProvider(library.LibraryType);
         // A provider with no supported database falls to the default arm, which always blocks the
         // scan and supplies its own reason, so the fallback message after ?? is only reached when
         // a known provider is unavailable without an error message.
@@ -180,7 +180,7 @@ public class InventoryModel : AdminServerSettingsPageModel
             IsError = true;
             // Availability was already loaded above, so only the settings are reloaded here,
             // keeping the save error shown via preserveStatus.
-            await LoadLibraryInventorySettingsAsync(preserveStatus: true);
+            await LoadLibraryInventorySettingsAsync(keepPostedValues: true);
             return Page();
         }
 
@@ -203,7 +203,7 @@ public class InventoryModel : AdminServerSettingsPageModel
             IsError = true;
         }
 
-        await LoadLibraryInventorySettingsAsync(preserveStatus: true);
+        await LoadLibraryInventorySettingsAsync(keepPostedValues: true);
         return Page();
     }
 
