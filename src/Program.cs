@@ -4,6 +4,7 @@ using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Middleware;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.Achievements;
 using KavitaDiscordWeb.Services.Auth;
 using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Backups;
@@ -140,6 +141,7 @@ builder.Services.AddScoped(provider => ActivatorUtilities.CreateInstance<MangaBa
     provider, provider.GetRequiredService<ILogger<MangaBakaMetadataService>>()));
 builder.Services.AddScoped<SeriesMetadataCacheService>();
 builder.Services.AddScoped<SeriesMangaBakaResolver>();
+builder.Services.AddScoped<IMetadataMatchProvider, MangaBakaMatchProvider>();
 builder.Services.AddSingleton<MangaBakaDownloadProgressStore>();
 builder.Services.AddSingleton<MangaBakaRefreshSignal>();
 
@@ -167,8 +169,30 @@ builder.Services.AddSingleton<BookmarkImageService>();
 builder.Services.AddSingleton<BookmarkNoteMarkdownService>();
 builder.Services.AddScoped<SeriesReadProgressService>();
 builder.Services.AddScoped<SeriesReaderPresenceService>();
+builder.Services.AddScoped<LibraryAccessService>();
+builder.Services.AddScoped<LibraryBrowseService>();
+builder.Services.AddScoped<DiscoverProjectionService>();
+builder.Services.AddScoped<RecommendationService>();
+builder.Services.AddScoped<RecommendationCacheService>();
+builder.Services.AddHttpClient<MangaBakaApiClient>((provider, client) =>
+{
+    if (Uri.TryCreate(provider.GetRequiredService<IConfiguration>()[MangaBakaApiClient.BaseUrlConfigKey], UriKind.Absolute, out var baseUrl))
+    {
+        client.BaseAddress = baseUrl;
+    }
+});
+builder.Services.AddHttpClient(nameof(KavitaDiscordWeb.Pages.CreatorWorksModel));
 
 // Achievements.
+builder.Services.Configure<AchievementProcessingOptions>(builder.Configuration.GetSection(AchievementProcessingOptions.SectionName));
+builder.Services.AddScoped<ReadingAchievementService>();
+builder.Services.AddScoped<ServerAchievementService>();
+builder.Services.AddScoped<ServerAchievementWebhookProvider>();
+builder.Services.AddScoped<PublicAchievementBroadcaster>();
+builder.Services.AddScoped<SeriesFactsProvider>();
+builder.Services.AddScoped<SeriesFeatShapeProvider>();
+builder.Services.AddScoped<MangaBakaFactsProvider>();
+builder.Services.AddScoped<AchievementEpochStore>();
 
 // Library ingest and inventory.
 builder.Services.AddSingleton<LibraryIngestLockService>();
@@ -190,9 +214,18 @@ if (appDatabaseSafe)
 
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();
+    builder.Services.AddMonitoredHostedService<SeriesUpdateCheckService>("Series update check");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<SeriesUpdateCheckService>());
 
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
+
+    // Achievements.
+    builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<ServerAchievementUpdateService>());
+    builder.Services.AddMonitoredHostedService<UserAchievementUpdateService>("User Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<UserAchievementUpdateService>());
+    builder.Services.AddHostedService<AchievementRedatingService>();
 
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
