@@ -448,6 +448,9 @@ public partial class LibraryIngestService
                 resolution.ProposedSeriesName ?? resolution.KavitaSeriesName,
                 userId,
                 cancellationToken);
+            // The context is read from the database, so the alias is stored before it is reloaded.
+            await _appContext.SaveChangesAsync(cancellationToken);
+            context = (await BuildMatchContextsAsync([mapping], cancellationToken))[mapping.LibraryId];
 
             var refreshedResolution = await ResolveSingleItemAsync(item, mapping, context, cancellationToken);
             ApplyResolution(item, refreshedResolution, refreshedResolution.MatchedAtUtc);
