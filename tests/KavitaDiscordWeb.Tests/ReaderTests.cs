@@ -1,6 +1,7 @@
 using System.Net;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -259,7 +260,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public async Task Series_detail_shows_progress_and_readers_who_share_but_not_series_outside_the_readers_libraries()
+    public async Task Series_detail_shows_progress_readers_who_share_and_the_metadata_match_but_not_series_outside_the_readers_libraries()
     {
         using var factory = await WithDumpAsync();
         var client = await factory.ReaderAsync();
@@ -269,7 +270,34 @@ public class ReaderTests
         Assert.Contains("Your progress: 2 of 3 chapters", page);
         Assert.Contains("admin", page);
         Assert.Contains("http://kavita.example.org/library/1/series/1", page);
+        var matched = await client.GetStringAsync("/SeriesDetail?id=5");
+        Assert.Contains("Rated 88", matched);
+        Assert.Contains("href=\"/CreatorWorks?name=Aoi%20Minato\"", matched);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/SeriesDetail?id=4")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await (await factory.AdminAsync()).GetAsync("/SeriesDetail?id=4")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_recommendation_cache_refresh_job_fills_the_readers_also_like_cache_and_leaves_fresh_seeds_alone()
+    {
+        var dump = Path.Combine(Directory.CreateTempSubdirectory("kdw-mangabaka-").FullName, "mangabaka.sqlite");
+        StandIns.MangaBakaDb.Create(dump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
+        await using var site = StandIns.Serve.Build(["--urls", "http://127.0.0.1:0", "--mangabaka-db", dump]);
+        await site.StartAsync();
+        using var factory = await WithDumpAsync(app => app.Settings[MangaBakaApiClient.BaseUrlConfigKey] = site.Urls.First() + "/mangabaka/api/");
+        factory.KavitaSql(ReaderProgressSql.Replace("(2, 6, 6, 9", "(1, 4, 4, 6"), ("$now", DateTime.UtcNow));
+
+        Task<BackgroundJobRunResult> RunAsync() => factory.WithScopeAsync(provider => provider.GetServices<IBackgroundJob>()
+            .Single(job => job.Key == ApplicationSetting.DiscoverCacheRefreshCronKey)
+            .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), CancellationToken.None));
+
+        var first = await RunAsync();
+        Assert.Equal(BackgroundJobRunState.Succeeded, first.State);
+        Assert.Contains("Fetched 2 recommendation set(s)", first.Message);
+        var rows = await factory.WithAppDbAsync(db => db.MangaBakaReadersAlsoLikeCaches.OrderBy(row => row.SeedMangaBakaSeriesId).ToListAsync());
+        Assert.Equal([110, 112], rows.Select(row => row.SeedMangaBakaSeriesId));
+        Assert.Contains("\"mangaBakaSeriesId\":111", rows[1].ResultsJson);
+
+        Assert.Contains("Fetched 0 recommendation set(s)", (await RunAsync()).Message);
     }
 }
