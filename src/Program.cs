@@ -9,6 +9,7 @@ using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Backups;
 using KavitaDiscordWeb.Services.Changelog;
 using KavitaDiscordWeb.Services.Notifications;
+using KavitaDiscordWeb.Services.Updates;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
@@ -130,6 +131,9 @@ builder.Services.AddSingleton<CronScheduleService>();
 builder.Services.AddSingleton<BackgroundJobExecutionStore>();
 builder.Services.AddSingleton<BackgroundJobSingleFlight>();
 builder.Services.AddSingleton<BackgroundJobQueue>();
+builder.Services.AddScoped<DatabaseBackupService>();
+builder.Services.AddScoped<UpdateNotificationStore>();
+builder.Services.AddSingleton<UpdateManifestPoller>();
 
 // MangaBaka metadata.
 builder.Services.AddHttpClient("mangabaka", (provider, client) => client.DefaultRequestHeaders.UserAgent.ParseAdd(
@@ -170,6 +174,10 @@ if (appDatabaseSafe)
     // and as an IBackgroundJob, so /Server/Cron lists it and the queue runner can run it.
     builder.Services.AddMonitoredHostedService<BackgroundJobQueueRunner>("Background Job Queue");
     builder.Services.AddHostedService<BackgroundJobCoordinator>();
+    builder.Services.AddMonitoredHostedService<DatabaseBackupBackgroundService>("Database Backup");
+    builder.Services.AddSingleton<IBackgroundJob>(sp => sp.GetRequiredService<DatabaseBackupBackgroundService>());
+    builder.Services.AddMonitoredHostedService<UpdateNotificationCheckService>("Update Notification Check");
+    builder.Services.AddSingleton<IBackgroundJob>(sp => sp.GetRequiredService<UpdateNotificationCheckService>());
 
     // Discord notifications.
     builder.Services.AddHostedService<NotificationBaselineStartupService>();

@@ -431,7 +431,7 @@ public class AboutModel : PageModel
         // on three series gives 3 there and 1 here.
         EventSubscriptionStats = new[]
         {
-            new EventSubscriptionStat("New Series", nameof(EventType.NewSeries), countsByType.GetValueOrDefault(nameof(EventType.NewSeries))),
+            new EventSubscriptionStat("New Series", nameof(EventTypes.NewSeries), countsByType.GetValueOrDefault(nameof(EventTypes.NewSeries))),
             new EventSubscriptionStat("New Chapters (watched)", "NewChapterScope.WatchedOnly", scopes.Count(scope => scope == NewChapterScope.WatchedOnly)),
             new EventSubscriptionStat("New Chapters (all libraries)", "NewChapterScope.Everything", scopes.Count(scope => scope == NewChapterScope.Everything)),
             new EventSubscriptionStat(

@@ -133,6 +133,22 @@ public class CronModel : PageModel
         // that definition is still processed when the form omits it.
         ScheduleValues.TryAdd("about_stats_cron", ScheduleValues.TryGetValue("statistics_cron", out var fallback) ? fallback : CronScheduleService.DefaultAboutStatsCron);
 
+        var timeZoneId = string.IsNullOrWhiteSpace(ServerTimeZoneId) ? null : ServerTimeZoneId.Trim();
+        if (timeZoneId != null && !UserTimeZone.IsKnown(timeZoneId))
+        {
+            SetFlashMessage($"Schedules were not saved: {timeZoneId} is not a known time zone.", true);
+            return RedirectToPage();
+        }
+
+        if (ScanSettleWindowMinutes < MinSettleWindow || ScanSettleWindowMinutes > MaxSettleWindow)
+        {
+            SetFlashMessage($"Schedules were not saved: the quiet period must be between {MinSettleWindow} and {MaxSettleWindow} minutes.", true);
+            return RedirectToPage();
+        }
+
+        await SaveServerTimeZoneAsync(timeZoneId, user.Id);
+        await SaveScanSettleWindowAsync(user.Id);
+
         var definitions = _cronScheduleService.GetDefinitions();
         var settingKeys = definitions.SelectMany(definition => new[]
         {
@@ -156,13 +172,6 @@ public class CronModel : PageModel
             // Browsers post nothing for an unchecked checkbox, so a missing key counts as switched
             // off.
             var enabled = ScheduleEnabled.TryGetValue(definition.SettingKey, out var enabledValue) && enabledValue;
-            // Nothing is written for a definition whose posted value and normalized value are both
-            // null.
-            if (normalized == null && rawValue == null)
-            {
-                continue;
-            }
-
             CronScheduleService.ValidationResult validation;
             if (rawValue == null)
             {
@@ -185,7 +194,7 @@ public class CronModel : PageModel
             // schedule from this submission is written.
             if (!validation.IsValid)
             {
-                SetFlashMessage($"{definition.DisplayName} was not saved: {validation.Error}", true);
+                SetFlashMessage($"{definition.DisplayName} was not saved: {validation.ErrorMessage}", true);
                 return RedirectToPage();
             }
 

@@ -1,0 +1,8 @@
+namespace KavitaDiscordWeb.Services.Updates;
+
+public enum UpdateNotifyOutcome
+{
+    Notify,
+    UpToDate,
+    Suppressed
+}
