@@ -18,6 +18,7 @@ public static class Serve
         DiscordWebhooks.Map(app);
         OidcProvider.Map(app);
         MangaBakaHost.Map(app);
+        UpdateManifestHost.Map(app);
         return app;
     }
 }

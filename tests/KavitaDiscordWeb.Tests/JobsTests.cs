@@ -65,7 +65,8 @@ public class JobsTests
         var (state, message) = await admin.RunJobAsync(ApplicationSetting.DatabaseBackupCronKey);
 
         Assert.Equal("succeeded", state);
-        var backup = Assert.Single(Directory.GetFiles(Path.Combine(factory.Folder, "data", "backups"), "app-backup-*.db"));
+        var backup = Assert.Single(Directory.GetFiles(Path.Combine(factory.Folder, "data", "backups")));
+        Assert.Matches(@"app-backup-\d{8}-\d{6}\.db$", backup);
         Assert.Contains(Path.GetFileName(backup), message);
         await using (var copy = new SqliteConnection($"Data Source={backup};Mode=ReadOnly;Pooling=False"))
         {

@@ -174,6 +174,10 @@ public sealed class DatabaseBackupService
         source.Open();
         destination.Open();
         source.BackupDatabase(destination);
+        // The copy takes the source's WAL mode; a rollback journal keeps each backup one file.
+        using var command = destination.CreateCommand();
+        command.CommandText = "PRAGMA journal_mode=DELETE;";
+        command.ExecuteNonQuery();
     }
 
     private static string CheckIntegrity(string backupPath)
