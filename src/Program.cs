@@ -4,6 +4,7 @@ using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Middleware;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.Achievements;
 using KavitaDiscordWeb.Services.Auth;
 using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Backups;
@@ -173,8 +174,25 @@ builder.Services.AddScoped<SeriesReadProgressService>();
 builder.Services.AddScoped<SeriesReaderPresenceService>();
 
 // Achievements.
+builder.Services.Configure<AchievementProcessingOptions>(builder.Configuration.GetSection(AchievementProcessingOptions.SectionName));
+builder.Services.AddScoped<ReadingAchievementService>();
+builder.Services.AddScoped<ServerAchievementService>();
+builder.Services.AddScoped<ServerAchievementWebhookProvider>();
+builder.Services.AddScoped<PublicAchievementBroadcaster>();
+builder.Services.AddScoped<SeriesFactsProvider>();
+builder.Services.AddScoped<SeriesFeatShapeProvider>();
+builder.Services.AddScoped<MangaBakaFactsProvider>();
+builder.Services.AddScoped<AchievementEpochStore>();
 
 // Library ingest and inventory.
+builder.Services.AddSingleton<LibraryIngestLockService>();
+builder.Services.AddSingleton<LibraryIngestJobCoordinator>();
+builder.Services.AddSingleton<LibraryIngestArchiveService>();
+builder.Services.AddSingleton<LibraryIngestImageConversionService>();
+builder.Services.AddSingleton<LibraryIngestVolumeMonitor>();
+builder.Services.AddScoped<LibraryIngestService>();
+builder.Services.AddScoped<LibraryIngestImportService>();
+builder.Services.AddScoped<LibraryInventoryScanService>();
 
 // Background workers write to the application database, so they start only when it passed its check.
 if (appDatabaseSafe)
@@ -194,8 +212,20 @@ if (appDatabaseSafe)
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
 
+    // Achievements.
+    builder.Services.AddMonitoredHostedService<ServerAchievementUpdateService>("Server Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<ServerAchievementUpdateService>());
+    builder.Services.AddMonitoredHostedService<UserAchievementUpdateService>("User Achievement Update Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<UserAchievementUpdateService>());
+    builder.Services.AddHostedService<AchievementRedatingService>();
+
     // Library ingest and inventory.
     builder.Services.AddHostedService<StartupRunReconcilerService>();
+    builder.Services.AddMonitoredHostedService<LibraryIngestJobRunnerService>("Library ingest job runner");
+    builder.Services.AddMonitoredHostedService<LibraryIngestScanBackgroundService>("Library ingest scan");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestScanBackgroundService>());
+    builder.Services.AddMonitoredHostedService<LibraryIngestImportBackgroundService>("Library ingest import");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestImportBackgroundService>());
 }
 
 var app = builder.Build();
