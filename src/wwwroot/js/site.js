@@ -14,6 +14,56 @@ document.querySelectorAll("form[data-json-dismiss]").forEach(form => {
     });
 });
 
+// MangaBaka download: start it through the JSON handler, then follow its progress until it ends.
+document.querySelectorAll("form[data-mangabaka-download]").forEach(form => {
+    const status = document.getElementById("mangabaka-download-status");
+    const bar = document.getElementById("mangabaka-download-progress");
+    const follow = async () => {
+        const state = await (await fetch("?handler=MangaBakaDownloadStatus")).json();
+        bar.hidden = false;
+        bar.value = state.percent;
+        status.textContent = state.message;
+        if (state.isActive) {
+            setTimeout(follow, 1000);
+        } else if (state.isCompleted && !state.isError) {
+            location.reload();
+        }
+    };
+    form.addEventListener("submit", async event => {
+        event.preventDefault();
+        const started = fetch("?handler=StartMangaBakaDownload", { method: "POST", body: new FormData(form) });
+        setTimeout(follow, 500);
+        const answer = await (await started).json();
+        status.textContent = answer.message;
+    });
+});
+
+// The setup wizard shows what is already saved and one row per library.
+document.querySelectorAll("[data-setup-current]").forEach(async wizard => {
+    const current = await (await fetch(wizard.dataset.setupCurrent)).json();
+    wizard.querySelectorAll("input[name]").forEach(input => {
+        const value = current[input.name[0].toLowerCase() + input.name.slice(1)];
+        if (value === undefined || value === null || input.type === "hidden") return;
+        if (input.type === "radio") input.checked = input.value === value;
+        else if (input.type === "checkbox") input.checked = value;
+        else input.value = value;
+    });
+    const rows = wizard.querySelector("[data-setup-libraries]");
+    current.libraries.forEach((library, i) => {
+        const name = field => `LibraryPathMappings[${i}].${field}`;
+        const row = document.createElement("fieldset");
+        row.innerHTML = `<legend></legend><input type="hidden" name="${name("LibraryId")}" value="${library.libraryId}" />
+            <select name="${name("SelectedFolderPathId")}"></select>
+            <input name="${name("LocalPath")}" placeholder="Folder on this server" />
+            <label class="checkbox"><input type="checkbox" name="${name("IsEnabled")}" value="true" /> Scan this library</label>`;
+        row.querySelector("legend").textContent = `${library.libraryName} (${library.libraryType})`;
+        library.folderPaths.forEach(folder => row.querySelector("select").add(new Option(folder.kavitaPath, folder.folderPathId, false, folder.folderPathId === library.selectedFolderPathId)));
+        row.querySelector(`[name="${name("LocalPath")}"]`).value = library.localPath ?? "";
+        row.querySelector(`[name="${name("IsEnabled")}"]`).checked = library.isEnabled;
+        rows.append(row);
+    });
+});
+
 // Forms whose handler answers JSON with a message: post in the background and show the message.
 // data-json="body" sends the fields as a JSON body (numbers and true/false as such) instead.
 document.querySelectorAll("form[data-json]").forEach(form => {
