@@ -228,6 +228,12 @@ if (appDatabaseSafe)
     // MangaBaka metadata.
     builder.Services.AddMonitoredHostedService<MangaBakaAutomaticDownloadService>("MangaBaka automatic download");
 
+    // Comic metadata sources.
+    builder.Services.AddMonitoredHostedService<CvDumpMatchBackgroundService>("ComicVine Match Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<CvDumpMatchBackgroundService>());
+    builder.Services.AddMonitoredHostedService<SeriesMetadataCacheRefreshService>("Series Metadata Cache Refresh Service");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<SeriesMetadataCacheRefreshService>());
+
     // Reader pages.
     builder.Services.AddMonitoredHostedService<RecommendationCacheRefreshService>("Discover Recommendation Cache Refresh Service");
     builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<RecommendationCacheRefreshService>());
