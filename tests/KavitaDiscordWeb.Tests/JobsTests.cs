@@ -144,7 +144,7 @@ public class JobsTests
 
         Assert.Equal("succeeded", (await admin.RunJobAsync(ApplicationSetting.DatabaseBackupCronKey)).State);
         Assert.DoesNotContain("Paused: 3 attempts", await admin.GetStringAsync("/Server/Cron"));
-        var state = await factory.WithAppDbAsync(db => db.BackgroundJobExecutionStates.SingleAsync());
+        var state = await factory.WithAppDbAsync(db => db.BackgroundJobExecutionStates.SingleAsync(s => s.JobKey == ApplicationSetting.DatabaseBackupCronKey));
         Assert.Equal(0, state.ConsecutiveAbandonedAttempts);
         Assert.Null(state.AttemptStartedAtUtc);
     }

@@ -30,7 +30,7 @@ public sealed class ReleaseHostStandIn : IAsyncDisposable
     public static async Task<ReleaseHostStandIn> StartAsync(string folder)
     {
         var manifestFile = Path.Combine(folder, "manifest.json");
-        var builder = WebApplication.CreateBuilder(["--update-manifest", manifestFile]);
+        var builder = WebApplication.CreateBuilder(["--update-manifest", manifestFile, "--hostBuilder:reloadConfigOnChange=false"]);
         builder.WebHost.UseTestServer();
         var app = builder.Build();
         var discord = DiscordWebhooks.Map(app);
