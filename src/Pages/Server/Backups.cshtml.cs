@@ -250,8 +250,8 @@ public class BackupsModel : AdminServerSettingsPageModel
             // directory alone would not. If the delete fails, the probe file stays behind and the
             // whole check reports failure.
             var probe = Path.Combine(fullPath, ".marginalia-write-test");
-            File.WriteAllText(probe, string.Empty);
-            File.Delete(probe);
+            System.IO.File.WriteAllText(probe, string.Empty);
+            System.IO.File.Delete(probe);
 
             error = string.Empty;
             return true;

@@ -155,7 +155,7 @@ public class LogsModel : AdminServerSettingsPageModel
 
         // A name that cannot be resolved inside the log directory and a file that does not exist
         // both get a 404.
-        if (!LogFileAccess.TryResolveLogFilePath(_logPathProvider.LogDirectory, file, out var path) || !File.Exists(path))
+        if (!LogFileAccess.TryResolveLogFilePath(_logPathProvider.LogDirectory, file, out var path) || !System.IO.File.Exists(path))
         {
             return NotFound();
         }
