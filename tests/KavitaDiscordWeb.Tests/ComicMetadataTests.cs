@@ -1,6 +1,7 @@
 using System.Net;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.MetadataProviders;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -14,9 +15,9 @@ public class ComicMetadataTests
 {
     /// <summary>
     /// Adds the comic sample series to the Kavita stand-in, writes both comic stand-in files with their
-    /// sample rows and points the settings at them.
+    /// sample rows and (unless a page test saves them itself) points the settings at them.
     /// </summary>
-    private static async Task<(string CvDump, string ComicsOrg)> WithComicDumpsAsync(AppFactory factory)
+    private static async Task<(string CvDump, string ComicsOrg)> WithComicDumpsAsync(AppFactory factory, bool configure = true)
     {
         using (var kavita = new SqliteConnection($"Data Source={factory.KavitaDatabasePath};Pooling=False"))
         {
@@ -30,27 +31,107 @@ public class ComicMetadataTests
         var comicsOrg = Path.Combine(factory.Folder, "gcd.db");
         ComicDumps.CreateCvDump(cvDump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-cvdump.sql")));
         ComicDumps.CreateComicsOrg(comicsOrg, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-comicsorg.sql")));
-        await factory.SetSettingAsync(ApplicationSetting.CvDumpDatabasePathKey, cvDump);
-        await factory.SetSettingAsync(ApplicationSetting.ComicsOrgSeriesDatabasePathKey, comicsOrg);
+        if (configure)
+        {
+            await factory.SetSettingAsync(ApplicationSetting.CvDumpDatabasePathKey, cvDump);
+            await factory.SetSettingAsync(ApplicationSetting.ComicsOrgSeriesDatabasePathKey, comicsOrg);
+        }
+
         return (cvDump, comicsOrg);
     }
 
+    /// <summary>Queues a job the way "Run now" does and waits for the queue runner to finish it.</summary>
+    private static Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
+    {
+        Assert.True(factory.Services.GetRequiredService<BackgroundJobQueue>().TryEnqueue(jobKey, 1, BackgroundJobTrigger.Manual));
+        return WaitForJobAsync(factory, jobKey);
+    }
+
+    private static async Task<BackgroundJobStatus> WaitForJobAsync(AppFactory factory, string jobKey)
+    {
+        var queue = factory.Services.GetRequiredService<BackgroundJobQueue>();
+        for (var i = 0; i < 300; i++)
+        {
+            if (queue.GetSnapshot().Jobs.TryGetValue(jobKey, out var status) && status.CompletedAtUtc is not null)
+            {
+                return status;
+            }
+
+            await Task.Delay(100);
+        }
+
+        throw new TimeoutException(jobKey);
+    }
+
     [Fact]
-    public async Task MatchPassPlacesComicSeriesByIssueIdThenTitleAndYearAndSkipsStoredOnes()
+    public async Task MetadataCacheJobCachesReadSeriesAndSkipsFreshRows()
     {
         using var factory = new AppFactory();
         await WithComicDumpsAsync(factory);
+        await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
 
-        var summary = await factory.WithScopeAsync(provider => provider.GetRequiredService<CvDumpMatchService>().MatchComicSeriesAsync(false));
-        Assert.Equal((3, 1, 1, 1), (summary.TotalSeries, summary.Tier1IssueId, summary.Tier2Fuzzy, summary.Unmatched));
+        var first = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
+        Assert.Equal((BackgroundJobRunState.Succeeded, "Refreshed 4 of 4 candidate series."), (first.State, first.Message));
+        var cached = await factory.WithAppDbAsync(db => db.SeriesMetadataCache.ToDictionaryAsync(row => row.SeriesId));
+        Assert.Equal((true, 101), (cached[1].HasMatch, cached[1].MangaBakaSeriesId));
+        Assert.False(cached[102].HasMatch);
 
+        var second = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
+        Assert.Equal("Refreshed 0 of 4 candidate series.", second.Message);
+    }
+
+    [Fact]
+    public async Task ComicVinePageSavesTheDumpMatchesComicSeriesAndChoosesTheProvider()
+    {
+        using var factory = new AppFactory();
+        var (cvDump, comicsOrg) = await WithComicDumpsAsync(factory, configure: false);
+        var admin = await factory.AdminAsync();
+
+        async Task<string> PostAsync(string handler, params (string, string)[] fields) => await (await admin.PostFormAsync(
+            "/Server/ComicVine" + (handler.Length > 0 ? "?handler=" + handler : ""), "/Server/ComicVine", fields)).Content.ReadAsStringAsync();
+
+        Assert.Contains("is not a ComicVine dump: it has no volumes table.", await PostAsync("", ("CvDumpDatabasePath", comicsOrg)));
+        Assert.Contains("6 volumes available.", await PostAsync("", ("CvDumpDatabasePath", cvDump)));
+
+        async Task<string> MatchAsync(bool rematchAll)
+        {
+            Assert.Contains("Progress is shown below.", await PostAsync("Match", ("rematchAll", rematchAll.ToString())));
+            await WaitForJobAsync(factory, ApplicationSetting.CvDumpMatchCronKey);
+            return await admin.GetStringAsync("/Server/ComicVine?handler=MatchProgress");
+        }
+
+        Assert.Contains("\"completed\":3,\"total\":3", await MatchAsync(false));
         var matches = await factory.WithAppDbAsync(db => db.CvDumpSeriesMatches.ToDictionaryAsync(m => m.KavitaSeriesId));
         Assert.Equal((7001, (int)CvDumpMatchTier.IssueId), (matches[101].VolumeId, matches[101].MatchTier));
         Assert.Equal((7002, (int)CvDumpMatchTier.Fuzzy), (matches[102].VolumeId, matches[102].MatchTier));
         Assert.Null(matches[3].VolumeId);
+        Assert.Contains("Every comic series already has a stored match.", await MatchAsync(false));
+        Assert.Contains("Matched 3 comic series", await MatchAsync(true));
 
-        var second = await factory.WithScopeAsync(provider => provider.GetRequiredService<CvDumpMatchService>().MatchComicSeriesAsync(false));
-        Assert.Equal(0, second.TotalSeries);
+        Assert.Contains("Metadata provider updated to ComicVine.", await PostAsync("SetProvider", ("libraryId", "2"), ("provider", "3")));
+        Assert.Contains("<option value=\"3\" selected=\"selected\">", await admin.GetStringAsync("/Server/ComicVine"));
+        Assert.Contains("An error occurred while changing the metadata provider.", await PostAsync("SetProvider", ("libraryId", "1"), ("provider", "3")));
+    }
+
+    [Fact]
+    public async Task ComicsPageSavesTheDatabaseAndLanguageAndRefusesOtherFiles()
+    {
+        using var factory = new AppFactory();
+        var (cvDump, comicsOrg) = await WithComicDumpsAsync(factory, configure: false);
+        var text = Path.Combine(factory.Folder, "notes.txt");
+        await File.WriteAllTextAsync(text, "not a database");
+        var admin = await factory.AdminAsync();
+
+        async Task<string> SaveAsync(string path) => await (await admin.PostFormAsync("/Server/Comics", "/Server/Comics",
+            ("ComicsOrgSeriesDatabasePath", path), ("ComicsOrgMatchLanguage", " FR "))).Content.ReadAsStringAsync();
+
+        Assert.Contains("is not a Comics.org series database: SQLite Error 26", await SaveAsync(text));
+        Assert.Contains("is not a Comics.org series database: it has no gcd_series table.", await SaveAsync(cvDump));
+        Assert.Contains("No file was found at", await SaveAsync(text + ".missing"));
+        Assert.Contains("Comics.org database saved", await SaveAsync(comicsOrg));
+        var page = await admin.GetStringAsync("/Server/Comics");
+        Assert.Contains("6 series available.", page);
+        Assert.Contains("value=\"fr\"", page);
     }
 
     [Fact]
@@ -99,27 +180,6 @@ public class ComicMetadataTests
     }
 
     [Fact]
-    public async Task ValidationRefusesFilesThatAreNotSuchDatabases()
-    {
-        using var factory = new AppFactory();
-        var (cvDump, comicsOrg) = await WithComicDumpsAsync(factory);
-        var text = Path.Combine(factory.Folder, "notes.txt");
-        await File.WriteAllTextAsync(text, "not a database");
-
-        await factory.WithScopeAsync(async provider =>
-        {
-            var cv = provider.GetRequiredService<CvDumpMetadataService>();
-            var gcd = provider.GetRequiredService<ComicsOrgMetadataService>();
-            Assert.Equal(6, (await cv.ValidateDatabasePathAsync(cvDump)).SeriesCount);
-            Assert.Equal(6, (await gcd.ValidateDatabasePathAsync(comicsOrg)).SeriesCount);
-            Assert.Contains("no volumes table", (await cv.ValidateDatabasePathAsync(comicsOrg)).ErrorMessage);
-            Assert.Contains("not a Comics.org series database", (await gcd.ValidateDatabasePathAsync(text)).ErrorMessage);
-            Assert.Contains("No file was found", (await gcd.ValidateDatabasePathAsync(text + ".missing")).ErrorMessage);
-            return 0;
-        });
-    }
-
-    [Fact]
     public async Task SeriesEditPinsForcesNoMatchAndResetsForEachProviderForAdminsOnly()
     {
         using var factory = new AppFactory();
@@ -145,11 +205,7 @@ public class ComicMetadataTests
 
         await CheckAsync(102, "Comic", "OverrideComicsOrgSeriesId", "9005", "#9005 Night Ferry", "#9004 Night Ferry", "No Comics.org match.");
         await CheckAsync(1, "", "OverrideMangaBakaSeriesId", "102", "#102 Paper Moons", "No MangaBaka match.", "NoMatch");
-        await factory.WithScopeAsync(async provider =>
-        {
-            await provider.GetRequiredService<LibraryProviderSelectionService>().SetSelectionAsync(2, 1, MetadataProvider.CvDump, 1);
-            return 0;
-        });
+        await admin.PostFormAsync("/Server/ComicVine?handler=SetProvider", "/Server/ComicVine", ("libraryId", "2"), ("provider", "3"));
         Assert.Contains("<td>7004</td>", await admin.GetStringAsync("/SeriesEdit?id=101"));
         await CheckAsync(101, "Cv", "OverrideCvDumpVolumeId", "7004", "#7004 Copper Sky", "No ComicVine match.", "forced to no match");
 
