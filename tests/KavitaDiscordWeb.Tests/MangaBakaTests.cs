@@ -182,6 +182,12 @@ public class MangaBakaTests
         await using var site = await StartDownloadSiteAsync(factory, dump);
         var admin = await factory.AdminAsync();
         var first = await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaSeriesDatabaseChecksumKey);
+        // The worker's own download ends with a cache refresh; wait until it has let go.
+        var store = factory.Services.GetRequiredService<MangaBakaDownloadProgressStore>();
+        for (var attempt = 0; attempt < 150 && !store.Current.IsCompleted; attempt++)
+        {
+            await Task.Delay(200);
+        }
 
         // MangaBaka publishes a new dump: the form post fetches it and the page shows its checksum.
         MangaBakaDb.Create(dump, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql"))
@@ -202,7 +208,7 @@ public class MangaBakaTests
         Assert.True(status.RootElement.GetProperty("isTriggeredByCurrentUser").GetBoolean());
         Assert.Equal(first, await WaitForSettingAsync(factory, ApplicationSetting.MangaBakaSeriesDatabaseChecksumKey));
 
-        factory.Services.GetRequiredService<MangaBakaDownloadProgressStore>().Start("Running elsewhere", true, null);
+        store.Start("Running elsewhere", true, null);
         var busy = await admin.PostFormAsync("/Server/MangaBaka?handler=StartMangaBakaDownload", "/Server/MangaBaka");
         Assert.Equal(HttpStatusCode.Conflict, busy.StatusCode);
         Assert.Contains("An automatic MangaBaka download is already running", await busy.Content.ReadAsStringAsync());
