@@ -11,15 +11,21 @@ public static class MangaBakaHost
 
     public static void Map(WebApplication app)
     {
-        var databasePath = app.Configuration["mangabaka-db"];
-        if (string.IsNullOrWhiteSpace(databasePath))
+        var configuredPath = app.Configuration["mangabaka-db"];
+        // The sample dump is written on first use, to a file of this host's own.
+        var databasePath = new Lazy<string>(() =>
         {
-            databasePath = Path.Combine(Path.GetTempPath(), $"standins-mangabaka-{Environment.ProcessId}.sqlite");
-            MangaBakaDb.Create(databasePath, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
-            app.Configuration["mangabaka-db"] = databasePath;
-        }
+            if (!string.IsNullOrWhiteSpace(configuredPath))
+            {
+                return configuredPath;
+            }
 
-        app.MapGet(ArchivePath, () => Results.Bytes(MangaBakaDb.Pack(databasePath), "application/zstd", "series.sqlite.zst"));
-        app.MapGet(ChecksumPath, () => Results.Text(MangaBakaDb.ChecksumText(MangaBakaDb.Pack(databasePath), "series.sqlite.zst")));
+            var samplePath = Path.Combine(Path.GetTempPath(), $"standins-mangabaka-{Guid.NewGuid():N}.sqlite");
+            MangaBakaDb.Create(samplePath, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
+            return samplePath;
+        });
+
+        app.MapGet(ArchivePath, () => Results.Bytes(MangaBakaDb.Pack(databasePath.Value), "application/zstd", "series.sqlite.zst"));
+        app.MapGet(ChecksumPath, () => Results.Text(MangaBakaDb.ChecksumText(MangaBakaDb.Pack(databasePath.Value), "series.sqlite.zst")));
     }
 }
