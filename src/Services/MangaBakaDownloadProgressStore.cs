@@ -52,6 +52,13 @@ public sealed class MangaBakaDownloadProgressStore
     {
         lock (_gate)
         {
+            // Progress<T> delivers reports asynchronously, so one can arrive after Complete or
+            // Fail; it must not make the finished download look active again.
+            if (!_state.IsActive)
+            {
+                return;
+            }
+
             // Keeps IsAutomatic and TriggeredByUserId from Start; percent is clamped, so 150
             // becomes 100 and -5 becomes 0.
             _state = _state with

@@ -13,6 +13,7 @@ public class SeriesMetadataCacheService
     private readonly KavitaDbContext _kavitaContext;
     private readonly MangaBakaMetadataService _mangaBakaMetadataService;
     private readonly ILogger<SeriesMetadataCacheService> _logger;
+    private static readonly SemaphoreSlim RefreshLock = new(1, 1);
 
     public SeriesMetadataCacheService(
         AppDbContext appContext,
@@ -71,6 +72,21 @@ public class SeriesMetadataCacheService
     }
 
     public async Task<RefreshSeriesMetadataCacheResult> RefreshCacheAsync(CancellationToken cancellationToken = default)
+    {
+        // The job, a download and the automatic worker may all refresh at once; each refresh
+        // inserts the same cache rows and setting, so they run one after another.
+        await RefreshLock.WaitAsync(cancellationToken);
+        try
+        {
+            return await RefreshCacheCoreAsync(cancellationToken);
+        }
+        finally
+        {
+            RefreshLock.Release();
+        }
+    }
+
+    private async Task<RefreshSeriesMetadataCacheResult> RefreshCacheCoreAsync(CancellationToken cancellationToken)
     {
         var configuredState = await _mangaBakaMetadataService.GetConfiguredDatabaseStateAsync(cancellationToken);
         // Even with nothing to look up, the refresh time is still recorded so the run shows as
