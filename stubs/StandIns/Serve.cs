@@ -19,6 +19,7 @@ public static class Serve
         OidcProvider.Map(app);
         MangaBakaHost.Map(app);
         MangaBakaApi.Map(app);
+        UpdateManifestHost.Map(app);
         return app;
     }
 }
