@@ -107,6 +107,10 @@ public class UpdateTests
         Assert.Contains("<span class=\"server-settings-stat-value\">0.6.4</span>", about);
         Assert.Equal("Not checked", Banner(about));
         Assert.Contains("Application database", about);
+        Assert.DoesNotContain("checked in", about);
+        var deep = await (await admin.PostFormAsync("/Server/About?handler=CheckDatabase", "/Server/About", ("key", "application-database"))).Content.ReadAsStringAsync();
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(deep, @"checked in \d+\.\ds"));
+        Assert.Equal("/Server/About", (await admin.GetAsync("/Server/Stats")).Headers.Location?.OriginalString);
 
         releases.Publish("0.6.4");
         await admin.PostFormAsync("/Server/About?handler=CheckNow", "/Server/About");

@@ -23,6 +23,8 @@ public sealed class CronScheduleService
     /// </summary>
     private static readonly TimeSpan RecheckInterval = TimeSpan.FromMinutes(1);
 
+    private static readonly TimeSpan RefreshSettleDelay = TimeSpan.FromSeconds(2);
+
     /// <summary>
     /// Every schedulable job. A job class takes its key, names and default from here through
     /// GetDefinition, so a new scheduled job adds its line to this list.
@@ -313,6 +315,18 @@ public sealed class CronScheduleService
         try
         {
             await Task.Delay(delay, linked.Token);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            // The jobs page signals a refresh just before it saves, so the save gets a moment to
+            // land before the schedule is read again.
+            try
+            {
+                await Task.Delay(RefreshSettleDelay, cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+            }
         }
         catch (OperationCanceledException)
         {
