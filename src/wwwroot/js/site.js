@@ -55,11 +55,12 @@ document.querySelectorAll("[data-setup-current]").forEach(async wizard => {
         row.innerHTML = `<legend></legend><input type="hidden" name="${name("LibraryId")}" value="${library.libraryId}" />
             <select name="${name("SelectedFolderPathId")}"></select>
             <input name="${name("LocalPath")}" placeholder="Folder on this server" />
-            <label class="checkbox"><input type="checkbox" name="${name("IsEnabled")}" value="true" /> Scan this library</label>`;
+            <label class="checkbox"><input type="checkbox" name="${name("IsEnabled")}" value="true" /> Scan this library</label>
+            <input type="hidden" name="${name("IsEnabled")}" value="false" />`;
         row.querySelector("legend").textContent = `${library.libraryName} (${library.libraryType})`;
         library.folderPaths.forEach(folder => row.querySelector("select").add(new Option(folder.kavitaPath, folder.folderPathId, false, folder.folderPathId === library.selectedFolderPathId)));
         row.querySelector(`[name="${name("LocalPath")}"]`).value = library.localPath ?? "";
-        row.querySelector(`[name="${name("IsEnabled")}"]`).checked = library.isEnabled;
+        row.querySelector(`[type=checkbox][name="${name("IsEnabled")}"]`).checked = library.isEnabled;
         rows.append(row);
     });
 });
