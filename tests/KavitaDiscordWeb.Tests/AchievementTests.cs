@@ -1,8 +1,6 @@
 using System.Net;
 using KavitaDiscordWeb.Models;
 using Microsoft.EntityFrameworkCore;
-using KavitaDiscordWeb.Services.BackgroundJobs;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace KavitaDiscordWeb.Tests;
 
@@ -14,13 +12,9 @@ public class AchievementTests
         await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
     }
 
-    /// <summary>Runs a registered job the way the jobs page's queue runner does.</summary>
-    private static async Task RunFromCronAsync(AppFactory factory, HttpClient admin, string jobKey)
-    {
-        var result = await factory.WithScopeAsync(provider => provider.GetServices<IBackgroundJob>().Single(job => job.Key == jobKey)
-            .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), CancellationToken.None));
-        Assert.Equal(BackgroundJobRunState.Succeeded, result.State);
-    }
+    /// <summary>"Run now" on /Server/Cron, then the status poll until the run has ended.</summary>
+    private static async Task RunFromCronAsync(HttpClient admin, string jobKey) =>
+        Assert.Equal("succeeded", (await admin.RunJobAsync(jobKey)).State);
 
     private static string ProgressRow(int userId, int seriesId, int volumeId, int chapterId, int pages, DateTime atUtc)
     {
@@ -77,7 +71,7 @@ public class AchievementTests
         await ReadyAsync(factory);
         var admin = await factory.AdminAsync();
 
-        await RunFromCronAsync(factory, admin, ApplicationSetting.ServerAchievementUpdateCronKey);
+        await RunFromCronAsync(admin, ApplicationSetting.ServerAchievementUpdateCronKey);
         Assert.True(await factory.WithAppDbAsync(db => db.ServerAchievements.AnyAsync()));
         Assert.Empty(discord.Discord.Messages);
 
@@ -87,13 +81,13 @@ public class AchievementTests
         await factory.WithAppDbAsync(db => db.NotificationSettings.Where(s => s.UserId == 1).ExecuteUpdateAsync(s => s
             .SetProperty(n => n.ServerAchievementWebhookMuteStartMinutesUtc, (nowMinutes + 1380) % 1440)
             .SetProperty(n => n.ServerAchievementWebhookMuteEndMinutesUtc, (nowMinutes + 60) % 1440)));
-        await RunFromCronAsync(factory, admin, ApplicationSetting.ServerAchievementUpdateCronKey);
+        await RunFromCronAsync(admin, ApplicationSetting.ServerAchievementUpdateCronKey);
         Assert.False(await factory.WithAppDbAsync(db => db.ServerAchievements.AnyAsync(a => a.AchievementKey == "server.together.book-club.t001")));
 
         await factory.WithAppDbAsync(db => db.NotificationSettings.Where(s => s.UserId == 1).ExecuteUpdateAsync(s => s
             .SetProperty(n => n.ServerAchievementWebhookMuteStartMinutesUtc, (int?)null)
             .SetProperty(n => n.ServerAchievementWebhookMuteEndMinutesUtc, (int?)null)));
-        await RunFromCronAsync(factory, admin, ApplicationSetting.ServerAchievementUpdateCronKey);
+        await RunFromCronAsync(admin, ApplicationSetting.ServerAchievementUpdateCronKey);
         Assert.True(await factory.WithAppDbAsync(db => db.ServerAchievements.AnyAsync(a => a.AchievementKey == "server.together.book-club.t001")));
         var message = Assert.Single(await discord.MessagesAsync(31));
         Assert.Contains("Book Club", message.Payload.ToJsonString());
@@ -114,14 +108,14 @@ public class AchievementTests
         var admin = await factory.AdminAsync();
 
         // The first sweep files the stand-in's November history; none of it is news.
-        await RunFromCronAsync(factory, admin, ApplicationSetting.AchievementUserUpdateCronKey);
+        await RunFromCronAsync(admin, ApplicationSetting.AchievementUserUpdateCronKey);
         Assert.True(await factory.WithAppDbAsync(db => db.UserAchievements.AnyAsync(a => a.UserId == 2 && a.AchievementKey == "reading.books.read.t001")));
         Assert.NotNull(await factory.WithAppDbAsync(db => db.AchievementProcessingCheckpoints.Select(c => c.LastFullSweepUtc).SingleAsync()));
         Assert.Empty(discord.Discord.Messages);
 
         // The reader finishes Harbor Lights now: 132 pages read.
         factory.KavitaSql(ProgressRow(2, 1, 1, 3, 40, DateTime.UtcNow));
-        await RunFromCronAsync(factory, admin, ApplicationSetting.AchievementUserUpdateCronKey);
+        await RunFromCronAsync(admin, ApplicationSetting.AchievementUserUpdateCronKey);
         Assert.True(await factory.WithAppDbAsync(db => db.UserAchievements.AnyAsync(a => a.UserId == 2 && a.AchievementKey == "reading.pages.read.t001")));
         var own = Assert.Single(await discord.MessagesAsync(41));
         Assert.Contains("Pages Read I", own.Payload.ToJsonString());
