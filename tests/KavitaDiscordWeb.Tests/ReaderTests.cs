@@ -1,7 +1,6 @@
 using System.Net;
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
-using KavitaDiscordWeb.Services.BackgroundJobs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -287,17 +286,27 @@ public class ReaderTests
         using var factory = await WithDumpAsync(app => app.Settings[MangaBakaApiClient.BaseUrlConfigKey] = site.Urls.First() + "/mangabaka/api/");
         factory.KavitaSql(ReaderProgressSql.Replace("(2, 6, 6, 9", "(1, 4, 4, 6"), ("$now", DateTime.UtcNow));
 
-        Task<BackgroundJobRunResult> RunAsync() => factory.WithScopeAsync(provider => provider.GetServices<IBackgroundJob>()
-            .Single(job => job.Key == ApplicationSetting.DiscoverCacheRefreshCronKey)
-            .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), CancellationToken.None));
+        var admin = await factory.AdminAsync();
+        async Task<string> RunFromCronAsync()
+        {
+            await admin.PostFormAsync("/Server/Cron?handler=RunJob", "/Server/Cron", ("jobKey", ApplicationSetting.DiscoverCacheRefreshCronKey));
+            for (var attempt = 0; ; attempt++)
+            {
+                var status = System.Text.Json.JsonDocument.Parse(await admin.GetStringAsync("/Server/Cron?handler=JobStatus")).RootElement
+                    .GetProperty("jobs").EnumerateArray().Single(job => job.GetProperty("key").GetString() == ApplicationSetting.DiscoverCacheRefreshCronKey);
+                if (status.GetProperty("state").GetString() == "succeeded" || attempt == 100)
+                {
+                    return status.GetProperty("message").GetString()!;
+                }
+                await Task.Delay(200);
+            }
+        }
 
-        var first = await RunAsync();
-        Assert.Equal(BackgroundJobRunState.Succeeded, first.State);
-        Assert.Contains("Fetched 2 recommendation set(s)", first.Message);
+        Assert.Equal("Fetched 2 recommendation set(s); 0 failed.", await RunFromCronAsync());
         var rows = await factory.WithAppDbAsync(db => db.MangaBakaReadersAlsoLikeCaches.OrderBy(row => row.SeedMangaBakaSeriesId).ToListAsync());
         Assert.Equal([110, 112], rows.Select(row => row.SeedMangaBakaSeriesId));
         Assert.Contains("\"mangaBakaSeriesId\":111", rows[1].ResultsJson);
 
-        Assert.Contains("Fetched 0 recommendation set(s)", (await RunAsync()).Message);
+        Assert.Equal("Fetched 0 recommendation set(s); 0 failed.", await RunFromCronAsync());
     }
 }
