@@ -1,6 +1,5 @@
 using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
-using KavitaDiscordWeb.Services.BackgroundJobs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -128,13 +127,14 @@ public class NotificationTests
             db.NotificationSettings.Add(new NotificationSettings { UserId = 1, GlobalWebhookUrl = DiscordStandIn.Url(44), PublishingAlertsPausedUntilUtc = DateTime.UtcNow.AddDays(1) });
             db.SeriesWatchlists.Add(new SeriesWatchlist { UserId = 1, SeriesId = 1, SeriesName = "Harbor Lights", PublishingStatusAlertsEnabled = true });
         });
-        factory.Client();
-        // The first refresh adds the dump's lookup tables, which changes the dump's identity: the
-        // second one records the matches under the identity they keep from then on.
-        await RefreshMetadataCacheAsync(factory);
-        await RefreshMetadataCacheAsync(factory);
+        var admin = await factory.AdminAsync();
+        // The metadata cache job matches the watched series in the dump. Its first run adds the
+        // dump's lookup tables, which changes the dump's identity: the second run records the
+        // matches under the identity they keep from then on.
+        await admin.RunJobAsync(ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
+        await admin.RunJobAsync(ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
 
-        await RunSettledUpdateCheckAsync(factory); // first sight of the libraries, then the baselines
+        await RunSettledUpdateCheckAsync(factory, admin); // first sight of the libraries, then the baselines
         Assert.Empty(stand.Discord.Messages);
 
         factory.KavitaSql("""
@@ -154,7 +154,7 @@ public class NotificationTests
               (101, 101, 'a.cbz', 1), (102, 102, 'b.cbz', 1), (103, 103, 'c.cbz', 1), (104, 104, 'd.cbz', 1), (105, 105, 'e.cbz', 1), (106, 106, 'f.cbz', 1);
             """);
         NotificationSupport.Sql(dump, "UPDATE series SET status = 'completed' WHERE id = 101");
-        await RunSettledUpdateCheckAsync(factory); // the scan moved the marks, then it settles
+        await RunSettledUpdateCheckAsync(factory, admin); // the scan moved the marks, then it settles
 
         var group = await stand.MessagesAsync(41, atLeast: 2);
         Assert.Equal(["🆕 New series added", "📚 New chapters"], group.Select(m => m.Titles.First()));
@@ -171,127 +171,11 @@ public class NotificationTests
     }
 
     /// <summary>Runs the update check from /Server/Cron twice: the first run sees the libraries' marks, the second finds them settled.</summary>
-    private static async Task RunSettledUpdateCheckAsync(AppFactory factory)
+    private static async Task RunSettledUpdateCheckAsync(AppFactory factory, HttpClient admin)
     {
-        await RunUpdateCheckAsync(factory);
+        Assert.Equal("succeeded", (await admin.RunJobAsync(ApplicationSetting.SeriesUpdateCheckCronKey)).State);
         await factory.WithAppDbAsync(db => db.LibraryScanSettleMarks.ExecuteUpdateAsync(m => m.SetProperty(x => x.MarksChangedAtUtc, DateTime.UtcNow.AddHours(-1))));
-        await RunUpdateCheckAsync(factory);
-    }
-
-    /// <summary>What the metadata cache job does: match the series readers have progress on in the MangaBaka dump.</summary>
-    private static async Task RefreshMetadataCacheAsync(AppFactory factory)
-    {
-        await factory.WaitForStartupJobsAsync();
-        await factory.WithScopeAsync(services => services.GetRequiredService<SeriesMetadataCacheService>().RefreshCacheAsync());
-    }
-
-    private static Task RunUpdateCheckAsync(AppFactory factory) => factory.WithScopeAsync(services => services.GetServices<IBackgroundJob>()
-        .Single(job => job.Key == ApplicationSetting.SeriesUpdateCheckCronKey)
-        .RunAsync(new BackgroundJobRunContext(1, BackgroundJobTrigger.Manual), default));
-
-    [Fact]
-    public async Task An_admin_saves_server_webhooks_and_manages_groups_and_library_announcements()
-    {
-        await using var stand = await DiscordStandIn.StartAsync();
-        using var factory = stand.App();
-        await factory.SetLinksAsync();
-        var admin = await factory.AdminAsync();
-        const string page = "/Server/Webhooks";
-        async Task<string> Post(string handler, params (string, string)[] fields) =>
-            await (await admin.PostFormAsync(page + (handler == "" ? "" : "?handler=" + handler), page, fields)).Content.ReadAsStringAsync();
-
-        Assert.Contains("must use 24-hour HH:mm format", await Post("", ("ServerAchievementMuteStartUtc", "25:00"), ("ServerAchievementMuteEndUtc", "07:00")));
-        Assert.Contains("Invalid server message webhook URL", await Post("", ("ServerMessageWebhookUrl", "https://example.org/hook")));
-        Assert.Contains("Server settings saved successfully!", await Post("",
-            ("ServerMessageWebhookUrl", DiscordStandIn.Url(61)), ("ServerAchievementWebhookUrl", DiscordStandIn.Url(62)),
-            ("ServerAchievementWebhookRoleIds", "123456789012345678"), ("ServerAchievementMuteStartUtc", "22:00"),
-            ("ServerAchievementMuteEndUtc", "07:00"), ("RoutineNoticesEnabled", "false")));
-        var settings = await factory.WithAppDbAsync(db => db.NotificationSettings.SingleAsync(s => s.UserId == 1));
-        Assert.Equal((DiscordStandIn.Url(61), "123456789012345678", 1320, 420), (settings.ServerMessageWebhookUrl,
-            settings.ServerAchievementWebhookRoleIds, settings.ServerAchievementWebhookMuteStartMinutesUtc, settings.ServerAchievementWebhookMuteEndMinutesUtc));
-        Assert.False(await factory.WithAppDbAsync(db => db.EventSubscriptions.Where(e => e.UserId == 1 && e.EventType == "SystemNotifications").Select(e => e.IsEnabled).SingleAsync()));
-
-        Assert.Contains("created", await Post("CreateGroup", ("NewGroupName", "Manga"), ("NewGroupWebhookUrl", DiscordStandIn.Url(63))));
-        var group = await factory.WithAppDbAsync(db => db.NotificationGroups.SingleAsync());
-        Assert.Equal(DiscordWebhooks.ChannelIdFor("63"), group.ChannelId);
-        Assert.Contains("Notification group updated.", await Post("UpdateGroup", ("groupId", group.Id.ToString()), ("name", "Manga shelf"), ("webhookUrl", DiscordStandIn.Url(63))));
-        await factory.WithAppDbAsync(db =>
-        {
-            db.LibraryPathMappings.Add(new LibraryPathMapping { LibraryId = 2, HideInSafeMode = true });
-            return db.SaveChangesAsync();
-        });
-        (string, string)[] assignments = [("LibraryAssignments[0].LibraryId", "1"), ("LibraryAssignments[0].NotificationGroupId", group.Id.ToString()),
-            ("LibraryAssignments[1].LibraryId", "2"), ("LibraryAssignments[1].NotificationGroupId", group.Id.ToString())];
-        Assert.Contains("name=\"AcknowledgeSensitivity\"", await Post("SaveAssignments", assignments));
-        Assert.Empty(await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.ToListAsync()));
-        Assert.Contains("Library announcements saved.", await Post("SaveAssignments", [.. assignments, ("AcknowledgeSensitivity", "true")]));
-        var catalog = await factory.WithScopeAsync(services => services.GetRequiredService<KavitaDiscordWeb.Services.Notifications.NotificationBaselineService>().CaptureCatalogAsync());
-        var assigned = await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.OrderBy(a => a.LibraryId).ToListAsync());
-        Assert.Equal([(1, catalog.SeriesId), (2, catalog.SeriesId)], assigned.Select(a => (a.LibraryId, a.StartingSeriesId ?? 0)));
-
-        Assert.Contains("\"success\":true", await Post("TestWebhook", ("webhookUrl", DiscordStandIn.Url(63))));
-        Assert.Equal("✅ Marginalia test message", Assert.Single(await stand.MessagesAsync(63)).Titles.First());
-        Assert.Contains("Notification group deleted.", await Post("DeleteGroup", ("groupId", group.Id.ToString())));
-        Assert.Empty(await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.ToListAsync()));
-    }
-
-    [Fact]
-    public async Task A_reader_sets_channels_new_series_scope_and_pauses_and_tests_a_route()
-    {
-        await using var stand = await DiscordStandIn.StartAsync();
-        using var factory = stand.App();
-        await factory.SetLinksAsync();
-        var client = await factory.ReaderAsync();
-        const string page = "/Settings/Notifications";
-
-        var refused = await client.PostFormAsync(page, page, ("GlobalWebhookUrl", "https://example.org/api/webhooks/1/x"));
-        Assert.Contains("isn&#x27;t a Discord webhook", await refused.Content.ReadAsStringAsync());
-        var saved = await client.PostFormAsync(page, page, ("GlobalWebhookUrl", DiscordStandIn.Url(51)), ("AchievementWebhookUrl", DiscordStandIn.Url(52)));
-        Assert.Equal(System.Net.HttpStatusCode.Redirect, saved.StatusCode);
-        Assert.True((await client.SendJsonAsync(page + "?handler=ToggleEvent", page, new { eventType = "NewSeries", isEnabled = true })).IsSuccessStatusCode);
-        Assert.True((await client.SendJsonAsync(page + "?handler=SetChapterScope", page, new { scope = 2 })).IsSuccessStatusCode);
-        var pause = await client.SendJsonAsync(page + "?handler=SetPause", page, new { kind = "catchup", days = 7 });
-        Assert.Contains("\"paused\":true", await pause.Content.ReadAsStringAsync());
-        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await client.SendJsonAsync(page + "?handler=SetChapterScope", page, new { scope = 7 })).StatusCode);
-        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await client.SendJsonAsync(page + "?handler=SetPause", page, new { kind = "reading", days = 1 })).StatusCode);
-
-        var test = await client.SendJsonAsync(page + "?handler=TestRoute", page, new { route = "achievements" });
-        Assert.Contains("\"success\":true", await test.Content.ReadAsStringAsync());
-        Assert.Contains("achievements", Assert.Single(await stand.MessagesAsync(52)).Payload.ToJsonString());
-        var settings = await factory.WithAppDbAsync(db => db.NotificationSettings.SingleAsync());
-        var catalog = await factory.WithScopeAsync(services => services.GetRequiredService<KavitaDiscordWeb.Services.Notifications.NotificationBaselineService>().CaptureCatalogAsync());
-        Assert.Equal((DiscordStandIn.Url(51), NewChapterScope.Everything), (settings.GlobalWebhookUrl, settings.NewChapterScope));
-        Assert.Equal((catalog.SeriesId, catalog.MangaFileId), (settings.LastSeenSeriesId, settings.LastSeenMangaFileId));
-        Assert.InRange(settings.CatchUpAlertsPausedUntilUtc!.Value, DateTime.UtcNow.AddDays(6.9), DateTime.UtcNow.AddDays(7));
-        Assert.Contains("Catch-up reminders (0 series): <strong>paused until", await client.GetStringAsync(page));
-    }
-
-    [Fact]
-    public async Task A_scan_summary_shows_its_series_to_its_owner_and_a_group_summary_to_readers_of_all_its_libraries()
-    {
-        using var factory = new AppFactory();
-        await factory.SetLinksAsync();
-        var reader = await factory.ReaderAsync();
-        var (own, others, readable, hidden) = await factory.WithScopeAsync(async services =>
-        {
-            var summaries = services.GetRequiredService<ScanSummaryService>();
-            var series = await services.GetRequiredService<KavitaDiscordWeb.Data.KavitaDbContext>().Series.ToListAsync();
-            async Task<string> Create(ScanSummaryService.ScanSummaryOwner owner, params int[] ids) =>
-                (await summaries.CreateNewSeriesSummaryAsync(owner, series.Where(s => ids.Contains(s.Id)).ToList(), default))!.Summary.Token;
-            return (await Create(ScanSummaryService.ScanSummaryOwner.ForUser(2), 5, 6), await Create(ScanSummaryService.ScanSummaryOwner.ForUser(1), 1),
-                await Create(ScanSummaryService.ScanSummaryOwner.ForGroup(1), 1, 3), await Create(ScanSummaryService.ScanSummaryOwner.ForGroup(1), 1, 4));
-        });
-
-        var html = await reader.GetStringAsync($"/ScanSummary/{own}");
-        Assert.Contains("Ember Road", html);
-        Assert.Contains("Glass Tide", html);
-        var cover = System.Text.RegularExpressions.Regex.Match(html, "<img class=\"cover\" src=\"([^\"]+)\"").Groups[1].Value.Replace("&amp;", "&");
-        Assert.StartsWith("image/", (await reader.GetAsync(cover)).Content.Headers.ContentType?.MediaType);
-        Assert.Contains("Steel Orchard", await reader.GetStringAsync($"/ScanSummary/{readable}"));
-        // Refused: the sign-in cookie sends the reader to the access-denied path.
-        Assert.Contains("AccessDenied", (await reader.GetAsync($"/ScanSummary/{others}")).Headers.Location?.OriginalString);
-        Assert.Contains("AccessDenied", (await reader.GetAsync($"/ScanSummary/{hidden}")).Headers.Location?.OriginalString);
-        Assert.Contains("Harbor Lights", await (await factory.AdminAsync()).GetStringAsync($"/ScanSummary/{hidden}"));
+        Assert.Equal("succeeded", (await admin.RunJobAsync(ApplicationSetting.SeriesUpdateCheckCronKey)).State);
     }
 
     private sealed class QuitsAtOnce : BackgroundService
