@@ -40,11 +40,12 @@ public class ComicMetadataTests
         return (cvDump, comicsOrg);
     }
 
-    /// <summary>Queues a job the way "Run now" does and waits for the queue runner to finish it.</summary>
-    private static async Task<BackgroundJobStatus> RunJobAsync(AppFactory factory, string jobKey)
+    /// <summary>"Run now" on /Server/Cron, then waits for the queue runner to finish the job.</summary>
+    private static async Task<BackgroundJobStatus> RunFromCronAsync(AppFactory factory, HttpClient admin, string jobKey)
     {
         await factory.WaitForStartupJobsAsync();
-        Assert.True(factory.Services.GetRequiredService<BackgroundJobQueue>().TryEnqueue(jobKey, 1, BackgroundJobTrigger.Manual));
+        var response = await admin.PostFormAsync("/Server/Cron?handler=RunJob", "/Server/Cron", ("jobKey", jobKey));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         return await WaitForJobAsync(factory, jobKey);
     }
 
@@ -71,14 +72,15 @@ public class ComicMetadataTests
         await WithComicDumpsAsync(factory);
         await factory.WaitForStartupJobsAsync();
         await factory.SetSettingAsync(ApplicationSetting.MangaBakaSeriesDatabasePathKey, MangaBakaTests.WriteSampleDump(factory));
+        var admin = await factory.AdminAsync();
 
-        var first = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
+        var first = await RunFromCronAsync(factory, admin, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
         Assert.Equal((BackgroundJobRunState.Succeeded, "Refreshed 4 of 4 candidate series."), (first.State, first.Message));
         var cached = await factory.WithAppDbAsync(db => db.SeriesMetadataCache.ToDictionaryAsync(row => row.SeriesId));
         Assert.Equal((true, 101), (cached[1].HasMatch, cached[1].MangaBakaSeriesId));
         Assert.False(cached[102].HasMatch);
 
-        var second = await RunJobAsync(factory, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
+        var second = await RunFromCronAsync(factory, admin, ApplicationSetting.SeriesMetadataCacheRefreshCronKey);
         Assert.Equal("Refreshed 0 of 4 candidate series.", second.Message);
     }
 
