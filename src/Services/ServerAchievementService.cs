@@ -38,9 +38,9 @@ public class ServerAchievementService
 
     public async Task<ServerAchievementEvaluationResult> EvaluateAndAwardAsync(CancellationToken cancellationToken = default)
     {
-        // Checked before the refresh below, because the refresh inserts metric state rows and
-        // would otherwise make every run look like a repeat evaluation.
-        var wasFirstEvaluation = !await _appContext.ServerAchievementMetricStates.AnyAsync(cancellationToken);
+        // Only evaluations file awards; metric state rows are also written by a progress read of
+        // the server achievements page, so they cannot tell whether an evaluation ran before.
+        var wasFirstEvaluation = !await _appContext.ServerAchievements.AnyAsync(cancellationToken);
         var serverTimeZone = await _serverTimeZoneService.ResolveAsync(cancellationToken);
         var zone = serverTimeZone.Zone;
         var metrics = await RefreshMetricStatesAsync(zone, cancellationToken);

@@ -71,6 +71,8 @@ public class AchievementTests
         await ReadyAsync(factory);
         var admin = await factory.AdminAsync();
 
+        // The page's progress read comes first; the job's first evaluation is still a baseline.
+        await admin.GetStringAsync("/ServerAchievements");
         await RunFromCronAsync(admin, ApplicationSetting.ServerAchievementUpdateCronKey);
         Assert.True(await factory.WithAppDbAsync(db => db.ServerAchievements.AnyAsync()));
         Assert.Empty(discord.Discord.Messages);
