@@ -244,6 +244,8 @@ if (appDatabaseSafe)
     builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestScanBackgroundService>());
     builder.Services.AddMonitoredHostedService<LibraryIngestImportBackgroundService>("Library ingest import");
     builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryIngestImportBackgroundService>());
+    builder.Services.AddMonitoredHostedService<LibraryInventoryScanBackgroundService>("Library inventory scan");
+    builder.Services.AddSingleton<IBackgroundJob>(provider => provider.GetRequiredService<LibraryInventoryScanBackgroundService>());
 }
 
 var app = builder.Build();

@@ -20,3 +20,6 @@ INSERT INTO MangaFile (Id, ChapterId, FilePath, Bytes) VALUES
   (102, 102, '/library/comics/Night Ferry (2019)/Night Ferry 001.cbz', 26000000);
 INSERT INTO AppUserProgresses (AppUserId, SeriesId, VolumeId, ChapterId, PagesRead, Created, LastModified, CreatedUtc, LastModifiedUtc) VALUES
   (2, 102, 102, 102, 20, '2026-11-30 21:00:00', '2026-11-30 21:15:00', '2026-11-30 21:00:00', '2026-11-30 21:15:00');
+
+-- Kavita keeps each series' folder in FolderPath as well as LowestFolderPath.
+UPDATE Series SET FolderPath = LowestFolderPath WHERE FolderPath IS NULL;

@@ -1,5 +1,7 @@
 using KavitaDiscordWeb.Models;
+using KavitaDiscordWeb.Services.BackgroundJobs;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace KavitaDiscordWeb.Tests;
 
@@ -85,5 +87,24 @@ public class InventoryTests
 
         var bad = await admin.PostFormAsync(page + "?handler=ApplyOverride", page, ("InventorySeriesId", ember.Id.ToString()), ("OverrideMetadataSeriesId", "abc"));
         Assert.Contains("Enter a valid positive metadata series ID", await bad.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task The_scheduled_inventory_scan_job_scans_every_enabled_library()
+    {
+        using var factory = new AppFactory();
+        factory.CreateClient();
+        await factory.WithAppDbAsync(db =>
+        {
+            db.LibraryPathMappings.Add(new LibraryPathMapping { LibraryId = 1, SelectedFolderPathId = 1, IsEnabled = true, CreatedAtUtc = DateTime.UtcNow });
+            return db.SaveChangesAsync();
+        });
+        var job = factory.Services.GetServices<IBackgroundJob>().Single(j => j.Key == ApplicationSetting.LibraryInventoryScanCronKey);
+
+        var result = await job.RunAsync(new BackgroundJobRunContext(null, BackgroundJobTrigger.Scheduled), CancellationToken.None);
+
+        Assert.Equal(BackgroundJobRunState.Succeeded, result.State);
+        Assert.Equal(("scheduled", "completed", 1), await factory.WithAppDbAsync(db => db.LibraryInventoryScanRuns.Select(r => new ValueTuple<string, string, int>(r.Trigger, r.Status, r.RootCount)).SingleAsync()));
+        Assert.Contains("/library/manga/Harbor Lights", await factory.WithAppDbAsync(db => db.LibraryInventorySeries.Select(s => s.FullPath).ToListAsync()));
     }
 }
