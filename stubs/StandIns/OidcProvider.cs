@@ -6,6 +6,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 
@@ -94,7 +95,7 @@ public static class OidcProvider
                 Console.WriteLine($"oidc: signed in {account.Subject} for client {clientId}");
             }
 
-            return Results.Redirect(Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(redirectUri, parameters));
+            return Results.Redirect(QueryHelpers.AddQueryString(redirectUri, parameters));
         });
 
         app.MapPost(PathPrefix + "/token", async (HttpRequest request) =>
