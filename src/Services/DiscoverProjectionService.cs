@@ -23,7 +23,7 @@ public class DiscoverProjectionService
     private const string AllTypesKey = "all";
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    /// <summary>One build at a time; a caller that finds one running keeps the current rows.</summary>
+    /// <summary>One build at a time; a caller that finds one running waits for it, then checks again.</summary>
     private static readonly SemaphoreSlim BuildGate = new(1, 1);
 
     private readonly AppDbContext _appContext;
@@ -141,15 +141,11 @@ public class DiscoverProjectionService
 
     /// <summary>
     /// Rebuilds the projection when its sources changed since the stored build, or always when
-    /// <paramref name="force"/> is set. Skipped while another build runs.
+    /// <paramref name="force"/> is set.
     /// </summary>
     public async Task<DiscoverProjectionBuildResult> BuildIfStaleAsync(bool force, CancellationToken cancellationToken = default)
     {
-        if (!await BuildGate.WaitAsync(0, cancellationToken))
-        {
-            return DiscoverProjectionBuildResult.Skipped("A Discover projection build is already running.");
-        }
-
+        await BuildGate.WaitAsync(cancellationToken);
         try
         {
             var database = await _metadataService.GetConfiguredDatabaseStateAsync(cancellationToken);

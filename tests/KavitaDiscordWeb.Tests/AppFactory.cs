@@ -34,6 +34,13 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     /// <summary>Changes to the program's services for one test, e.g. an HTTP handler that reaches a stand-in.</summary>
     public Action<IServiceCollection>? TestServices { get; init; }
 
+    static AppFactory()
+    {
+        // A test run starts many hosts: their file watchers poll rather than each taking one of the
+        // machine's few inotify instances.
+        Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", "true");
+    }
+
     public AppFactory(bool createKavitaDatabase = true)
     {
         if (createKavitaDatabase)
