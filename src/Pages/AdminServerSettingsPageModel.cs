@@ -236,7 +236,7 @@ public abstract class AdminServerSettingsPageModel : PageModel
         var isAdmin = await KavitaAdminService.IsAdminUserAsync(user.Id);
         if (!isAdmin)
         {
-            return (null, RedirectToPage("/Settings"));
+            return (null, RedirectToPage("/Settings/Index"));
         }
 
         return (user, null);

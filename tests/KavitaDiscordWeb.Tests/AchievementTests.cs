@@ -41,7 +41,7 @@ public class AchievementTests
 
         var admin = await factory.AdminAsync();
         var refused = await admin.GetAsync("/user/reader/achievements");
-        Assert.Contains("AccessDenied", refused.Headers.Location?.OriginalString);
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         await reader.PostFormAsync("/Settings", "/Settings", ("IsProfilePublic", "true"), ("PublicProfileName", "reader"));
         var shown = await admin.GetAsync("/user/reader/achievements");
         Assert.Equal(HttpStatusCode.OK, shown.StatusCode);

@@ -211,7 +211,7 @@ public class ComicMetadataTests
         await factory.SetSettingAsync(ApplicationSetting.AppBaseUrlKey, "http://127.0.0.1:5000/");
         await factory.SetSettingAsync(ApplicationSetting.KavitaBaseUrlKey, "http://127.0.0.1:5001/");
         var reader = await factory.ReaderAsync();
-        Assert.Contains("AccessDenied", (await reader.GetAsync("/SeriesEdit?id=1")).Headers.Location?.OriginalString);
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.GetAsync("/SeriesEdit?id=1")).StatusCode);
     }
 }
 

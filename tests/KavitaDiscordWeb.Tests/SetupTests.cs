@@ -45,6 +45,7 @@ public class SetupTests
         Assert.DoesNotContain("id=\"setup-wizard\"", await admin.GetStringAsync("/Index"));
         Assert.Equal(HttpStatusCode.OK, (await reader.GetAsync("/Index")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.GetAsync("/Setup?handler=Current")).StatusCode);
+        Assert.Equal("/Settings", (await reader.GetAsync("/Server/Links")).Headers.Location?.OriginalString);
     }
 
     [Fact]

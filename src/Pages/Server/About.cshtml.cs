@@ -468,6 +468,6 @@ public class AboutModel : PageModel
         var isAdmin = await _kavitaAdminService.IsAdminUserAsync(user.Id);
         return isAdmin
             ? (user, null)
-            : (null!, RedirectToPage("/Settings"));
+            : (null!, RedirectToPage("/Settings/Index"));
     }
 }

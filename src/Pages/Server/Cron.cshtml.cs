@@ -358,7 +358,7 @@ public class CronModel : PageModel
         if (!isAdmin)
         {
             // A signed-in non-admin gets no error message, only a redirect to settings.
-            return (null, RedirectToPage("/Settings"));
+            return (null, RedirectToPage("/Settings/Index"));
         }
 
         return (user, null);
