@@ -189,8 +189,8 @@ public class SeriesMangaBakaResolver
             }
             else
             {
-                // Mirrors the cleared-override rule in ResolveAsync. Removing the entry drops any
-                // Kavita or inventory match added above, so the series resolves to no match.
+                // A cleared override, as in ResolveAsync. Removing the entry drops any Kavita or
+                // inventory match added above, so the series has no match here.
                 results.Remove(row.KavitaSeriesId);
             }
         }

@@ -20,7 +20,6 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
         var pdfScanner = scope.ServiceProvider.GetRequiredService<ScanSummaryService>();
         var readProgressService = scope.ServiceProvider.GetRequiredService<SeriesReadProgressService>();
         var metadataCacheService = scope.ServiceProvider.GetRequiredService<SeriesMetadataCacheService>();
-        var mangaBakaService = scope.ServiceProvider.GetRequiredService<MangaBakaMetadataService>();
         var adminService = scope.ServiceProvider.GetRequiredService<KavitaAdminService>();
         var notificationRouter = scope.ServiceProvider.GetRequiredService<NotificationRouter>();
         var pathProvider = scope.ServiceProvider.GetRequiredService<KavitaPathProvider>();
@@ -249,17 +248,6 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
             var cachedMetadataBySeries = await metadataCacheService.GetCachedMatchesAsync(
                 runnableSeriesIds,
                 cancellationToken);
-            // A cache row's Status only says that its match resolved; the publishing status the
-            // alert compares is the one the matched MangaBaka series carries in the dump.
-            var mangaBakaSeries = await mangaBakaService.GetSeriesByIdsAsync(
-                cachedMetadataBySeries.Values.Select(match => match.MangaBakaSeriesId ?? 0),
-                cancellationToken: cancellationToken);
-            cachedMetadataBySeries = cachedMetadataBySeries.Values
-                .Where(match => match.MangaBakaSeriesId is { } id && mangaBakaSeries.ContainsKey(id))
-                .ToDictionary(match => match.SeriesId, match => match with
-                {
-                    Status = mangaBakaSeries[match.MangaBakaSeriesId!.Value].Status ?? string.Empty
-                });
 
             // One failing series is logged and skipped so the rest of this user's watchlists and
             // their digest still go out; the failed series is not counted as checked.
