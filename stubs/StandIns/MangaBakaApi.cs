@@ -14,7 +14,7 @@ public static class MangaBakaApi
     {
         app.MapGet(PathPrefix + "/v1/series/{id:int}/readers-also-like", (int id, int? limit) =>
         {
-            var series = ReadTags(app.Configuration["mangabaka-db"]!);
+            var series = ReadTags(MangaBakaHost.DatabasePath(app));
             if (!series.TryGetValue(id, out var seedTags))
             {
                 return Results.NotFound(new { error = "series not found" });
@@ -27,7 +27,7 @@ public static class MangaBakaApi
                 .OrderByDescending(other => (double)other.Shared / other.All)
                 .ThenBy(other => other.SeriesId)
                 .Take(Math.Clamp(limit ?? 12, 1, 50))
-                .Select(other => new { series_id = other.SeriesId, score = Math.Round((double)other.Shared / other.All, 3), shared_users = other.Shared * 10 });
+                .Select(other => new { series_id = other.SeriesId, score = Math.Round((double)other.Shared / other.All, 3), shared_users = other.Shared });
             return Results.Json(new { data });
         });
     }

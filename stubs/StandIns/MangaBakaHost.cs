@@ -8,6 +8,10 @@ public static class MangaBakaHost
 {
     public const string ArchivePath = "/mangabaka/series.sqlite.zst";
     public const string ChecksumPath = "/mangabaka/series.sqlite.zst.sha1";
+    private const string DatabasePathKey = "mangabaka-db";
+
+    /// <summary>The dump this host serves, which the API stand-in answers from too.</summary>
+    public static string DatabasePath(WebApplication app) => ((Lazy<string>)((IApplicationBuilder)app).Properties[DatabasePathKey]!).Value;
 
     public static void Map(WebApplication app)
     {
@@ -24,6 +28,7 @@ public static class MangaBakaHost
             MangaBakaDb.Create(samplePath, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-mangabaka.sql")));
             return samplePath;
         });
+        ((IApplicationBuilder)app).Properties[DatabasePathKey] = databasePath;
 
         app.MapGet(ArchivePath, () => Results.Bytes(MangaBakaDb.Pack(databasePath.Value), "application/zstd", "series.sqlite.zst"));
         app.MapGet(ChecksumPath, () => Results.Text(MangaBakaDb.ChecksumText(MangaBakaDb.Pack(databasePath.Value), "series.sqlite.zst")));

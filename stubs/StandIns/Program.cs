@@ -21,6 +21,7 @@ internal static class Program
                 Console.Error.WriteLine("       mangabaka-db <file> [--sql FILE]");
                 Console.Error.WriteLine("       cvdump-db|comicsorg-db <file> [--sql FILE]");
                 Console.Error.WriteLine("       serve --urls http://127.0.0.1:PORT [--oidc-subject SUB] [--oidc-email ADDRESS] [--oidc-email-verified false] [--oidc-username NAME] [--oidc-client-secret SECRET]");
+                Console.Error.WriteLine("             [--mangabaka-db FILE] [--update-manifest FILE]");
                 return 2;
         }
     }

@@ -77,7 +77,7 @@ public class CoreTests
         using var factory = new AppFactory();
         var client = factory.Client();
         Assert.Contains("About Marginalia", await client.GetStringAsync("/About"));
-        Assert.Contains("Privacy", await client.GetStringAsync("/Privacy"));
+        Assert.Contains("<h1>Privacy</h1>", await client.GetStringAsync("/Privacy"));
     }
 
     [Fact]

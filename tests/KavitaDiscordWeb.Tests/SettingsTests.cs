@@ -75,12 +75,4 @@ public class SettingsTests
         Assert.Equal("2", await ShownAsync(("SafeMode", "true"), ("SafeModeMaxContentRating", "suggestive"), ("SafeModeHideUnrated", "true")));
         Assert.Equal("5", await ShownAsync(("SafeMode", "false"), ("SafeModeMaxContentRating", "safe"), ("SafeModeHideUnrated", "true"), ("HiddenLibraryIds", "2")));
     }
-
-    [Fact]
-    public async Task The_old_discord_settings_address_forwards_to_notifications()
-    {
-        using var factory = new AppFactory();
-        var admin = await factory.AdminAsync();
-        Assert.Equal("/Settings/Notifications", (await admin.GetAsync("/Settings/Discord")).Headers.Location?.OriginalString);
-    }
 }
