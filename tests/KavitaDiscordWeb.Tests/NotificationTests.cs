@@ -170,6 +170,118 @@ public class NotificationTests
         Assert.Equal("completed", await factory.WithAppDbAsync(db => db.SeriesWatchlists.Where(w => w.UserId == 1).Select(w => w.LastObservedMangaBakaStatus).SingleAsync()));
     }
 
+    [Fact]
+    public async Task Server_webhooks_page_saves_the_admins_webhooks_and_groups_and_sends_a_test()
+    {
+        await using var stand = await DiscordStandIn.StartAsync();
+        using var factory = stand.App();
+        await factory.SetLinksAsync();
+        var admin = await factory.AdminAsync();
+        const string page = "/Server/Webhooks";
+
+        var badTime = await admin.PostFormAsync(page, page, ("ServerAchievementMuteStartUtc", "25:00"), ("ServerAchievementMuteEndUtc", "07:00"));
+        Assert.Contains("Server webhook quiet hours must use 24-hour HH:mm format (UTC).", await badTime.Content.ReadAsStringAsync());
+        var badUrl = await admin.PostFormAsync(page, page, ("ServerAchievementWebhookUrl", "https://example.org/api/webhooks/1/x"));
+        Assert.Contains("Invalid server achievement webhook URL.", await badUrl.Content.ReadAsStringAsync());
+        Assert.False(await factory.WithAppDbAsync(db => db.NotificationSettings.AnyAsync()));
+
+        await admin.PostFormAsync(page, page, ("ServerMessageWebhookUrl", DiscordStandIn.Url(51)), ("ServerAchievementWebhookUrl", DiscordStandIn.Url(52)),
+            ("ServerAchievementWebhookRoleIds", "<@&123456789012345678>"), ("ServerAchievementMuteStartUtc", "22:15"),
+            ("ServerAchievementMuteEndUtc", "07:00"), ("RoutineNoticesEnabled", "false"));
+        var saved = await factory.WithAppDbAsync(db => db.NotificationSettings.SingleAsync(s => s.UserId == 1));
+        Assert.Equal((DiscordStandIn.Url(51), DiscordStandIn.Url(52), "123456789012345678", 1335, 420),
+            (saved.ServerMessageWebhookUrl, saved.ServerAchievementWebhookUrl, saved.ServerAchievementWebhookRoleIds,
+             saved.ServerAchievementWebhookMuteStartMinutesUtc, saved.ServerAchievementWebhookMuteEndMinutesUtc));
+        Func<Task<bool>> routine = () => factory.WithAppDbAsync(db => db.EventSubscriptions.Where(s => s.UserId == 1 && s.EventType == "SystemNotifications").Select(s => s.IsEnabled).SingleAsync());
+        Assert.False(await routine());
+        await admin.PostFormAsync(page, page, ("ServerMessageWebhookUrl", DiscordStandIn.Url(51)), ("RoutineNoticesEnabled", "true"));
+        Assert.True(await routine());
+
+        await admin.PostFormAsync(page + "?handler=CreateGroup", page, ("NewGroupName", "Manga"), ("NewGroupWebhookUrl", DiscordStandIn.Url(53)));
+        var group = await factory.WithAppDbAsync(db => db.NotificationGroups.SingleAsync());
+        Assert.Equal(DiscordWebhooks.ChannelIdFor("53"), group.ChannelId);
+        await admin.PostFormAsync(page + "?handler=UpdateGroup", page, ("groupId", $"{group.Id}"), ("name", "Manga shelf"), ("webhookUrl", DiscordStandIn.Url(53)));
+        await admin.PostFormAsync(page + "?handler=SaveAssignments", page,
+            ("LibraryAssignments[0].LibraryId", "1"), ("LibraryAssignments[0].NotificationGroupId", $"{group.Id}"),
+            ("LibraryAssignments[1].LibraryId", "2"), ("LibraryAssignments[1].NotificationGroupId", ""));
+        var assigned = await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.Include(l => l.NotificationGroup).SingleAsync());
+        Assert.Equal((1, "Manga shelf", 6), (assigned.LibraryId, assigned.NotificationGroup!.Name, assigned.StartingSeriesId));
+        await admin.PostFormAsync(page + "?handler=DeleteGroup", page, ("groupId", $"{group.Id}"));
+        Assert.False(await factory.WithAppDbAsync(db => db.LibraryNotificationGroups.AnyAsync()));
+        Assert.False(await factory.WithAppDbAsync(db => db.NotificationGroups.AnyAsync()));
+
+        var test = await admin.PostFormAsync(page + "?handler=TestWebhook", page, ("webhookUrl", DiscordStandIn.Url(51)));
+        Assert.Contains("\"success\":true", await test.Content.ReadAsStringAsync());
+        Assert.Equal("✅ Marginalia test message", Assert.Single(await stand.MessagesAsync(51)).Titles.First());
+    }
+
+    [Fact]
+    public async Task Notifications_page_saves_a_readers_channels_subscriptions_and_pauses_and_tests_each_route()
+    {
+        await using var stand = await DiscordStandIn.StartAsync();
+        using var factory = stand.App();
+        await factory.SetLinksAsync();
+        var reader = await factory.ReaderAsync();
+        const string page = "/Settings/Notifications";
+
+        var saved = await reader.PostFormAsync(page, page, ("GlobalWebhookUrl", DiscordStandIn.Url(61)), ("AchievementWebhookUrl", DiscordStandIn.Url(62)));
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, saved.StatusCode);
+        Assert.True((await reader.PostJsonAsync(page + "?handler=ToggleEvent", page, new { eventType = "NewSeries", isEnabled = true })).GetProperty("success").GetBoolean());
+        await reader.PostJsonAsync(page + "?handler=SetChapterScope", page, new { scope = 2 });
+        await reader.PostJsonAsync(page + "?handler=SetPause", page, new { kind = "catchup", days = 7 });
+        var forever = await reader.PostJsonAsync(page + "?handler=SetPause", page, new { kind = "publishing", days = -1 });
+        Assert.Equal("until you turn it back on", forever.GetProperty("summary").GetString());
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await reader.SendJsonAsync(page + "?handler=SetChapterScope", page, new { scope = 9 })).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await reader.SendJsonAsync(page + "?handler=SetPause", page, new { kind = "reading", days = 1 })).StatusCode);
+
+        var settings = await factory.WithAppDbAsync(db => db.NotificationSettings.SingleAsync(s => s.UserId == 2));
+        Assert.Equal((DiscordStandIn.Url(61), DiscordStandIn.Url(62), NewChapterScope.Everything, 6, 9),
+            (settings.GlobalWebhookUrl, settings.AchievementWebhookUrl, settings.NewChapterScope, settings.LastSeenSeriesId, settings.LastSeenMangaFileId));
+        Assert.InRange(settings.CatchUpAlertsPausedUntilUtc!.Value, DateTime.UtcNow.AddDays(6.9), DateTime.UtcNow.AddDays(7));
+        Assert.True(await factory.WithAppDbAsync(db => db.EventSubscriptions.AnyAsync(s => s.UserId == 2 && s.EventType == "NewSeries" && s.IsEnabled)));
+
+        await reader.PostJsonAsync(page + "?handler=TestRoute", page, new { route = "achievements" });
+        await reader.PostJsonAsync(page + "?handler=TestRoute", page, new { route = "reading" });
+        Assert.Contains("**achievements**", Assert.Single(await stand.MessagesAsync(62)).Payload.ToJsonString());
+        Assert.Contains("**reading updates**", Assert.Single(await stand.MessagesAsync(61)).Payload.ToJsonString());
+    }
+
+    [Fact]
+    public async Task A_scan_summary_is_shown_to_its_reader_and_a_group_summary_only_with_access_to_all_its_libraries()
+    {
+        using var factory = new AppFactory();
+        await factory.SetLinksAsync();
+        var reader = await factory.ReaderAsync();
+        var tokens = await factory.WithScopeAsync(async services =>
+        {
+            var db = services.GetRequiredService<KavitaDiscordWeb.Data.AppDbContext>();
+            var group = new NotificationGroup { Name = "All", WebhookUrl = DiscordStandIn.Url(71) };
+            db.NotificationGroups.Add(group);
+            await db.SaveChangesAsync();
+            var series = await services.GetRequiredService<KavitaDiscordWeb.Data.KavitaDbContext>().Series.ToDictionaryAsync(s => s.Id);
+            var summaries = services.GetRequiredService<ScanSummaryService>();
+            var owners = new[] { ScanSummaryService.ScanSummaryOwner.ForUser(2), ScanSummaryService.ScanSummaryOwner.ForUser(1),
+                ScanSummaryService.ScanSummaryOwner.ForGroup(group.Id), ScanSummaryService.ScanSummaryOwner.ForGroup(group.Id) };
+            int[][] seriesIds = [[1, 5], [2], [1, 3], [1, 4]]; // series 4 lies in the admin-only library
+            var made = new List<string>();
+            for (var i = 0; i < owners.Length; i++)
+            {
+                made.Add((await summaries.CreateNewSeriesSummaryAsync(owners[i], seriesIds[i].Select(id => series[id]).ToList(), default))!.Summary.Token);
+            }
+            return made;
+        });
+
+        var own = await reader.GetAsync($"/ScanSummary/{tokens[0]}");
+        var html = await own.Content.ReadAsStringAsync();
+        Assert.Equal(System.Net.HttpStatusCode.OK, own.StatusCode);
+        Assert.Contains("2 new series added", html);
+        Assert.Contains("Harbor Lights", html);
+        Assert.Contains("coverImage=series-5.png", html);
+        Assert.Contains("Steel Orchard", await reader.GetStringAsync($"/ScanSummary/{tokens[2]}"));
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await reader.GetAsync($"/ScanSummary/{tokens[1]}")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await reader.GetAsync($"/ScanSummary/{tokens[3]}")).StatusCode);
+    }
+
     /// <summary>Runs the update check from /Server/Cron twice: the first run sees the libraries' marks, the second finds them settled.</summary>
     private static async Task RunSettledUpdateCheckAsync(AppFactory factory, HttpClient admin)
     {
