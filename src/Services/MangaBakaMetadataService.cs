@@ -342,8 +342,8 @@ WHERE state = 'active';
                 for (var periodIndex = 0; periodIndex < periodKeys.Length; periodIndex++)
                 {
                     // Column layout is id, type, then one global column per period, then one type
-                    // column per period, so with three periods the global value for period i sits
-                    // at 2 + i and the type value at 5 + i.
+                    // column per period, so the global value for period i sits at 2 + i and the
+                    // type value at 2 + periodKeys.Length + i.
                     if (TryReadPositiveInt(reader, 2 + periodIndex) is { } globalHistory)
                     {
                         EnqueueBounded(

@@ -41,7 +41,13 @@ CREATE TABLE series (
     popularity_global_history_3mo INTEGER,
     popularity_type_history_1w INTEGER,
     popularity_type_history_1mo INTEGER,
-    popularity_type_history_3mo INTEGER
+    popularity_type_history_3mo INTEGER,
+    popularity_global_history_1d INTEGER,
+    popularity_global_history_6mo INTEGER,
+    popularity_global_history_1y INTEGER,
+    popularity_type_history_1d INTEGER,
+    popularity_type_history_6mo INTEGER,
+    popularity_type_history_1y INTEGER
 );
 """;
 

@@ -238,6 +238,15 @@ public class ReaderTests
         Assert.Contains("Rated 88", band);
         Assert.Contains("Showing 1–1 of 1", band);
         Assert.Contains("Most popular manhwa over the past week", await client.GetStringAsync("/Discover?popularity=1w&type=manhwa"));
+        async Task<string> ShelfAsync(string query) => (await client.GetStringAsync("/Discover?" + query)).Split("<section id=\"popular\"")[1];
+        var day = await ShelfAsync("popularity=1d");
+        var year = await ShelfAsync("popularity=1y");
+        Assert.True(day.IndexOf("Quiet Lantern") < day.IndexOf("Harbor Lights") && day.IndexOf("Harbor Lights") < day.IndexOf("Ember Road"), day);
+        Assert.True(year.IndexOf("Harbor Lights") < year.IndexOf("Quiet Lantern") && year.IndexOf("Quiet Lantern") < year.IndexOf("Ember Road"), year);
+        Assert.StartsWith(">Ember Road<", (await ShelfAsync("popularity=6mo")).Split("class=\"lib-card-name\"")[1]);
+        var manhwa = await ShelfAsync("popularity=1y&type=manhwa");
+        Assert.Contains("Steel Orchard", manhwa);
+        Assert.DoesNotContain("Harbor Lights", manhwa);
 
         await factory.SetSettingAsync("discover_enabled", "false");
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Discover")).StatusCode);
@@ -255,7 +264,7 @@ public class ReaderTests
         Assert.Contains("1 of 3 works available in Kavita", page);
         Assert.Contains("<a b-i9tf27xpir href=\"/SeriesDetail?id=5\">Ember Road</a>", page);
         Assert.Contains("/ReadingHistory?coverImage=series-5.png&amp;handler=Cover", page);
-        Assert.Contains("Salt Letters", page);
+        Assert.True(page.IndexOf("Salt Letters") < page.IndexOf("Ember Road") && page.IndexOf("Ember Road") < page.IndexOf("Harbor Lights"));
     }
 
     [Fact]
