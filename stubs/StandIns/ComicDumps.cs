@@ -31,7 +31,8 @@ public static class ComicDumps
         return 0;
     }
 
-    private static void Create(string path, string schema, string? sql)
+    /// <summary>Writes a new SQLite file at <paramref name="path"/> with <paramref name="schema"/>, then runs <paramref name="sql"/>.</summary>
+    internal static void Create(string path, string schema, string? sql)
     {
         var fullPath = Path.GetFullPath(path);
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);

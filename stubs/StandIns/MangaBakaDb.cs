@@ -2,7 +2,6 @@
 // columns the program's queries read (titles, tags, creators, popularity, merges), filled from made-up rows.
 // Also packs such a file the way MangaBaka publishes it: a zstd archive plus a SHA-1 checksum text file.
 using System.Security.Cryptography;
-using Microsoft.Data.Sqlite;
 
 namespace StandIns;
 
@@ -60,17 +59,7 @@ CREATE TABLE series (
     }
 
     /// <summary>Writes a new dump at <paramref name="path"/> and runs <paramref name="sql"/> on it.</summary>
-    public static void Create(string path, string? sql = null)
-    {
-        var fullPath = Path.GetFullPath(path);
-        Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
-        File.Delete(fullPath);
-        using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = fullPath, Pooling = false }.ToString());
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = Schema + (sql ?? string.Empty);
-        command.ExecuteNonQuery();
-    }
+    public static void Create(string path, string? sql = null) => ComicDumps.Create(path, Schema, sql);
 
     /// <summary>The archive MangaBaka publishes: the dump compressed with zstd.</summary>
     public static byte[] Pack(string databasePath)
