@@ -319,6 +319,10 @@ namespace KavitaDiscordWeb.Data
                 connection.Close();
             }
 
+            // Closed connections go back to the pool and keep the file open, so the pools are
+            // emptied before any file is touched.
+            SqliteConnection.ClearAllPools();
+
             // Stale -wal or -journal files left by the failed migration sit next to the database.
             // SQLite would apply them to the restored copy on its next open, so they are removed
             // before the copy lands.
