@@ -208,13 +208,18 @@ public class BookmarksModel(Kavita_Discord_web.Services.NotificationService noti
         var user = User;
         var kavitaUserId = user.FindFirst("KavitaUserId")?.Value;
 
-        if (string.IsNullOrEmpty(kavitaUserId) || !int.TryParse(kavitaUserId, out _))
+        if (string.IsNullOrEmpty(kavitaUserId) || !int.TryParse(kavitaUserId, out var userId))
         {
             return RedirectToPage("/Login");
         }
 
         var settings = _settingsService.GetSettings() ?? new Kavita_Discord_web.Services.UserSetting();
         var databasePath = Kavita_Discord_web.Services.BookmarkImageService.GetBookmarkDatabasePath(settings.KavitaDbPath);
+        if (!BookmarkBelongsToUser(settings.KavitaDbPath, id, userId))
+        {
+            return NotFound();
+        }
+
         var image = Kavita_Discord_web.Services.BookmarkImageService.GetBookmarkImage(databasePath, id);
 
         if (image is null || !image.HasImage || string.IsNullOrWhiteSpace(image.ContentType))
@@ -299,6 +304,21 @@ public class BookmarksModel(Kavita_Discord_web.Services.NotificationService noti
                 bookmark.ShareUrl = hasActiveShare ? share!.ShareUrl : null;
             }
         }
+    }
+
+    private static bool BookmarkBelongsToUser(string? kavitaDbPath, int bookmarkId, int userId)
+    {
+        if (string.IsNullOrWhiteSpace(kavitaDbPath))
+        {
+            return false;
+        }
+
+        using var connection = new SqliteConnection($"Data Source={kavitaDbPath.Trim()};Mode=ReadWrite;Pooling=True;Busy Timeout=30000");
+        connection.Open();
+        using var command = new SqliteCommand("SELECT COUNT(1) FROM AppUserBookmark WHERE Id = @Id AND AppUserId = @UserId", connection);
+        command.Parameters.AddWithValue("@Id", bookmarkId);
+        command.Parameters.AddWithValue("@UserId", userId);
+        return Convert.ToInt64(command.ExecuteScalar()) > 0;
     }
 
     private bool TryGetKavitaUserId(out int userId)
