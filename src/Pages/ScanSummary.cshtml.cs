@@ -42,7 +42,7 @@ public class ScanSummaryModel(
     public SummaryHeaderViewModel Summary { get; private set; } = null!;
     public IReadOnlyList<SeriesItemViewModel> SeriesItems { get; private set; } = [];
 
-    public IActionResult OnGetCover(string coverImage)
+    public async Task<IActionResult> OnGetCoverAsync(string token, string coverImage)
     {
         if (string.IsNullOrWhiteSpace(coverImage) || string.IsNullOrWhiteSpace(_kavitaCoversPath))
         {
@@ -55,6 +55,27 @@ public class ScanSummaryModel(
         if (!string.Equals(fileName, coverImage, StringComparison.Ordinal) || string.IsNullOrWhiteSpace(fileName))
         {
             return NotFound();
+        }
+
+        var user = await _userManager.GetUserAsync(User);
+        if (user is null)
+        {
+            return Challenge();
+        }
+
+        // Only a cover of this summary's series is served, to a viewer who may see the summary.
+        var summary = await _appContext.ScanSummaries
+            .AsNoTracking()
+            .Include(item => item.SeriesItems)
+            .FirstOrDefaultAsync(item => item.Token == token);
+        if (summary is null || !summary.SeriesItems.Any(item => string.Equals(item.CoverImage, coverImage, StringComparison.Ordinal)))
+        {
+            return NotFound();
+        }
+
+        if (!await CanViewAsync(summary, user.Id, await _kavitaAdminService.IsAdminUserAsync(user.Id)))
+        {
+            return Forbid();
         }
 
         var physicalPath = Path.Combine(_kavitaCoversPath, fileName);

@@ -280,6 +280,8 @@ public class NotificationTests
         Assert.Contains("Steel Orchard", await reader.GetStringAsync($"/ScanSummary/{tokens[2]}"));
         Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await reader.GetAsync($"/ScanSummary/{tokens[1]}")).StatusCode);
         Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await reader.GetAsync($"/ScanSummary/{tokens[3]}")).StatusCode);
+        Assert.Equal("image/png", (await reader.GetAsync($"/ScanSummary/{tokens[0]}?handler=Cover&coverImage=series-5.png")).Content.Headers.ContentType?.MediaType);
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await reader.GetAsync($"/ScanSummary/{tokens[3]}?handler=Cover&coverImage=series-4.png")).StatusCode);
     }
 
     /// <summary>Runs the update check from /Server/Cron twice: the first run sees the libraries' marks, the second finds them settled.</summary>
