@@ -1874,7 +1874,13 @@ WriteAttributeValue(" ", 33622, activeTab == "runs" ? "show active" : null, 3362
             __tagHelperExecutionContext = __tagHelperScopeManager.Begin("a", global::Microsoft.AspNetCore.Razor.TagHelpers.TagMode.StartTagAndEndTag, "f61c3540980a91d12a046bbd5e799899047427f816f79ee6868e92b423806dbf148658", async() => {
 #nullable restore
 #line (535,58)-(535,100) "/Users/melvania/Desktop/Kavita/CollectionAgent/Marginalia/Pages/Server/Ingest.cshtml"
-                                                 WriteLiteral(Url.Page("Ingest", new { tab = "runs", runId = run.Id }));
+                                                 WriteLiteral("<div class=\"fw-semibold\">Run #");
+                                                 Write(run.Id);
+                                                 WriteLiteral("</div><div class=\"text-muted\">");
+                                                 Write(run.RunIdentifier);
+                                                 WriteLiteral(" · ");
+                                                 Write(run.FilesProcessed);
+                                                 WriteLiteral(" processed</div>");
 
 #line default
 #line hidden
