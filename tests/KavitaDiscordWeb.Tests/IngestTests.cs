@@ -334,6 +334,7 @@ public class IngestTests
 
         var report = await site.Admin.GetStringAsync($"/Server/IngestRunReport?RunId={run.Id}");
         Assert.Contains("already in library", report);
+        Assert.Contains("Folder Harbor Again", report);
         Assert.Contains(imported, report);
         Assert.Contains($"Run #{run.Id}", await site.Admin.GetStringAsync("/Server/Ingest?tab=runs"));
     }

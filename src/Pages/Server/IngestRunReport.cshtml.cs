@@ -102,7 +102,7 @@ public class IngestRunReportModel(
     /// </summary>
     internal static IReadOnlyList<RunReportGroup> BuildGroups(IReadOnlyList<LibraryIngestProcessingRecord> records) =>
         records
-            .GroupBy(record => record.ContainerPath ?? record.SourcePath)
+            .GroupBy(record => record.ContainerPath ?? Path.GetDirectoryName(record.SourcePath) ?? record.SourcePath)
             .Select(group =>
             {
                 // The key is the container path whenever a row has one, so the first row decides
