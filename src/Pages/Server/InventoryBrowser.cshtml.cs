@@ -100,8 +100,8 @@ public class InventoryBrowserModel : AdminServerSettingsPageModel
         // Clearing ModelState makes the view render the current property values rather than the
         // posted ones.
         ModelState.Clear();
-        // Unlike clear and reset, this reloads only the browse page and not the link settings.
-        await LoadBrowsePageAsync();
+        // Like clear and reset, this reloads both the link settings and the browse page.
+        await LoadPageStateAsync();
         return Page();
     }
 
