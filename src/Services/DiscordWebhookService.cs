@@ -404,9 +404,9 @@ namespace KavitaDiscordWeb.Services
             string? currentStatus,
             string? mangaBakaUrl)
         {
-            // Blank statuses fall back to the raw value, which may itself be null or blank.
-            var previousDisplay = FormatMetadataLabel(previousStatus) ?? previousStatus;
-            var currentDisplay = FormatMetadataLabel(currentStatus) ?? currentStatus;
+            // Null or blank statuses are shown as "Unknown" so the embed fields always have a value.
+            var previousDisplay = FormatMetadataLabel(previousStatus) ?? "Unknown";
+            var currentDisplay = FormatMetadataLabel(currentStatus) ?? "Unknown";
 
             var payload = new
             {
