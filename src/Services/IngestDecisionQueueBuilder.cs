@@ -145,7 +145,7 @@ public static class IngestDecisionQueueBuilder
                         sample.LibraryId,
                         sample.LibraryName,
                         topFolder,
-                        sample.ProposedSeriesName ?? token.Key,
+                        rows.First(static i => !string.IsNullOrWhiteSpace(i.ProposedSeriesName)).ProposedSeriesName ?? token.Key,
                         sample.FailureMessage ?? "",
                         rows.Select(i => i.ItemId).ToList(),
                         rows.Any(i => i.RequiresNewSeriesFolder)));
