@@ -23,8 +23,8 @@ public static class IngestEvidenceFlagger
             var (fileName, title, chapter) = items[i];
 
             if (!string.IsNullOrWhiteSpace(baselineNormalizedTitle)
-                && !string.IsNullOrWhiteSpace(fileName)
-                && !string.Equals(fileName, baselineNormalizedTitle, StringComparison.Ordinal))
+                && !string.IsNullOrWhiteSpace(title)
+                && !string.Equals(title, baselineNormalizedTitle, StringComparison.Ordinal))
             {
                 notes[i] = "different title";
                 continue; // a file already on a different series shouldn't also be scanned for a duplicate chapter
