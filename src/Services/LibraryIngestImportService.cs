@@ -488,7 +488,7 @@ public sealed class LibraryIngestImportService
             stopwatch.Stop();
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             stopwatch.Stop();
             _logger.LogWarning(ex, "Failed to import ingest item {ItemId}", item.Id);
@@ -774,7 +774,7 @@ public sealed class LibraryIngestImportService
             {
                 throw;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 _logger.LogWarning(
                     ex,
