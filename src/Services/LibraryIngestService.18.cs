@@ -181,14 +181,18 @@ public partial class LibraryIngestService
             .ToList();
 
         var convertedItems = new List<IngestBrowseItem>();
+        var libraryIdByMapping = rows
+            .GroupBy(row => row.LibraryIngestFolderMappingId)
+            .ToDictionary(mappingRows => mappingRows.Key, mappingRows => mappingRows.First().LibraryId);
         foreach (var group in grouped)
         {
             // Groups whose library has no status record are dropped, so a folder can show fewer
             // groups than it has files.
-            var option = libraries.GetValueOrDefault(group.LibraryId);
+            var libraryId = libraryIdByMapping.GetValueOrDefault(group.LibraryIngestFolderMappingId);
+            var option = libraries.GetValueOrDefault(libraryId);
             if (option == null) continue;
 
-            var namingMode = namingModeFor(group.LibraryId);
+            var namingMode = namingModeFor(libraryId);
             var displayTitles = BuildEffectiveDisplayTitles(group.LibraryIngestFolderMappingId, group.Items, namingMode);
             var groupDisplayName = BuildDirectoryGroupDisplayName(group.RelativeDirectory);
 
@@ -223,7 +227,7 @@ public partial class LibraryIngestService
                 group.RelativeDirectory,
                 groupDisplayName,
                 "folder",
-                IngestItemPresentation.Create("folder", group.LibraryId, group.TopFolderPath),
+                IngestItemPresentation.Create("folder", libraryId, group.TopFolderPath),
                 group.Items.Count,
                 "folder",
                 "folder",
