@@ -528,7 +528,7 @@ namespace KavitaDiscordWeb.Services
                                      mangaBakaService,
                                      cancellationToken);
 
-                var namingMode = KavitaDiscordWeb.Models.LibraryIngestNamingMode.FromPreserveOriginalBool(preserveOriginalFilename);
+                var namingMode = LibraryIngestNamingMode.Resolve(mapping.NamingMode, preserveOriginalFilename);
                 ApplyResolution(item, resolution, DateTime.UtcNow);
                 // A file name is only proposed when the resolution set a destination path.
                 // Otherwise it stays null.
