@@ -104,6 +104,7 @@ public partial class MangaBakaMetadataService
                     throw new InvalidOperationException(validation.ErrorMessage ?? "Downloaded MangaBaka database is invalid.");
                 }
 
+                SqliteConnection.ClearAllPools();
                 if (File.Exists(managedDatabasePath))
                 {
                     File.Delete(managedDatabasePath);
