@@ -199,9 +199,9 @@ public static class MangaFilenameTokenizer
             }
         }
 
-        // Only volAnchorIdx is passed. The volume number itself stays a candidate here, unlike in
-        // ParseWithKnownSeries, which excludes volNumIdx.
-        var cidx = ChooseChapter(toks, volAnchorIdx: volAnchorIdx);
+        // volNumIdx is excluded, as in ParseWithKnownSeries, so the volume number is never the
+        // chapter. volAnchorIdx also guards numbers before the volume word.
+        var cidx = ChooseChapter(toks, volNumIdx, volAnchorIdx);
 
         if (cidx < 0)
         {

@@ -175,6 +175,7 @@ public class IngestTests
     {
         using var site = await IngestSite.StartAsync();
         site.Drop("Harbor Lights/Harbor Lights v01 c004.cbz");
+        site.Drop("Lantern Keeper/Lantern Keeper Vol 02.cbz");
         site.Drop("Steel Orchard/Steel Orchard c012.cbz");
         site.Drop("Lantern Keeper/Lantern Keeper c001.cbz");
         site.Drop("stray.png");
@@ -184,6 +185,8 @@ public class IngestTests
         var harbor = await site.ItemAsync("Harbor Lights v01 c004.cbz");
         Assert.Equal(("matched", 1, "Harbor Lights", "01", "004"), (harbor.Status, harbor.MatchedKavitaSeriesId, harbor.ParsedTitle, harbor.ParsedVolume, harbor.ParsedChapter));
         Assert.Equal(Path.Combine(site.Library, "Harbor Lights"), harbor.DestinationFullPath);
+        var volume = await site.ItemAsync("Lantern Keeper Vol 02.cbz");
+        Assert.Equal(("Lantern Keeper", "02", null), (volume.ParsedTitle, volume.ParsedVolume, volume.ParsedChapter));
         var steel = await site.ItemAsync("Steel Orchard c012.cbz");
         Assert.Equal(("matched", true, 103), (steel.Status, steel.RequiresNewSeriesFolder, steel.MangaBakaSeriesId));
         Assert.Equal(Path.Combine(site.Library, "Steel Orchard"), steel.DestinationFullPath);
