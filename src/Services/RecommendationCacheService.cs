@@ -113,23 +113,11 @@ public class RecommendationCacheService
         var freshCutoffUtc = DateTime.UtcNow - ttl;
         var runBudget = await GetRunBudgetAsync(cancellationToken);
 
-        // Tracked on purpose: UpsertCacheRow edits these entities in place, and the single
-        // SaveChangesAsync below persists those edits.
-        var existing = await _appContext.MangaBakaReadersAlsoLikeCaches
-            .Where(row => seedMangaBakaIds.Contains(row.SeedMangaBakaSeriesId))
-            .ToDictionaryAsync(row => row.SeedMangaBakaSeriesId, cancellationToken);
-
-        // Only stale-or-missing seeds get a call; fresh ones cost nothing.
-        // Oldest-first, so a budget-truncated run still converges across successive ticks.
-        var staleSeedIds = seedMangaBakaIds
-            .Where(id => !existing.TryGetValue(id, out var row) || row.FetchedAtUtc < freshCutoffUtc)
-            .OrderBy(id => existing.TryGetValue(id, out var row) ? row.FetchedAtUtc : DateTime.MinValue)
-            .ToList();
-
         var fetched = 0;
         var failed = 0;
         var rateLimited = false;
         var budgetReached = false;
+        List<int> staleSeedIds;
 
         // Serialized against on-demand warms: two runs racing would double-pay the same seed.
         await LiveCallGate.WaitAsync(cancellationToken);
@@ -138,6 +126,20 @@ public class RecommendationCacheService
         var deadlineUtc = DateTime.UtcNow + runBudget;
         try
         {
+            // Tracked on purpose: UpsertCacheRow edits these entities in place, and the single
+            // SaveChangesAsync below persists those edits. Read under the gate so rows saved by
+            // an on-demand warm are seen.
+            var existing = await _appContext.MangaBakaReadersAlsoLikeCaches
+                .Where(row => seedMangaBakaIds.Contains(row.SeedMangaBakaSeriesId))
+                .ToDictionaryAsync(row => row.SeedMangaBakaSeriesId, cancellationToken);
+
+            // Only stale-or-missing seeds get a call; fresh ones cost nothing.
+            // Oldest-first, so a budget-truncated run still converges across successive ticks.
+            staleSeedIds = seedMangaBakaIds
+                .Where(id => !existing.TryGetValue(id, out var row) || row.FetchedAtUtc < freshCutoffUtc)
+                .OrderBy(id => existing.TryGetValue(id, out var row) ? row.FetchedAtUtc : DateTime.MinValue)
+                .ToList();
+
             foreach (var seedId in staleSeedIds)
             {
                 if (cancellationToken.IsCancellationRequested) break;
@@ -179,15 +181,15 @@ public class RecommendationCacheService
                     await Task.Delay(UncachedRequestDelay, cancellationToken);
                 }
             }
+
+            // The save happens once, before the gate is released. Every upsert from the loop is written
+            // here together.
+            await _appContext.SaveChangesAsync(cancellationToken);
         }
         finally
         {
             LiveCallGate.Release();
         }
-
-        // The save happens once, after the gate is released. Every upsert from the loop is written
-        // here together.
-        await _appContext.SaveChangesAsync(cancellationToken);
 
         _logger.LogDebug(
             "Discover cache refresh: {Seeds} seed(s), {Stale} stale, {Fetched} fetched, {Failed} failed{Stopped}.",
