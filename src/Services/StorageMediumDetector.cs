@@ -198,7 +198,7 @@ public static class StorageMediumDetector
 
         // Drive types cover the cases the filesystem name can miss (a mapped network drive or
         // a RAM disk).
-        if (placement == Placement.Unknown)
+        if (placement == Placement.Unknown || best.DriveType == DriveType.Network)
         {
             placement = best.DriveType switch
             {
@@ -239,13 +239,28 @@ public static class StorageMediumDetector
                 ? new FileInfo(existing).ResolveLinkTarget(returnFinalTarget: true)
                 : new DirectoryInfo(existing).ResolveLinkTarget(returnFinalTarget: true);
 
-            // A null link target means the path is not a symlink, so it is used as is.
-            return linkInfo?.FullName ?? existing;
+            // A null link target means the final component is not a symlink; linked parent
+            // directories are then resolved one component at a time.
+            return ResolveParentLinks(linkInfo?.FullName ?? existing);
         }
         catch
         {
             return existing;
         }
+    }
+
+    private static string ResolveParentLinks(string path)
+    {
+        var root = Path.GetPathRoot(path) ?? string.Empty;
+        var current = root;
+        foreach (var part in path[root.Length..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries))
+        {
+            var next = Path.Combine(current, part);
+            FileSystemInfo info = Directory.Exists(next) ? new DirectoryInfo(next) : new FileInfo(next);
+            current = info.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? next;
+        }
+
+        return current;
     }
 
     private static bool PathStartsWithMountPoint(string path, string mountPoint)
