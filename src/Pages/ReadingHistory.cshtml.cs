@@ -23,6 +23,7 @@ namespace KavitaDiscordWeb.Pages
         private readonly KavitaUrlService _kavitaUrlService;
         private readonly UserManager<AppUser> _userManager;
         private readonly SafeModeService _safeModeService;
+        private readonly LibraryAccessService _libraryAccessService;
         private readonly ILogger<ReadingHistoryModel> _logger;
         private readonly string _kavitaCoversPath;
 
@@ -43,18 +44,19 @@ namespace KavitaDiscordWeb.Pages
         [BindProperty(SupportsGet = true)]
         public int PageIndex { get; set; }
 
-        public ReadingHistoryModel(KavitaDbContext kavitaContext, KavitaUrlService kavitaUrlService, UserManager<AppUser> userManager, SafeModeService safeModeService, ILogger<ReadingHistoryModel> logger, KavitaPathProvider kavitaPathProvider)
+        public ReadingHistoryModel(KavitaDbContext kavitaContext, KavitaUrlService kavitaUrlService, UserManager<AppUser> userManager, SafeModeService safeModeService, ILogger<ReadingHistoryModel> logger, KavitaPathProvider kavitaPathProvider, LibraryAccessService libraryAccessService)
         {
             _kavitaContext = kavitaContext;
             _kavitaUrlService = kavitaUrlService;
             _userManager = userManager;
             _safeModeService = safeModeService;
+            _libraryAccessService = libraryAccessService;
             _logger = logger;
             _kavitaCoversPath = kavitaPathProvider.CoversPath;
         }
 
         /// <summary>Serve a reading-history cover from Kavita's covers folder, after basic path validation.</summary>
-        public IActionResult OnGetCover(string? coverImage)
+        public async Task<IActionResult> OnGetCoverAsync(string? coverImage)
         {
             if (string.IsNullOrWhiteSpace(coverImage) || string.IsNullOrWhiteSpace(_kavitaCoversPath))
             {
@@ -66,6 +68,19 @@ namespace KavitaDiscordWeb.Pages
             // Path.GetFileName strips directories, so any input that changes under it, such as
             // "../x.png" or "a/b.png", contained a path and is refused.
             if (!string.Equals(safeName, coverImage, StringComparison.Ordinal) || string.IsNullOrWhiteSpace(safeName))
+            {
+                return NotFound();
+            }
+
+            // Only the cover of a series in a library this user can open is served.
+            var user = await _userManager.GetUserAsync(User);
+            if (user == null)
+            {
+                return Challenge();
+            }
+
+            var libraryIds = (await _libraryAccessService.GetAccessibleLibrariesAsync(user.Id, HttpContext.RequestAborted)).Select(library => library.Id).ToList();
+            if (!await _kavitaContext.Series.AnyAsync(series => series.CoverImage == safeName && libraryIds.Contains(series.LibraryId)))
             {
                 return NotFound();
             }

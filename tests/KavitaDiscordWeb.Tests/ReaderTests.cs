@@ -36,6 +36,7 @@ public class ReaderTests
         var cover = await client.GetAsync("/ReadingHistory?handler=Cover&coverImage=series-5.png");
         Assert.Equal("image/png", cover.Content.Headers.ContentType?.MediaType);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/ReadingHistory?handler=Cover&coverImage=../kavita.db")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/ReadingHistory?handler=Cover&coverImage=series-4.png")).StatusCode);
     }
 
     [Fact]
