@@ -1,7 +1,0 @@
-using KavitaDiscordWeb.Services.BackgroundJobs;
-
-namespace KavitaDiscordWeb.Services;
-
-public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJob
-{
-}
