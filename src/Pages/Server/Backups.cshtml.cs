@@ -22,9 +22,9 @@ public class BackupsModel : AdminServerSettingsPageModel
     /// These bounds are checked on save and are public so the page can show them. The retention
     /// count must fall within 1 to 90 inclusive.
     /// </summary>
-    public int MinRetention => 1;
-    public int MaxRetention => 90;
-    public int PreMigrationRetention => 5;
+    public int MinRetention => ApplicationSetting.MinDatabaseBackupRetentionCount;
+    public int MaxRetention => ApplicationSetting.MaxDatabaseBackupRetentionCount;
+    public int PreMigrationRetention => DatabaseBackupPaths.PreMigrationRetentionCount;
 
     [BindProperty]
     public bool DatabaseBackupEnabled { get; set; } = true;
@@ -33,7 +33,7 @@ public class BackupsModel : AdminServerSettingsPageModel
     public string? DatabaseBackupPath { get; set; }
 
     [BindProperty]
-    public int DatabaseBackupRetentionCount { get; set; } = 7;
+    public int DatabaseBackupRetentionCount { get; set; } = ApplicationSetting.DefaultDatabaseBackupRetentionCount;
 
     public DatabaseBackupService.BackupSettings Settings { get; private set; } = null!;
     public IReadOnlyList<DatabaseBackupService.BackupFile> Backups { get; private set; } = [];

@@ -32,14 +32,14 @@ public class CronModel : PageModel
     [BindProperty]
     public int? ScanSettleWindowMinutes { get; set; }
 
-    public static int MinSettleWindow => 1;
-    public static int MaxSettleWindow => 240;
-    public static int QuickSettleWindow => 5;
-    public static int QuickBurstMaxFiles => 50;
+    public static int MinSettleWindow => ApplicationSetting.MinScanSettleWindowMinutes;
+    public static int MaxSettleWindow => ApplicationSetting.MaxScanSettleWindowMinutes;
+    public static int QuickSettleWindow => ApplicationSetting.DefaultScanSettleQuickWindowMinutes;
+    public static int QuickBurstMaxFiles => ApplicationSetting.ScanSettleQuickBurstMaxFiles;
     /// <summary>
     /// The fallback of 15 matches the default used when loading and saving the setting.
     /// </summary>
-    public int EffectiveSettleWindow => ScanSettleWindowMinutes ?? 15;
+    public int EffectiveSettleWindow => ScanSettleWindowMinutes ?? ApplicationSetting.DefaultScanSettleWindowMinutes;
 
     [BindProperty]
     public Dictionary<string, string> ScheduleValues { get; set; } = new(StringComparer.Ordinal);
@@ -384,7 +384,7 @@ public class CronModel : PageModel
             CultureInfo.InvariantCulture,
             out var parsedSettleWindow)
             ? parsedSettleWindow
-            : 15;
+            : ApplicationSetting.DefaultScanSettleWindowMinutes;
 
         var resolvedTimeZone = await _serverTimeZoneService.ResolveAsync(HttpContext.RequestAborted);
         ServerTimeZoneDisplayName = resolvedTimeZone.Id;
@@ -582,7 +582,7 @@ public class CronModel : PageModel
 
         // Null and 15 (the default) both delete the row, so only non-default windows are stored.
         if (!ScanSettleWindowMinutes.HasValue
-            || ScanSettleWindowMinutes.Value == 15)
+            || ScanSettleWindowMinutes.Value == ApplicationSetting.DefaultScanSettleWindowMinutes)
         {
             if (saved is not null)
             {

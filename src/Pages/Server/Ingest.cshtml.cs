@@ -186,7 +186,7 @@ public class IngestModel : AdminServerSettingsPageModel
     /// 1, DefaultPageSize.
     /// </summary>
     public LibraryIngestService.IngestFolderWorklistPage WorklistPage { get; private set; } =
-        new([], [], 0, 0, 0, 0, 0, 0, 3, 1, DefaultPageSize);
+        new([], [], 0, 0, 0, 0, 0, 0, ApplicationSetting.DefaultLibraryIngestFolderJitterThreshold, 1, DefaultPageSize);
 
     public IReadOnlyList<LibraryIngestService.IngestFolderSettingsItem> IngestFolderSettings { get; private set; } = [];
 

@@ -1,4 +1,5 @@
 using KavitaDiscordWeb.Data;
+using KavitaDiscordWeb.Models;
 using KavitaDiscordWeb.Services;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -18,7 +19,7 @@ public class LogsModel : AdminServerSettingsPageModel
     }
 
     [BindProperty]
-    public int LogRetentionDays { get; set; } = 15;
+    public int LogRetentionDays { get; set; } = ApplicationSetting.DefaultLogRetentionDays;
 
     [BindProperty]
     public string? MinimumLogLevel { get; set; }
@@ -30,9 +31,9 @@ public class LogsModel : AdminServerSettingsPageModel
 
     public string LogDirectory => _logPathProvider.LogDirectory;
 
-    public int MinRetentionDays => 1;
+    public int MinRetentionDays => LogRetentionSettings.MinRetentionDays;
 
-    public int MaxRetentionDays => 365;
+    public int MaxRetentionDays => LogRetentionSettings.MaxRetentionDays;
 
     public IReadOnlyList<LogLevelSettings.LogLevelOption> LevelOptions => LogLevelSettings.SelectableLevels;
 
