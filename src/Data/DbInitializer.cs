@@ -252,7 +252,7 @@ namespace KavitaDiscordWeb.Data
                 directory,
                 databasePath,
                 "premigration",
-                5,
+                DatabaseBackupPaths.PreMigrationRetentionCount,
                 logger);
 
             return new MigrationBackupInfo(databasePath, backupPath);

@@ -120,7 +120,7 @@ public abstract class AdminServerSettingsPageModel : PageModel
     /// Gets or sets the server-wide maximum number of active shared bookmarks each user may keep.
     /// </summary>
     [BindProperty]
-    public int BookmarkShareCap { get; set; } = 10;
+    public int BookmarkShareCap { get; set; } = ApplicationSetting.DefaultBookmarkShareCap;
 
     /// <summary>
     /// Gets or sets whether reader bookmark notes can be saved anywhere in the app.
@@ -1042,7 +1042,7 @@ public abstract class AdminServerSettingsPageModel : PageModel
         return int.TryParse(rawValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out var cap)
             && cap > 0
             ? cap
-            : 10;
+            : ApplicationSetting.DefaultBookmarkShareCap;
     }
 
     private async Task<bool> GetBookmarkNotesEnabledAsync()

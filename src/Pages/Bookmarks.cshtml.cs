@@ -81,12 +81,12 @@ namespace KavitaDiscordWeb.Pages
 		/// <summary>
 		/// This limit applies to the trimmed markdown, not to the rendered HTML.
 		/// </summary>
-		public int NoteMaxLength => 1000;
+		public int NoteMaxLength => BookmarkNote.MaxLength;
 		public IReadOnlyList<SeriesBookmarkGroup> SeriesGroups { get; private set; } = Array.Empty<SeriesBookmarkGroup>();
 		public int TotalBookmarks { get; private set; }
 		public int TotalSeries { get; private set; }
 		public int ActiveShareCount { get; private set; }
-		public int ShareLimit { get; private set; } = 10;
+		public int ShareLimit { get; private set; } = ApplicationSetting.DefaultBookmarkShareCap;
 
 		public BookmarksModel(
 			AppDbContext appContext,
@@ -145,7 +145,7 @@ namespace KavitaDiscordWeb.Pages
 			}
 
 			// Bookmark images are cached for 24 hours.
-			return ImageResponseCache.CachedPhysicalFile(Response, path, BookmarkImageService.GetContentType(path), 86400);
+			return ImageResponseCache.CachedPhysicalFile(Response, path, BookmarkImageService.GetContentType(path), ImageResponseCache.DefaultMaxAgeSeconds);
 		}
 
 		public async Task<IActionResult> OnPostCreateShareAsync([FromBody] BookmarkShareRequest request)
@@ -575,7 +575,7 @@ namespace KavitaDiscordWeb.Pages
 
 			// A global setting that is missing, unparseable or not positive falls back to 10,
 			// which matches the ShareLimit default.
-			return int.TryParse(value, out var parsedValue) && parsedValue > 0 ? parsedValue : 10;
+			return int.TryParse(value, out var parsedValue) && parsedValue > 0 ? parsedValue : ApplicationSetting.DefaultBookmarkShareCap;
 		}
 
 		private async Task<bool> GetBookmarkNotesEnabledAsync()

@@ -118,7 +118,7 @@ namespace KavitaDiscordWeb.Pages
             }
 
             // 86400 seconds sets a cache lifetime of one day.
-            return ImageResponseCache.CachedPhysicalFile(Response, fullPath, contentType, 86400);
+            return ImageResponseCache.CachedPhysicalFile(Response, fullPath, contentType, ImageResponseCache.DefaultMaxAgeSeconds);
         }
 
         public async Task OnGetAsync()

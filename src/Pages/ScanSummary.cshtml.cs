@@ -96,7 +96,7 @@ public class ScanSummaryModel(
         };
 
         // Covers are cached for 86400 seconds, which is one day.
-        return ImageResponseCache.CachedPhysicalFile(Response, physicalPath, contentType, 86400);
+        return ImageResponseCache.CachedPhysicalFile(Response, physicalPath, contentType, ImageResponseCache.DefaultMaxAgeSeconds);
     }
 
     public async Task<IActionResult> OnGetAsync(string token)

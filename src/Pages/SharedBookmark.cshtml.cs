@@ -126,12 +126,12 @@ public class SharedBookmarkModel : PageModel
         var filePath = _bookmarkImageService.TryResolveBookmarkImagePath(bookmark.FileName);
         if (filePath is null || !System.IO.File.Exists(filePath)) return NotFound();
 
-        // Cache lifetime is given in seconds: 24 * 60 * 60 = 86400, one day.
+        // Cache lifetime is given in seconds: 86400, one day.
         return ImageResponseCache.CachedPhysicalFile(
             Response,
             filePath,
             BookmarkImageService.GetContentType(filePath),
-            24 * 60 * 60);
+            ImageResponseCache.DefaultMaxAgeSeconds);
     }
 
     private async Task<AppUserBookmark?> ResolveSharedBookmarkAsync(string token)

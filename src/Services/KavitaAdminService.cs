@@ -14,7 +14,7 @@ public class KavitaAdminService(KavitaDbContext kavitaContext)
     /// Every check here rests on role id 1 being Kavita's admin role. The id is matched directly,
     /// not looked up by role name.
     /// </summary>
-    private const int AdminRoleId = 1;
+    private const int AdminRoleId = KavitaRoleIds.Admin;
 
     public Task<bool> IsAdminUserAsync(int userId, CancellationToken cancellationToken = default)
     {

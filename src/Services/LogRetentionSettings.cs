@@ -1,3 +1,5 @@
+using KavitaDiscordWeb.Models;
+
 namespace KavitaDiscordWeb.Services;
 
 /// <summary>
@@ -12,7 +14,7 @@ public static class LogRetentionSettings
     {
         if (!int.TryParse(rawValue, System.Globalization.NumberStyles.Integer,
                 System.Globalization.CultureInfo.InvariantCulture, out var parsed))
-            return 15;
+            return ApplicationSetting.DefaultLogRetentionDays;
 
         // Out-of-range numbers are clamped, not rejected, e.g. 0 becomes 1 and 1000 becomes 365.
         return System.Math.Clamp(parsed, MinRetentionDays, MaxRetentionDays);

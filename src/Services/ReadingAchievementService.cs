@@ -152,7 +152,7 @@ public class ReadingAchievementService
         {
             if (state is not null)
             {
-                state.DatingVersion = 1;
+                state.DatingVersion = UserAchievementCatalog.DatingVersion;
                 await _appContext.SaveChangesAsync(cancellationToken);
             }
             return 0;
@@ -173,7 +173,7 @@ public class ReadingAchievementService
 
         // The marker is set even when some awards could not be dated.
         if (state is not null)
-            state.DatingVersion = 1;
+            state.DatingVersion = UserAchievementCatalog.DatingVersion;
         await _appContext.SaveChangesAsync(cancellationToken);
         return dated;
     }
@@ -402,7 +402,7 @@ public class ReadingAchievementService
                 UserId = userId,
                 FirstEvaluatedAtUtc = now,
                 LastEvaluatedAtUtc = now,
-                DatingVersion = 1
+                DatingVersion = UserAchievementCatalog.DatingVersion
             });
         }
         else

@@ -48,7 +48,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJob
             .Select(setting => setting.Value)
             .FirstOrDefaultAsync(cancellationToken);
         // A missing or non-integer setting falls back to a 15 minute window.
-        var fullWindowMinutes = settleWindowSetting != null && int.TryParse(settleWindowSetting, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedMinutes) ? parsedMinutes : 15;
+        var fullWindowMinutes = settleWindowSetting != null && int.TryParse(settleWindowSetting, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedMinutes) ? parsedMinutes : ApplicationSetting.DefaultScanSettleWindowMinutes;
         // An empty mark table means this is the first run, so every library found now is treated
         // as existing rather than newly discovered.
         var isBootstrap = stored.Count == 0;
@@ -170,8 +170,8 @@ public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJob
     {
         // Under 51 files a library settles in 5 minutes (or the window, whichever is shorter); 51
         // or more always waits the full window, so large scans are never released early.
-        var quietMinutes = Math.Min(5, fullWindowMinutes);
-        return TimeSpan.FromMinutes(newFileCount <= 50 ? quietMinutes : fullWindowMinutes);
+        var quietMinutes = Math.Min(ApplicationSetting.DefaultScanSettleQuickWindowMinutes, fullWindowMinutes);
+        return TimeSpan.FromMinutes(newFileCount <= ApplicationSetting.ScanSettleQuickBurstMaxFiles ? quietMinutes : fullWindowMinutes);
     }
 
     /// <summary>
@@ -187,7 +187,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJob
             {
                 return await operation();
             }
-            catch (SqliteException sqlEx) when (sqlEx.SqliteErrorCode == 5 && attempt < maxRetries) // SQLITE_BUSY
+            catch (SqliteException sqlEx) when (sqlEx.SqliteErrorCode == SqliteResultBusy && attempt < maxRetries)
             {
                 _logger.LogWarning(
                     "Kavita database is busy (SQLITE_BUSY) on attempt {Attempt}/{MaxRetries}. Retrying in {Delay}ms.",

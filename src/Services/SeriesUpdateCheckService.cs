@@ -300,7 +300,7 @@ namespace KavitaDiscordWeb.Services
                 var updates = webhookGroup.ToList();
                 var details = await LoadSeriesEmbedDetailsAsync(
                     updates.Select(update => update.Watchlist.SeriesId).Distinct().ToList(),
-                    updates.Count <= 10,
+                    updates.Count <= DiscordWebhookService.MaxEmbedsPerMessage,
                     kavitaContext,
                     kavitaPaths,
                     cancellationToken);

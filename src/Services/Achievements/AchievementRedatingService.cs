@@ -61,7 +61,7 @@ public sealed class AchievementRedatingService : BackgroundService
             // re-date or by MarkDoneAsync.
             var pending = await appContext.UserAchievementEvaluationStates
                 .AsNoTracking()
-                .Where(state => state.DatingVersion < 1)
+                .Where(state => state.DatingVersion < UserAchievementCatalog.DatingVersion)
                 .OrderBy(state => state.UserId)
                 .Select(state => state.UserId)
                 .Take(BatchSize)
@@ -108,7 +108,7 @@ public sealed class AchievementRedatingService : BackgroundService
             return;
         }
 
-        state.DatingVersion = 1;
+        state.DatingVersion = UserAchievementCatalog.DatingVersion;
         await appContext.SaveChangesAsync(cancellationToken);
     }
 }

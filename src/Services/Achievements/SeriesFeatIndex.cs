@@ -131,7 +131,7 @@ public static class SeriesFeatIndex
                 // One volume yields a row per chapter, and the HashSet keeps each volume id once.
                 if (KavitaVolumeNumbers.IsRealVolume(row.VolumeNumber))
                     GetOrAdd(realVolumes, work).Add(row.VolumeId);
-                else if (row.VolumeNumber == -100000d)
+                else if (row.VolumeNumber == KavitaVolumeNumbers.LooseLeaf)
                     GetOrAdd(loosePages, work)[row.ChapterId] = row.Pages;
             }
         }

@@ -1118,7 +1118,7 @@ public static class ServerAchievementCatalog
                 var readersByMonth = community.Rows.GroupBy(row => (row.LocalDay.Year, row.LocalDay.Month))
                     .ToDictionary(group => group.Key, group => group.Select(row => row.UserId).Distinct().Count());
                 // The threshold of 5 here matches the goal text; change both together.
-                return SolitudeMetrics.Contracted(readersByMonth, 5) ? 1 : 0;
+                return SolitudeMetrics.Contracted(readersByMonth, SolitudeMetrics.CrowdedMonthReaders) ? 1 : 0;
             },
         },
         new()

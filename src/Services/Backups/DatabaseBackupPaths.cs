@@ -1,3 +1,4 @@
+using KavitaDiscordWeb.Models;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -74,9 +75,9 @@ public static class DatabaseBackupPaths
         // so a typed 0 or -1 keeps one backup rather than none.
         if (!int.TryParse(rawValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
         {
-            return 7;
+            return ApplicationSetting.DefaultDatabaseBackupRetentionCount;
         }
-        return Math.Clamp(value, 1, 90);
+        return Math.Clamp(value, ApplicationSetting.MinDatabaseBackupRetentionCount, ApplicationSetting.MaxDatabaseBackupRetentionCount);
     }
 
     public static string? ResolveDatabasePath(string? connectionString)
