@@ -704,7 +704,7 @@ namespace KavitaDiscordWeb.Data
                 logger,
                 "split library content policy columns");
 
-            // Column 831 always adds this column to LibraryPathMappings, so this migration is
+            // CreateLibraryPathMappingsTableIfNotExists always adds this column to LibraryPathMappings, so this migration is
             // stamped whenever that table exists.
             StampMigrationIfNeeded(
                 connection,

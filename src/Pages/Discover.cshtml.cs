@@ -12,7 +12,7 @@ using Microsoft.Extensions.Primitives;
 namespace KavitaDiscordWeb.Pages;
 
 /// <summary>
-/// Shows recommendations tailored to what the signed-in user has read in Kavita (#261).
+/// Shows recommendations tailored to what the signed-in user has read in Kavita.
 /// </summary>
 [Authorize]
 public class DiscoverModel : PageModel

@@ -7,8 +7,8 @@ using Microsoft.Extensions.Logging;
 namespace KavitaDiscordWeb.Services;
 
 /// <summary>
-/// Phase 2's main sweep: resolve every stored comic series once against the dump and persist
-/// the answer as a <see cref="CvDumpSeriesMatch"/> row (035-05).
+/// The main sweep: resolve every stored comic series once against the dump and persist
+/// the answer as a <see cref="CvDumpSeriesMatch"/> row.
 /// </summary>
 public class CvDumpMatchService
 {

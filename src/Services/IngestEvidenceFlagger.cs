@@ -4,8 +4,7 @@ namespace KavitaDiscordWeb.Services;
 /// Pure (no I/O, no locks) collision flagger for the ingest reconcile UI. Takes the anchor
 /// file's normalized series title + an ordered item list (raw file name, normalized-title
 /// hint, parsed chapter label) and returns one short note string per input index (null
-/// when nothing is flagged). See DECISIONS / reference_arc_ingest_flow.md
-/// &quot;Flag, don't gate&quot;.
+/// when nothing is flagged): it flags, it doesn't gate.
 /// </summary>
 public static class IngestEvidenceFlagger
 {

@@ -7,7 +7,7 @@ namespace KavitaDiscordWeb.Services;
 /// old/new file-name pair shown under a matched comic's thumbnail so the user sees exactly
 /// what's about to happen to the files on disk. Kept out of the view itself so the numeric
 /// chapter sort (which decides the displayed first/last file) is unit-testable without
-/// standing up the whole review page. See DECISIONS.md (reconcile merge preview).
+/// standing up the whole review page.
 /// </summary>
 public static class IngestLandsPreview
 {
@@ -61,7 +61,7 @@ public static class IngestLandsPreview
             : first + " … c" + PadChapter(chapters[^1]) + ".cbz";
     }
 
-    // CONVENTIONS.md &sect;12 chapter-padding thresholds: numeric chapters pad left to 3 digits
+    // Chapter-padding thresholds: numeric chapters pad left to 3 digits
     // (c0 -> c000) for filename sortability in Kavita's scanner/library browser.
     private static string PadChapter(string chapter)
     {

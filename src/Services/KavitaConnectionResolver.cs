@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace KavitaDiscordWeb.Services;
 
 /// <summary>
-/// Resolves which SQLite file to open as Kavita's database (see CONVENTIONS.md &sect;18.4).
+/// Resolves which SQLite file to open as Kavita's database.
 /// Precedence is launch override (<c>--kavita-db</c> / <c>KAVITA_DB</c>) &gt; DB-backed
 /// application setting &gt; <c>appsettings.json</c> &gt; built-in default.
 /// </summary>
@@ -66,8 +66,7 @@ public static class KavitaConnectionResolver
     /// <summary>
     /// When the effective resolution came from a launch override, mirror the path into
     /// <c>ApplicationSettings</c> so the app's own UI reflects where Kavita's DB is. Matching
-    /// logic stays pathless either way; see CONVENTIONS.md &sect;18.4 on why this is consistency,
-    /// not a requirement.
+    /// logic stays pathless either way; this is for consistency, not a requirement.
     /// </summary>
     public static async Task PersistResolvedPathIfNeededAsync(Resolution resolution, AppDbContext appContext, ILogger logger, CancellationToken cancellationToken = default)
     {

@@ -7,8 +7,7 @@ namespace KavitaDiscordWeb.Services;
 /// configuration source KavitaConnectionResolver uses for the database itself (explicit
 /// override &gt; stored application setting &gt; appsettings.json). Kavita stores both relative
 /// to its config directory; this app doesn't know where that is in a container deploy, so it is
-/// always derived from wherever the database file lives -- never hardcoded
-/// (see CONVENTIONS.md &sect;18.3).
+/// always derived from wherever the database file lives -- never hardcoded.
 /// </summary>
 public sealed class KavitaPathProvider
 {

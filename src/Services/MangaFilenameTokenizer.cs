@@ -248,7 +248,7 @@ public static class MangaFilenameTokenizer
 
     /// <summary>
     /// The filename with extension, container noise and metadata blocks already
-    /// stripped — just the series/chapter/volume part. §2.1.
+    /// stripped — just the series/chapter/volume part.
     /// </summary>
     public static string ExtractCore(string filename)
     {
@@ -264,7 +264,7 @@ public static class MangaFilenameTokenizer
     /// a chapter/volume marker or known flag), so a scanlator title shortened
     /// relative to MAL — dropped leading "The", trailing subtitle — still splits
     /// cleanly instead of swallowing the chapter number into the title. Cover
-    /// and one-shot files are delegated unchanged. §2.2.
+    /// and one-shot files are delegated unchanged.
     /// </summary>
     public static ParsedFilename ParseWithKnownSeries(string filename, string knownSeriesTitle)
     {
@@ -431,7 +431,7 @@ public static class MangaFilenameTokenizer
         return (nv, nr, de, p, v);
     }
 
-    // ─── §2.3 Decimal chapters ─────────────────────────────────────────────
+    // ─── Decimal chapters ─────────────────────────────────────────────
 
     /// <summary>
     /// Splits a chapter number into (num, end, dec): everything after the first
@@ -499,7 +499,7 @@ public static class MangaFilenameTokenizer
     {
         var toks = new List<Tok>();
         // Single flat pass — words, markers, numbers and dash delimiters are
-        // handled strictly left-to-right (§2.6.1: nothing is treated as a
+        // handled strictly left-to-right (nothing is treated as a
         // pre-chapter suffix).
         EmitFree(core, toks);
         return toks;
@@ -648,7 +648,7 @@ public static class MangaFilenameTokenizer
         for (int t = cj + 1; t < toks.Count; t++)
         {
             // Volume tokens after the chapter are skipped. "Ch 5 Vol 2 Foo" gives the title "Foo".
-            if (t == volAnchorIdx || t == volNumIdx) continue;   // §2.6.2: volume tokens are never title
+            if (t == volAnchorIdx || t == volNumIdx) continue;   // volume tokens are never title
             tail.Add(toks[t]);
         }
         while (tail.Count > 0 && tail[0].Kind == TokKind.Delim) tail.RemoveAt(0);

@@ -1,10 +1,10 @@
 namespace KavitaDiscordWeb.Services;
 
 /// <summary>
-/// Immutable snapshot of Kavita rating catalogue (§17.2).
+/// Immutable snapshot of Kavita rating catalogue.
 /// </summary>
 /// <param name="RankBySeriesId">
-/// Kavita <c>SeriesId</c> → <see cref="AgeRatsMapping.RankFor"/> value (0..3).
+/// Kavita <c>SeriesId</c> → <see cref="ContentRatingLadder.RankOf"/> value (0..3).
 /// Missing entries are treated as Unrated by <see cref="SafeModeFilter.Evaluate"/>.
 /// </param>
 public sealed record SafeModeRatingSnapshot(IReadOnlyDictionary<int, byte> RankBySeriesId)
@@ -14,14 +14,14 @@ public sealed record SafeModeRatingSnapshot(IReadOnlyDictionary<int, byte> RankB
 }
 
 /// <summary>
-/// Stateless wrapper over <see cref="SafeModeState"/> + <see cref="SafeModeRatingSnapshot"/>.
-/// Carries the visibility rule (§17.3) for one request. Constructed fresh by
-/// <see cref="SafeModeService.BuildFilter"/> per controller request so the controller
+/// Stateless wrapper over <see cref="SafeModePreference"/> + <see cref="SafeModeRatingSnapshot"/>.
+/// Carries the visibility rule for one request. Constructed fresh by
+/// <see cref="SafeModeService.CreateFilterAsync(int, CancellationToken)"/> per controller request so the controller
 /// never re-reads cookies or snapshots independently.
 /// </summary>
 public sealed class SafeModeFilter
 {
-    // PublicAPI: exposed types; fresh per controller request via SafeModeService.BuildFilter (§17.10/§19.6.6).
+    // PublicAPI: exposed types; fresh per controller request via SafeModeService.CreateFilterAsync.
     public static readonly SafeModeFilter Inactive = new(
         isActive: false, hideUnrated: false,
         maxRatingRank: int.MaxValue,
@@ -56,14 +56,14 @@ public sealed class SafeModeFilter
         => !IsActive || !_blockedLibraryIds.Contains(libraryId);
 
     /// <summary>
-    /// §17.3 rule. Convenience wrapper around <see cref="Evaluate"/> when the caller only needs
+    /// The visibility rule. Convenience wrapper around <see cref="Evaluate"/> when the caller only needs
     /// a yes/no answer (series-list filtering).
     /// </summary>
     public bool IsSeriesVisible(int kavitaSeriesId, int? libraryId = null)
         => Evaluate(kavitaSeriesId, libraryId) == SafeModeVerdict.Visible;
 
     /// <summary>
-    /// §17.3 rule, returning the precise <see cref="SafeModeVerdict"/> for diagnostics
+    /// The visibility rule, returning the precise <see cref="SafeModeVerdict"/> for diagnostics
     /// (server log + integration tests). Use <see cref="IsSeriesVisible"/> for plain
     /// yes/no decisions.
     /// </summary>
@@ -91,7 +91,7 @@ public sealed class SafeModeFilter
     }
 
     /// <summary>
-    /// Partition a list of library summaries by §17.3 library rule.
+    /// Partition a list of library summaries by the library rule.
     /// </summary>
     public IReadOnlyList<T> FilterLibraries<T>(IEnumerable<T> items,
                                                Func<T, int> libraryIdSelector)
@@ -100,7 +100,7 @@ public sealed class SafeModeFilter
             : items.ToList();
 
     /// <summary>
-    /// Partition a list of series summaries by §17.3 series rule. Series without a
+    /// Partition a list of series summaries by the series rule. Series without a
     /// resolvable Kavita <c>SeriesId</c> should be passed through with a sentinel
     /// (e.g. <c>0</c>) which will then be classified by <see cref="HideUnrated"/>.
     /// </summary>
