@@ -5,15 +5,15 @@ namespace KavitaDiscordWeb.Models;
 /// app-specific additions (Created / LastActive / AgeRestriction).
 ///
 /// Property names mirror the bot's exactly so AdminUserService reads off the same
-/// table - the underlying `user` table column names come from Identity's convention
+/// table - the underlying `AspNetUsers` table column names come from Identity's convention
 /// (NormalizedUserName, etc.) which is identical on both sides.
 /// </summary>
 public class AppUser : Microsoft.AspNetCore.Identity.IdentityUser<int>
 {
-    /// <summary>When this user was created (DB column is `created`).</summary>
+    /// <summary>When this user was created (DB column is `Created`).</summary>
     public DateTime Created { get; set; }
 
-    /// <summary>When this user was last active (DB column is `last_active`).</summary>
+    /// <summary>When this user was last active (DB column is `LastActive`).</summary>
     public DateTime LastActive { get; set; }
 
     /// <summary>"None" / "Teen" / "Mature" / etc. - per-user content gate.</summary>

@@ -7,7 +7,7 @@ public class ApplicationSetting
     // ─── Known keys ──────────────────────────────────────────────────────────
     //
     // String constants live on the web's mirror so WebAppSettingsService can
-    // pull values from the shared `application_setting` table. Must stay in
+    // pull values from the shared `ApplicationSettings` table. Must stay in
     // sync with the constants on KavitaDiscordBot.Database.ApplicationSetting.
 
     public const string AppBaseUrlKey = "app_base_url";

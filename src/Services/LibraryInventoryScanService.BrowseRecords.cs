@@ -4,7 +4,6 @@ using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Models;
 using FileAttributes = System.IO.FileAttributes;
 using FileSystemEntry = System.IO.Enumeration.FileSystemEntry;
-using IoFile = System.IO.File;
 
 namespace KavitaDiscordWeb.Services;
 

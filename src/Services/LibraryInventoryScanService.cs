@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using SharpCompress.Archives;
 using SharpCompress.Archives.Rar;
-using KavitaContext = KavitaDiscordWeb.Data.KavitaDbContext;
 
 namespace KavitaDiscordWeb.Services;
 
@@ -27,7 +26,7 @@ public partial class LibraryInventoryScanService
     private static readonly SemaphoreSlim ScanLock = new(1, 1);
 
     private readonly AppDbContext _appContext;
-    private readonly KavitaContext _kavitaContext;
+    private readonly KavitaDbContext _kavitaContext;
     private readonly MangaBakaMetadataService _mangaBakaMetadataService;
     private readonly SeriesMangaBakaResolver _mangaBakaResolver;
     private readonly ComicsOrgMetadataService _comicsOrgMetadataService;
@@ -66,7 +65,7 @@ public partial class LibraryInventoryScanService
 
     public LibraryInventoryScanService(
         AppDbContext appContext,
-        KavitaContext kavitaContext,
+        KavitaDbContext kavitaContext,
         MangaBakaMetadataService mangaBakaMetadataService,
         SeriesMangaBakaResolver mangaBakaResolver,
         ComicsOrgMetadataService comicsOrgMetadataService,

@@ -95,7 +95,7 @@ public static class LogLevelSettings
     }
 
     /// <summary>
-    /// Parses the stored <c>SQL_Logging</c> value, falling back to the legacy
+    /// Parses the stored <c>log_sql_statements_enabled</c> value, falling back to the legacy
     /// <c>LogLevel:Microsoft.EntityFrameworkCore.Database.Command</c> config
     /// key (Verbose/Debug = on, anything else = off).
     /// </summary>

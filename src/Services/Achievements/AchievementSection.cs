@@ -4,7 +4,7 @@ namespace KavitaDiscordWeb.Services.Achievements;
 /// A themed section of the achievement catalogue and its matching top-of-page dashboard tile.
 /// </summary>
 /// <param name="Key">
-/// Stable identifier. <see cref="AchievementCatalogue"/> tags every achievement, burst tier and
+/// Stable identifier. <see cref="UserAchievementCatalog"/> and <see cref="ServerAchievementCatalog"/> tag every achievement, burst tier and
 /// server achievement with one of these keys, so adding a section here and tagging its members is
 /// all it takes.
 /// </param>
@@ -20,7 +20,7 @@ public sealed record AchievementSection(
     string Key, string Title, string Emoji, string Blurb, int DisplayOrder, bool IsFeats = false);
 
 /// <summary>
-/// The catalogue sections for the per-user gallery. Every group in <see cref="AchievementCatalogue"/>
+/// The catalogue sections for the per-user gallery. Every group in <see cref="UserAchievementCatalog"/>
 /// carries one of these keys.
 /// </summary>
 public static class UserAchievementSections

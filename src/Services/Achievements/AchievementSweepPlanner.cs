@@ -14,7 +14,7 @@ public readonly record struct AchievementSweepPlan(
 /// </summary>
 public static class AchievementSweepPlanner
 {
-    /// <summary>Lower bound on <see cref="SiteSettings.AchievementSweepIntervalHours"/>.</summary>
+    /// <summary>Lower bound on <see cref="AchievementProcessingOptions.FullSweepIntervalHours"/>.</summary>
     public static readonly TimeSpan MinFullSweepInterval = TimeSpan.FromHours(1);
 
     /// <summary>Upper bound, so a stale setting row can never silence full recomputation for days.</summary>

@@ -29,7 +29,7 @@ public sealed class OidcSettingsService
     /// </summary>
     private const string SecretProtectorPurpose = "Marginalia.Oidc.ClientSecret.v1";
 
-    /// <summary>The <c>app_settings</c> keys this feature owns.</summary>
+    /// <summary>The <c>ApplicationSettings</c> keys this feature owns.</summary>
     private static readonly HashSet<string> SettingKeys =
     [
         "oidc_enabled",
@@ -123,7 +123,7 @@ public sealed class OidcSettingsService
 
     /// <summary>
     /// Protects a plaintext client secret for storage. Exposed so the admin UI never writes plaintext to
-    /// <c>app_settings</c>.
+    /// <c>ApplicationSettings</c>.
     /// </summary>
     public string ProtectClientSecret(string plaintextSecret) =>
         string.IsNullOrWhiteSpace(plaintextSecret) ? null! : _secretProtector.Protect(plaintextSecret);
