@@ -438,7 +438,7 @@ public abstract class AdminServerSettingsPageModel : PageModel
 
     protected async Task<IReadOnlyList<int>> SaveLibraryContentSettingsAsync(int userId, CancellationToken cancellationToken)
     {
-        var librariesWithColourReadTransition = await LibraryInventoryScanService.SaveLibraryContentSettingsAsync(
+        return await LibraryInventoryScanService.SaveLibraryContentSettingsAsync(
             LibraryContentSettings.Select(input => new LibraryInventoryScanService.LibraryContentSettingsInput(
                 input.LibraryId,
                 input.BlockOutsideSharing,
@@ -446,8 +446,6 @@ public abstract class AdminServerSettingsPageModel : PageModel
                 input.PreferredTitleLanguages)),
             userId,
             cancellationToken);
-
-        return librariesWithColourReadTransition;
     }
 
     protected async Task SaveLibraryPathMappingsAsync(int userId, CancellationToken cancellationToken)
@@ -467,9 +465,8 @@ public abstract class AdminServerSettingsPageModel : PageModel
         CancellationToken cancellationToken,
         int? libraryId = null)
     {
-        // The scan is always started with the manual mode string as its second argument.
-        var result = await LibraryInventoryScanService.ScanAsync(userId, MangaBakaManualMode, libraryId, cancellationToken);
-        return result;
+        // The scan is always labelled as a manual trigger.
+        return await LibraryInventoryScanService.ScanAsync(userId, "manual", libraryId, cancellationToken);
     }
 
     protected async Task LoadMangaBakaSettingsAsync(bool keepPostedValues = false)

@@ -236,12 +236,10 @@ public class ScanSummaryModel(
             return new Dictionary<int, int>();
         }
 
-        var libraries = await _kavitaContext.Libraries
+        return await _kavitaContext.Libraries
             .AsNoTracking()
             .Where(library => libraryIds.Contains(library.Id))
             .ToDictionaryAsync(library => library.Id, library => library.Type, cancellationToken);
-
-        return libraries;
     }
 
     private async Task<IReadOnlyDictionary<int, HydratedMetadata>> HydrateMetadataAsync(

@@ -153,19 +153,14 @@ public class SetupModel : AdminServerSettingsPageModel
         // Blank posted webhook fields are filled from the stored settings before the mute window is
         // parsed.
         await LoadWebhookSettingsAsync(user.Id, keepPostedValues: true);
-        int? muteStart = null, muteEnd = null;
-        // When the mute window does not parse, both ends fall back to null instead of failing the
+        // When the mute window does not parse, both ends come back null instead of failing the
         // request, so no mute window is saved.
-        if (!TryParseMuteWindow(
-                ServerAchievementMuteStartUtc,
-                ServerAchievementMuteEndUtc,
-                out var parsedStart,
-                out var parsedEnd,
-                out _))
-        {
-            parsedStart = muteStart;
-            parsedEnd = muteEnd;
-        }
+        TryParseMuteWindow(
+            ServerAchievementMuteStartUtc,
+            ServerAchievementMuteEndUtc,
+            out var parsedStart,
+            out var parsedEnd,
+            out _);
 
         await SaveWebhookSettingsAsync(user.Id, parsedStart, parsedEnd, HttpContext.RequestAborted);
         Logger.LogInformation("Setup wizard saved webhook settings for admin user {UserId}", user.Id);

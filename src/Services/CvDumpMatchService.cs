@@ -45,7 +45,7 @@ public class CvDumpMatchService
         bool rematchAll = true,
         CancellationToken cancellationToken = default)
     {
-        var totalStopwatch = Stopwatch.StartNew();
+        var stepStopwatch = Stopwatch.StartNew();
 
         var state = await _cvDumpMetadataService.GetConfiguredDatabaseStateAsync(cancellationToken);
         if (!state.IsAvailable)
@@ -125,9 +125,7 @@ public class CvDumpMatchService
 
         _logger.LogInformation(
             "cvdump match pass: loaded {Series} series and {Chapters} chapters in {Ms} ms",
-            seriesRows.Count, chapterRows.Count, totalStopwatch.ElapsedMilliseconds);
-        // Restarted so later timings exclude the load.
-        totalStopwatch.Restart();
+            seriesRows.Count, chapterRows.Count, stepStopwatch.ElapsedMilliseconds);
 
         // The incremental skip: every series that already has a row is left alone entirely.
         HashSet<int> existingMatchIds;
@@ -210,12 +208,12 @@ public class CvDumpMatchService
             "cvdump match pass: ladder resolved {Count} series in {Ms} ms",
             resolutions.Count, resolveMs);
         // Restarted so the persist timing excludes resolving.
-        totalStopwatch.Restart();
+        stepStopwatch.Restart();
 
         // 3. Persist — one pass, SaveChangesAsync once.
         await PersistAsync(resolutions, cancellationToken);
         _logger.LogInformation("cvdump match pass: persisted {Count} rows in {Ms} ms",
-            resolutions.Count, totalStopwatch.ElapsedMilliseconds);
+            resolutions.Count, stepStopwatch.ElapsedMilliseconds);
 
         var tier1Count = resolutions.Count(r => r.Tier == CvDumpMatchTier.IssueId);
         var tier2Count = resolutions.Count(r => r.Tier == CvDumpMatchTier.Fuzzy);

@@ -190,8 +190,7 @@ namespace KavitaDiscordWeb.Services
                 embeds = new[] { digestEmbed }
             };
 
-            var sent = await SendWebhookPayloadAsync(webhookUrl, payload, "new series digest", $"{orderedSeries.Count} series");
-            return sent;
+            return await SendWebhookPayloadAsync(webhookUrl, payload, "new series digest", $"{orderedSeries.Count} series");
         }
 
         public async Task<bool> SendSeriesUpdateDigestAsync(
@@ -257,12 +256,11 @@ namespace KavitaDiscordWeb.Services
                 }
             };
 
-            var sent = await SendWebhookPayloadAsync(
+            return await SendWebhookPayloadAsync(
                 webhookUrl,
                 payload,
                 "series update digest",
                 $"{orderedUpdates.Count} series / {totalNewChapters} chapters");
-            return sent;
         }
 
         /// <summary>
@@ -330,13 +328,12 @@ namespace KavitaDiscordWeb.Services
                 attach_files = attachments.Select((attachment, index) => new { id = index, filename = attachment.FileName }).ToList()
             };
 
-            var sent = await SendWebhookPayloadAsync(
+            return await SendWebhookPayloadAsync(
                 webhookUrl,
                 payload,
                 "series update digest",
                 $"{orderedUpdates.Count} series / {totalNewChapters} chapters / {attachments.Count} cover(s)",
                 attachments);
-            return sent;
         }
 
         public async Task<bool> SendSeriesThresholdAlertAsync(
@@ -393,8 +390,7 @@ namespace KavitaDiscordWeb.Services
                 }
             };
 
-            var sent = await SendWebhookPayloadAsync(webhookUrl, payload, "threshold alert", seriesName);
-            return sent;
+            return await SendWebhookPayloadAsync(webhookUrl, payload, "threshold alert", seriesName);
         }
 
         public async Task<bool> SendSeriesPublishingStatusChangeAlertAsync(
@@ -439,12 +435,11 @@ namespace KavitaDiscordWeb.Services
                 }
             };
 
-            var sent = await SendWebhookPayloadAsync(
+            return await SendWebhookPayloadAsync(
                 webhookUrl,
                 payload,
                 "series publishing-status alert",
                 $"{seriesName} ({previousDisplay} -> {currentDisplay})");
-            return sent;
         }
 
         public bool IsValidDiscordWebhookUrl(string url)
@@ -562,8 +557,7 @@ namespace KavitaDiscordWeb.Services
                 };
             }).ToArray();
 
-            var sent = await SendEmbedBatchesAsync(webhookUrl, embeds, "achievement", $"{orderedAchievements.Count} achievement(s)");
-            return sent;
+            return await SendEmbedBatchesAsync(webhookUrl, embeds, "achievement", $"{orderedAchievements.Count} achievement(s)");
         }
 
         /// <summary>
@@ -654,8 +648,7 @@ namespace KavitaDiscordWeb.Services
                 ["content"] = DiscordRoleMentions.ToMentions(roleIds),
                 ["allowed_mentions"] = new { parse = Array.Empty<string>(), roles = roleIds.ToArray() }
             };
-            var sent = await SendEmbedBatchesAsync(webhookUrl, embeds, "server achievement", $"{orderedAchievements.Count} server achievement(s)", extras);
-            return sent;
+            return await SendEmbedBatchesAsync(webhookUrl, embeds, "server achievement", $"{orderedAchievements.Count} server achievement(s)", extras);
         }
 
         public async Task<bool> SendPublicUserAchievementNotificationAsync(
@@ -720,7 +713,7 @@ namespace KavitaDiscordWeb.Services
                 content = roleMentions + "\n" + content;
             }
 
-            var sent = await SendWebhookPayloadAsync(
+            return await SendWebhookPayloadAsync(
                 webhookUrl,
                 new
                 {
@@ -735,7 +728,6 @@ namespace KavitaDiscordWeb.Services
                 },
                 "public achievement",
                 $"{reader.DisplayName} ({orderedAchievements.Count} achievement(s))");
-            return sent;
         }
 
         private static string EscapeMarkdown(string value)
@@ -779,8 +771,7 @@ namespace KavitaDiscordWeb.Services
                 }
             };
 
-            var sent = await SendWebhookPayloadAsync(webhookUrl, payload, "server message", title);
-            return sent;
+            return await SendWebhookPayloadAsync(webhookUrl, payload, "server message", title);
         }
 
         private static string ToRoman(int number)

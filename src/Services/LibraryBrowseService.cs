@@ -302,8 +302,7 @@ public class LibraryBrowseService
         if (string.IsNullOrWhiteSpace(rawValue))
             return null;
 
-        var chars = rawValue.Length;
-        var buffer = new System.Text.StringBuilder(chars);
+        var buffer = new System.Text.StringBuilder(rawValue.Length);
         foreach (var ch in rawValue)
             if (char.IsLetterOrDigit(ch))
                 buffer.Append(char.ToLowerInvariant(ch));

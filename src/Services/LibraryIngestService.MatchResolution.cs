@@ -498,11 +498,7 @@ namespace KavitaDiscordWeb.Services
             var preserveOriginalFilename = await GetPreserveOriginalFilenameAsync(cancellationToken);
             var mangaBakaService = new MangaBakaMetadataService(_appContext, httpClientFactory: null, _logger);
             var changedCount = 0;
-            var loggerTask = Task.Run(() =>
-            {
-                _logger.LogInformation("Reflowing {Count} pending ingest items after content-language filtering changed", itemsToReflow.Count);
-            });
-            await loggerTask;
+            _logger.LogInformation("Reflowing {Count} pending ingest items after content-language filtering changed", itemsToReflow.Count);
 
             var mappingsById = mappings.ToDictionary(mapping => mapping.Id);
             foreach (var item in itemsToReflow)

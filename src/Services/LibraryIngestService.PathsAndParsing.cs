@@ -439,7 +439,7 @@ public partial class LibraryIngestService
 
             // The with-copy keeps the first voting name's diagnostics intact before its fields are
             // overwritten for the container row.
-            var fallback = votingEmbedded with
+            return votingEmbedded with
             {
                 CandidateSource = "container",
                 Strategy = "container-archive",
@@ -448,7 +448,6 @@ public partial class LibraryIngestService
                     + "on a series and the container's own name yielded no title, so this needs review.",
                 ParsedKind = "unknown"
             };
-            return fallback;
         }
 
         var diagnostics = votingEmbedded;

@@ -183,9 +183,6 @@ public partial class LibraryInventoryScanService
 
         // Keeps the active mappings, limited to one library when an id is given.
         var matchingMappings = mappings
-            .OfType<LibraryPathMapping?>()
-            .Where(mapping => mapping != null)
-            .Select(mapping => mapping!)
             .Where(mapping => !libraryId.HasValue || mapping.LibraryId == libraryId.Value)
             .ToList();
 
@@ -288,12 +285,10 @@ public partial class LibraryInventoryScanService
 
         // Only one provider runs per target. The other provider's dictionaries stay empty, so the
         // loop below reads matches only from the active provider.
-        var automaticMatches = isComicsOrg
+        var mangaBakaMatches = isComicsOrg
             ? new Dictionary<int, MangaBakaMetadataService.SeriesMetadataMatch>()
             : await _mangaBakaMetadataService.FindMatchesAsync(
                 lookupInputs.Select(item => item.LookupItem), cancellationToken);
-
-        var mangaBakaMatches = automaticMatches;
 
         // Manual MangaBaka overrides are fetched by their stored ids in one batch, with duplicates
         // removed, because several folders may point at the same series.

@@ -81,8 +81,7 @@ public class RecommendationService
         var orderedSeedIds = OrderRotatingSeeds(poolIds, recentCount, userId);
         var startedIds = await _libraryAccessService.GetStartedSeriesIdsAsync(userId, scope.LibraryIds, cancellationToken);
         // Safe mode is a read boundary: blocked rows are never recommended as sources or suggestions.
-        var safeMode = scope.SafeMode;
-        var accessibleSet = safeMode.FilterSeries(
+        var accessibleSet = scope.SafeMode.FilterSeries(
             await _libraryAccessService.GetAccessibleSeriesIdsAsync(scope.LibraryIds, cancellationToken),
             id => id).ToHashSet();
 

@@ -1,7 +1,5 @@
 using KavitaDiscordWeb.Data;
 using KavitaDiscordWeb.Models;
-using Microsoft.AspNetCore.Identity;
-using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using KavitaDiscordWeb.Services.BackgroundJobs;
 using KavitaDiscordWeb.Services.Notifications;
@@ -212,11 +210,8 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                 userId,
                 !string.IsNullOrWhiteSpace(settings?.GlobalWebhookUrl));
 
-            // The Kavita context is cast to its Identity base type to reach its Users set;
             // AsNoTracking is used because the user record is only read.
-            var user = await ((IdentityUserContext<AppUser, int, IdentityUserClaim<int>,
-                    IdentityUserLogin<int>, IdentityUserToken<int>, IdentityUserPasskey<int>>)kavitaContext)
-                .Users
+            var user = await kavitaContext.Users
                 .AsNoTracking()
                 .FirstOrDefaultAsync(u => u.Id == userId, cancellationToken);
 

@@ -22,8 +22,8 @@ public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJob
 
         // Read once and shared by every group's first-run baseline, so all groups starting in the
         // same pass record the same value.
-        var maxSeriesId = await ExecuteWithRetryAsync(async () =>
-            await kavitaContext.Series
+        var maxSeriesId = await ExecuteWithRetryAsync(() =>
+            kavitaContext.Series
                 .AsNoTracking()
                 .MaxAsync(series => (int?)series.Id, cancellationToken),
             cancellationToken);
@@ -71,14 +71,12 @@ public partial class SeriesUpdateCheckService : BackgroundService, BackgroundJob
                 {
                     var sliceLibraryIds = floor.LibraryIds.ToArray();
                     var floorValue = floor.Floor;
-                    var slice = await ExecuteWithRetryAsync(async () =>
-                    {
-                        return await kavitaContext.Series
+                    var slice = await ExecuteWithRetryAsync(() =>
+                        kavitaContext.Series
                             .AsNoTracking()
                             .Where(series => series.Id > floorValue && sliceLibraryIds.Contains(series.LibraryId))
                             .OrderBy(series => series.Id)
-                            .ToListAsync(cancellationToken);
-                    }, cancellationToken);
+                            .ToListAsync(cancellationToken), cancellationToken);
                     newSeriesForGroup.AddRange(slice);
                 }
 

@@ -87,8 +87,7 @@ public class IndexModel : PageModel
         PublicProfileName = userProfile?.PublicProfileName ?? user.UserName;
         TimeZoneId = userProfile?.TimeZoneId;
 
-        var discordUserId = await _discordUserLinkService.GetDiscordUserIdAsync(user.Id);
-        DiscordUserId = discordUserId;
+        DiscordUserId = await _discordUserLinkService.GetDiscordUserIdAsync(user.Id);
 
         if (!string.IsNullOrWhiteSpace(userProfile?.PublicProfileSlug))
         {

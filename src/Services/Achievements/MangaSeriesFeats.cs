@@ -156,7 +156,7 @@ public static class MangaSeriesFeats
 
         // The user's completed volume ids cover every series. Only ids in this series'
         // RealVolumeIds are counted.
-        var completedVolumes = (IReadOnlySet<int>)await ctx.CompletedVolumeIdsAsync(ct);
+        var completedVolumes = await ctx.CompletedVolumeIdsAsync(ct);
         int finishedVolumes = shape.RealVolumeIds.Count(completedVolumes.Contains);
 
         int finishedLooseChapters = 0;

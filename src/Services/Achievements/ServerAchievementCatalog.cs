@@ -528,11 +528,10 @@ public static class ServerAchievementCatalog
                 // Month bounds are computed in the server time zone and compared half-open, so a
                 // row at exactly the next month's start belongs to that next month.
                 var (monthStartUtc, nextMonthStartUtc) = KavitaTime.CurrentMonthBoundsUtc(ctx.TimeZone);
-                var total = await SumLongCappedAsync(
+                return await SumLongCappedAsync(
                     ctx.Kavita.AppUserProgresses.AsNoTracking()
                         .Where(progress => progress.LastModifiedUtc >= monthStartUtc && progress.LastModifiedUtc < nextMonthStartUtc),
                     progress => ((long)progress.PagesRead), ct);
-                return total;
             },
         },
         new()

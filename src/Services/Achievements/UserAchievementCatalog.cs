@@ -565,8 +565,7 @@ public static partial class UserAchievementCatalog
     private static async Task<int> GetCompletedVolumesCountAsync(
         MetricContext ctx, CancellationToken ct)
     {
-        var snapshot = await ctx.CompletedVolumeIdsAsync(ct);
-        return snapshot.Count;
+        return (await ctx.CompletedVolumeIdsAsync(ct)).Count;
     }
 
     /// <summary>
