@@ -95,16 +95,16 @@ public sealed class GuruMeditationMiddleware
                 <div class="code">Guru Meditation&nbsp;&nbsp;#DEADBEEF.DEADBEEF</div>
                 <div class="detail">
             """);
-        // Every value passes through fml, because the failure text can be arbitrary and is
+        // Every value passes through HtmlEncodeOrUnknown, because the failure text can be arbitrary and is
         // inserted into raw HTML.
-        sb.Append($"\n      <div class=\"row\"><span class=\"label\">Component:</span> {fml(name)}</div>\n");
-        sb.Append($"      <div class=\"row\"><span class=\"label\">Problem:</span> {fml(summary)}</div>\n");
-        sb.Append($"      <div class=\"row\"><span class=\"label\">Detected:</span> {fml(detected)}</div>");
+        sb.Append($"\n      <div class=\"row\"><span class=\"label\">Component:</span> {HtmlEncodeOrUnknown(name)}</div>\n");
+        sb.Append($"      <div class=\"row\"><span class=\"label\">Problem:</span> {HtmlEncodeOrUnknown(summary)}</div>\n");
+        sb.Append($"      <div class=\"row\"><span class=\"label\">Detected:</span> {HtmlEncodeOrUnknown(detected)}</div>");
         // The Detail row is left out entirely when the detail is null, empty or only whitespace,
         // rather than showing "(unknown)".
         if (!string.IsNullOrWhiteSpace(detail))
         {
-            sb.Append($"\n      <div class=\"row\"><span class=\"label\">Detail:</span> {fml(detail)}</div>");
+            sb.Append($"\n      <div class=\"row\"><span class=\"label\">Detail:</span> {HtmlEncodeOrUnknown(detail)}</div>");
         }
 
         sb.Append("\n    </div>\n    <div class=\"hint\">The web UI is running in maintenance mode. Resolve the issue above and restart the service.</div>\n  </div>\n</body>\n</html>");
@@ -117,5 +117,5 @@ public sealed class GuruMeditationMiddleware
     /// page is self-contained and never goes through the Razor view engine, so
     /// we use <see cref="WebUtility.HtmlEncode(string?)"/> directly.
     /// </summary>
-    internal static string fml(string? value) => WebUtility.HtmlEncode(value ?? "(unknown)");
+    internal static string HtmlEncodeOrUnknown(string? value) => WebUtility.HtmlEncode(value ?? "(unknown)");
 }

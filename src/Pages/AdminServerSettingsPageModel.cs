@@ -304,7 +304,7 @@ public abstract class AdminServerSettingsPageModel : PageModel
         CancellationToken cancellationToken)
     {
         var existingSetting = await AppContext.NotificationSettings
-            .FirstOrDefaultAsync(existingSetting => existingSetting.UserId == userId, cancellationToken);
+            .FirstOrDefaultAsync(setting => setting.UserId == userId, cancellationToken);
 
         if (existingSetting is null)
         {
@@ -820,7 +820,7 @@ public abstract class AdminServerSettingsPageModel : PageModel
     protected async Task IncrementApplicationSettingCounterAsync(string key, int userId, CancellationToken cancellationToken)
     {
         var existingSetting = await AppContext.ApplicationSettings
-            .FirstOrDefaultAsync(existingSetting => existingSetting.Key == key, cancellationToken);
+            .FirstOrDefaultAsync(setting => setting.Key == key, cancellationToken);
 
         // The counter restarts at 1 when the row is missing, unparseable or negative. A stored "4"
         // becomes "5". Nothing is saved here, so the caller must call SaveChangesAsync.

@@ -281,7 +281,7 @@ namespace KavitaDiscordWeb.Pages
 				// Only an active share is matched. Revoking a bookmark with no open share still
 				// returns success, which makes repeated revokes harmless.
 				var existingShare = await _appContext.BookmarkShares
-					.FirstOrDefaultAsync(existingShare => existingShare.BookmarkId == request.BookmarkId && existingShare.UserId == user.Id && existingShare.ShareToken != null && existingShare.RevokedUtc == null);
+					.FirstOrDefaultAsync(share => share.BookmarkId == request.BookmarkId && share.UserId == user.Id && share.ShareToken != null && share.RevokedUtc == null);
 
 				if (existingShare != null)
 				{
@@ -296,7 +296,7 @@ namespace KavitaDiscordWeb.Pages
 
 				// The count is taken after the save, so it already reflects this revocation.
 				var activeShareCount = await _appContext.BookmarkShares
-					.CountAsync(existingShare => existingShare.UserId == user.Id && existingShare.ShareToken != null && existingShare.RevokedUtc == null);
+					.CountAsync(share => share.UserId == user.Id && share.ShareToken != null && share.RevokedUtc == null);
 
 				var shareCap = await GetBookmarkShareCapAsync(user.Id);
 
@@ -357,7 +357,7 @@ namespace KavitaDiscordWeb.Pages
 				}
 
 				var existingNote = await _appContext.BookmarkNotes
-					.FirstOrDefaultAsync(existingNote => existingNote.BookmarkId == request.BookmarkId && existingNote.UserId == user.Id);
+					.FirstOrDefaultAsync(bookmarkNote => bookmarkNote.BookmarkId == request.BookmarkId && bookmarkNote.UserId == user.Id);
 
 				// An empty note deletes the row instead of storing an empty string. If no row
 				// exists, the call still reports success.

@@ -132,10 +132,10 @@ namespace KavitaDiscordWeb.Pages
                     PageIndex = 0;
                 }
 
-                var userId = await _userManager.GetUserAsync(User);
+                var user = await _userManager.GetUserAsync(User);
                 // If the user cannot be loaded, the page renders with empty history rather than an
                 // error.
-                if (userId is null)
+                if (user is null)
                 {
                     _logger.LogWarning("User not found when loading reading history");
                     return;
@@ -191,14 +191,14 @@ namespace KavitaDiscordWeb.Pages
                     .AsNoTracking()
                     .Include(p => p.Series)
                     .Where(p =>
-                        p.AppUserId == userId.Id &&
+                        p.AppUserId == user.Id &&
                         p.PagesRead > 0 &&
                         p.LastModified >= RangeStart &&
                         p.LastModified < rangeEndExclusive)
                     .OrderByDescending(p => p.LastModified)
                     .ToListAsync();
 
-                var safeMode = await _safeModeService.CreateFilterAsync(userId.Id, HttpContext.RequestAborted);
+                var safeMode = await _safeModeService.CreateFilterAsync(user.Id, HttpContext.RequestAborted);
                 // Filtering runs after loading, so the totals and weekly lists both see only
                 // series that pass the content filter.
                 progressData = safeMode.FilterSeries(
@@ -215,7 +215,7 @@ namespace KavitaDiscordWeb.Pages
                 HasOlderWeeks = await _kavitaContext.AppUserProgresses
                     .AsNoTracking()
                     .AnyAsync(p =>
-                        p.AppUserId == userId.Id &&
+                        p.AppUserId == user.Id &&
                         p.PagesRead > 0 &&
                         p.LastModified < RangeStart);
 

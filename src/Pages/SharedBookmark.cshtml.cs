@@ -140,7 +140,7 @@ public class SharedBookmarkModel : PageModel
         // working for both the page and the image.
         var share = await _appContext.BookmarkShares
             .AsNoTracking()
-            .FirstOrDefaultAsync(existingShare => existingShare.ShareToken == token && existingShare.RevokedUtc == null);
+            .FirstOrDefaultAsync(share => share.ShareToken == token && share.RevokedUtc == null);
         if (share is null) return null;
 
         // Matching AppUserId to the share's UserId stops a share row from exposing a bookmark that

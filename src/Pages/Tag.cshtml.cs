@@ -316,13 +316,13 @@ public class TagModel : PageModel
         foreach (var chunkIds in matchingSeriesIds.Chunk(FacetIdChunkSize))
         {
             var chunk = chunkIds.ToList();
-            var catalogEntries = await _appContext.SeriesTagProjections
+            var projectionRows = await _appContext.SeriesTagProjections
                 .AsNoTracking()
                 .Where(row => chunk.Contains(row.KavitaSeriesId))
                 .Select(row => new { row.TagSlug, row.KavitaSeriesId })
                 .Distinct()
                 .ToListAsync(HttpContext.RequestAborted);
-            foreach (var entry in catalogEntries)
+            foreach (var entry in projectionRows)
             {
                 // A slug seen for the first time starts from 0.
                 countsBySlug[entry.TagSlug] = countsBySlug.GetValueOrDefault(entry.TagSlug) + 1;

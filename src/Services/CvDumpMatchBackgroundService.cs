@@ -48,7 +48,7 @@ public class CvDumpMatchBackgroundService : BackgroundService, IBackgroundJob
 
         while (!stoppingToken.IsCancellationRequested)
         {
-            var ranScheduled = await _cronScheduleService.DelayUntilNextOccurrenceAsync(
+            var shouldRun = await _cronScheduleService.DelayUntilNextOccurrenceAsync(
                 _scheduleDefinition,
                 "ComicVine Match Service",
                 stoppingToken);
@@ -57,7 +57,7 @@ public class CvDumpMatchBackgroundService : BackgroundService, IBackgroundJob
                 break;
 
             // A delay that ends without a due occurrence starts another wait instead of a run.
-            if (ranScheduled)
+            if (shouldRun)
             {
                 // Errors are logged here so one failed run does not end the scheduling loop.
                 try

@@ -56,11 +56,11 @@ public class CvDumpMatchService
         }
 
         // 1. Gather.
-        var libraryAlias = _kavitaContext.Libraries
+        var comicLibraries = _kavitaContext.Libraries
             .AsNoTracking()
             .Where(library => library.Type == ComicType || library.Type == ComicVineType);
 
-        var libraries = await libraryAlias
+        var libraries = await comicLibraries
             .Select(library => new { library.Id, library.Name })
             .ToListAsync(cancellationToken);
 

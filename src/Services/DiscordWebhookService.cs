@@ -276,7 +276,7 @@ namespace KavitaDiscordWeb.Services
             string? summaryUrl,
             string source)
         {
-            var banner = string.IsNullOrWhiteSpace(summaryUrl) ? null : summaryUrl;
+            var summaryLink = string.IsNullOrWhiteSpace(summaryUrl) ? null : summaryUrl;
             var attachments = new List<WebhookAttachment>();
             var attachedBytes = 0L;
             var embeds = new List<object>(orderedUpdates.Count);
@@ -306,7 +306,7 @@ namespace KavitaDiscordWeb.Services
                 embeds.Add(new
                 {
                     title = update.SeriesName,
-                    url = string.IsNullOrWhiteSpace(update.ReadUrl) ? banner : update.ReadUrl,
+                    url = string.IsNullOrWhiteSpace(update.ReadUrl) ? summaryLink : update.ReadUrl,
                     description = string.IsNullOrWhiteSpace(update.ReadUrl)
                         ? chapterLabel
                         : chapterLabel + "\n" + MarkdownLink("**Read now →**", update.ReadUrl),
@@ -317,9 +317,9 @@ namespace KavitaDiscordWeb.Services
                 });
             }
 
-            var leadIn = string.IsNullOrWhiteSpace(banner)
+            var leadIn = string.IsNullOrWhiteSpace(summaryLink)
                 ? "📚 **New chapters just landed.**"
-                : $"📚 **New chapters just landed.** {MarkdownLink(SummaryCallToAction, banner, suppressPreview: true)}";
+                : $"📚 **New chapters just landed.** {MarkdownLink(SummaryCallToAction, summaryLink, suppressPreview: true)}";
 
             var payload = new
             {
@@ -1271,7 +1271,7 @@ namespace KavitaDiscordWeb.Services
         {
             var previewItems = items.Take(MaxDigestPreviewItems).ToList();
             var builder = new StringBuilder();
-            var includedCount = items.Count;
+            var omittedCount = items.Count;
 
             foreach (var item in previewItems)
             {
@@ -1286,7 +1286,7 @@ namespace KavitaDiscordWeb.Services
                 }
 
                 builder.Append(candidate);
-                includedCount--;
+                omittedCount--;
             }
 
             // This is reached only when even the first line exceeds the budget. The digest then
@@ -1296,12 +1296,12 @@ namespace KavitaDiscordWeb.Services
                 return items.Count.ToString(CultureInfo.InvariantCulture) + " item(s) included in this digest.";
             }
 
-            if (includedCount > 0)
+            if (omittedCount > 0)
             {
                 // The trailer is added after the budget check, so the result can run past
                 // MaxDigestDescriptionLength by the trailer's length.
                 builder.AppendLine();
-                builder.Append($"...and {includedCount.ToString(CultureInfo.InvariantCulture)} more.");
+                builder.Append($"...and {omittedCount.ToString(CultureInfo.InvariantCulture)} more.");
             }
 
             return builder.ToString();

@@ -41,32 +41,32 @@ public static class IngestDecisionQueueBuilder
                 .Where(g => g.Count() >= 2)
                 .ToList();
 
-            foreach (IGrouping<string, DecisionSourceItem> c in clusters)
+            foreach (IGrouping<string, DecisionSourceItem> cluster in clusters)
             {
-                var cItems = c.ToList();
-                DecisionSourceItem first = cItems[0];
+                var clusterItems = cluster.ToList();
+                DecisionSourceItem first = clusterItems[0];
                 decisions.Add(new IngestDecision(
                     KindConfirmCluster,
-                    $"cluster:{mappingId}:{c.Key}",
+                    $"cluster:{mappingId}:{cluster.Key}",
                     mappingId,
                     first.LibraryId,
                     first.LibraryName,
                     topFolder,
-                    c.Key,
+                    cluster.Key,
                     first.FailureMessage ?? "",
-                    cItems.Select(i => i.ItemId).ToList(),
-                    cItems.Any(i => i.RequiresNewSeriesFolder)));
+                    clusterItems.Select(i => i.ItemId).ToList(),
+                    clusterItems.Any(i => i.RequiresNewSeriesFolder)));
                 // Removing the clustered rows keeps them out of the title grouping below, so a row
                 // never appears on two cards. Contains uses record value equality, so identical
                 // duplicate rows are all removed.
-                bucket.RemoveAll(cItems.Contains);
+                bucket.RemoveAll(clusterItems.Contains);
             }
 
             // 2) Remaining rows for this mapping, split by normalized parsed title.
-            var byToken = bucket.GroupBy(static i => i.NormalizedParsedTitle ?? string.Empty);
-            foreach (IGrouping<string, DecisionSourceItem> token in byToken)
+            var byTitle = bucket.GroupBy(static i => i.NormalizedParsedTitle ?? string.Empty);
+            foreach (IGrouping<string, DecisionSourceItem> titleGroup in byTitle)
             {
-                var rows = token.ToList();
+                var rows = titleGroup.ToList();
                 DecisionSourceItem sample = rows[0];
                 bool anyCandidate = rows.Any(static i => !string.IsNullOrWhiteSpace(i.ProposedSeriesName));
                 // This is an ordinal substring test on the message text, so a change to the
@@ -77,7 +77,7 @@ public static class IngestDecisionQueueBuilder
                 // An empty normalized title inside a named folder collapses every such row into
                 // one NameFolder card whose key is built from the folder alone, so it stays unique
                 // per mapping and folder.
-                if (token.Key.Length == 0 && topFolder.Length > 0)
+                if (titleGroup.Key.Length == 0 && topFolder.Length > 0)
                 {
                     // Parser could not name the work — offer folder/title here.
                     decisions.Add(new IngestDecision(
@@ -96,7 +96,7 @@ public static class IngestDecisionQueueBuilder
 
                 // With neither title nor folder there is nothing shared to group on, so each row
                 // gets its own card keyed by ItemId.
-                if (token.Key.Length == 0 && topFolder.Length == 0)
+                if (titleGroup.Key.Length == 0 && topFolder.Length == 0)
                 {
                     // No folder and no title — one-off row.
                     foreach (DecisionSourceItem row in rows)
@@ -124,12 +124,12 @@ public static class IngestDecisionQueueBuilder
                 {
                     decisions.Add(new IngestDecision(
                         KindPickOne,
-                        $"pickone:{mappingId}:{token.Key}",
+                        $"pickone:{mappingId}:{titleGroup.Key}",
                         mappingId,
                         sample.LibraryId,
                         sample.LibraryName,
                         topFolder,
-                        token.Key,
+                        titleGroup.Key,
                         sample.FailureMessage ?? "",
                         rows.Select(i => i.ItemId).ToList(),
                         rows.Any(i => i.RequiresNewSeriesFolder)));
@@ -140,12 +140,12 @@ public static class IngestDecisionQueueBuilder
                 {
                     decisions.Add(new IngestDecision(
                         KindConfirmMatch,
-                        $"confirm:{mappingId}:{token.Key}",
+                        $"confirm:{mappingId}:{titleGroup.Key}",
                         mappingId,
                         sample.LibraryId,
                         sample.LibraryName,
                         topFolder,
-                        rows.First(static i => !string.IsNullOrWhiteSpace(i.ProposedSeriesName)).ProposedSeriesName ?? token.Key,
+                        rows.First(static i => !string.IsNullOrWhiteSpace(i.ProposedSeriesName)).ProposedSeriesName ?? titleGroup.Key,
                         sample.FailureMessage ?? "",
                         rows.Select(i => i.ItemId).ToList(),
                         rows.Any(i => i.RequiresNewSeriesFolder)));
@@ -154,12 +154,12 @@ public static class IngestDecisionQueueBuilder
 
                 decisions.Add(new IngestDecision(
                     KindNoMatch,
-                    $"nomatch:{mappingId}:{token.Key}",
+                    $"nomatch:{mappingId}:{titleGroup.Key}",
                     mappingId,
                     sample.LibraryId,
                     sample.LibraryName,
                     topFolder,
-                    token.Key,
+                    titleGroup.Key,
                     sample.FailureMessage ?? "",
                     rows.Select(i => i.ItemId).ToList(),
                     rows.Any(i => i.RequiresNewSeriesFolder)));

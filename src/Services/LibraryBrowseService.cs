@@ -82,16 +82,16 @@ public class LibraryBrowseService
 
             // Facts are fetched for every accessible library unless one library was requested.
             // Series without facts sort after those that have them.
-            var metadataBySeriesId = await _projectionService.GetBrowseSortFactsAsync(
+            var sortFacts = await _projectionService.GetBrowseSortFactsAsync(
                 request.LibraryId is null
                     ? libraryIds.ToList()
                     : [request.LibraryId.Value],
                 cancellationToken);
-            var metadataLookup = metadataBySeriesId.ToDictionary(facts => facts.KavitaSeriesId);
+            var sortFactsBySeriesId = sortFacts.ToDictionary(facts => facts.KavitaSeriesId);
 
             var orderedProjectedCandidates = OrderDiscoveryCandidates(
                 filteredProjectedCandidates,
-                metadataLookup,
+                sortFactsBySeriesId,
                 sort,
                 request.UserId,
                 DateOnly.FromDateTime(DateTime.UtcNow));
@@ -106,11 +106,11 @@ public class LibraryBrowseService
                 .ToList();
             // The page is ordered in memory, but the bulk load doesn't keep that order. Cards are
             // therefore built by walking the ordered page and looking each series up.
-            var pageIdSet = pageProjectedCandidates.Select(candidate => candidate.SeriesId).ToList();
+            var pageSeriesIds = pageProjectedCandidates.Select(candidate => candidate.SeriesId).ToList();
 
             var hydratedSeriesById = await _kavitaContext.Series
                 .AsNoTracking()
-                .Where(series => pageIdSet.Contains(series.Id))
+                .Where(series => pageSeriesIds.Contains(series.Id))
                 .ToDictionaryAsync(series => series.Id, cancellationToken);
 
             // A series that is deleted between the two queries is dropped from the page. The total
@@ -157,10 +157,10 @@ public class LibraryBrowseService
         // When matching ids were already loaded, their count replaces a second COUNT query.
         var count = matchingIds?.Count ?? await query.CountAsync(cancellationToken);
         page = ClampPage(page, count, pageSize);
-        var series2 = await orderedQuery.Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(cancellationToken);
+        var pageSeries = await orderedQuery.Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(cancellationToken);
 
         return new LibraryBrowseResult(
-            series2.Select(series => BuildCard(series, scope)).ToList(),
+            pageSeries.Select(series => BuildCard(series, scope)).ToList(),
             count,
             page,
             pageSize,

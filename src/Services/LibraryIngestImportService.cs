@@ -135,8 +135,8 @@ public sealed class LibraryIngestImportService
 
             // Volume state is collected for the whole run and announced after it: a pass over many
             // libraries mounted from one SMB share would otherwise flap the webhook once per mapping.
-            var volumeTransitions = new List<(LibraryIngestFolderMapping Mapping, LibraryIngestVolumeMonitor.VolumeVerdict Verdict)>();
-            var returnedMappings = new List<LibraryIngestFolderMapping>();
+            var wentOffline = new List<(LibraryIngestFolderMapping Mapping, LibraryIngestVolumeMonitor.VolumeVerdict Verdict)>();
+            var recovered = new List<LibraryIngestFolderMapping>();
 
             foreach (var mapping in mappings)
             {
@@ -167,11 +167,11 @@ public sealed class LibraryIngestImportService
                 var transition = _volumeMonitor.ApplyTransition(mapping, verdict, DateTime.UtcNow);
                 if (transition == LibraryIngestVolumeMonitor.VolumeTransition.WentOffline)
                 {
-                    volumeTransitions.Add((mapping, verdict));
+                    wentOffline.Add((mapping, verdict));
                 }
                 else if (transition == LibraryIngestVolumeMonitor.VolumeTransition.Recovered)
                 {
-                    returnedMappings.Add(mapping);
+                    recovered.Add(mapping);
                 }
 
                 if (!verdict.IsOnline)
@@ -291,7 +291,7 @@ public sealed class LibraryIngestImportService
             {
                 // Alert failures are logged and swallowed so a webhook outage cannot turn a
                 // finished import into a failed run.
-                await _volumeMonitor.SendTransitionAlertsAsync(volumeTransitions, returnedMappings, cancellationToken);
+                await _volumeMonitor.SendTransitionAlertsAsync(wentOffline, recovered, cancellationToken);
             }
             catch (Exception webhookEx)
             {
@@ -392,8 +392,8 @@ public sealed class LibraryIngestImportService
             var sourcePath = item.FullPath;
             // A new GUID per attempt keeps item temp folders distinct even when the same run and
             // item ids recur.
-            var tempRunRoot = Path.Combine(runTempRoot, $"import-{run.Id}-{item.Id}-{Guid.NewGuid():N}");
-            Directory.CreateDirectory(tempRunRoot);
+            var itemTempRoot = Path.Combine(runTempRoot, $"import-{run.Id}-{item.Id}-{Guid.NewGuid():N}");
+            Directory.CreateDirectory(itemTempRoot);
 
             try
             {
@@ -406,7 +406,7 @@ public sealed class LibraryIngestImportService
                         mapping,
                         item,
                         sourcePath,
-                        tempRunRoot,
+                        itemTempRoot,
                         namingMode,
                         conversionQuality,
                         minSavingsPct,
@@ -441,7 +441,7 @@ public sealed class LibraryIngestImportService
                     item,
                     sourcePath,
                     destinationPath,
-                    tempRunRoot,
+                    itemTempRoot,
                     disposition,
                     stopwatch,
                     conversionQuality,
@@ -471,9 +471,9 @@ public sealed class LibraryIngestImportService
             {
                 // This delete is not guarded, so a failure here is treated as an item failure by
                 // the catch below, even after the file reached the library.
-                if (Directory.Exists(tempRunRoot))
+                if (Directory.Exists(itemTempRoot))
                 {
-                    Directory.Delete(tempRunRoot, true);
+                    Directory.Delete(itemTempRoot, true);
                 }
 
                 // Runs even after a failure; pruning does nothing while the source file still
@@ -560,7 +560,7 @@ public sealed class LibraryIngestImportService
         LibraryIngestItem item,
         string sourceArchivePath,
         string destinationPath,
-        string tempRunRoot,
+        string itemTempRoot,
         SourceDisposition disposition,
         Stopwatch stopwatch,
         int conversionQuality,
@@ -611,7 +611,7 @@ public sealed class LibraryIngestImportService
             return new ArchiveImportOutcome(ArchiveImportStatus.Conflicted, ConflictPath: conflictPath);
         }
 
-        using var workDir = IngestWorkDirectory.CreateUnder(tempRunRoot,
+        using var workDir = IngestWorkDirectory.CreateUnder(itemTempRoot,
             onCleanupFailure: (ex, path) => _logger.LogWarning(ex, "Failed to clean up ingest work directory {WorkDir}", path));
 
         // The original size is read before conversion because the source may be moved away once
@@ -683,7 +683,7 @@ public sealed class LibraryIngestImportService
         LibraryIngestFolderMapping mapping,
         LibraryIngestItem item,
         string containerPath,
-        string tempRunRoot,
+        string itemTempRoot,
         string namingMode,
         int conversionQuality,
         decimal minSavingsPct,
@@ -692,9 +692,9 @@ public sealed class LibraryIngestImportService
         IngestItemProgressReporter? progress = null)
     {
         progress?.SetPhase("extracting");
-        // Each embedded comic gets its own work directory under the same tempRunRoot, alongside
+        // Each embedded comic gets its own work directory under the same itemTempRoot, alongside
         // this shared extraction folder.
-        var extractRoot = Path.Combine(tempRunRoot, "container");
+        var extractRoot = Path.Combine(itemTempRoot, "container");
 
         await _archiveService.ExtractArchiveAsync(
             containerPath,
@@ -750,7 +750,7 @@ public sealed class LibraryIngestImportService
                     item,
                     embeddedPath,
                     destinationPath,
-                    tempRunRoot,
+                    itemTempRoot,
                     SourceDisposition.LeaveInPlace,
                     stopwatch,
                     conversionQuality,
@@ -789,7 +789,7 @@ public sealed class LibraryIngestImportService
             }
         }
 
-        var (target, done) = DecideContainerDisposition(imported, duplicates, failed, item.SourceIsRootLevel);
+        var (target, containerStatus) = DecideContainerDisposition(imported, duplicates, failed, item.SourceIsRootLevel);
 
         string? movedPath = null;
         // The File.Exists check stops a move from throwing when the bundle has already vanished.
@@ -801,7 +801,7 @@ public sealed class LibraryIngestImportService
             movedPath = MoveSourceIntoManagedFolder(containerPath, mapping, sinkFolder);
         }
 
-        if (done == "imported")
+        if (containerStatus == "imported")
         {
             item.Status = "imported";
             item.FailureMessage = null;
@@ -820,7 +820,7 @@ public sealed class LibraryIngestImportService
                 item.FileName, imported, duplicates, movedPath ?? containerPath);
         }
 
-        item.Status = done;
+        item.Status = containerStatus;
         item.ConflictPath = movedPath;
         item.FailureMessage = DescribeContainerOutcome(imported, duplicates, failed, embeddedArchives.Count, item, movedPath);
         // A bundle with at least one imported comic still counts toward the folder being

@@ -267,10 +267,10 @@ return ResolveMangaBakaMatch(item, mapping, context, fallbackMatches.GetValueOrD
 
 private MatchResolution CreateManualSeriesResolution(LibraryIngestFolderMapping mapping, ResolvedLibraryMatchContext context, int kavitaSeriesId)
 {
-  MatchResolution? inventoryResolution = TryCreateExistingSeriesResolution(mapping, context, kavitaSeriesId);
-  if (inventoryResolution is not null)
+  MatchResolution? existingResolution = TryCreateExistingSeriesResolution(mapping, context, kavitaSeriesId);
+  if (existingResolution is not null)
   {
-    return inventoryResolution;
+    return existingResolution;
   }
 
   throw new InvalidOperationException($"Kavita series #{kavitaSeriesId} was not found in library {context.LibraryName}.");

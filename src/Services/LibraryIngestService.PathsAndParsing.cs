@@ -764,21 +764,21 @@ public partial class LibraryIngestService
         }
 
         var metadataTokenCount = 0;
-        var sawMeaningfulToken = false;
+        var sawMetadataToken = false;
 
         foreach (var token in tokens)
         {
             if (ReleaseMetadataTokens.Contains(token))
             {
                 metadataTokenCount++;
-                sawMeaningfulToken = true;
+                sawMetadataToken = true;
                 continue;
             }
 
             if (LooksLikeMetadataPattern(token))
             {
                 metadataTokenCount++;
-                sawMeaningfulToken = true;
+                sawMetadataToken = true;
                 continue;
             }
 
@@ -788,7 +788,7 @@ public partial class LibraryIngestService
 
         // Every token must be metadata. One ordinary word keeps the candidate a title, so "Bleach
         // 2004" passes while "v01 1080p" is rejected.
-        return sawMeaningfulToken && metadataTokenCount == tokens.Length;
+        return sawMetadataToken && metadataTokenCount == tokens.Length;
     }
 
     private static bool LooksLikeMetadataPattern(string token)
@@ -837,13 +837,13 @@ public partial class LibraryIngestService
             return remainder.All(character => char.IsDigit(character) || character == '-');
         }
 
-        var rangeParts = token.IndexOf('-');
+        var dashIndex = token.IndexOf('-');
         // A range needs digits on both sides of the first dash. For example, "12-15" counts, but
         // "-5" and "12-" do not.
-        if (rangeParts > 0 && rangeParts < token.Length - 1)
+        if (dashIndex > 0 && dashIndex < token.Length - 1)
         {
-            var left = token[..rangeParts];
-            var right = token[(rangeParts + 1)..];
+            var left = token[..dashIndex];
+            var right = token[(dashIndex + 1)..];
             return int.TryParse(left, out _) && int.TryParse(right, out _);
         }
 

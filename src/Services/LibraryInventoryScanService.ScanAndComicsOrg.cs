@@ -430,7 +430,7 @@ public partial class LibraryInventoryScanService
         IReadOnlyList<ResolvedLibraryScanTarget> scanTargets,
         CancellationToken cancellationToken)
     {
-        var seriesByLibrary = new Dictionary<int, KavitaScanSeries>();
+        var seriesById = new Dictionary<int, KavitaScanSeries>();
 
         var libraryIds = scanTargets
             .Select(target => target.LibraryId)
@@ -463,13 +463,13 @@ public partial class LibraryInventoryScanService
             foreach (var series in seriesRows)
             {
                 // Keyed by series id, so a series returned twice is kept only once.
-                seriesByLibrary[series.Id] = series;
+                seriesById[series.Id] = series;
             }
         }
 
         var candidates = new List<KavitaSeriesCandidate>();
 
-        foreach (var series in seriesByLibrary.Values)
+        foreach (var series in seriesById.Values)
         {
             // Series whose folder path is blank or invalid are dropped. The last folder name is
             // kept as the match key.

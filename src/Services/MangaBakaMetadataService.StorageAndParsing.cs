@@ -577,10 +577,10 @@ CREATE INDEX IF NOT EXISTS "IX_series_merged_with_effective" ON series (CAST(mer
                                 int languageRank = MangaBakaTitleSelector.GetLanguagePreferenceRank(language, preferredLanguages);
                                 // The primary subtag is compared, so "en-US" and "en" both count
                                 // as English.
-                                bool isInternational = string.Equals(language?.Split('-', 2, StringSplitOptions.None)[0], "en", StringComparison.OrdinalIgnoreCase);
+                                bool isEnglish = string.Equals(language?.Split('-', 2, StringSplitOptions.None)[0], "en", StringComparison.OrdinalIgnoreCase);
                                 // Group 0 holds links in a preferred language, group 1 English
                                 // links, group 2 everything else.
-                                int languageGroup = languageRank > 0 ? 0 : isInternational ? 1 : 2;
+                                int languageGroup = languageRank > 0 ? 0 : isEnglish ? 1 : 2;
                                 candidates.Add((new SeriesExternalLink(name, parsedUrl.AbsoluteUri, language, type), languageGroup, languageRank, type == "publisher" ? 0 : 1));
                         }
                 }

@@ -86,10 +86,10 @@ WHERE series.state <> 'deleted'
 
         // The legacy tables are dropped before the new table is created, so the old and new
         // lookups never both remain after a persistent build.
-        foreach (var tableName in legacyDropSql)
+        foreach (var dropSql in legacyDropSql)
         {
             await using var dropCommand = connection.CreateCommand();
-            dropCommand.CommandText = tableName;
+            dropCommand.CommandText = dropSql;
             await dropCommand.ExecuteNonQueryAsync(cancellationToken);
         }
 

@@ -109,16 +109,16 @@ namespace KavitaDiscordWeb.Services
 
             // Stored values are trimmed before comparing, so surrounding whitespace in the
             // database does not block an exact match. The trimmed value becomes the map key.
-            var normalized = fieldValue.Trim();
-            if (!candidateTitles.Contains(normalized))
+            var trimmed = fieldValue.Trim();
+            if (!candidateTitles.Contains(trimmed))
             {
                 return;
             }
 
-            if (!matches.TryGetValue(normalized, out var existing))
+            if (!matches.TryGetValue(trimmed, out var existing))
             {
                 existing = new List<SeriesMetadataMatch>();
-                matches[normalized] = existing;
+                matches[trimmed] = existing;
             }
 
             // Only the first row for a series is kept under each key, so a later row for the same

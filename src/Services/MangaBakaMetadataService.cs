@@ -183,7 +183,7 @@ WHERE state = 'active'
                 var threeMonthVotes = GetNullableInt(reader, "popularity_global_history_3mo");
                 // Recent signal is the chart-window *delta* (3mo − current), not a lifetime
                 // popularity point. Non-positive or missing history has no usable signal.
-                int? halfYearDelta = currentVotes is > 0 && threeMonthVotes is > 0
+                int? threeMonthDelta = currentVotes is > 0 && threeMonthVotes is > 0
                     ? threeMonthVotes - currentVotes
                     : null;
                 facts[reader.GetInt32(0)] = new SeriesRatingFacts(
@@ -196,7 +196,7 @@ WHERE state = 'active'
                     Status: GetStringOrNull(reader, "status"),
                     PublishedStartYear: GetNullableInt(reader, "published_start_year"),
                     PublicationSpanYears: GetNullableInt(reader, "publication_span_years"),
-                    PopularityMomentum: halfYearDelta);
+                    PopularityMomentum: threeMonthDelta);
             }
         }
 
@@ -251,11 +251,11 @@ WHERE state = 'active'
             while (await reader.ReadAsync(cancellationToken))
             {
                 var seriesId = reader.GetInt32(0);
-                var agreedGenres = MangaBakaTitleSelector.ParseJsonStringList(GetStringOrNull(reader, "genres_v2"));
+                var genresV2 = MangaBakaTitleSelector.ParseJsonStringList(GetStringOrNull(reader, "genres_v2"));
                 var legacyGenres = MangaBakaTitleSelector.ParseJsonStringList(GetStringOrNull(reader, "genres"));
                 // Legacy genres are used only when genres_v2 parses to an empty list, never merged
                 // with it.
-                var genres = agreedGenres.Count > 0 ? agreedGenres : legacyGenres;
+                var genres = genresV2.Count > 0 ? genresV2 : legacyGenres;
                 foreach (var genre in genres)
                 {
                     edges.Add(new MangaBakaMetadataService.SeriesTagEdge(seriesId, MangaBakaMetadataService.TagKindGenre, genre, null));

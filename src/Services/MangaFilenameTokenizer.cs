@@ -273,12 +273,12 @@ public static class MangaFilenameTokenizer
 
         // Cover and one-shot files keep their own handling in Parse, with the known title passed
         // on as the hint.
-        var oneshotOrDelegate = ExtRe.Replace(raw, string.Empty).Trim();
-        if (oneshotOrDelegate.Contains("[cover]", StringComparison.OrdinalIgnoreCase)
-            || OneShotRe.IsMatch(oneshotOrDelegate))
+        var coreWithoutExtension = ExtRe.Replace(raw, string.Empty).Trim();
+        if (coreWithoutExtension.Contains("[cover]", StringComparison.OrdinalIgnoreCase)
+            || OneShotRe.IsMatch(coreWithoutExtension))
             return Parse(raw, knownSeriesTitle);
 
-        var core = StripTrailingMetadata(oneshotOrDelegate, b);
+        var core = StripTrailingMetadata(coreWithoutExtension, b);
         var toks = Tokenize(core);
         var consumed = ConsumeKnownSeriesTokens(toks, knownSeriesTitle);
         // When the known title does not lead the filename, the general parser runs with the title

@@ -135,13 +135,13 @@ public class SeriesMangaBakaResolver
             .Select(o => new { o.KavitaSeriesId, o.MangaBakaSeriesId })
             .ToListAsync(cancellationToken);
 
-        var kavitaOverrides = await _kavitaContext.Series
+        var kavitaMatches = await _kavitaContext.Series
             .AsNoTracking()
             .Where(series => series.MangaBakaId > 0)
             .Select(series => new { series.Id, series.MangaBakaId })
             .ToListAsync(cancellationToken);
 
-        var inventoryOverrides = await _appContext.LibraryInventorySeries
+        var inventoryMatches = await _appContext.LibraryInventorySeries
             .AsNoTracking()
             .Where(row => row.KavitaSeriesId != null
                 && row.HasMangaBakaMatch
@@ -155,12 +155,12 @@ public class SeriesMangaBakaResolver
 
         // Capacity is an upper bound. Series present in several sources share one entry.
         var results = new Dictionary<int, MangaBakaResolution>(
-            overrideRows.Count + kavitaOverrides.Count + inventoryOverrides.Count);
+            overrideRows.Count + kavitaMatches.Count + inventoryMatches.Count);
 
         // Precedence comes from layering: inventory first, then Kavita overwrites, then overrides
         // overwrite. TryAdd keeps the first inventory row per series. Reordering these loops
         // changes which source wins.
-        foreach (var inventory in inventoryOverrides)
+        foreach (var inventory in inventoryMatches)
         {
             results.TryAdd(
                 inventory.KavitaSeriesId,
@@ -170,11 +170,11 @@ public class SeriesMangaBakaResolver
                     MangaBakaMatchSource.InventoryAuto));
         }
 
-        foreach (var kv in kavitaOverrides)
+        foreach (var match in kavitaMatches)
         {
-            results[kv.Id] = new MangaBakaResolution(
-                kv.Id,
-                kv.MangaBakaId,
+            results[match.Id] = new MangaBakaResolution(
+                match.Id,
+                match.MangaBakaId,
                 MangaBakaMatchSource.Kavita);
         }
 

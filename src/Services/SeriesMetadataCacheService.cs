@@ -199,7 +199,7 @@ public class SeriesMetadataCacheService
     private async Task UpsertLastRefreshedAtSettingAsync(DateTime refreshedAtUtc, CancellationToken cancellationToken)
     {
         var existingSetting = await _appContext.ApplicationSettings
-            .FirstOrDefaultAsync(existingSetting => existingSetting.Key == "mangabaka_series_metadata_cache_last_refreshed_at", cancellationToken);
+            .FirstOrDefaultAsync(setting => setting.Key == "mangabaka_series_metadata_cache_last_refreshed_at", cancellationToken);
 
         if (existingSetting == null)
         {

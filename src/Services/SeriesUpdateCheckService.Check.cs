@@ -15,7 +15,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
         var kavitaContext = scope.ServiceProvider.GetRequiredService<KavitaDbContext>();
         var appContext = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         var discordService = scope.ServiceProvider.GetRequiredService<DiscordWebhookService>();
-        var pdfScanner = scope.ServiceProvider.GetRequiredService<ScanSummaryService>();
+        var scanSummaryService = scope.ServiceProvider.GetRequiredService<ScanSummaryService>();
         var readProgressService = scope.ServiceProvider.GetRequiredService<SeriesReadProgressService>();
         var metadataCacheService = scope.ServiceProvider.GetRequiredService<SeriesMetadataCacheService>();
         var adminService = scope.ServiceProvider.GetRequiredService<KavitaAdminService>();
@@ -58,7 +58,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
             kavitaContext,
             appContext,
             discordService,
-            pdfScanner,
+            scanSummaryService,
             destinations,
             settleState,
             cancellationToken);
@@ -67,7 +67,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
             kavitaContext,
             appContext,
             discordService,
-            pdfScanner,
+            scanSummaryService,
             destinations,
             builder,
             settleState,
@@ -77,7 +77,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
             kavitaContext,
             appContext,
             discordService,
-            pdfScanner,
+            scanSummaryService,
             adminService,
             libraryIdsWithGroupedDestination,
             settleState,
@@ -87,7 +87,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
             kavitaContext,
             appContext,
             discordService,
-            pdfScanner,
+            scanSummaryService,
             adminService,
             libraryIdsWithGroupedDestination,
             builder,
@@ -302,7 +302,7 @@ public partial class SeriesUpdateCheckService : BackgroundService, IBackgroundJo
                 user.UserName ?? "Unknown",
                 kavitaContext,
                 appContext,
-                pdfScanner,
+                scanSummaryService,
                 discordService,
                 pathProvider,
                 builder,

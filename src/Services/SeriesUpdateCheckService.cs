@@ -54,7 +54,7 @@ namespace KavitaDiscordWeb.Services
 
             while (!stoppingToken.IsCancellationRequested)
             {
-                var delayApplied = await _cronScheduleService.DelayUntilNextOccurrenceAsync(
+                var due = await _cronScheduleService.DelayUntilNextOccurrenceAsync(
                     _scheduleDefinition,
                     "Series Update Check Service",
                     stoppingToken);
@@ -68,7 +68,7 @@ namespace KavitaDiscordWeb.Services
 
                 // When no delay was applied, the loop re-evaluates the schedule instead of running
                 // the check.
-                if (delayApplied)
+                if (due)
                 {
                     // Exceptions are logged and swallowed so one failed run does not stop the
                     // scheduling loop.

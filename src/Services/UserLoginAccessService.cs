@@ -41,7 +41,7 @@ public class UserLoginAccessService
         // This query is tracked, unlike the read above, so the field changes in the else branch
         // are saved.
         var existingAccess = await _appContext.UserLoginAccesses
-            .FirstOrDefaultAsync(existingAccess => existingAccess.UserId == userId, cancellationToken);
+            .FirstOrDefaultAsync(access => access.UserId == userId, cancellationToken);
 
         var now = DateTime.UtcNow;
         if (existingAccess is null)

@@ -56,7 +56,7 @@ public class CronModel : PageModel
     public IReadOnlyList<JobGroup> JobGroups { get; private set; } = Array.Empty<JobGroup>();
     public BackgroundJobQueueSnapshot JobQueueSnapshot { get; private set; }
         = new(new Dictionary<string, BackgroundJobStatus>(), null);
-    public IReadOnlyDictionary<string, BackgroundJobExecutionState> SuccessfulRuns { get; private set; }
+    public IReadOnlyDictionary<string, BackgroundJobExecutionState> JobExecutionStates { get; private set; }
         = new Dictionary<string, BackgroundJobExecutionState>(StringComparer.Ordinal);
     public string ServerTimeZoneDisplayName { get; private set; } = string.Empty;
     public string ServerTimeZoneSource { get; private set; } = string.Empty;
@@ -391,7 +391,7 @@ public class CronModel : PageModel
         ServerTimeZoneSource = resolvedTimeZone.Source;
 
         var schedules = await _cronScheduleService.GetSchedulesAsync(HttpContext.RequestAborted);
-        await LoadSuccessfulRunsAsync();
+        await LoadJobExecutionStatesAsync();
         BuildJobGroups(schedules.Select(schedule => CreateScheduledItem(schedule, resolvedTimeZone.Zone)).ToList(), resolvedTimeZone.Zone);
         // Blank expressions become null, which stands for "no override".
         ScheduleValues = ScheduledJobs.ToDictionary(
@@ -477,32 +477,32 @@ public class CronModel : PageModel
         JobQueueSnapshot = _backgroundJobQueue.GetSnapshot();
     }
 
-    private async Task LoadSuccessfulRunsAsync()
+    private async Task LoadJobExecutionStatesAsync()
     {
         // All rows are loaded, including jobs that never succeeded, because the abandoned-attempt
         // count is needed either way.
-        SuccessfulRuns = await _appContext.BackgroundJobExecutionStates
+        JobExecutionStates = await _appContext.BackgroundJobExecutionStates
             .AsNoTracking()
             .ToDictionaryAsync(state => state.JobKey, StringComparer.Ordinal, HttpContext.RequestAborted);
     }
 
     private DateTimeOffset? GetLastSucceededAtUtc(string jobKey)
     {
-        return SuccessfulRuns.TryGetValue(jobKey, out var run) && run.LastSucceededAtUtc.HasValue
+        return JobExecutionStates.TryGetValue(jobKey, out var run) && run.LastSucceededAtUtc.HasValue
             ? AsUtcOffset(run.LastSucceededAtUtc.Value)
             : null;
     }
 
     private string? GetLastSucceededLocalDisplay(string jobKey, DateTimeZone zone)
     {
-        return SuccessfulRuns.TryGetValue(jobKey, out var run) && run.LastSucceededAtUtc.HasValue
+        return JobExecutionStates.TryGetValue(jobKey, out var run) && run.LastSucceededAtUtc.HasValue
             ? FormatInZone(run.LastSucceededAtUtc.Value, zone)
             : null;
     }
 
     private string? GetLastTriggerDisplay(string jobKey)
     {
-        return SuccessfulRuns.TryGetValue(jobKey, out var run) && run.LastSucceededAtUtc.HasValue
+        return JobExecutionStates.TryGetValue(jobKey, out var run) && run.LastSucceededAtUtc.HasValue
             ? DescribeTrigger(run.LastTrigger)
             : null;
     }
@@ -510,7 +510,7 @@ public class CronModel : PageModel
     private int GetAbandonedAttempts(string jobKey)
     {
         // A job with no stored state has zero abandoned attempts, so it is never held back.
-        return SuccessfulRuns.TryGetValue(jobKey, out var run) ? run.ConsecutiveAbandonedAttempts : 0;
+        return JobExecutionStates.TryGetValue(jobKey, out var run) ? run.ConsecutiveAbandonedAttempts : 0;
     }
 
     public sealed record JobGroup(

@@ -101,8 +101,8 @@ public class InventoryModel : AdminServerSettingsPageModel
             IsError = true;
         }
 
-        // preserveStatus keeps the message set above from being overwritten by the reload, which
-        // runs on both success and failure.
+        // The reload runs on both success and failure; it leaves the message set above and keeps
+        // the posted rows.
         await LoadLibraryInventorySettingsAsync(keepPostedValues: true);
         await LoadLibraryInventoryScanAvailabilityAsync();
         return Page();
@@ -179,7 +179,7 @@ public class InventoryModel : AdminServerSettingsPageModel
             StatusMessage = ex.Message;
             IsError = true;
             // Availability was already loaded above, so only the settings are reloaded here,
-            // keeping the save error shown via preserveStatus.
+            // keeping the posted rows beside the save error.
             await LoadLibraryInventorySettingsAsync(keepPostedValues: true);
             return Page();
         }

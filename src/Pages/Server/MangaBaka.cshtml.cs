@@ -134,7 +134,7 @@ public class MangaBakaModel : AdminServerSettingsPageModel
         {
             // Each progress update is passed to the shared store, so the status endpoint can
             // report this download to any admin who polls it.
-            var (isSuccess, message) = await ExecuteManagedDownloadAndRefreshDiscoveryAsync(
+            var (isSuccess, message) = await ExecuteManagedDownloadAndRefreshDiscoverAsync(
                 user.Id,
                 new Progress<MangaBakaMetadataService.ManagedDownloadProgress>(update => MangaBakaDownloadProgressStore.Report(update.Percent, update.Message)),
                 HttpContext.RequestAborted);
@@ -194,7 +194,7 @@ public class MangaBakaModel : AdminServerSettingsPageModel
         {
             var progress = new Progress<MangaBakaMetadataService.ManagedDownloadProgress>(update =>
                 MangaBakaDownloadProgressStore.Report(update.Percent, update.Message));
-            var result = await ExecuteManagedDownloadAndRefreshDiscoveryAsync(user.Id, progress, HttpContext.RequestAborted);
+            var result = await ExecuteManagedDownloadAndRefreshDiscoverAsync(user.Id, progress, HttpContext.RequestAborted);
 
             // A failed download that threw nothing is closed as failed and answered with 400;
             // thrown errors are answered with 500.
@@ -252,7 +252,7 @@ public class MangaBakaModel : AdminServerSettingsPageModel
     /// <summary>
     /// Refreshes Discover aggregates only after a new processed MangaBaka database was published.
     /// </summary>
-    private async Task<(bool Success, string Message)> ExecuteManagedDownloadAndRefreshDiscoveryAsync(
+    private async Task<(bool Success, string Message)> ExecuteManagedDownloadAndRefreshDiscoverAsync(
         int userId,
         IProgress<MangaBakaMetadataService.ManagedDownloadProgress> progress,
         CancellationToken cancellationToken)

@@ -65,7 +65,7 @@ namespace KavitaDiscordWeb.Pages.Server
             if (!string.IsNullOrWhiteSpace(item.ParsedChapter))
             {
                 WriteLiteral(" <span class=\"ing-tk ing-tk--chap\" title=\"chapter\">");
-                Write(flw(item));
+                Write(FormatChapterLabel(item));
                 WriteLiteral("</span>\n");
             }
             if (!string.IsNullOrWhiteSpace(item.ParsedChapterTitle))
@@ -222,15 +222,15 @@ namespace KavitaDiscordWeb.Pages.Server
         private static readonly global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute __tagHelperAttribute_1 = new global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute("asp-page-handler", "ApplyEmbeddedParse", global::Microsoft.AspNetCore.Razor.TagHelpers.HtmlAttributeValueStyle.DoubleQuotes);
         private static readonly global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute __tagHelperAttribute_2 = new global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute("class", new global::Microsoft.AspNetCore.Html.HtmlString("ing-inner-editform"), global::Microsoft.AspNetCore.Razor.TagHelpers.HtmlAttributeValueStyle.DoubleQuotes);
 
-        internal static string flw(KavitaDiscordWeb.Services.LibraryIngestService.IngestBrowseItem i)
+        internal static string FormatChapterLabel(KavitaDiscordWeb.Services.LibraryIngestService.IngestBrowseItem item)
         {
-            var tuple = i.ParsedChapter;
-            if (string.IsNullOrWhiteSpace(tuple)) return "—";
-            if (!string.IsNullOrWhiteSpace(i.ParsedChapterEnd)) tuple = tuple + "–" + i.ParsedChapterEnd;
-            if (!string.IsNullOrWhiteSpace(i.ParsedDecimal)) tuple += i.ParsedDecimal;
-            if (!string.IsNullOrWhiteSpace(i.ParsedPart)) tuple = tuple + "·part " + i.ParsedPart;
-            if (!string.IsNullOrWhiteSpace(i.ParsedVersion)) tuple = tuple + "·v" + i.ParsedVersion;
-            return tuple;
+            var label = item.ParsedChapter;
+            if (string.IsNullOrWhiteSpace(label)) return "—";
+            if (!string.IsNullOrWhiteSpace(item.ParsedChapterEnd)) label = label + "–" + item.ParsedChapterEnd;
+            if (!string.IsNullOrWhiteSpace(item.ParsedDecimal)) label += item.ParsedDecimal;
+            if (!string.IsNullOrWhiteSpace(item.ParsedPart)) label = label + "·part " + item.ParsedPart;
+            if (!string.IsNullOrWhiteSpace(item.ParsedVersion)) label = label + "·v" + item.ParsedVersion;
+            return label;
         }
     }
 }

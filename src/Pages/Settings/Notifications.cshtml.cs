@@ -206,9 +206,9 @@ public class NotificationsModel : PageModel
 
         // A library with several assignments collapses to one entry here.
         var broadcastSet = broadcastLibraryIds.ToHashSet();
-        var ownedLibraries = await _libraryAccessService.GetAccessibleLibrariesAsync(userId);
+        var accessibleLibraries = await _libraryAccessService.GetAccessibleLibrariesAsync(userId);
 
-        return ownedLibraries
+        return accessibleLibraries
             .Where(library => broadcastSet.Contains(library.Id))
             .Select(library => library.Name ?? $"Library {library.Id}")
             .OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase)

@@ -221,7 +221,7 @@ public sealed class AchievementEngine
             int nextNumber;
             DateTime? lastEarnedAt = null;
             var lastEarnedPrecision = EarnedAtPrecision.Exact;
-            int? highestThreshold;
+            int? nextTierTarget;
             if (family.IsRepeatableMonthly)
             {
                 // A monthly family has no fixed tiers to go through: it
@@ -232,12 +232,12 @@ public sealed class AchievementEngine
                 var baseKey = tiers[0].Key;
                 // Matches the bare base key as well as "base:yyyyMM" instance keys, so a record
                 // stored under the base key still counts as a recurrence.
-                var monthlyTiers = earned
+                var monthlyRecords = earned
                     .Where(record => IsMonthlyInstance(record.AchievementKey, baseKey))
                     .OrderBy(record => record.EarnedAt)
                     .ToList();
-                completedTierCount = monthlyTiers.Count;
-                historyTail = monthlyTiers
+                completedTierCount = monthlyRecords.Count;
+                historyTail = monthlyRecords
                     .Select(record => new AchievementTierHistoryItem(
                         Tier: tiers[0].Tier,
                         RomanTier: ToRoman(tiers[0].Tier),
@@ -250,12 +250,12 @@ public sealed class AchievementEngine
                 // clears the target and 0 otherwise; past recurrences are counted separately in
                 // completedTierCount.
                 nextNumber = currentValue >= tiers[0].TargetValue ? 1 : 0;
-                highestThreshold = tiers[0].TargetValue;
+                nextTierTarget = tiers[0].TargetValue;
                 lastEarnedAt =
-                    monthlyTiers.Count == 0 ? null : DateTime.SpecifyKind(monthlyTiers[^1].EarnedAt, DateTimeKind.Utc);
-                if (monthlyTiers.Count > 0)
+                    monthlyRecords.Count == 0 ? null : DateTime.SpecifyKind(monthlyRecords[^1].EarnedAt, DateTimeKind.Utc);
+                if (monthlyRecords.Count > 0)
                 {
-                    lastEarnedPrecision = monthlyTiers[^1].Precision;
+                    lastEarnedPrecision = monthlyRecords[^1].Precision;
                 }
             }
             else
@@ -296,7 +296,7 @@ public sealed class AchievementEngine
 
                 // Null once every tier is reached, so the view shows no next goal or percentage.
                 // With 3 tiers and nextNumber 3, tiers[3] would be out of range, hence the guard.
-                highestThreshold = nextNumber >= tierCount ? null : tiers[nextNumber].TargetValue;
+                nextTierTarget = nextNumber >= tierCount ? null : tiers[nextNumber].TargetValue;
             }
 
             // Feats the reader has neither reached nor earned produce no item at all, unlike
@@ -329,7 +329,7 @@ public sealed class AchievementEngine
             // A masked card reports zero progress and no threshold, so neither the value nor the
             // goal leaks.
             var displayCurrent = maskedHidden ? 0 : currentValue;
-            int? displayThresholdValue = maskedHidden ? null : highestThreshold;
+            int? displayThresholdValue = maskedHidden ? null : nextTierTarget;
 
             items.Add(new AchievementProgressItem(
                 CategoryKey: family.CategoryKey,
@@ -389,7 +389,7 @@ public sealed class AchievementEngine
     private static void Validate(IReadOnlyList<AchievementFamily> families)
     {
         var metricTypes = new HashSet<string>(StringComparer.Ordinal);
-        var groupNames = new HashSet<string>(StringComparer.Ordinal);
+        var categoryKeys = new HashSet<string>(StringComparer.Ordinal);
         var keyPrefixes = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var family in families)
@@ -410,7 +410,7 @@ public sealed class AchievementEngine
                     "computed once per type, so a duplicate would silently discard one family's rule.");
             }
 
-            if (!groupNames.Add(family.CategoryKey))
+            if (!categoryKeys.Add(family.CategoryKey))
             {
                 throw new InvalidOperationException($"Duplicate achievement CategoryKey detected: {family.CategoryKey}");
             }

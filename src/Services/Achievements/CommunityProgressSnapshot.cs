@@ -16,7 +16,7 @@ public sealed class CommunityProgressSnapshot
     CommunityProgressSnapshot(
         IReadOnlyList<CommunityProgressRow> rows,
         IReadOnlyList<ReaderSeriesRead> readerSeries,
-        Dictionary<int, (int Volumes, int Pages)> seriesTotals)
+        Dictionary<int, (int Pages, int WordCount)> seriesTotals)
     {
         Rows = rows;
         ReaderSeries = readerSeries;
@@ -33,7 +33,7 @@ public sealed class CommunityProgressSnapshot
     /// Keyed by series id; holds only the series present in ReaderSeries, so a lookup for any other
     /// id misses.
     /// </summary>
-    public Dictionary<int, (int Volumes, int Pages)> SeriesTotals { get; }
+    public Dictionary<int, (int Pages, int WordCount)> SeriesTotals { get; }
 
     /// <summary>
     /// True when no reader has any progress; the aggregates are then empty too.

@@ -75,7 +75,7 @@ namespace KavitaDiscordWeb.Services.Achievements {
 
             // GenreSeriesMetadata keys genres to SeriesMetadata rows, not to series; those rows
             // are mapped to their series below.
-            Dictionary<int,long> maskByGenreSeriesId = new Dictionary<int,long>();
+            Dictionary<int,long> maskByMetadataId = new Dictionary<int,long>();
             // With no classified genres at all, the link table is not read and an empty map comes
             // back.
             if (maskByGenreId.Count > 0) {
@@ -86,22 +86,22 @@ namespace KavitaDiscordWeb.Services.Achievements {
                     // Links to genres with no theme mask are dropped; several genres on one
                     // metadata row OR together, so duplicate links are harmless.
                     if (maskByGenreId.TryGetValue(link.GenresId, out long mask))
-                        maskByGenreSeriesId[link.SeriesMetadatasId] = maskByGenreSeriesId.GetValueOrDefault(link.SeriesMetadatasId) | mask;
+                        maskByMetadataId[link.SeriesMetadatasId] = maskByMetadataId.GetValueOrDefault(link.SeriesMetadatasId) | mask;
                 }
             }
 
             // Keyed by the series id rather than Kavita's metadata row id.
-            Dictionary<int,long> maskBySeriesId = new Dictionary<int,long>(maskByGenreSeriesId.Count);
+            Dictionary<int,long> maskBySeriesId = new Dictionary<int,long>(maskByMetadataId.Count);
             // Skips reading SeriesMetadata when no row carries a genre bit.
-            if (maskByGenreSeriesId.Count == 0) return maskBySeriesId;
+            if (maskByMetadataId.Count == 0) return maskBySeriesId;
 
-            var seriesRows = await kavita.SeriesMetadata.AsNoTracking()
+            var metadataRows = await kavita.SeriesMetadata.AsNoTracking()
                 .Select(row => new { row.Id, row.SeriesId })
                 .ToListAsync(ct);
-            foreach (var row in seriesRows) {
+            foreach (var row in metadataRows) {
                 // Metadata rows with no genre bits are skipped; if two metadata rows point at one
                 // series, their bits combine rather than overwrite.
-                if (maskByGenreSeriesId.TryGetValue(row.Id, out long mask))
+                if (maskByMetadataId.TryGetValue(row.Id, out long mask))
                     maskBySeriesId[row.SeriesId] = maskBySeriesId.GetValueOrDefault(row.SeriesId) | mask;
             }
             return maskBySeriesId;

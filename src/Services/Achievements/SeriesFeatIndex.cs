@@ -25,8 +25,8 @@ public static class SeriesFeatIndex
 
         // External id -> curated works carrying it.
         var byMal = new Dictionary<int, List<int>>();
-        var byAl = new Dictionary<int, List<int>>();
-        var byMb = new Dictionary<int, List<int>>();
+        var byAniList = new Dictionary<int, List<int>>();
+        var byMangaBaka = new Dictionary<int, List<int>>();
 
         void Add(Dictionary<int, List<int>> map, int key, int work)
         {
@@ -59,13 +59,13 @@ public static class SeriesFeatIndex
         {
             // A curated work is keyed by its MangaBakaId throughout, including under its own
             // MangaBaka entry.
-            Add(byMb, f.MangaBakaId, f.MangaBakaId);
+            Add(byMangaBaka, f.MangaBakaId, f.MangaBakaId);
             Add(byMal, f.MalId, f.MangaBakaId);
-            Add(byAl, f.AniListId, f.MangaBakaId);
+            Add(byAniList, f.AniListId, f.MangaBakaId);
         }
 
         // Series with no external id at all could never match, so they are filtered out in SQL.
-        var serieRows = await kavita.Series
+        var seriesRows = await kavita.Series
             .AsNoTracking()
             .Where(series => series.MalId != 0 || series.AniListId != 0 || series.MangaBakaId != 0)
             .Select(series => new { series.Id, series.MalId, series.AniListId, series.MangaBakaId })
@@ -74,12 +74,12 @@ public static class SeriesFeatIndex
         // seriesID -> curated works it carries externally. Each id merges its
         // works into the list without duplicates.
         var matched = new Dictionary<int, List<int>>();
-        foreach (var row in serieRows)
+        foreach (var row in seriesRows)
         {
             List<int>? works = null;
             Resolve(byMal, row.MalId, ref works);
-            Resolve(byAl, row.AniListId, ref works);
-            Resolve(byMb, row.MangaBakaId, ref works);
+            Resolve(byAniList, row.AniListId, ref works);
+            Resolve(byMangaBaka, row.MangaBakaId, ref works);
             if (works != null)
                 matched[row.Id] = works;
         }

@@ -72,10 +72,10 @@ public static class ServerAchievementCatalog
             return 0;
         }
 
-        var (completeReads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
+        var (reads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
         // Only complete reads with facts that satisfy the predicate count; each series counts once
         // however many members finished it.
-        return completeReads
+        return reads
             .Where(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals)
                 && ctx.MangaBakaFacts.TryGetValue(aggregate.SeriesId, out var facts)
                 && predicate(facts))
@@ -96,8 +96,8 @@ public static class ServerAchievementCatalog
             return 0;
         }
 
-        var (completeReads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
-        var ratings = completeReads
+        var (reads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
+        var ratings = reads
             .Where(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals))
             .Select(aggregate => ctx.MangaBakaFacts.TryGetValue(aggregate.SeriesId, out var facts) ? facts.Rating : null)
             .Where(rating => rating is > 0)
@@ -169,8 +169,8 @@ public static class ServerAchievementCatalog
     /// <summary>
     /// Community series reads plus the per-series totals used for "series finished" aggregations.
     /// </summary>
-    private static async Task<(List<AchievementMetrics.SeriesReadAggregate> CompleteReads,
-        Dictionary<int, (int Volumes, int Chapters)> Totals)> LoadCommunitySeriesAsync(MetricContext ctx, CancellationToken ct)
+    private static async Task<(List<AchievementMetrics.SeriesReadAggregate> Reads,
+        Dictionary<int, (int Pages, int WordCount)> Totals)> LoadCommunitySeriesAsync(MetricContext ctx, CancellationToken ct)
     {
         var community = await ctx.CommunityProgressAsync(ct);
 
@@ -190,27 +190,27 @@ public static class ServerAchievementCatalog
 
         // Pages read are summed per (user, volume) across that volume's chapters; rows with
         // VolumeId 0 are excluded since they name no volume.
-        var maxPagesPerUserVolume = progress.Rows.Where(row => row.VolumeId != 0)
+        var pagesReadPerUserVolume = progress.Rows.Where(row => row.VolumeId != 0)
             .GroupBy(row => new { row.UserId, row.VolumeId })
             .ToDictionary(group => (group.Key.UserId, group.Key.VolumeId), group => group.Sum(row => row.PagesRead));
         // No volume progress means no finished volumes, and it avoids a query with an empty id
         // list.
-        if (maxPagesPerUserVolume.Count == 0)
+        if (pagesReadPerUserVolume.Count == 0)
         {
             return 0;
         }
 
-        var volumeIds = maxPagesPerUserVolume.Keys.Select(key => key.VolumeId).Distinct().ToList();
-        var volumeTotals = await ctx.Kavita.Chapters.AsNoTracking()
+        var volumeIds = pagesReadPerUserVolume.Keys.Select(key => key.VolumeId).Distinct().ToList();
+        var chapterPages = await ctx.Kavita.Chapters.AsNoTracking()
             .Where(chapter => volumeIds.Contains(chapter.VolumeId))
             .Select(chapter => new { chapter.VolumeId, chapter.Pages })
             .ToListAsync(ct);
-        var volumePageTotals = volumeTotals.GroupBy(row => row.VolumeId)
+        var volumePageTotals = chapterPages.GroupBy(row => row.VolumeId)
             .ToDictionary(group => group.Key, group => group.Sum(row => row.Pages));
 
         // A volume counts once per user when their summed pages reach its total; volumes with no
         // chapters or 0 pages never count, preventing 0 >= 0 from passing.
-        return maxPagesPerUserVolume.Count(entry =>
+        return pagesReadPerUserVolume.Count(entry =>
             volumePageTotals.TryGetValue(entry.Key.VolumeId, out var total) && total > 0 && entry.Value >= total);
     }
 
@@ -344,8 +344,8 @@ public static class ServerAchievementCatalog
             DisplayOrderBase = 330,
             ComputeMetric = async (ctx, ct) =>
             {
-                var (completeReads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
-                return completeReads.Count(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals));
+                var (reads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
+                return reads.Count(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals));
             },
         },
         new()
@@ -361,12 +361,12 @@ public static class ServerAchievementCatalog
             DisplayOrderBase = 340,
             ComputeMetric = async (ctx, ct) =>
             {
-                var (completeReads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
-                // Sums the Chapters total of each finished series' entry in totals; the indexer
+                var (reads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
+                // Sums the word count of each finished series' entry in totals; the indexer
                 // throws if a finished series is missing from totals.
-                long wordsRead = completeReads
+                long wordsRead = reads
                     .Where(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals))
-                    .Sum(aggregate => (long)totals[aggregate.SeriesId].Chapters);
+                    .Sum(aggregate => (long)totals[aggregate.SeriesId].WordCount);
                 // Clamp the long sum so the metric fits in int.
                 return (int)Math.Min(int.MaxValue, wordsRead);
             },
@@ -439,10 +439,10 @@ public static class ServerAchievementCatalog
             DisplayOrderBase = 400,
             ComputeMetric = async (ctx, ct) =>
             {
-                var (completeReads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
+                var (reads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
                 // Distinct series ids: a series finished by several members counts once here,
                 // unlike the collective completions total.
-                return completeReads.Where(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals))
+                return reads.Where(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals))
                     .Select(aggregate => aggregate.SeriesId).Distinct().Count();
             },
         },
@@ -491,8 +491,8 @@ public static class ServerAchievementCatalog
                 {
                     return 0;
                 }
-                var (completeReads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
-                var completed = completeReads.Where(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals))
+                var (reads, totals) = await LoadCommunitySeriesAsync(ctx, ct);
+                var completed = reads.Where(aggregate => AchievementMetrics.IsSeriesComplete(aggregate, totals))
                     .Select(aggregate => aggregate.SeriesId).Distinct().Count();
                 return AsPercent(completed, totalSeries);
             },
@@ -875,9 +875,9 @@ public static class ServerAchievementCatalog
                 // Loads every progress timestamp; months are derived from local dates in the
                 // server time zone.
                 var activityTimes = await ctx.Kavita.AppUserProgresses.AsNoTracking().Select(progress => progress.LastModifiedUtc).ToListAsync(ct);
-                var byCalendarMonth = activityTimes.Select(timestamp => KavitaTime.ToLocalDate(timestamp, ctx.TimeZone))
+                var hasFullYear = activityTimes.Select(timestamp => KavitaTime.ToLocalDate(timestamp, ctx.TimeZone))
                     .GroupBy(date => date.Year).Any(yearGroup => yearGroup.Select(date => date.Month).Distinct().Count() == 12);
-                return byCalendarMonth ? 1 : 0;
+                return hasFullYear ? 1 : 0;
             },
         },
         new()
@@ -1193,19 +1193,19 @@ public static class ServerAchievementCatalog
 
         // Distinct (library, user, series) triples for reads since the epoch, so a user re-reading
         // the same series in several chapters counts once toward series coverage.
-        var readersByUser = await ctx.Kavita.AppUserProgresses.AsNoTracking()
+        var readsSinceEpoch = await ctx.Kavita.AppUserProgresses.AsNoTracking()
             .Where(progress => progress.PagesRead > 0 && progress.LastModifiedUtc >= epoch)
             .Join(ctx.Kavita.Series.AsNoTracking(), progress => progress.SeriesId, series => series.Id,
                 (progress, series) => new { series.LibraryId, progress.AppUserId, progress.SeriesId })
             .Distinct().ToListAsync(ct);
-        if (readersByUser.Count == 0)
+        if (readsSinceEpoch.Count == 0)
         {
             return 0;
         }
 
         // Everyone with any read since the epoch, in any library; used to prove other accessors
         // are active elsewhere.
-        var readingSomewhere = readersByUser.Select(read => read.AppUserId).ToHashSet();
+        var readingSomewhere = readsSinceEpoch.Select(read => read.AppUserId).ToHashSet();
         var totalSeriesPerLibrary = await ctx.Kavita.Series.AsNoTracking()
             .GroupBy(series => series.LibraryId)
             .Select(group => new { LibraryId = group.Key, Series = group.Count() })
@@ -1218,7 +1218,7 @@ public static class ServerAchievementCatalog
         var accessByLibrary = libraryAccess.GroupBy(access => access.LibraryId)
             .ToDictionary(group => group.Key, group => group.Select(access => access.UserId).Distinct().ToList());
 
-        foreach (var libraryGroup in readersByUser.GroupBy(read => read.LibraryId))
+        foreach (var libraryGroup in readsSinceEpoch.GroupBy(read => read.LibraryId))
         {
             var readers = libraryGroup.Select(read => read.AppUserId).Distinct().ToList();
             // Only libraries with exactly one reader since the epoch qualify; two or more readers

@@ -186,14 +186,14 @@ public static class SolitudeFeats
                 // Keep the rows at one entry per series and reader. A reader counts as finished
                 // when their summed PagesRead reaches the series' PagesTotal. Series with no known
                 // total, or a total of zero, are never dropped.
-                var completed = await ctx.Kavita.AppUserProgresses.AsNoTracking()
+                var otherReaderPages = await ctx.Kavita.AppUserProgresses.AsNoTracking()
                     .Where(progress => progress.AppUserId != userId && mine.Contains(progress.SeriesId))
                     .GroupBy(progress => new { progress.SeriesId, progress.AppUserId })
                     .Select(group => new { group.Key.SeriesId, Pages = group.Sum(progress => progress.PagesRead) })
                     .ToListAsync(ct);
                 // A single other finisher is enough to disqualify a series. Duplicate removals are
                 // harmless.
-                foreach (var entry in completed)
+                foreach (var entry in otherReaderPages)
                 {
                     if (snapshot.SeriesTotals.TryGetValue(entry.SeriesId, out var totals)
                         && totals.Pages > 0 && entry.Pages >= totals.Pages)

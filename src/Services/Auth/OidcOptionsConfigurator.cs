@@ -114,8 +114,8 @@ public sealed class OidcOptionsConfigurator : IConfigureNamedOptions<OpenIdConne
             OnRedirectToIdentityProvider = async context =>
             {
                 var appUrlService = context.HttpContext.RequestServices.GetRequiredService<AppUrlService>();
-                var redirect = await appUrlService.GetAppBaseUriAsync(context.HttpContext.RequestAborted);
-                var redirectUri = AppUrlService.BuildOidcRedirectUri(redirect);
+                var appBaseUri = await appUrlService.GetAppBaseUriAsync(context.HttpContext.RequestAborted);
+                var redirectUri = AppUrlService.BuildOidcRedirectUri(appBaseUri);
 
                 // On null, the handler keeps its default redirect URI, built from the request and
                 // CallbackPath.
