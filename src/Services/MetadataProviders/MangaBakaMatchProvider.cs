@@ -115,9 +115,9 @@ public class MangaBakaMatchProvider : IMetadataMatchProvider
         // resolver already handles every path (admin override > auto-promoted match >
         // inventory title match), so trust it for the matched cases.
         //
-        // Suppressed cases (source == NoMatch AND no admin override) fall through to fuzzy:
-        // the admin chose URL-only, the UUID lookup would actively undo that decision and
-        // surface identity data the admin explicitly hid.
+        // Suppressed cases (source == NoMatch AND no admin override) take neither pass: the
+        // admin chose URL-only, and a lookup would actively undo that decision and surface
+        // identity data the admin explicitly hid.
         var externalIdBySeries = new Dictionary<int, int>();
         // Only positive IDs take the ID pass. A series with an ID of 0 is not suppressed either,
         // so it goes to the fuzzy pass.
@@ -157,9 +157,9 @@ public class MangaBakaMatchProvider : IMetadataMatchProvider
             }
         }
 
-        // Fuzzy pass: only requests the resolver explicitly suppressed flow here now. The
-        // identity-less catalog books get flagged via the same path they always did — we just
-        // refuse to do it for the matched ones where we already know better.
+        // Fuzzy pass: only requests with no ID match that the resolver did not suppress flow
+        // here. The identity-less catalog books get flagged via the same path they always did —
+        // we just refuse to do it for the matched ones where we already know better.
         var lookupItems = requests
             .Where(request => !result.ContainsKey(request.KavitaSeriesId) && !IsSuppressed(resolutions, request))
             .Select(request => new MangaBakaMetadataService.SeriesMetadataLookupItem
