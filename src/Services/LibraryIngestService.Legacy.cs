@@ -78,20 +78,29 @@ public partial class LibraryIngestService
             return query.IncludeImported && r.Status == IngestConstants.ItemStatusImported;
         }
 
-        var statusFiltered = rawRows.Where(MatchesFilter).ToList();
+        // Library and search narrow the rows before the status filter; a null or non-positive
+        // library id and a blank term mean no restriction.
+        var searchTerm = string.IsNullOrWhiteSpace(query.SearchTerm) ? null : query.SearchTerm.Trim();
+        var statusFiltered = rawRows
+            .Where(r => query.LibraryId is not > 0 || r.LibraryId == query.LibraryId)
+            .Where(r => searchTerm is null
+                || r.RelativePath.Contains(searchTerm)
+                || r.ParsedTitle?.Contains(searchTerm) == true
+                || r.ProposedSeriesName?.Contains(searchTerm) == true
+                || r.MatchedKavitaSeriesName?.Contains(searchTerm) == true)
+            .Where(MatchesFilter)
+            .ToList();
 
         var rollupRows = statusFiltered.Select(r =>
         {
             bool needsYou = r.Status is (IngestConstants.ItemStatusPendingUncertain or IngestConstants.ItemStatusBlockedNew or IngestConstants.ItemStatusError or IngestConstants.ItemStatusIgnoredByUser);
             // A row counts as already existing if it has any one of several signals: a matched
-            // series name, one of the strong match methods, or a non-empty library name. Any
-            // single signal is enough.
+            // series name or one of the strong match methods. Any single signal is enough.
             bool alreadyExists = !string.IsNullOrWhiteSpace(r.MatchedKavitaSeriesName)
                 || string.Equals(r.MatchMethod, IngestConstants.MatchMethodExactSeriesName, StringComparison.Ordinal)
                 || string.Equals(r.MatchMethod, IngestConstants.MatchMethodStrongSeriesName, StringComparison.Ordinal)
                 || string.Equals(r.MatchMethod, IngestConstants.MatchMethodReviewedLibraryMatch, StringComparison.Ordinal)
-                || string.Equals(r.MatchMethod, IngestConstants.MatchMethodMangaBakaAutoExact, StringComparison.Ordinal)
-                || !string.IsNullOrWhiteSpace(r.LibraryName);
+                || string.Equals(r.MatchMethod, IngestConstants.MatchMethodMangaBakaAutoExact, StringComparison.Ordinal);
             // Precedence is proposed name, then matched library name, then parsed title. Blank
             // strings are skipped just as nulls are, so a whitespace-only proposal falls through.
             string? resolvedSeriesName = !string.IsNullOrWhiteSpace(r.ProposedSeriesName) ? r.ProposedSeriesName
@@ -176,14 +185,14 @@ public partial class LibraryIngestService
         var nonLoose = allGroups.Where(g => !g.GroupKey.StartsWith("l:", StringComparison.Ordinal)).ToList();
         var looseGroups = allGroups.Where(g => g.GroupKey.StartsWith("l:", StringComparison.Ordinal)).ToList();
 
-        var absorbedInto = new Dictionary<string, (string GroupKey, string GroupName)>();
+        var absorbedInto = new Dictionary<(int MappingId, string GroupKey), (string GroupKey, string GroupName)>();
         foreach (var loose in looseGroups)
         {
             // Both sides go through the same two normalizers, so only the wording left after
             // normalization decides the match. Punctuation or casing differences must not stop a
             // merge.
             var looseDisplayTitle = NormalizeTitle(FraktTitleNormalizer.Normalize(loose.GroupName));
-            foreach (var major in nonLoose)
+            foreach (var major in nonLoose.Where(major => major.MappingId == loose.MappingId))
             {
                 // Groups whose name counts as release noise are never used as merge targets.
                 // Without this check, a loose file could be absorbed into a generic or meaningless
@@ -195,17 +204,17 @@ public partial class LibraryIngestService
                 // which follows dictionary order.
                 if (LevenshteinEquals(looseDisplayTitle, majorDisplayTitle, jitterThreshold))
                 {
-                    absorbedInto[loose.GroupKey] = (major.GroupKey, major.GroupName);
+                    absorbedInto[(loose.MappingId, loose.GroupKey)] = (major.GroupKey, major.GroupName);
                     break;
                 }
             }
         }
 
         string TopLevelKeyFor(IngestFolderGroup g) =>
-            absorbedInto.TryGetValue(g.GroupKey, out var m) ? m.GroupKey : g.GroupKey;
+            absorbedInto.TryGetValue((g.MappingId, g.GroupKey), out var m) ? m.GroupKey : g.GroupKey;
 
         string TopLevelNameFor(IngestFolderGroup g) =>
-            absorbedInto.TryGetValue(g.GroupKey, out var m) ? m.GroupName : g.GroupName;
+            absorbedInto.TryGetValue((g.MappingId, g.GroupKey), out var m) ? m.GroupName : g.GroupName;
 
         // Buckets are keyed on the top-level key together with MappingId. A loose group only
         // merges with a major group from the same mapping. Loose groups that matched nothing keep
@@ -215,7 +224,9 @@ public partial class LibraryIngestService
             .Select(bucket =>
             {
                 var members = bucket.ToList();
-                var first = members[0];
+                // The folder, series or destination member supplies the top folder and kind, so a
+                // loose member that sorts first does not turn the merged group into a loose one.
+                var first = members.FirstOrDefault(m => !m.GroupKey.StartsWith("l:", StringComparison.Ordinal)) ?? members[0];
                 int total = members.Sum(m => m.TotalCount);
                 int matched = members.Sum(m => m.AlreadyMatchedCount);
                 int ignored = members.Sum(m => m.IgnoredCount);
